@@ -1,0 +1,16 @@
+using QUAVORIX.Translation;
+
+namespace FiscalPrinterEpsonFP90III.Enums 
+{
+	public enum MainStatus
+	{
+		/// <summary>
+		/// -1 marks a status that could not be read.
+		/// </summary>
+		NotAvailable = -1,
+		[Trl_T("Non in servizio (MF mode)")]
+		NotInService = 1,
+		[Trl_T("In servizio (RT mode)")]
+		InService = 2
+	}
+}
