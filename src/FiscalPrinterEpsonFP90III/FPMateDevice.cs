@@ -13,7 +13,6 @@ namespace FiscalPrinterEpsonFP90III
     using QUAVORIX.FrontEnd.DataClasses;
     using QUAVORIX.FrontEnd.Devices;
     using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
-    using QUAVORIX.FrontEnd.SharedClasses;
     using QUAVORIX.FrontEnd.Terminal;
     using QUAVORIX.FrontEnd.UserInterface.Controls;
     using QUAVORIX.Translation;

@@ -14,7 +14,6 @@ namespace FiscalPrinterEpsonFP90III
     using QUAVORIX.FrontEnd.BusinessLogic;
     using QUAVORIX.FrontEnd.DataClasses;
     using QUAVORIX.FrontEnd.Devices;
-    using QUAVORIX.FrontEnd.SharedClasses;
     using QUAVORIX.FrontEnd.Terminal;
     using QUAVORIX.FrontEnd.UserInterface.Controls;
     using QUAVORIX.Translation;

@@ -10,18 +10,11 @@ using QUAVORIX.Translation;
 using QUAVORIX.Utilities;
 using QUAVORIX.DbHelper;
 using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.Security;
-using QUAVORIX.FrontEnd.Forms;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.Settings;
-using QUAVORIX.FrontEnd.Reporting;
-using QUAVORIX.FrontEnd.Accounting;
 using QUAVORIX.FrontEnd.Devices;
 using QUAVORIX.FrontEnd.Devices.Interfaces;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
-using QUAVORIX.FrontEnd.Devices.SharedEnums;
 using FiscalPrinterEpsonFP90III.DataClasses;
 
 namespace FiscalPrinterEpsonFP90III

@@ -4,11 +4,8 @@ using System;
 using System.Collections.Specialized;
 using System.Xml;
 using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.Properties;
-using QUAVORIX.Debug;using QUAVORIX.FrontEnd.Data;
-using QUAVORIX.FrontEnd.Devices.Xml;
+using QUAVORIX.Debug;
 using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Devices.ConnectionDevices;
 using QUAVORIX.Translation;
 using QUAVORIX.DbHelper;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
@@ -227,16 +224,16 @@ namespace FiscalPrinterEpsonFP90III
 				// does not take them at item level.
 				case DbDiscount.ApplicationType.NetItem:
 				case DbDiscount.ApplicationType.NonFoodItem:
-					discountSupplementType = isSupplement ? DiscountSupplementType.SupplementSubtotal : DiscountSupplementType.DiscountSubtotal;
+					discountSupplementType = isSupplement ? DiscountSupplementType.SurchargeSubTotalPrinted : DiscountSupplementType.DiscountSubTotalPrinted;
 					break;
 				case DbDiscount.ApplicationType.Total:
-					discountSupplementType = isSupplement ? DiscountSupplementType.SupplementTotal : DiscountSupplementType.DiscountTotal;//Ticket total level
+					discountSupplementType = isSupplement ? DiscountSupplementType.SurchargeSubTotalNotPrinted : DiscountSupplementType.DiscountSubTotalNotPrinted;//Ticket total level
 					break;
 				case DbDiscount.ApplicationType.Subtotal:
 				// Subtotal is also the type for any unknown value, so the trace message is written
 				// for genuine subtotal discounts too.
 				default:
-					discountSupplementType = isSupplement ? DiscountSupplementType.SupplementSubtotal : DiscountSupplementType.DiscountSubtotal;//Subtotal level, default.
+					discountSupplementType = isSupplement ? DiscountSupplementType.SurchargeSubTotalPrinted : DiscountSupplementType.DiscountSubTotalPrinted;//Subtotal level, default.
 
 					Utils.Trc("Discount of type " + QUAVORIXDiscountType.ToString() + " is not supported on fiscal device; will be applied to subtotal");
 					break;

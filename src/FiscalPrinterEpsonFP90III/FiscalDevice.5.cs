@@ -6,13 +6,11 @@ using System.Windows.Forms;
 using System.Data;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
-using QUAVORIX.BusinessObjects;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using QUAVORIX.FrontEnd.Devices.Interfaces;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.Serialization;
 
 using QUAVORIX.Debug;
@@ -21,14 +19,11 @@ using QUAVORIX.Translation;
 using QUAVORIX.Utilities;
 using System.Drawing.Design;
 using System.Windows.Forms.Design;
-using QUAVORIX.FrontEnd.Devices.TelematicRecorderProxy;
 using QUAVORIX.FrontEnd.UserInterface.Controls;
-using FiscalPrinterEpsonFP90III.RTTestDataSetTableAdapters;
 using QUAVORIX.DbHelper;
 using System.Linq;
 using System.Security.Principal;
 using FiscalPrinterEpsonFP90III.Enums;
-using FiscalPrinterEpsonFP90III.Comunicator;
 
 namespace FiscalPrinterEpsonFP90III
 {
@@ -49,7 +44,7 @@ namespace FiscalPrinterEpsonFP90III
                     try
                     {
                         string t;
-                        int r;
+                        bool r;
                         DataTable dt;
 
                         // The same firmware condition appears again at 143 and 223. The sums at

@@ -7,7 +7,6 @@ using QUAVORIX.FrontEnd.DataClasses;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using QUAVORIX.FrontEnd.Devices.Interfaces;
 using QUAVORIX.FrontEnd.LocalDatabase;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.UserInterface.Controls;
 using System.Windows.Forms;
 using FiscalPrinterEpsonFP90III.Enums;

@@ -1,11 +1,9 @@
 using System;
 using QUAVORIX.Translation;
 using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Devices.Configuration;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using System.Windows.Forms;
 using Debug = QUAVORIX.Debug;
-using QUAVORIX.FrontEnd.Tools;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 
 namespace FiscalPrinterEpsonFP90III

@@ -8,7 +8,6 @@ using System.Xml;
 using System.Drawing;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Devices.Interfaces;
 using QUAVORIX.FrontEnd.UserInterface.Controls;

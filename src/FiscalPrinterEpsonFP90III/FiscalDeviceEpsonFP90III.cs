@@ -10,16 +10,15 @@ using System.Globalization;
 using QUAVORIX.FrontEnd.Devices;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.Printing;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.FrontEnd.Devices.Interfaces;
 using QUAVORIX.Utilities;
 using QUAVORIX.Debug;
 using QUAVORIX.Translation;
 using QUAVORIX.DbHelper;
-using QUAVORIX.Serialization.ReqRes;
 using QUAVORIX.Serialization;
 using FiscalPrinterEpsonFP90III.Enums;
+using Trace = QUAVORIX.Debug.Trace;
 
 namespace FiscalPrinterEpsonFP90III {
 	public partial class FiscalDevice: FiscalPrinterBase, IDrawer, IDisplay, ISlipPrinter, IDisposable {

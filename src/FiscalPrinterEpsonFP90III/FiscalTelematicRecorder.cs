@@ -12,12 +12,9 @@ using QUAVORIX.Debug;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.DataClasses;
 using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Devices.SharedClasses;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.Terminal;
 using QUAVORIX.FrontEnd.UserInterface.Controls;
-using QUAVORIX.FrontEnd.UserInterface.Controls.DeviceInteraction;
 using QUAVORIX.Translation;
 using QUAVORIX.Utilities;
 using FiscalPrinterEpsonFP90III.DataClasses;
@@ -577,7 +574,7 @@ namespace FiscalPrinterEpsonFP90III
                     foreach (TransPrepayment prepayment in prepaymentS)
                     {
                         TransCustomer customer = prepayment.OwnerTransaction.Customer;
-                        if (prepayment != null && customer != null && BL.DB.SystemParameters.Country == DbSystemParameters.CountryCode.Italy && customer.Data.CurrentPrepayMode == PrepayMode.BruttoIVA && prepayment.Type != DbPayment.PaymentType.Currency)
+                        if (prepayment != null && customer != null && BL.DB.SystemParameters.Country == DbSystemParameters.CountryCodes.Italy && customer.Data.CurrentPrepayMode == PrepayMode.BruttoIVA && prepayment.Type != DbPayment.PaymentType.Currency)
                             vatPercent = decimal.Zero;
                     }
                 }
@@ -1461,7 +1458,7 @@ namespace FiscalPrinterEpsonFP90III
 
         protected void DoPrintPayment(XmlNode node, string type, string description, decimal amount)
         {
-            Utils.Trc("{0}: PrintPayment", Name);
+            Utils.Trc("{0}: PrintPayment", InternalName);
             #region Gestione resi con pagamenti negativi e pagamenti negatici di tipo cash
             // Negative amounts are turned positive for whole-transaction reversals
             // (DeleteTransaction, EmergencyExit, Shutdown) and for negative-article receipts. For

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using QUAVORIX.Debug;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Terminal;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using System.Xml;
 using System.Drawing;

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Globalization;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.UserInterface.Interfaces;
 using QUAVORIX.FrontEnd.UserInterface;
 using QUAVORIX.FrontEnd.UserInterface.Controls;

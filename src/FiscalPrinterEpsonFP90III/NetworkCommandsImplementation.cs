@@ -12,6 +12,7 @@ using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.Debug;
 using FiscalPrinterEpsonFP90III.Enums;
 using QUAVORIX.Translation;
+using Trace = QUAVORIX.Debug.Trace;
 
 namespace FiscalPrinterEpsonFP90III
 {

@@ -1,5 +1,4 @@
 using System;
-using ExtensionMethods;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.DataClasses;
 using QUAVORIX.FrontEnd.Terminal;
@@ -7,16 +6,15 @@ using QUAVORIX.FrontEnd.UserInterface.Interfaces;
 using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.Debug;
 using QUAVORIX.Translation;
-using QUAVORIX.FrontEnd.SharedClasses;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Drawing;
-using QUAVORIX.FrontEnd.SharedClasses.Print;
 using QUAVORIX.FrontEnd.DeviceManager;
 using QUAVORIX.FrontEnd.UserInterface.Controls;
 using QUAVORIX.Utilities;
+using Trace = QUAVORIX.Debug.Trace;
 
 namespace FiscalPrinterEpsonFP90III
 {

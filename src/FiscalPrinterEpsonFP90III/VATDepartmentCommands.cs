@@ -9,7 +9,6 @@ using QUAVORIX.DbHelper;
 using QUAVORIX.FrontEnd.IO.PortsRT;
 using FiscalPrinterEpsonFP90III.DataClasses;
 using FiscalPrinterEpsonFP90III.IO;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.Translation;
 
 

@@ -5,16 +5,10 @@ using System.ComponentModel;
 using System.Data;
 using System.IO.Ports;
 using QUAVORIX.Debug;
-using QUAVORIX.BusinessLogic.Interfaces;
 using System.Xml.Serialization;
-using QUAVORIX.Common.Plugins;
-using QUAVORIX.Common.Plugins.LoadManager;
 using System.Globalization;
-using QUAVORIX.Common;
 using QUAVORIX.DbHelper;
 using QUAVORIX.Translation;
-using QUAVORIX.Common.Devices;
-using QUAVORIX.Common.Devices.FiscalDeviceConnection;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.LocalDatabase;
 

@@ -2,7 +2,6 @@ using System.Net.Sockets;
 
 using QUAVORIX.FrontEnd.DataClasses;
 using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.SharedClasses;
 using QUAVORIX.FrontEnd.DeviceManager;
 using QUAVORIX.Debug;
 

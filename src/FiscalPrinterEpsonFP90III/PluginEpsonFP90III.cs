@@ -1,0 +1,6 @@
+namespace FiscalPrinterEpsonFP90III
+{
+	public class PluginEpsonFP90III
+	{
+	}
+}

@@ -1,0 +1,330 @@
+// Stand-in for the Epson FP-90III printer: its state and the answer it gives to each command.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace EpsonPrinter
+{
+	/// <summary>
+	/// A command code (prefix of the frame, or document element name) refused with an error code.
+	/// </summary>
+	class Fail
+	{
+		public string Key;
+		public string Code;
+		/// <summary>Times still to refuse; -1 = always.</summary>
+		public int Times;
+	}
+
+	/// <summary>
+	/// Printer state kept between commands and the answers built from it. Amounts in cents.
+	/// </summary>
+	class Printer
+	{
+		public string ModelCode = "EY";
+		/// <summary>RT type of the 1138 answer; empty = not an RT (1138 refused).</summary>
+		public string RtType = "I";
+		public string SfRelease = "06.04";
+		public string MfRelease = "4.000";
+		public string Build = "0001";
+		public string Serial = "123456";
+		public char EjState = '0';
+		public int NonWorkingPeriod;
+		public int Closings;
+		public readonly List<Fail> Fails = new List<Fail>();
+
+		int nextReceipt = 1, dayReceipts, invoiceNum;
+		long docTotal, dayTotal, dayRefunds, dayDiscounts, grandTotal;
+		/// <summary>Document state as 1074 [19]: '1' none, '0' fiscal, '2' non-fiscal, '8' invoice.</summary>
+		char doc = '1';
+		bool dayOpen, drawerOpen;
+		TimeSpan clockOffset;
+		string invoiceRange = "99051" + new string(' ', 14);
+		readonly Dictionary<string, string> rates = new Dictionary<string, string> { { "01", "2200" }, { "02", "1000" }, { "03", "0500" }, { "04", "0400" } };
+		readonly Dictionary<string, string> departments = new Dictionary<string, string>();
+		readonly Dictionary<string, string> flags = new Dictionary<string, string>();
+
+		/// <summary>FPMate printerStatus: printer, DGFE, drawer, document, mode.</summary>
+		public string Status
+		{
+			get { return "00" + (drawerOpen ? "0" : "1") + doc + "0"; }
+		}
+
+		/// <summary>
+		/// The forced error for this key, or null; counts the refusal.
+		/// </summary>
+		public string FailCode(string key)
+		{
+			Fail f = Fails.Find(x => key.StartsWith(x.Key) && x.Times != 0);
+			if (f == null)
+			{
+				return null;
+			}
+			if (f.Times > 0)
+			{
+				f.Times--;
+			}
+			return f.Code;
+		}
+
+		static string Err(string code)
+		{
+			int n;
+			return "ERROR" + (int.TryParse(code, out n) ? n.ToString("00") : code);
+		}
+
+		static string Get(Dictionary<string, string> d, string key, string def)
+		{
+			string v;
+			return d.TryGetValue(key, out v) ? v : def;
+		}
+
+		static long Cents(string s)
+		{
+			return long.Parse(s, CultureInfo.InvariantCulture);
+		}
+
+		void OpenFiscal(char state)
+		{
+			doc = state;
+			docTotal = 0;
+			dayOpen = true;
+		}
+
+		/// <summary>Closes the open fiscal document as a receipt and returns its number.</summary>
+		public int CloseReceipt(long total)
+		{
+			doc = '1';
+			dayOpen = true;
+			dayReceipts++;
+			dayTotal += total;
+			grandTotal += total;
+			return nextReceipt++;
+		}
+
+		/// <summary>
+		/// The answer to one frame (4-digit code + data): the code echoed with its data, or ERR.
+		/// </summary>
+		public string Answer(string f)
+		{
+			string fail = FailCode(f);
+			if (fail != null)
+			{
+				return Err(fail);
+			}
+			string code = f.Substring(0, 4);
+			string op = f.Length >= 6 ? f.Substring(4, 2) : "";
+			string echo = f.Substring(0, Math.Min(6, f.Length));
+			string seq = Err("11");
+			Match m;
+			switch (code)
+			{
+				case "1074":
+					string a = code + op + SfRelease.PadRight(5).Substring(0, 5) + MfRelease.PadRight(5).Substring(0, 5) + "00" + (drawerOpen ? "0" : "1") + doc + "0";
+					drawerOpen = false;
+					return a;
+				case "3217":
+					return code + op + Serial + ModelCode + "99";
+				case "1138":
+					if (RtType == "")
+					{
+						return Err("16");
+					}
+					return code + op + RtType + "02" + "08" + (dayOpen ? "1" : "0") + NonWorkingPeriod + "000000000000" + "311230311230" + Build + "000" + "0000" + "00";
+				case "1077":
+					return code + op + EjState + (EjState == '0' ? "10" : "95") + "00100000" + (Closings % 1000).ToString("000") + (Closings % 1000).ToString("000") + "00000" + "00";
+				case "1097":
+					if (f.Length <= 6)
+					{
+						EjState = '0';
+					}
+					else if (doc == '8')
+					{
+						doc = '1';
+						invoiceNum++;
+					}
+					return echo;
+				case "1070":
+					return code + op + nextReceipt.ToString("0000");
+				case "1051":
+					return doc == '0' ? code + op + Math.Max(0, docTotal).ToString("000000000") : seq;
+				case "1085":
+					if (doc != '1')
+					{
+						return seq;
+					}
+					OpenFiscal('0');
+					return echo;
+				case "1089":
+				case "1052":
+					if (doc != '1')
+					{
+						return seq;
+					}
+					OpenFiscal('8');
+					int n = int.Parse(f.Substring(6), CultureInfo.InvariantCulture);
+					invoiceNum = code == "1052" && n <= invoiceNum ? invoiceNum + 1 : n;
+					return code == "1052" ? code + op + "0000000000" + (invoiceNum % 10000).ToString("0000") : echo;
+				case "1095":
+					if (doc != '1')
+					{
+						return seq;
+					}
+					OpenFiscal('8');
+					return echo;
+				case "1078":
+					// A description row with no document open starts one (void / refund reference).
+					if (doc == '1' && f.Length > 6 && f[6] == '4')
+					{
+						OpenFiscal('0');
+					}
+					return echo;
+				case "1080":
+				case "1081":
+				case "1083":
+				case "1084":
+				case "1090":
+					if (doc != '0' && doc != '8')
+					{
+						return seq;
+					}
+					string tail = f.Length > 38 ? f.Substring(38) : "";
+					if (code == "1080" && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
+					{
+						docTotal += Cents(m.Groups[2].Value) * Cents(m.Groups[1].Value) / 1000;
+					}
+					else if (code == "1081" && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
+					{
+						dayRefunds += Cents(m.Groups[2].Value) * Cents(m.Groups[1].Value) / 1000;
+					}
+					else if (code == "1083" && (m = Regex.Match(tail, @"^(-?\d{9})(\d+)\d{3}$")).Success)
+					{
+						long amount = Cents(m.Groups[1].Value);
+						bool discount = int.Parse(m.Groups[2].Value) < 5;
+						docTotal += discount ? -amount : amount;
+						dayDiscounts += discount ? amount : 0;
+					}
+					return echo;
+				case "1087":
+					if (doc != '0' && doc != '8')
+					{
+						return seq;
+					}
+					CloseReceipt(docTotal);
+					return echo;
+				case "1028":
+				case "1088":
+					doc = '1';
+					return echo;
+				case "1063":
+					if (doc != '1')
+					{
+						return seq;
+					}
+					doc = '2';
+					return echo;
+				case "1064":
+					return doc == '2' || doc == '8' ? echo : seq;
+				case "1065":
+					if (doc != '2')
+					{
+						return seq;
+					}
+					doc = '1';
+					return echo;
+				case "1050":
+					drawerOpen = true;
+					return echo;
+				case "3001":
+				case "3002":
+					if (doc != '1')
+					{
+						return seq;
+					}
+					Closings++;
+					nextReceipt = 1;
+					dayReceipts = 0;
+					dayTotal = dayRefunds = dayDiscounts = 0;
+					dayOpen = false;
+					NonWorkingPeriod = 0;
+					return echo;
+				case "2052":
+					return code + Math.Max(0, grandTotal).ToString("00000000000000") + (Closings % 10000).ToString("0000");
+				case "2050":
+					long count = 0, value = 0;
+					switch (f.Length >= 6 ? f.Substring(4, 2) : "")
+					{
+						case "24":
+							count = value = dayReceipts;
+							break;
+						case "27":
+							value = Closings;
+							break;
+						case "28":
+							count = dayReceipts;
+							value = dayTotal;
+							break;
+						case "02":
+						case "31":
+							value = dayRefunds;
+							break;
+						case "06":
+							value = dayDiscounts;
+							break;
+					}
+					return f.PadRight(8, '0').Substring(0, 8) + Math.Max(0, count).ToString("0000000000") + Math.Max(0, value).ToString("0000000000");
+				case "2051":
+					return f.PadRight(8, '0').Substring(0, 8) + new string('0', 24);
+				case "4201":
+					return code + (DateTime.Now + clockOffset).ToString("ddMMyyHHmm", CultureInfo.InvariantCulture);
+				case "4001":
+					DateTime t;
+					if (DateTime.TryParseExact(f.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out t))
+					{
+						clockOffset = t - DateTime.Now;
+					}
+					return echo;
+				case "4005":
+					rates[op] = f.Substring(6);
+					return echo;
+				case "4205":
+					// 420598 (ventilazione) reads [6] of the same answer.
+					return code + op + Get(rates, op, "0000");
+				case "4002":
+					departments[op] = f.Substring(6);
+					return echo;
+				case "4202":
+					int dep;
+					string group = int.TryParse(op, out dep) && dep >= 90 && dep <= 93 ? (dep - 89).ToString("00") : "00";
+					string record = Get(departments, op, ("REPARTO " + op).PadRight(20) + new string('0', 28) + group + new string('0', 13) + "  0");
+					return (code + op + record).PadRight(72, '0');
+				case "4014":
+					flags[op] = f.Substring(6);
+					return echo;
+				case "4214":
+					return code + op + Get(flags, op, "0");
+				case "4225":
+					return code + (invoiceNum % 10000).ToString("0000") + invoiceRange;
+				case "4025":
+					invoiceRange = f.Length > 8 ? f.Substring(8) : "";
+					return echo;
+				case "4219":
+					return f.PadRight(7, '0').Substring(0, 7) + (f.EndsWith("10") ? "127.000.000.001" : f.EndsWith("20") ? "255.000.000.000" : "000.000.000.000");
+				case "4238":
+					return "4238200";
+				case "9205":
+					return "92050";
+				case "9218":
+				case "1134":
+				case "1131":
+					string head = f.PadRight(26, '0').Substring(0, 26);
+					return code == "9218" ? head + "00" + "00000" + new string(' ', 50) : head + new string('0', code == "1134" ? 28 : 12);
+				case "9224":
+					return "922400001";
+				default:
+					return echo;
+			}
+		}
+	}
+}

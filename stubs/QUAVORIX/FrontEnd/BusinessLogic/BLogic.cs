@@ -1,0 +1,94 @@
+// Stand-in for the host program's business logic (QUAVORIX.FrontEnd.BusinessLogic): BLogic and its plug-in and prepayment managers.
+using System;
+using System.Collections.Generic;
+using QUAVORIX.FrontEnd.DataClasses;
+using QUAVORIX.FrontEnd.LocalDatabase;
+using QUAVORIX.FrontEnd.UserInterface.Interfaces;
+
+namespace QUAVORIX.FrontEnd.BusinessLogic
+{
+	/// <summary>
+	/// Business-logic root handed to the plug-in. Messages go to the console; questions and
+	/// keypads answer from values set beforehand.
+	/// </summary>
+	public class BLogic
+	{
+		private DateTime? systemTime;
+
+		public BLogic(LocalDB db)
+		{
+			DB = db;
+		}
+
+		public LocalDB DB { get; private set; }
+
+		public Transaction CurrentTransaction { get; set; }
+
+		public DbOperator CurrentOperator { get; set; }
+
+		public PluginManager PM { get; } = new PluginManager();
+
+		public PrepaymentManager PPM { get; } = new PrepaymentManager();
+
+		/// <summary>Current time; DateTime.Now unless set.</summary>
+		public DateTime SystemTime
+		{
+			get { return systemTime ?? DateTime.Now; }
+			set { systemTime = value; }
+		}
+
+		/// <summary>Answer MsgQuestion gives (default yes).</summary>
+		public bool QuestionAnswer { get; set; } = true;
+
+		/// <summary>Answers of AlphaKeypad/NumericKeypad, taken in order; none left (or a null one) means cancelled.</summary>
+		public Queue<KeypadResult> KeypadAnswers { get; } = new Queue<KeypadResult>();
+
+		public void MsgInfo(string message, int timeout)
+		{
+			Console.WriteLine("[Info] {0}", message);
+		}
+
+		public void MsgWarning(string message, int timeout = 0)
+		{
+			Console.WriteLine("[Warning] {0}", message);
+		}
+
+		public bool MsgQuestion(string message, int timeout)
+		{
+			Console.WriteLine("[Question] {0} -> {1}", message, QuestionAnswer ? "yes" : "no");
+			return QuestionAnswer;
+		}
+
+		public bool AlphaKeypad(KeypadParameters parameters, out KeypadResult result)
+		{
+			result = KeypadAnswers.Count > 0 ? KeypadAnswers.Dequeue() : null;
+			return result != null;
+		}
+
+		public bool NumericKeypad(KeypadParameters parameters, out KeypadResult result)
+		{
+			return AlphaKeypad(parameters, out result);
+		}
+
+		public void OperatorLogout()
+		{
+			CurrentOperator = null;
+		}
+	}
+
+	public class PluginManager
+	{
+		/// <summary>Answer of IsPluginDisabled (default false).</summary>
+		public bool PluginDisabled { get; set; }
+
+		public bool IsPluginDisabled(object plugin)
+		{
+			return PluginDisabled;
+		}
+	}
+
+	public class PrepaymentManager
+	{
+		public bool UsePrepayCountrySpecialRules { get; set; }
+	}
+}
