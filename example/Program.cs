@@ -39,7 +39,7 @@ namespace Example
 			Console.WriteLine("Serial number: {0}", device.SerialNumber);
 			try
 			{
-				return Run(device, args[2], args);
+				return Run(device, bl, args[2], args);
 			}
 			finally
 			{
@@ -80,13 +80,14 @@ namespace Example
 			return null;
 		}
 
-		private static int Run(FiscalDevice device, string verb, string[] args)
+		private static int Run(FiscalDevice device, BLogic bl, string verb, string[] args)
 		{
 			switch (verb)
 			{
 				case "receipt":
+					bl.CurrentTransaction = new Transaction();
 					FiscalDocumentId id = device.PrintFiscal(File.ReadAllText(args[3]), args.Length > 4 ? args[4] : null);
-					Console.WriteLine("Receipt printed: {0}", id);
+					Console.WriteLine("Receipt printed: number {0}, closing {1}", id.FiscalBillNumber, id.FiscalClosingNumber);
 					return 0;
 				default:
 					Console.Error.WriteLine(Usage);

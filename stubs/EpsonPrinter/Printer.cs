@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Xml;
 
 namespace EpsonPrinter
 {
@@ -18,7 +19,8 @@ namespace EpsonPrinter
 	}
 
 	/// <summary>
-	/// Printer state kept between commands and the answers built from it. Amounts in cents.
+	/// Printer state kept between commands and the answers built from it. Amounts in cents; the
+	/// day's total is the sum of the sold items (1080), discounts (1083) are counted apart.
 	/// </summary>
 	class Printer
 	{
@@ -80,7 +82,7 @@ namespace EpsonPrinter
 			return d.TryGetValue(key, out v) ? v : def;
 		}
 
-		static long Cents(string s)
+		static long Number(string s)
 		{
 			return long.Parse(s, CultureInfo.InvariantCulture);
 		}
@@ -92,8 +94,35 @@ namespace EpsonPrinter
 			dayOpen = true;
 		}
 
-		/// <summary>Closes the open fiscal document as a receipt and returns its number.</summary>
-		public int CloseReceipt(long total)
+		/// <summary>
+		/// An FPMate document: a fiscal one (printerFiscalReceipt / printerFiscalDocument) is
+		/// issued as a receipt of its printRecItem lines and its number returned; others give 0.
+		/// </summary>
+		public int Document(XmlElement root)
+		{
+			if (!root.LocalName.StartsWith("printerFiscal"))
+			{
+				return 0;
+			}
+			long total = 0;
+			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecItem' or local-name()='printRecRefund']"))
+			{
+				string q = e.GetAttribute("quantity");
+				long amount = (long)Math.Round(decimal.Parse(e.GetAttribute("unitPrice"), CultureInfo.InvariantCulture) * decimal.Parse(q == "" ? "1" : q, CultureInfo.InvariantCulture) * 100);
+				if (e.LocalName == "printRecItem")
+				{
+					total += amount;
+				}
+				else
+				{
+					dayRefunds += amount;
+				}
+			}
+			return CloseReceipt(total);
+		}
+
+		/// <summary>Closes the fiscal document as a receipt of the given total and returns its number.</summary>
+		int CloseReceipt(long total)
 		{
 			doc = '1';
 			dayOpen = true;
@@ -158,12 +187,17 @@ namespace EpsonPrinter
 					return echo;
 				case "1089":
 				case "1052":
+					// 105201 + 5 digits numbers an RT document; 1052 + op + 4 digits opens an invoice.
+					if (code == "1052" && f.Length != 10)
+					{
+						return echo;
+					}
 					if (doc != '1')
 					{
 						return seq;
 					}
-					OpenFiscal('8');
 					int n = int.Parse(f.Substring(6), CultureInfo.InvariantCulture);
+					OpenFiscal('8');
 					invoiceNum = code == "1052" && n <= invoiceNum ? invoiceNum + 1 : n;
 					return code == "1052" ? code + op + "0000000000" + (invoiceNum % 10000).ToString("0000") : echo;
 				case "1095":
@@ -192,18 +226,15 @@ namespace EpsonPrinter
 					string tail = f.Length > 38 ? f.Substring(38) : "";
 					if (code == "1080" && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
 					{
-						docTotal += Cents(m.Groups[2].Value) * Cents(m.Groups[1].Value) / 1000;
+						docTotal += Number(m.Groups[2].Value) * Number(m.Groups[1].Value) / 1000;
 					}
 					else if (code == "1081" && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
 					{
-						dayRefunds += Cents(m.Groups[2].Value) * Cents(m.Groups[1].Value) / 1000;
+						dayRefunds += Number(m.Groups[2].Value) * Number(m.Groups[1].Value) / 1000;
 					}
 					else if (code == "1083" && (m = Regex.Match(tail, @"^(-?\d{9})(\d+)\d{3}$")).Success)
 					{
-						long amount = Cents(m.Groups[1].Value);
-						bool discount = int.Parse(m.Groups[2].Value) < 5;
-						docTotal += discount ? -amount : amount;
-						dayDiscounts += discount ? amount : 0;
+						dayDiscounts += int.Parse(m.Groups[2].Value) < 5 ? Number(m.Groups[1].Value) : 0;
 					}
 					return echo;
 				case "1087":

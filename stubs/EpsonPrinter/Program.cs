@@ -1,6 +1,5 @@
 // Stand-in for the Epson FP-90III printer: command line, raw TCP frame port and FPMate HTTP port, journal on standard output.
 using System;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -120,7 +119,16 @@ namespace EpsonPrinter
 			{
 				Journal("> " + (f.Length > 4 ? f.Substring(0, 4) + " " + f.Substring(4) : f));
 				bool valid = f.Length >= 4 && char.IsDigit(f[0]) && char.IsDigit(f[1]) && char.IsDigit(f[2]) && char.IsDigit(f[3]);
-				string a = valid ? printer.Answer(f) : null;
+				string a = null;
+				try
+				{
+					a = valid ? printer.Answer(f) : null;
+				}
+				catch (Exception)
+				{
+					// data not where the command has it: wrong value
+					a = "ERROR13";
+				}
 				Journal(a == null ? "< NAK" : "< " + a);
 				return a;
 			}
@@ -261,18 +269,6 @@ namespace EpsonPrinter
 			return sb.ToString();
 		}
 
-		/// <summary>Sum in cents of the sold items of a printerFiscalReceipt document.</summary>
-		static long ReceiptTotal(XmlElement receipt)
-		{
-			decimal total = 0;
-			foreach (XmlElement e in receipt.SelectNodes(".//*[local-name()='printRecItem']"))
-			{
-				string q = e.GetAttribute("quantity"), p = e.GetAttribute("unitPrice");
-				total += decimal.Parse(p == "" ? "0" : p.Replace(',', '.'), CultureInfo.InvariantCulture) * decimal.Parse(q == "" ? "1" : q.Replace(',', '.'), CultureInfo.InvariantCulture);
-			}
-			return (long)Math.Round(total * 100);
-		}
-
 		/// <summary>
 		/// FPMate: POST /cgi-bin/fpmate.cgi with a SOAP envelope holding a printerCommand (directIO
 		/// frames, answered as the frame protocol answers) or a document (journalled, answered with success).
@@ -328,9 +324,9 @@ namespace EpsonPrinter
 						code = numeric ? "PRINTER_ERROR" : fail;
 						status = numeric ? fail : "0";
 					}
-					else if (cmd.LocalName == "printerFiscalReceipt")
+					else if ((n = printer.Document(cmd)) > 0)
 					{
-						info = "<fiscalReceiptNumber>" + printer.CloseReceipt(ReceiptTotal(cmd)) + "</fiscalReceiptNumber>";
+						info = "<fiscalReceiptNumber>" + n + "</fiscalReceiptNumber>";
 					}
 					info = "<printerStatus>" + printer.Status + "</printerStatus>" + info;
 					Journal(string.Format("< success={0} code={1} status={2} {3}", success, code, status, info));

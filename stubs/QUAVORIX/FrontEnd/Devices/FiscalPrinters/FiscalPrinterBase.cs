@@ -72,7 +72,7 @@ namespace QUAVORIX.FrontEnd.Devices.FiscalPrinters
 		/// &lt;transaction&gt;&lt;fiscal-bill&gt;
 		///   &lt;transaction&gt; trans-num, logo-index, invoice-num (this one makes the document an invoice), ... &lt;/transaction&gt;
 		///   &lt;article&gt; description, quantity (negative: returned article; default 1), weight, unit-price,
-		///     total-price (line amount after the article's discounts), taxable-amount, vat-percent,
+		///     total-price (line amount before the article's own discounts), taxable-amount, vat-percent,
 		///     discounts/*/amount (summed as the discount), rt-vat-id, vat-code, ... &lt;/article&gt;
 		///   &lt;discount&gt; or &lt;supplement&gt; description, total-price, applied-on/@numeric-value, ... &lt;/...&gt;
 		///   &lt;text&gt;line&lt;/text&gt;

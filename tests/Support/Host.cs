@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using QUAVORIX.FrontEnd.BusinessLogic;
+using QUAVORIX.FrontEnd.Devices;
+using QUAVORIX.FrontEnd.LocalDatabase;
+using QUAVORIX.Utilities;
+
+namespace FiscalPrinterEpsonFP90III.Tests.Support
+{
+	/// <summary>
+	/// The host's part as the example does it: a device's settings pointing at the printer
+	/// stand-in, the host's database in a new file with the example's rows, and the device class
+	/// the example's CreateDevice picks.
+	/// </summary>
+	public sealed class Host : IDisposable
+	{
+		private readonly string directory = Path.Combine(Path.GetTempPath(), "fp90iii-" + Guid.NewGuid().ToString("N"));
+
+		public DevManager Owner { get; } = new DevManager();
+		public IniValue Settings { get; }
+		public LocalDB DB { get; }
+		public BLogic BL { get; }
+
+		public Host(PrinterStandIn printer, params string[] settings)
+		{
+			Directory.CreateDirectory(directory);
+			Settings = new IniValue(new[] { printer.Setting }.Concat(settings.Select(s => s.Split(new[] { '=' }, 2))
+				.Select(p => new KeyValuePair<string, string>(p[0], p[1]))));
+			DB = Example.Program.OpenDatabase(Path.Combine(directory, "host.db"));
+			BL = new BLogic(DB) { CurrentTransaction = new Transaction() };
+		}
+
+		/// <summary>The device class the example creates for these settings (null when none accepts).</summary>
+		public FiscalDevice CreateDevice()
+		{
+			return Example.Program.CreateDevice(Owner, Settings);
+		}
+
+		/// <summary>The device the example creates, initialised as the example does.</summary>
+		public FiscalDevice StartDevice()
+		{
+			FiscalDevice device = CreateDevice();
+			device.InitPrinter(BL);
+			return device;
+		}
+
+		public void Dispose()
+		{
+			try
+			{
+				Directory.Delete(directory, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+	}
+}
