@@ -16,7 +16,8 @@ namespace Example
 	/// </summary>
 	public static class Program
 	{
-		private const string Usage = "usage: Example.exe SETTINGS.ini DATABASE VERB [ARGS...]\n"
+		private const string Usage = "usage: Example.exe SETTINGS.ini DATABASE VERB [ARGS...] [+ VERB [ARGS...]]...\n"
+			+ "  jobs given one after another, separated by +, run in turn on the same device and transaction\n"
 			+ "  receipt FILE [VOIDCODE]   print the transaction XML in FILE as a fiscal receipt";
 
 		public static int Main(string[] args)
@@ -37,9 +38,21 @@ namespace Example
 			Console.WriteLine("Device class: {0}", device.GetType().Name);
 			device.InitPrinter(bl);
 			Console.WriteLine("Serial number: {0}", device.SerialNumber);
+			bl.CurrentTransaction = new Transaction();
 			try
 			{
-				return Run(device, bl, args[2], args);
+				for (int start = 2, end; start < args.Length; start = end + 1)
+				{
+					end = Array.IndexOf(args, "+", start);
+					if (end < 0)
+						end = args.Length;
+					string[] job = new string[end - start - 1];
+					Array.Copy(args, start + 1, job, 0, job.Length);
+					int status = Run(device, bl, args[start], job);
+					if (status != 0)
+						return status;
+				}
+				return 0;
 			}
 			finally
 			{
@@ -80,14 +93,16 @@ namespace Example
 			return null;
 		}
 
+		/// <summary>Runs one job with its arguments; 0 when it ran.</summary>
 		private static int Run(FiscalDevice device, BLogic bl, string verb, string[] args)
 		{
 			switch (verb)
 			{
 				case "receipt":
-					bl.CurrentTransaction = new Transaction();
-					FiscalDocumentId id = device.PrintFiscal(File.ReadAllText(args[3]), args.Length > 4 ? args[4] : null);
+					FiscalDocumentId id = device.PrintFiscal(File.ReadAllText(args[0]), args.Length > 1 ? args[1] : null);
 					Console.WriteLine("Receipt printed: number {0}, closing {1}", id.FiscalBillNumber, id.FiscalClosingNumber);
+					// the sale is over: the host starts a new transaction
+					bl.CurrentTransaction = new Transaction();
 					return 0;
 				default:
 					Console.Error.WriteLine(Usage);
