@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using QUAVORIX.FrontEnd.Devices;
+using Xunit;
+
+namespace FiscalPrinterEpsonFP90III.Tests
+{
+	/// <summary>
+	/// SerialBaseDeviceConnection's frames (STX command ETX; ACK, then STX answer ETX) against a
+	/// listener on loopback that answers from a list, and the FPMate document of a receipt.
+	/// </summary>
+	public class ConnectionTests
+	{
+		/// <summary>Answers each frame received with the next of <paramref name="answers"/> (null: NAK) and keeps the frames.</summary>
+		private static List<string> Exchange(Action<SerialBaseDeviceConnection> use, params string[] answers)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var frames = new List<string>();
+			var printer = new Thread(() =>
+			{
+				using (Socket peer = listener.AcceptSocket())
+				{
+					var frame = new StringBuilder();
+					byte[] b = new byte[1];
+					int next = 0;
+					while (next < answers.Length && peer.Receive(b) == 1)
+					{
+						frame.Append((char)b[0]);
+						if (b[0] != 0x03)
+							continue;
+						frames.Add(frame.ToString());
+						frame.Clear();
+						string answer = answers[next++];
+						peer.Send(answer == null ? new byte[] { 0x15 } : Encoding.ASCII.GetBytes("\u0006\u0002" + answer + "\u0003"));
+					}
+				}
+			});
+			printer.Start();
+			var connection = new SerialBaseDeviceConnection(new DevManager(), "test", "raw://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+			connection.Open();
+			use(connection);
+			connection.Close();
+			printer.Join(5000);
+			listener.Stop();
+			return frames;
+		}
+
+		[Fact]
+		public void SendFrameFramesTheCommandAndReturnsTheAnswer()
+		{
+			string answer = null;
+			bool ok = false;
+			List<string> frames = Exchange(c => ok = c.SendFrame("321701", out answer, 2000, "serial number"), "321701123456EY99");
+			Assert.True(ok);
+			Assert.Equal("321701123456EY99", answer);
+			Assert.Equal(new[] { "\u0002321701\u0003" }, frames);
+		}
+
+		[Fact]
+		public void AnErrAnswerIsDecodedAsThePrinterError()
+		{
+			string answer = null;
+			bool ok = true;
+			var output = new StringWriter();
+			TextWriter console = Console.Out;
+			Console.SetOut(output);
+			try
+			{
+				Exchange(c => ok = c.SendFrame("108001X", out answer, 2000, "article"), "ERROR13");
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			Assert.False(ok);
+			Assert.Contains("Errore stampante #13\nValore errato", output.ToString());
+		}
+
+		[Fact]
+		public void AnOfflinePrinterIsAskedAgain()
+		{
+			string answer = null;
+			bool ok = false;
+			List<string> frames = Exchange(c => ok = c.SendFrame("107401", out answer, 2000, "status"), "ERROR03", "10740106.044.00000110");
+			Assert.True(ok);
+			Assert.Equal(2, frames.Count);
+		}
+
+		[Fact]
+		public void ARefusedFrameGivesNoAnswer()
+		{
+			string answer = "";
+			Exchange(c => c.SendFrameNoCheck("1074", out answer, 2000, "status"), (string)null);
+			Assert.Null(answer);
+		}
+
+		[Fact]
+		public void AFiscalReceiptDocumentHoldsItsLinesInOrder()
+		{
+			XmlDocument doc = EPOSPrintXMLHelper.OpenFiscalReceipt("01", "");
+			EPOSPrintXMLHelper.BeginFiscalReceipt(doc, "01", "");
+			EPOSPrintXMLHelper.PrintRecItem(doc, "01", "Birra", 2m, 4.5m, 1, FiscalDevice.DisplayTextAlignement.DisplayFirstCharacters, "");
+			EPOSPrintXMLHelper.PrintRecAdjustment(doc, "01", FiscalDevice.DiscountSupplementType.DiscountSubTotalPrinted, "Sconto", 1.3m, 1, 1, "");
+			EPOSPrintXMLHelper.PrintRecTotal(doc, "01", "Contanti", 20m, 0, 0, 1, "");
+			EPOSPrintXMLHelper.CloseFiscalReceipt(doc, "01", "");
+			XmlDocument parsed = new XmlDocument();
+			parsed.LoadXml(doc.OuterXml);
+			Assert.Equal("printerFiscalReceipt", parsed.DocumentElement.Name);
+			Assert.Equal(new[] { "beginFiscalReceipt", "printRecItem", "printRecSubtotalAdjustment", "printRecTotal", "endFiscalReceipt" },
+				parsed.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Name));
+			XmlElement item = (XmlElement)parsed.DocumentElement.ChildNodes[1];
+			Assert.Equal("Birra", item.GetAttribute("description"));
+			Assert.Equal("4.5", item.GetAttribute("unitPrice"));
+		}
+	}
+}
