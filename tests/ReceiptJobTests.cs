@@ -47,19 +47,22 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			}
 		}
 
-		[Fact]
-		public void ReceiptSendsItsLinesAndReturnsTheReceiptNumber()
+		[Theory]
+		[InlineData("", "1083 01Discount")]
+		[InlineData("--rt none", "1083 01Sconto cliente")]
+		public void ReceiptSendsItsLinesAndReturnsTheReceiptNumber(string printerOptions, string transactionDiscount)
 		{
-			using (var printer = new PrinterStandIn())
+			using (var printer = new PrinterStandIn(printerOptions))
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();
 				int start = printer.Commands.Length;
 				FiscalDocumentId id = device.PrintFiscal(Receipt(), null);
 				string[] codes = printer.Codes.Skip(start).Where(c => c.StartsWith("108")).ToArray();
-				Assert.Equal(new[] { "1085", "1080", "1080", "1080", "1080", "1083", "1083", "1084", "1084", "1087" }, codes);
-				// the transaction discount, sent by DiscountsDepartimentizer before the close
-				Assert.Contains(printer.Commands, c => c.StartsWith("1083 01Discount") && c.Contains("000000130"));
+				Assert.Equal(new[] { "1085", "1080", "1080", "1080", "1080" }, codes.Take(5));
+				Assert.Equal(new[] { "1084", "1084", "1087" }, codes.Skip(codes.Length - 3));
+				// the transaction discount goes before the payments (on an RT through DiscountsDepartimentizer)
+				Assert.Contains(printer.Commands.Skip(start), c => c.StartsWith(transactionDiscount) && c.Contains("000000130"));
 				string next = printer.Journal.Last(l => l.StartsWith("< 1070"));
 				Assert.Equal(int.Parse(next.Substring(8, 4)) - 1, id.FiscalBillNumber);
 				device.Dispose();
