@@ -1,9 +1,15 @@
 using System;
+using System.Data;
+using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Xml;
 using FiscalPrinterEpsonFP90III;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Devices;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
+using QUAVORIX.FrontEnd.Devices.Interfaces;
+using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.FrontEnd.LocalDatabase;
 using QUAVORIX.Utilities;
 
@@ -18,7 +24,16 @@ namespace Example
 	{
 		private const string Usage = "usage: Example.exe SETTINGS.ini DATABASE VERB [ARGS...] [+ VERB [ARGS...]]...\n"
 			+ "  jobs given one after another, separated by +, run in turn on the same device and transaction\n"
-			+ "  receipt FILE [VOIDCODE]   print the transaction XML in FILE as a fiscal receipt";
+			+ "  receipt FILE [VOIDCODE]   print the transaction XML in FILE as a fiscal receipt"
+			+ "\n  open-day   open the fiscal day\n  closing [HEADER]   Z closing (HEADER: the till's bill header, rows separated by |)"
+			+ "\n  ej-by-date FROM TO, ej-by-closure FROM TO, fiscal-report-by-date FROM TO, fiscal-report-by-closure FROM TO (dates yyyy-MM-dd)"
+			+ "\n  firmware-update   scheduled firmware update\n  save-rt-info   writes an rt_status row\n  totals   reads the totals\n  lock, unlock   shared-printer lock"
+			+ "\n  lottery, remote-lottery, ereceipt, remote-ereceipt, original-document   the plug-in's form for the transaction's lottery code, e-receipt, original document of a return (the following receipt prints it)"
+			+ "\n  lottery-status   the plug-in's lottery status form (queries the printer)"
+			+ "\n  return FILE   prints the returned articles in FILE (e.g. example/return.xml) as a return receipt of negative total, referring to the original document"
+			+ "\n  void FILE CLOSING NUMBER [MODE [SERIAL]]   void/refund receipt NUMBER with the transaction in FILE; function CODE [PARAM]   asks ManagesFunction"
+			+ "\n  invoice FILE   fiscal invoice; slip FILE TOTAL [TYPE]   slip printer; non-fiscal FILE   non-fiscal document (lines, <barcode> lines)"
+			+ "\n  drawer [N], display LINE1 LINE2, logos [BITMAP...], escpos HEX, department PERCENT..., reprint";
 
 		public static int Main(string[] args)
 		{
@@ -29,7 +44,7 @@ namespace Example
 			}
 			IniValue settings = IniValue.Load(args[0]);
 			BLogic bl = new BLogic(OpenDatabase(args[1]));
-			FiscalDevice device = CreateDevice(new DevManager(), settings);
+			FiscalDevice device = CreateDevice(owner = new DevManager(), settings);
 			if (device == null)
 			{
 				Console.WriteLine("No device class accepts these settings");
@@ -104,10 +119,272 @@ namespace Example
 					// the sale is over: the host starts a new transaction
 					bl.CurrentTransaction = new Transaction();
 					return 0;
+				case "open-day":
+					Console.WriteLine("Fiscal day opened: {0}", device.OpenFiscalDay(bl.CurrentOperator));
+					return 0;
+				case "closing":
+					return Closing(device, args);
+				case "ej-by-date":
+					device.PrintEJByDate(Date(args[0]), Date(args[1]));
+					return 0;
+				case "ej-by-closure":
+					device.PrintEJByClosureNumber(int.Parse(args[0]), int.Parse(args[1]));
+					return 0;
+				case "fiscal-report-by-date":
+					device.PrintFiscalReportByDate(Date(args[0]), Date(args[1]));
+					return 0;
+				case "fiscal-report-by-closure":
+					device.PrintFiscalReportByClosureNum(int.Parse(args[0]), int.Parse(args[1]));
+					return 0;
+				case "firmware-update":
+					device.UpdateFirmwareProcedure(bl);
+					return 0;
+				case "save-rt-info":
+					return SaveRTInfo(device, bl);
+				case "totals":
+					return Totals(device);
+				case "lock":
+					Console.WriteLine("Printer locked: {0}", device.LockPrinterForFiscalReset());
+					return 0;
+				case "unlock":
+					Console.WriteLine("Printer unlocked: {0}", device.UnlockPrinterForFiscalReset());
+					return 0;
+				case "lottery":
+				case "remote-lottery":
+				case "ereceipt":
+				case "remote-ereceipt":
+				case "original-document":
+				case "lottery-status":
+					return PluginForm(new PluginEpsonFP90III(bl, device), bl, verb);
+				case "return":
+					return Return(device, bl, args);
+				case "void":
+					return Void(device, bl, args);
+				case "function":
+					QUAVORIXFunctionsFiscalManagement function = new QUAVORIXFunctionsFiscalManagement { FunctionCode = int.Parse(args[0]), FunctionParameter = args.Length > 1 ? int.Parse(args[1]) : 0 };
+					Console.WriteLine("Function {0}: {1}", function.FunctionCode, device.ManagesFunction(function) ? "supported" : "not supported " + function.ErrorMessageNotManaged);
+					return 0;
+				case "invoice":
+					FiscalDocumentId invoice = device.PrintFiscal(File.ReadAllText(args[0]), null);
+					Console.WriteLine("Invoice printed: number {0}, closing {1}", invoice.FiscalBillNumber, invoice.FiscalClosingNumber);
+					bl.CurrentTransaction = new Transaction();
+					return 0;
+				case "slip":
+					return Slip(args);
+				case "non-fiscal":
+					device.PrintNonFiscal(File.ReadAllText(args[0]).TrimEnd('\r', '\n'));
+					return 0;
+				case "drawer":
+					IDrawer drawer = device;
+					bool before = drawer.IsOpen();
+					drawer.Open(args.Length > 0 ? int.Parse(args[0]) : 1);
+					Console.WriteLine("Drawer opened: open before {0}, after {1}", before, drawer.IsOpen());
+					return 0;
+				case "display":
+					device.Display(args[0], args.Length > 1 ? args[1] : "");
+					Console.WriteLine(device.DisplayEnabled ? "Displayed" : "Display disabled");
+					return 0;
+				case "logos":
+					Bitmap[] logos = args.Length > 0 ? Array.ConvertAll(args, f => new Bitmap(f)) : new[] { Logo(128, 32), Logo(60, 20) };
+					Console.WriteLine("Logos stored: {0}", device.StoreBitmapsFiscal(logos));
+					return 0;
+				case "escpos":
+					byte[] bytes = new byte[args[0].Length / 2];
+					for (int i = 0; i < bytes.Length; i++)
+						bytes[i] = byte.Parse(args[0].Substring(2 * i, 2), NumberStyles.HexNumber);
+					Console.WriteLine("ESC/POS sent: {0}", device.PrintEscpCommand(bytes));
+					return 0;
+				case "department":
+					foreach (string percent in args)
+						Console.WriteLine("VAT {0}%: department {1}", percent, device.DeviceVatDepartmentizer.GetDepartment(decimal.Parse(percent, CultureInfo.InvariantCulture)));
+					return 0;
+				case "reprint":
+					Console.WriteLine("Last receipt reprinted: {0}", device.ExecRePrint());
+					return 0;
 				default:
 					Console.Error.WriteLine(Usage);
 					return 2;
 			}
+		}
+
+		/// <summary>The device's owner: the till data the closing reads (bill header).</summary>
+		private static DevManager owner;
+
+		private static DateTime Date(string text)
+		{
+			return DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>The Z closing; HEADER, when given, becomes the till's bill header (rows separated by |).</summary>
+		private static int Closing(FiscalDevice device, string[] args)
+		{
+			if (args.Length > 0)
+				owner.TillData.BillHeader = args[0].Replace('|', '\n');
+			FiscalPrinterClosingData z = device.EndOfDayClosing();
+			Console.WriteLine("Closing {0} of {1}: {2} receipts, turnover {3}, collected {4}, not collected {5}, discounts {6}, refunds {7}, returns {8} ({9}), journal closings available {10}",
+				z.ClosingNum, z.SerialNumber, z.FiscalBillsPrinted, z.TurnoverAmount, z.CollectedAmount, z.NonCollectedAmount, z.DiscountsAmount,
+				z.RefundsAmount, z.ReturnTransactions, z.ReturnTransactionsAmount, z.JournalClosingsAvailable);
+			return 0;
+		}
+
+		/// <summary>The totals and counters the host reads from the printer.</summary>
+		private static int Totals(FiscalDevice device)
+		{
+			int closings, receipts, invoices;
+			decimal grandTotal, amount, invoicesAmount, voids, grandVoids, grandRefunds;
+			device.GetGrandTotal(out closings, out grandTotal);
+			device.GetPeriodicalData(FiscalDevice.PeriodicDataItems.FiscalReceiptCreditNotes, out receipts, out amount);
+			device.GetPeriodicalData(FiscalDevice.PeriodicDataItems.Invoices, out invoices, out invoicesAmount);
+			device.GetFiscalTotalVoids(out voids);
+			device.GetGrandTotalVoids(out grandVoids);
+			device.GetGrandTotalRefunds(out grandRefunds);
+			Console.WriteLine("Grand total {0}, closings {1}, next receipt {2}; day: turnover {3}, receipts and credit notes {4}, invoices {5} ({6}), returns {7}, voids {8}; grand total refunds {9}, voids {10}",
+				grandTotal, closings, device.GetLastBillNumber(true), device.QueryFiscalTurnover(), receipts, invoices, invoicesAmount,
+				device.QueryReturnTransactionsAmount(), voids, grandRefunds, grandVoids);
+			return 0;
+		}
+
+		/// <summary>Reads the totals as the host does and saves the RT's status in a new rt_status row.</summary>
+		private static int SaveRTInfo(FiscalDevice device, BLogic bl)
+		{
+			int closings;
+			decimal grandTotal, grandRefunds, grandVoids, voids;
+			device.GetGrandTotal(out closings, out grandTotal);
+			device.GetGrandTotalRefunds(out grandRefunds);
+			device.GetGrandTotalVoids(out grandVoids);
+			device.GetFiscalTotalVoids(out voids);
+			device.SaveRTInfo(bl.DB, grandTotal, closings, grandRefunds, device.QueryFiscalTurnover(), device.QueryReturnTransactionsAmount(), voids, grandVoids, DateTime.Today);
+			DataRow row = bl.DB.ExecuteDataTable("SELECT * FROM rt_status ORDER BY rowid DESC LIMIT 1").Rows[0];
+			Console.WriteLine("rt_status row: type {0}, serial {1}, status {2}/{3}, day open {4}, build {5}, firmware {6}, closings {7}, grand total {8}, day total {9}, ip {10}",
+				row["rttype"], row["serial_number"], row["main_status"], row["sub_status"], row["daily_open"], row["rt_build_number"], row["Firmware"],
+				row["number_fiscal_daily_closure"], row["grand_total_amount"], row["daily_total_amount"], row["ip_address"]);
+			return 0;
+		}
+
+		/// <summary>
+		/// A POS function of the plug-in, as the host calls it: opens its form (the RemoteFrm* one
+		/// for a remote-... verb) and shows what it left in the transaction.
+		/// </summary>
+		private static int PluginForm(PluginEpsonFP90III plugin, BLogic bl, string verb)
+		{
+			bool remote = verb.StartsWith("remote-");
+			if (verb.EndsWith("lottery"))
+				plugin.LotteryCode(remote);
+			else if (verb.EndsWith("ereceipt"))
+				plugin.EReceipt(remote);
+			else if (verb == "original-document")
+				plugin.OriginalDocument();
+			else
+				plugin.LotteryStatus();
+			foreach (string field in new[] { "RT_LOTTERY_CODE", "RT_ERECEIPT", "RT_VOID_CODE" })
+				if (bl.CurrentTransaction.GetCustomField(field) != null)
+					Console.WriteLine("{0}: '{1}'", field, bl.CurrentTransaction.GetCustomField(field));
+			return 0;
+		}
+
+		/// <summary>
+		/// A return of articles (negative quantities and total): the host's transaction has the
+		/// negative total, the plug-in's return flag (FlagArticleNegative) is on while it prints, and
+		/// the host hands the original document (RT_VOID_CODE, see original-document) as the void code.
+		/// </summary>
+		public static int Return(FiscalDevice device, BLogic bl, string[] args)
+		{
+			string data = File.ReadAllText(args[0]);
+			XmlDocument transaction = new XmlDocument();
+			transaction.LoadXml(data);
+			foreach (XmlNode amount in transaction.SelectNodes("/transaction/fiscal-bill/payment/amount"))
+				bl.CurrentTransaction.Total += decimal.Parse(amount.InnerText, CultureInfo.InvariantCulture);
+			FiscalDevice.FlagArticleNegative = true;
+			try
+			{
+				FiscalDocumentId id = device.PrintFiscal(data, Convert.ToString(bl.CurrentTransaction.GetCustomField("RT_VOID_CODE")));
+				Console.WriteLine("Return printed: number {0}, closing {1}", id.FiscalBillNumber, id.FiscalClosingNumber);
+			}
+			finally
+			{
+				// the return is over: the host starts a new transaction
+				FiscalDevice.FlagArticleNegative = false;
+				bl.CurrentTransaction = new Transaction();
+			}
+			return 0;
+		}
+
+		/// <summary>
+		/// Voids (or refunds) receipt NUMBER of closing CLOSING, printed today by the printer SERIAL (default
+		/// this one), with the transaction in FILE, as the host does: asks the device whether it handles the
+		/// delete MODE (default DeleteTransaction), checks the receipt with checkVoidable, then prints FILE
+		/// with the void code closing#number#mode#date. When trans_rt_fiscal_docs records the receipt
+		/// ("closing-number") the host also hands it on as RT_DOCUMENT_NUMBER_PLUS.
+		/// </summary>
+		private static int Void(FiscalDevice device, BLogic bl, string[] args)
+		{
+			int closing = int.Parse(args[1]), number = int.Parse(args[2]);
+			TransactionResumeData.DeleteTypes mode = args.Length > 3 ? (TransactionResumeData.DeleteTypes)Enum.Parse(typeof(TransactionResumeData.DeleteTypes), args[3], true)
+				: TransactionResumeData.DeleteTypes.DeleteTransaction;
+			string serial = args.Length > 4 ? args[4] : device.SerialNumber, message;
+			DeleteOperationsFiscalManagement delete = new DeleteOperationsFiscalManagement(mode, "");
+			if (!device.ManagesDeleteMode(delete))
+			{
+				Console.WriteLine("{0}: {1}", mode, delete.ErrorMessageNotManaged);
+				return 0;
+			}
+			// kind of check: 1 void, 2 refund
+			bool refund = mode == TransactionResumeData.DeleteTypes.ReplaceByReturn || mode == TransactionResumeData.DeleteTypes.RestoreTransaction || mode == TransactionResumeData.DeleteTypes.Refund;
+			if (!device.checkVoidable(closing, number, DateTime.Today, refund ? 2 : 1, serial, out message))
+			{
+				Console.WriteLine("Receipt {0} of closing {1} not voidable: {2}", number, closing, message);
+				return 0;
+			}
+			string document = string.Format("{0}-{1:0000}", closing, number);
+			foreach (DataRow row in bl.DB.ExecuteDataTable("SELECT rt_document_number FROM trans_rt_fiscal_docs").Rows)
+				if (row[0].ToString() == document)
+					bl.CurrentTransaction.SetCustomField("RT_DOCUMENT_NUMBER_PLUS", document);
+			FiscalTelematicRecorder.deleteSerialNumber = serial;
+			FiscalTelematicRecorder.CurrentDeleteType = mode;
+			try
+			{
+				FiscalDocumentId id = device.PrintFiscal(File.ReadAllText(args[0]), string.Format("{0}#{1}#{2}#{3:yyyyMMddHHmmss}", closing, number, (int)mode, DateTime.Now));
+				Console.WriteLine("{0} printed: number {1}, closing {2}", mode, id.FiscalBillNumber, id.FiscalClosingNumber);
+			}
+			finally
+			{
+				// the delete is over: the host starts a new transaction
+				FiscalTelematicRecorder.deleteSerialNumber = string.Empty;
+				FiscalTelematicRecorder.CurrentDeleteType = null;
+				bl.CurrentTransaction = new Transaction();
+			}
+			return 0;
+		}
+
+		/// <summary>Prints the slip text in FILE (TOTAL, TYPE Invoice or FiscalReceipt) on the slip printer registered at start-up (PrintInvoices=true).</summary>
+		private static int Slip(string[] args)
+		{
+			if (owner.SlipPrinter == null)
+			{
+				Console.WriteLine("No slip printer (PrintInvoices=true)");
+				return 1;
+			}
+			SlipPrinterPrinterData slip = new SlipPrinterPrinterData
+			{
+				Data = File.ReadAllText(args[0]).TrimEnd('\r', '\n'),
+				Total = decimal.Parse(args[1], CultureInfo.InvariantCulture),
+				Type = args.Length > 2 ? (SlipPrinterPrinterData.PrintType)Enum.Parse(typeof(SlipPrinterPrinterData.PrintType), args[2], true) : SlipPrinterPrinterData.PrintType.Invoice,
+			};
+			slip.TotalTaxableAmount = slip.Total;
+			Console.WriteLine("Slip printed: {0}", owner.SlipPrinter.Print(slip));
+			return 0;
+		}
+
+		/// <summary>A logo of the given size: a black ellipse on white.</summary>
+		private static Bitmap Logo(int width, int height)
+		{
+			Bitmap logo = new Bitmap(width, height);
+			using (Graphics g = Graphics.FromImage(logo))
+			{
+				g.Clear(Color.White);
+				g.FillEllipse(Brushes.Black, 0, 0, width, height);
+			}
+			return logo;
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace FiscalPrinterEpsonFP90III
 
 		/// <summary>
 		/// Sends every non-zero sum: article ones as department discounts/supplements, transaction
-		/// ones with their own type.
+		/// ones with their own type; then forgets them (an invoice does not open with OpenFiscalBill).
 		/// </summary>
 		public void BeforeCloseFiscalBill()
 		{
@@ -72,6 +72,7 @@ namespace FiscalPrinterEpsonFP90III
 						booking.Department);
 				}
 			}
+			bookings.Clear();
 		}
 
 		private void Account(decimal amount, int department, string description, FiscalDevice.DiscountSupplementType? type)

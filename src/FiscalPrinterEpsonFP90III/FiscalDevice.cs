@@ -588,7 +588,7 @@ namespace FiscalPrinterEpsonFP90III
                 sw.Restart();
 
                 // Attenzione in base al modello di stampante il tempo di trasmissione del bitmap puo' cambiare molto
-                if (!SendESCCommands(ms1, ms2, buffer))
+                if (!SendESCCommands(ms1, buffer, ms2))
                 {
                     return false;
                 }

@@ -41,11 +41,23 @@ namespace EpsonPrinter
 		/// <summary>Document state as 1074 [19]: '1' none, '0' fiscal, '2' non-fiscal, '8' invoice.</summary>
 		char doc = '1';
 		bool dayOpen, drawerOpen;
-		TimeSpan clockOffset;
+		public TimeSpan ClockOffset;
 		string invoiceRange = "99051" + new string(' ', 14);
 		readonly Dictionary<string, string> rates = new Dictionary<string, string> { { "01", "2200" }, { "02", "1000" }, { "03", "0500" }, { "04", "0400" } };
 		readonly Dictionary<string, string> departments = new Dictionary<string, string>();
 		readonly Dictionary<string, string> flags = new Dictionary<string, string>();
+		/// <summary>Day's payments by 2050 counter: 29NN cash, 17NN cheques, 18NN cards, 19NN tickets (type 0-3 + index of 1084); change comes off the cash.</summary>
+		readonly Dictionary<string, long> payments = new Dictionary<string, long>();
+		long docPaid, docDiscount;
+		string docCash;
+		/// <summary>RT memory (wizard) password and login state (4238 / 4038).</summary>
+		string wizardPassword = "12345";
+		bool wizardLogged;
+		/// <summary>9205 state of documents by "closing-number": '4' voided, '3' refunded, '6' a void, '5' a refund.</summary>
+		readonly Dictionary<string, char> voids = new Dictionary<string, char>();
+		/// <summary>The VOID / REFUND reference line (1078) of the open document: closing, number, date, serial of the original.</summary>
+		Match reference;
+		static readonly Regex References = new Regex(@"(VOID|REFUND) (\d{4}) (\d{4}) \d{8} ?(\S*)");
 
 		/// <summary>FPMate printerStatus: printer, DGFE, drawer, document, mode.</summary>
 		public string Status
@@ -90,8 +102,10 @@ namespace EpsonPrinter
 		void OpenFiscal(char state)
 		{
 			doc = state;
-			docTotal = 0;
+			docTotal = docPaid = docDiscount = 0;
+			docCash = null;
 			dayOpen = true;
+			reference = null;
 		}
 
 		/// <summary>
@@ -118,7 +132,30 @@ namespace EpsonPrinter
 					dayRefunds += amount;
 				}
 			}
+			foreach (XmlElement e in root.SelectNodes("*[local-name()='directIO'][@command='1078']"))
+			{
+				reference = References.Match(e.GetAttribute("data"));
+			}
+			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecTotal']"))
+			{
+				Pay(int.Parse(e.GetAttribute("paymentType")), int.Parse(e.GetAttribute("index")).ToString("00"), (long)Math.Round(decimal.Parse(e.GetAttribute("payment"), CultureInfo.InvariantCulture) * 100));
+			}
 			return CloseReceipt(total);
+		}
+
+		/// <summary>A payment of the open receipt: type 0 cash, 1 cheque, 2 card, 3 ticket (others not counted), and its index.</summary>
+		void Pay(int type, string index, long amount)
+		{
+			if (type > 3)
+			{
+				return;
+			}
+			string counter = new[] { "29", "17", "18", "19" }[type] + index;
+			long sum;
+			payments.TryGetValue(counter, out sum);
+			payments[counter] = sum + amount;
+			docPaid += amount;
+			docCash = type == 0 ? counter : docCash;
 		}
 
 		/// <summary>Closes the fiscal document as a receipt of the given total and returns its number.</summary>
@@ -126,6 +163,22 @@ namespace EpsonPrinter
 		{
 			doc = '1';
 			dayOpen = true;
+			if (docCash != null && docPaid > total - docDiscount)
+			{
+				payments[docCash] -= Math.Min(payments[docCash], docPaid - total + docDiscount);
+			}
+			docPaid = docDiscount = 0;
+			docCash = null;
+			if (reference != null && reference.Success)
+			{
+				bool voided = reference.Groups[1].Value == "VOID";
+				if (reference.Groups[4].Value.EndsWith(Serial))
+				{
+					voids[int.Parse(reference.Groups[2].Value) + "-" + int.Parse(reference.Groups[3].Value)] = voided ? '4' : '3';
+				}
+				voids[(Closings + 1) + "-" + nextReceipt] = voided ? '6' : '5';
+				reference = null;
+			}
 			dayReceipts++;
 			dayTotal += total;
 			grandTotal += total;
@@ -213,6 +266,10 @@ namespace EpsonPrinter
 					{
 						OpenFiscal('0');
 					}
+					if ((m = References.Match(f)).Success)
+					{
+						reference = m;
+					}
 					return echo;
 				case "1080":
 				case "1081":
@@ -234,7 +291,13 @@ namespace EpsonPrinter
 					}
 					else if (code == "1083" && (m = Regex.Match(tail, @"^(-?\d{9})(\d+)\d{3}$")).Success)
 					{
-						dayDiscounts += int.Parse(m.Groups[2].Value) < 5 ? Number(m.Groups[1].Value) : 0;
+						long discount = int.Parse(m.Groups[2].Value) < 5 ? Number(m.Groups[1].Value) : 0;
+						dayDiscounts += discount;
+						docDiscount += discount;
+					}
+					else if (code == "1084" && (m = Regex.Match(tail, @"^(\d{9})([0-3])(\d\d)\d$")).Success)
+					{
+						Pay(m.Groups[2].Value[0] - '0', m.Groups[3].Value, Number(m.Groups[1].Value));
 					}
 					return echo;
 				case "1087":
@@ -247,6 +310,7 @@ namespace EpsonPrinter
 				case "1028":
 				case "1088":
 					doc = '1';
+					reference = null;
 					return echo;
 				case "1063":
 					if (doc != '1')
@@ -277,6 +341,7 @@ namespace EpsonPrinter
 					nextReceipt = 1;
 					dayReceipts = 0;
 					dayTotal = dayRefunds = dayDiscounts = 0;
+					payments.Clear();
 					dayOpen = false;
 					NonWorkingPeriod = 0;
 					return echo;
@@ -303,17 +368,24 @@ namespace EpsonPrinter
 						case "06":
 							value = dayDiscounts;
 							break;
+						case "12":
+						case "17":
+						case "18":
+						case "19":
+						case "29":
+							payments.TryGetValue(f.Substring(4), out value);
+							break;
 					}
 					return f.PadRight(8, '0').Substring(0, 8) + Math.Max(0, count).ToString("0000000000") + Math.Max(0, value).ToString("0000000000");
 				case "2051":
 					return f.PadRight(8, '0').Substring(0, 8) + new string('0', 24);
 				case "4201":
-					return code + (DateTime.Now + clockOffset).ToString("ddMMyyHHmm", CultureInfo.InvariantCulture);
+					return code + (DateTime.Now + ClockOffset).ToString("ddMMyyHHmm", CultureInfo.InvariantCulture);
 				case "4001":
 					DateTime t;
 					if (DateTime.TryParseExact(f.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out t))
 					{
-						clockOffset = t - DateTime.Now;
+						ClockOffset = t - DateTime.Now;
 					}
 					return echo;
 				case "4005":
@@ -328,7 +400,8 @@ namespace EpsonPrinter
 				case "4202":
 					int dep;
 					string group = int.TryParse(op, out dep) && dep >= 90 && dep <= 93 ? (dep - 89).ToString("00") : "00";
-					string record = Get(departments, op, ("REPARTO " + op).PadRight(20) + new string('0', 28) + group + new string('0', 13) + "  0");
+					// a department with no VAT group is described as the plug-in's VAT rebuild leaves it
+					string record = Get(departments, op, (group == "00" ? "Dep. VAT 0%" : "REPARTO " + op).PadRight(20) + new string('0', 28) + group + new string('0', 13) + "  0");
 					return (code + op + record).PadRight(72, '0');
 				case "4014":
 					flags[op] = f.Substring(6);
@@ -343,14 +416,46 @@ namespace EpsonPrinter
 				case "4219":
 					return f.PadRight(7, '0').Substring(0, 7) + (f.EndsWith("10") ? "127.000.000.001" : f.EndsWith("20") ? "255.000.000.000" : "000.000.000.000");
 				case "4238":
-					return "4238200";
+					return "423820" + (wizardLogged ? "0" : "1");
+				case "4038":
+					// 403802 login, 403801 new password (logged in only), 403804 timeout
+					string password = f.Substring(6).Trim();
+					if (op == "02" && password != wizardPassword || op != "02" && !wizardLogged)
+					{
+						return Err("08");
+					}
+					wizardLogged = true;
+					wizardPassword = op == "01" ? password : wizardPassword;
+					return echo;
+				case "3099":
+				case "3013":
+				case "3012":
+					// journal / fiscal report from .. to: a range the wrong way round is refused
+					string from = f.Substring(6, (f.Length - 6) / 2), to = f.Substring(6 + from.Length);
+					bool dates = code != "3012";
+					return (dates ? DateTime.ParseExact(from, "ddMMyy", CultureInfo.InvariantCulture) > DateTime.ParseExact(to, "ddMMyy", CultureInfo.InvariantCulture)
+						: int.Parse(from) > int.Parse(to)) ? Err(dates ? "10" : "21") : echo;
 				case "9205":
-					return "92050";
+					// 9205 + kind + serial(11) + ddMMyyyy + document(4) + closing(4): 1 another printer's, 2 not issued, else its void state
+					int closing = int.Parse(f.Substring(28, 4)), number = int.Parse(f.Substring(24, 4));
+					char state;
+					if (!f.Substring(5, 11).Trim().EndsWith(Serial))
+					{
+						return "92051";
+					}
+					return "9205" + (voids.TryGetValue(closing + "-" + number, out state) ? state
+						: number == 0 || closing > Closings + 1 || closing == Closings + 1 && number >= nextReceipt ? '2' : '0');
+				case "1047":
+					// reprint of the day's last receipt: none yet, no data
+					return nextReceipt > 1 ? echo : Err("12");
 				case "9218":
 				case "1134":
 				case "1131":
 					string head = f.PadRight(26, '0').Substring(0, 26);
-					return code == "9218" ? head + "00" + "00000" + new string(' ', 50) : head + new string('0', code == "1134" ? 28 : 12);
+					// 9218 (closing [12..15], document [16..19], date ddMMyy [20..25]): a document dated after the
+					// printer's clock is rejected (result 03) with error 00307, date in the future; others are 00, sent
+					bool future = DateTime.TryParseExact("20" + head.Substring(24, 2) + head.Substring(22, 2) + head.Substring(20, 2), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day) && day > (DateTime.Now + ClockOffset).Date;
+					return code == "9218" ? head + (future ? "0300307" : "0000000") + new string(' ', 50) : head + new string('0', code == "1134" ? 28 : 12);
 				case "9224":
 					return "922400001";
 				default:

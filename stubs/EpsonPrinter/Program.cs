@@ -15,7 +15,7 @@ namespace EpsonPrinter
 		const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NAK = 0x15;
 		const string Usage = "usage: EpsonPrinter.exe [--raw PORT] [--http PORT] [--model FP-90III|FP-81II|FP-90II|FP-81|FP-H6000|FP90|XX]"
 			+ " [--rt I|E|P|M|S|none] [--fw SF_RELEASE] [--mf MF_RELEASE] [--build NNNN] [--serial NNNNNN] [--z CLOSINGS]"
-			+ " [--ej 0|1|2] [--nwp 0|1] [--fail CODE:ERR[:TIMES]]...";
+			+ " [--ej 0|1|2] [--nwp 0|1] [--drift CLOCK_MINUTES] [--fail CODE:ERR[:TIMES]]...";
 		static readonly Printer printer = new Printer();
 		static readonly object sync = new object();
 
@@ -40,6 +40,7 @@ namespace EpsonPrinter
 						case "--z": printer.Closings = int.Parse(v); break;
 						case "--ej": printer.EjState = v[0]; break;
 						case "--nwp": printer.NonWorkingPeriod = int.Parse(v); break;
+						case "--drift": printer.ClockOffset = TimeSpan.FromMinutes(int.Parse(v)); break;
 						case "--fail":
 							string[] p = v.Split(':');
 							printer.Fails.Add(new Fail { Key = p[0], Code = p[1], Times = p.Length > 2 ? int.Parse(p[2]) : -1 });

@@ -3,13 +3,14 @@ using System;
 using System.Collections.Generic;
 using QUAVORIX.FrontEnd.DataClasses;
 using QUAVORIX.FrontEnd.LocalDatabase;
+using QUAVORIX.FrontEnd.UserInterface;
 using QUAVORIX.FrontEnd.UserInterface.Interfaces;
 
 namespace QUAVORIX.FrontEnd.BusinessLogic
 {
 	/// <summary>
-	/// Business-logic root handed to the plug-in. Messages go to the console; questions and
-	/// keypads answer from values set beforehand.
+	/// Business-logic root handed to the plug-in. Messages go to the console; questions answer
+	/// from a value set beforehand, keypads from values set beforehand or else in a keypad window.
 	/// </summary>
 	public class BLogic
 	{
@@ -40,7 +41,7 @@ namespace QUAVORIX.FrontEnd.BusinessLogic
 		/// <summary>Answer MsgQuestion gives (default yes).</summary>
 		public bool QuestionAnswer { get; set; } = true;
 
-		/// <summary>Answers of AlphaKeypad/NumericKeypad, taken in order; none left (or a null one) means cancelled.</summary>
+		/// <summary>Answers of AlphaKeypad/NumericKeypad, taken in order (a null one means cancelled); none left, the keypad window asks.</summary>
 		public Queue<KeypadResult> KeypadAnswers { get; } = new Queue<KeypadResult>();
 
 		public void MsgInfo(string message, int timeout)
@@ -61,7 +62,11 @@ namespace QUAVORIX.FrontEnd.BusinessLogic
 
 		public bool AlphaKeypad(KeypadParameters parameters, out KeypadResult result)
 		{
-			result = KeypadAnswers.Count > 0 ? KeypadAnswers.Dequeue() : null;
+			if (KeypadAnswers.Count > 0)
+				result = KeypadAnswers.Dequeue();
+			else
+				using (KeypadForm keypad = new KeypadForm(parameters))
+					result = keypad.Ask();
 			return result != null;
 		}
 

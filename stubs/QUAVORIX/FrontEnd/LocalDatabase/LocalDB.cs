@@ -135,7 +135,8 @@ namespace QUAVORIX.FrontEnd.LocalDatabase
 			return command;
 		}
 
-		private void Execute(string sql, params object[] values)
+		/// <summary>Runs <paramref name="sql"/> with <paramref name="values"/> bound as @p0, @p1, ...</summary>
+		public void Execute(string sql, params object[] values)
 		{
 			using (SqliteConnection connection = Open())
 			using (SqliteCommand command = Command(sql, connection, values))

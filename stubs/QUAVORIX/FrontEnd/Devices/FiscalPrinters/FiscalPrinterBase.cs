@@ -142,6 +142,24 @@ namespace QUAVORIX.FrontEnd.Devices.FiscalPrinters
 			return new FiscalDocumentId { FiscalBillNumber = CloseFiscalBill() };
 		}
 
+		/// <summary>
+		/// Prints a non-fiscal (management) document: the text is laid out as a slip (Decode) and
+		/// each page goes to PrintNonFiscalLines with the length of its widest line. A line
+		/// &lt;barcode type="qr" ...&gt;data&lt;/barcode&gt; is printed as a barcode.
+		/// </summary>
+		public void PrintNonFiscal(string data)
+		{
+			Decode(data);
+			foreach (StringBuilder page in pagesBuffer)
+			{
+				string[] lines = page.ToString().Split('\n');
+				int maxLen = 0;
+				foreach (string line in lines)
+					maxLen = Math.Max(maxLen, line.Length);
+				PrintNonFiscalLines(lines, maxLen);
+			}
+		}
+
 		/// <summary>Hook run on the fiscal-bill node before it is walked; the base leaves it as it is.</summary>
 		protected virtual void PreprocessFiscalNode(XmlNode node)
 		{

@@ -1,0 +1,234 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FiscalPrinterEpsonFP90III.Tests.Support;
+using QUAVORIX.FrontEnd.BusinessLogic;
+using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
+using Xunit;
+
+namespace FiscalPrinterEpsonFP90III.Tests
+{
+	/// <summary>Day jobs: open day, Z closing, journal and fiscal reports, firmware update, VAT table, RT status, totals.</summary>
+	public class DayJobTests
+	{
+		private static readonly string Receipt = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receipt.xml"));
+
+		/// <summary>What the job shows the operator (the host's messages go to standard output).</summary>
+		private static string Messages(Action job)
+		{
+			TextWriter console = Console.Out;
+			StringWriter output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				job();
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			return output.ToString();
+		}
+
+		/// <summary>The commands the stand-in received from <paramref name="start"/> on, once its journal (read apart) has caught up.</summary>
+		private static string[] Since(PrinterStandIn printer, int start)
+		{
+			Thread.Sleep(300);
+			return printer.Commands.Skip(start).ToArray();
+		}
+
+		[Fact]
+		public void OpenDayReadsTheClosingCountAndUnlocksThePrinter()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Commands.Length;
+				Assert.True(device.OpenFiscalDay(null));
+				Assert.Equal(new[] { "2050 2700", "4014 430" }, Since(printer, start));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void ClosingAfterTwoReceiptsReturnsTheDayAndSetsClockAndHeader()
+		{
+			using (var printer = new PrinterStandIn("--z 5 --drift 30"))
+			using (var host = new Host(printer))
+			{
+				host.DB.Execute("UPDATE rt_setup SET rt_financial_report_on_closing = @p0", 1);
+				host.Owner.TillData.BillHeader = "&2PIZZERIA\nVia Roma 1";
+				FiscalDevice device = host.StartDevice();
+				for (int i = 0; i < 2; i++)
+				{
+					device.PrintFiscal(Receipt, null);
+					host.BL.CurrentTransaction = new Transaction();
+				}
+				FiscalPrinterClosingData z = device.EndOfDayClosing();
+				// each receipt: 25.50 of articles, 1.50 of discounts, paid 4.00 by card and 20.00 in cash
+				Assert.Equal(new object[] { 6, 2, 51m, 48m, 3m }, new object[] { z.ClosingNum, z.FiscalBillsPrinted, z.TurnoverAmount, z.CollectedAmount, z.DiscountsAmount });
+				string[] after = printer.Commands.SkipWhile(c => c != "3002 01").ToArray();
+				Assert.Contains(after, c => c.StartsWith("4001 " + DateTime.Now.ToString("ddMMyy")));
+				Assert.Contains(after, c => c.StartsWith("3016 01PIZZERIA "));
+				Assert.Contains("4016 12", after);
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void ClosingThePrinterRefusesKeepsItsClosingCount()
+		{
+			using (var printer = new PrinterStandIn("--z 5 --fail 3001:17"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.PrintFiscal(Receipt, null);
+				FiscalPrinterClosingData z = null;
+				Assert.Contains("Errore stampante #17", Messages(() => z = device.EndOfDayClosing()));
+				Assert.Equal(5, z.ClosingNum);
+				Assert.Equal(25.5m, z.TurnoverAmount);
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void ClosingOnFPMateRewritesAVatTableThatDiffersFromTheDatabase()
+		{
+			using (var printer = new PrinterStandIn("", true))
+			using (var host = new Host(printer))
+			{
+				// rt_vats: 22% goods in department 1 (as the RT has it), 5% services in 2 (the RT has 10% there)
+				host.DB.Execute("UPDATE rt_vats SET vat_percent = @p0, rt_sale_types = @p1, rt_date = NULL WHERE id = @p2", 5, 2, 2);
+				FiscalDevice device = host.StartDevice();
+				Assert.IsType<FPMateFiscalTelematicRecorder>(device);
+				int start = printer.Commands.Length;
+				Messages(() => device.EndOfDayClosing());
+				string[] rewrite = Since(printer, start).SkipWhile(c => !c.StartsWith("4205")).ToArray();
+				Assert.Equal(Enumerable.Range(1, 9).Select(g => "4205 " + g.ToString("00")), rewrite.Take(9));
+				Assert.Equal(Enumerable.Range(90, 9).Select(d => "4202 " + d), rewrite.Skip(9).Take(9));
+				Assert.Equal(new[] { "4005 012200", "4005 020500" }, rewrite.Where(c => c.StartsWith("4005") && !c.EndsWith("0000")));
+				Assert.Contains("4002 91Dep. VAT 5% Servizi " + new string('0', 28) + "02" + new string('0', 13) + "  10000", rewrite);
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void JournalByDateLogsIntoTheRtMemoryFirst()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				host.DB.Execute("UPDATE rt_setup SET rt_wizard_passwd = @p0", "segreta");
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Commands.Length;
+				device.PrintEJByDate(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
+				// the RT does not know the stored password: the default one logs in, then the stored one is set
+				Assert.Equal(new[] { "4238 20", "4038 02segreta", "4038 0212345", "4038 040", "4038 01segreta", "3099 01010326310326" },
+					Since(printer, start).Select(c => c.TrimEnd()));
+				Assert.Contains("Funzione non supportata", Messages(() => device.PrintEJByClosureNumber(1, 5)));
+				Assert.Contains("Errore stampante #10", Messages(() => device.PrintEJByDate(new DateTime(2026, 3, 31), new DateTime(2026, 3, 1))));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void FiscalReportsByDateAndByClosure()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Commands.Length;
+				device.PrintFiscalReportByDate(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
+				device.PrintFiscalReportByClosureNum(1, 12);
+				Assert.Equal(new[] { "3013 01010326310326", "3012 0100010012" }, Since(printer, start));
+				Assert.Contains("Errore stampante #21", Messages(() => device.PrintFiscalReportByClosureNum(12, 1)));
+				device.Dispose();
+			}
+		}
+
+		[Theory]
+		[InlineData("UPDATE tills SET rt_till_frmw_update = @p0", 1, true)]
+		[InlineData("UPDATE tills SET rt_till_frmw_update = @p0", 0, false)]
+		[InlineData("UPDATE rt_tills_upd SET upd_start = @p0", 1440, false)]
+		public void FirmwareUpdateRunsOnlyWhenScheduledForNow(string sql, int value, bool runs)
+		{
+			// the example's database schedules 06.04 for today; the RT refuses to start the download
+			using (var printer = new PrinterStandIn("--fw 06.03 --fail 9011:16"))
+			using (var host = new Host(printer))
+			{
+				host.DB.Execute(sql, value);
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Commands.Length;
+				string messages = Messages(() => device.UpdateFirmwareProcedure(host.BL));
+				string[] codes = printer.Codes.Skip(start).Where(c => c.StartsWith("90")).ToArray();
+				Assert.Equal(runs ? new[] { "9010", "9010", "9011" } : new string[0], codes);
+				Assert.Equal(runs, messages.Contains("Printer update firmware NOT successful"));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void SaveRTInfoWritesOneRtStatusRow()
+		{
+			using (var printer = new PrinterStandIn("--build 0007"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.SaveRTInfo(host.DB, 25.5m, 3, 0, 25.5m, 0, 0, 0, DateTime.Today);
+				DataRow row = host.DB.ExecuteDataTable("SELECT * FROM rt_status").Rows.Cast<DataRow>().Single();
+				Assert.Equal(new object[] { "I", "99IEY123456", "InService", 7L, 3L, "127.000.000.001" },
+					new[] { "rttype", "serial_number", "main_status", "rt_build_number", "number_fiscal_daily_closure", "ip_address" }.Select(c => row[c]));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void TotalsCountTheDaysReceipts()
+		{
+			using (var printer = new PrinterStandIn("--z 4"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.PrintFiscal(Receipt, null);
+				int closings, receipts;
+				decimal grandTotal, amount;
+				Assert.True(device.GetGrandTotal(out closings, out grandTotal));
+				Assert.True(device.GetPeriodicalData(FiscalDevice.PeriodicDataItems.FiscalReceiptCreditNotes, out receipts, out amount));
+				Assert.Equal(new object[] { 4, 25.5m, 1, 25.5m, 2 }, new object[] { closings, grandTotal, receipts, device.QueryFiscalTurnover(), device.GetLastBillNumber(true) });
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void FPMateLocksAndUnlocksTheSharedPrinter()
+		{
+			using (var printer = new PrinterStandIn("", true))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Commands.Length;
+				Assert.True(device.LockPrinterForFiscalReset());
+				Assert.True(device.UnlockPrinterForFiscalReset());
+				Assert.Equal(new[] { "4214 43", "4014 431", "4014 430" }, Since(printer, start));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void FullJournalIsFormattedAtStartUp()
+		{
+			using (var printer = new PrinterStandIn("--ej 2"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = null;
+				Assert.Contains("deve essere formattata", Messages(() => device = host.StartDevice()));
+				Assert.Equal(new[] { "1077 01", "1097 01", "3217 01" }, printer.Commands.SkipWhile(c => c != "1077 01").Take(3));
+				device.Dispose();
+			}
+		}
+	}
+}

@@ -1,0 +1,274 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FiscalPrinterEpsonFP90III.Tests.Support;
+using QUAVORIX.FrontEnd.BusinessLogic;
+using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
+using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
+using Xunit;
+using DeleteTypes = QUAVORIX.FrontEnd.BusinessLogic.TransactionResumeData.DeleteTypes;
+
+namespace FiscalPrinterEpsonFP90III.Tests
+{
+	/// <summary>Document and device jobs: void/refund, invoice, slip, non-fiscal, drawer, display, logos, ESC/POS, departments, reprint.</summary>
+	public class DocumentJobTests
+	{
+		private static string Sample(string name)
+		{
+			return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
+		}
+
+		/// <summary>The journal from <paramref name="start"/> on, once it has caught up.</summary>
+		private static string[] Since(PrinterStandIn printer, int start)
+		{
+			Thread.Sleep(300);
+			return printer.Journal.Skip(start).ToArray();
+		}
+
+		/// <summary>Voids receipt 1 of closing 1 as the example does; the refusal of checkVoidable, else null.</summary>
+		private static string Void(FiscalDevice device, DeleteTypes mode, string serial)
+		{
+			string message;
+			if (!device.checkVoidable(1, 1, DateTime.Today, 1, serial, out message))
+				return message;
+			FiscalTelematicRecorder.deleteSerialNumber = serial;
+			FiscalTelematicRecorder.CurrentDeleteType = mode;
+			device.PrintFiscal(Sample("receipt.xml"), string.Format("1#1#{0}#{1:yyyyMMddHHmmss}", (int)mode, DateTime.Now));
+			FiscalTelematicRecorder.deleteSerialNumber = string.Empty;
+			FiscalTelematicRecorder.CurrentDeleteType = null;
+			FiscalDevice.VoidAbleotherEJ = false;
+			return null;
+		}
+
+		[Fact]
+		public void VoidSendsTheReferenceThenReturnsAndIsRefusedTheSecondTime()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.PrintFiscal(Sample("receipt.xml"), null);
+				var emergency = new DeleteOperationsFiscalManagement(DeleteTypes.EmergencyExit, "");
+				Assert.False(device.ManagesDeleteMode(emergency));
+				Assert.Equal("This operation is not supported by fiscal device", emergency.ErrorMessageNotManaged);
+				// "void plus": the receipt is among the transaction's fiscal documents
+				host.DB.ExecuteScalar("INSERT INTO trans_rt_fiscal_docs (rt_document_number) VALUES ('1-0001')");
+				host.BL.CurrentTransaction.SetCustomField("RT_DOCUMENT_NUMBER_PLUS", "1-0001");
+				int start = printer.Journal.Length;
+				Assert.Null(Void(device, DeleteTypes.DeleteTransaction, device.SerialNumber));
+				string[] journal = Since(printer, start);
+				Assert.Contains("> 1078 0140101VOID 0001 0001 " + DateTime.Today.ToString("ddMMyyyy") + " 99IEY123456", journal);
+				Assert.Equal(4, journal.Count(l => l.StartsWith("> 1081")));
+				Assert.DoesNotContain(journal, l => l.StartsWith("> 1080"));
+				Assert.Equal(1L, host.DB.ExecuteScalar("SELECT rt_void_fiscal_closing_num FROM trans_rt_fiscal_docs"));
+				Assert.Equal("receipt already void", Void(device, DeleteTypes.DeleteTransaction, device.SerialNumber));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void RefundOnFPMateGoesInTheDocument()
+		{
+			using (var printer = new PrinterStandIn(http: true))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				Assert.Null(Void(device, DeleteTypes.Refund, "99IEY654321"));
+				string[] document = Since(printer, 0).SkipWhile(l => l != "> printerFiscalReceipt").ToArray();
+				Assert.StartsWith(">   directIO command=\"1078\" data=\"0140101REFUND 0001 0001 " + DateTime.Today.ToString("ddMMyyyy") + " 99IEY654321\"", document[1]);
+				Assert.Equal(4, document.Count(l => l.StartsWith(">   printRecRefund")));
+				device.Dispose();
+			}
+		}
+
+		[Theory]
+		[InlineData("DirectInvoices=false", "> 1052 010007")]
+		[InlineData("DirectInvoices=true", "> 1089 0100007")]
+		public void InvoiceSendsLenderAndCustomerLinesAndItsNumber(string direct, string open)
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer, "PrintInvoices=true", direct))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.PrintFiscal(Sample("receipt.xml"), null);
+				int start = printer.Journal.Length;
+				device.PrintFiscal(Sample("invoice.xml"), null);
+				string[] journal = Since(printer, start);
+				Assert.Contains("> 1078 0150101Ristorante Da Mario s.r.l.              ", journal);
+				Assert.Contains("> 1078 0160501RSSPLA80A01F205X                        ", journal);
+				Assert.Contains(open, journal);
+				// only the invoice's own payment, not the receipt's payments and discounts
+				Assert.Single(journal, l => l.StartsWith("> 1084"));
+				Assert.DoesNotContain(journal, l => l.StartsWith("> 1083"));
+				// a number below the printer's: the numbering range is set again (and a non-direct one gets the printer's next)
+				start = printer.Journal.Length;
+				device.PrintFiscal(Sample("invoice.xml").Replace("<invoice-num>7", "<invoice-num>5"), null);
+				Assert.Contains("> 4025 000199051              ", Since(printer, start));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void SlipInvoicePrintsTwoCopiesAndRefusesAReceipt()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer, "PrintInvoices=true"))
+			{
+				host.StartDevice();
+				host.DB.ExecuteScalar("UPDATE rt_setup SET rt_enable_double_invoice = 1 WHERE id = 1");
+				var slip = new SlipPrinterPrinterData { Type = SlipPrinterPrinterData.PrintType.Invoice, Data = Sample("slip.txt").TrimEnd('\n'), Total = 32 };
+				int start = printer.Journal.Length;
+				Assert.True(host.Owner.SlipPrinter.Print(slip));
+				string[] journal = Since(printer, start);
+				Assert.Equal(new[] { 2, 18, 2 }, new[] { "> 1063 01", "> 1064 011", "> 1065 01" }.Select(c => journal.Count(l => l.StartsWith(c))));
+				slip.Type = SlipPrinterPrinterData.PrintType.FiscalReceipt;
+				start = printer.Journal.Length;
+				Assert.False(host.Owner.SlipPrinter.Print(slip));
+				Assert.DoesNotContain(Since(printer, start), l => l.StartsWith("> 106"));
+			}
+		}
+
+		[Fact]
+		public void NonFiscalPrintsLinesThenTheBarcodesBeforeClosing()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Journal.Length;
+				// the last line is not a whole barcode element: it is printed as text
+				device.PrintNonFiscal("Buono\n<barcode type=\"ean\">8001234567890</barcode>\n<barcode type=\"ean\">8001234567890");
+				string[] journal = Since(printer, start).Where(l => l.StartsWith(">") || l.StartsWith("# raw")).ToArray();
+				Assert.Equal(new[] { "> 1074 01", "> 1063 01", "> 1064 011Buono", "> 1064 011<barcode type=\"ean\">8001234567890", "> 1099 0100025600000",
+					"# raw 256 bytes of 256 announced", "> 1065 01" }, journal.Select(l => l.TrimEnd()));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void DrawerOpensAndReportsItsState()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				Assert.False(device.IsOpen());
+				device.Open(2);
+				Assert.True(device.IsOpen());
+				Assert.Equal(new[] { "> 1074 01", "> 1050 01", "> 1074 01" }, Since(printer, 0).Where(l => l.StartsWith(">")).Reverse().Take(3).Reverse());
+				device.Dispose();
+			}
+		}
+
+		[Theory]
+		[InlineData("DisplayEnabled=true", "> 1062 011Totale 1,00Citta'00")]
+		[InlineData("DisplayEnabled=false", null)]
+		public void DisplayShowsTwoLinesUnlessDisabled(string setting, string frame)
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer, setting))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.Display("Totale 1,00", "Città");
+				Assert.Equal(frame, Since(printer, 0).FirstOrDefault(l => l.StartsWith("> 1062")));
+				device.Dispose();
+			}
+		}
+
+		private static Bitmap[] Logos()
+		{
+			// the second is not a multiple of 8 dots: the code pads it
+			return new[] { new Bitmap(64, 16), new Bitmap(60, 20) };
+		}
+
+		[Fact]
+		public void LogosAreSentAsRasterBytesAndSetAsHeaderAndFooter()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Journal.Length;
+				Assert.True(device.StoreBitmapsFiscal(Logos()));
+				string[] journal = Since(printer, start);
+				int announced = int.Parse(journal.Single(l => l.StartsWith("> 1099 01")).Substring(9, 6));
+				Assert.Contains(string.Format("# raw {0} bytes of {0} announced", announced), journal);
+				Assert.Equal(new[] { "> 4015 09001", "> 4015 10002", "> 4015 22001" }, journal.Where(l => l.StartsWith("> 4015")));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void LogosOnFPMateAreSetLogoElements()
+		{
+			using (var printer = new PrinterStandIn(http: true))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				Assert.True(device.StoreBitmapsFiscal(Logos()));
+				string[] logos = Since(printer, 0).Where(l => l.StartsWith(">   setLogo")).ToArray();
+				Assert.Equal(3, logos.Length);
+				Assert.Contains("index=\"1\" option=\"Set\"", logos[1]);
+				Assert.Contains("index=\"2\" option=\"Upload\"", logos[2]);
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void EscPosBytesFollowTheirAnnouncementUnlessRefused()
+		{
+			using (var printer = new PrinterStandIn("--fail 1099:17:1"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				byte[] bytes = { 0x1B, 0x61, 0x01 };
+				Assert.False(device.PrintEscpCommand(bytes));
+				int start = printer.Journal.Length;
+				Assert.True(device.PrintEscpCommand(bytes));
+				string[] journal = Since(printer, start);
+				Assert.Contains("> 1099 0100000300000", journal);
+				Assert.Contains("# raw 3 bytes of 3 announced", journal);
+				Assert.Single(printer.Journal, l => l.StartsWith("# raw"));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void DepartmentOfANewRateIsProgrammedOnceAndAKnownOneReused()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				int start = printer.Journal.Length;
+				Assert.Equal(94, device.DeviceVatDepartmentizer.GetDepartment(5.5m));
+				string[] journal = Since(printer, start);
+				Assert.Contains("> 4005 050550", journal);
+				Assert.Contains(journal, l => l.StartsWith("> 4002 94Dep. VAT 5.5%       "));
+				start = printer.Journal.Length;
+				Assert.Equal(90, device.DeviceVatDepartmentizer.GetDepartment(22m));
+				Assert.Equal(94, device.DeviceVatDepartmentizer.GetDepartment(5.5m));
+				Assert.Empty(Since(printer, start));
+				device.Dispose();
+			}
+		}
+
+		[Fact]
+		public void ReprintNeedsAReceiptOfTheDay()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				Assert.False(device.ExecRePrint());
+				device.PrintFiscal(Sample("receipt.xml"), null);
+				Assert.True(device.ExecRePrint());
+				string[] journal = Since(printer, 0);
+				Assert.Equal(new[] { "< ERROR12", "< 104701" }, journal.Where((l, i) => i > 0 && journal[i - 1] == "> 1047 01"));
+				device.Dispose();
+			}
+		}
+	}
+}
