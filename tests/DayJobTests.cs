@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using FiscalPrinterEpsonFP90III.Tests.Support;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
@@ -32,10 +31,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			return output.ToString();
 		}
 
-		/// <summary>The commands the stand-in received from <paramref name="start"/> on, once its journal (read apart) has caught up.</summary>
+		/// <summary>The commands the stand-in received from <paramref name="start"/> on.</summary>
 		private static string[] Since(PrinterStandIn printer, int start)
 		{
-			Thread.Sleep(300);
 			return printer.Commands.Skip(start).ToArray();
 		}
 

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using FiscalPrinterEpsonFP90III.Tests.Support;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
@@ -20,10 +19,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
 		}
 
-		/// <summary>The journal from <paramref name="start"/> on, once it has caught up.</summary>
+		/// <summary>The journal from <paramref name="start"/> on.</summary>
 		private static string[] Since(PrinterStandIn printer, int start)
 		{
-			Thread.Sleep(300);
 			return printer.Journal.Skip(start).ToArray();
 		}
 

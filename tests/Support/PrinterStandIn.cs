@@ -18,6 +18,7 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 		private readonly Process process;
 		private readonly List<string> journal = new List<string>();
 		private readonly ManualResetEvent ready = new ManualResetEvent(false);
+		private DateTime lastLine = DateTime.UtcNow;
 
 		public int Port { get; }
 		public bool Http { get; }
@@ -43,7 +44,10 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 				if (e.Data == null)
 					return;
 				lock (journal)
+				{
 					journal.Add(e.Data);
+					lastLine = DateTime.UtcNow;
+				}
 				if (e.Data.StartsWith("# printer ready"))
 					ready.Set();
 			};
@@ -63,9 +67,24 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 			}
 		}
 
+		/// <summary>
+		/// The journal, once it has caught up: the stand-in writes each line before it answers, but
+		/// its output is read apart, so this waits until no line has come for a moment.
+		/// </summary>
 		public string[] Journal
 		{
-			get { lock (journal) return journal.ToArray(); }
+			get
+			{
+				for (int i = 0; i < 40; i++)
+				{
+					lock (journal)
+						if (DateTime.UtcNow - lastLine > TimeSpan.FromMilliseconds(150))
+							break;
+					Thread.Sleep(25);
+				}
+				lock (journal)
+					return journal.ToArray();
+			}
 		}
 
 		/// <summary>The commands received, as the journal writes them ("1085 01", ...).</summary>
