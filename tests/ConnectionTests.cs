@@ -69,19 +69,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		{
 			string answer = null;
 			bool ok = true;
-			var output = new StringWriter();
-			TextWriter console = Console.Out;
-			Console.SetOut(output);
-			try
-			{
-				Exchange(c => ok = c.SendFrame("108001X", out answer, 2000, "article"), "ERROR13");
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
+			string messages = Support.Host.Messages(() => Exchange(c => ok = c.SendFrame("108001X", out answer, 2000, "article"), "ERROR13"));
 			Assert.False(ok);
-			Assert.Contains("Errore stampante #13\nValore errato", output.ToString());
+			Assert.Contains("Errore stampante #13\nValore errato", messages);
 		}
 
 		[Fact]

@@ -12,24 +12,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 	/// <summary>Day jobs: open day, Z closing, journal and fiscal reports, firmware update, VAT table, RT status, totals.</summary>
 	public class DayJobTests
 	{
-		private static readonly string Receipt = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receipt.xml"));
-
-		/// <summary>What the job shows the operator (the host's messages go to standard output).</summary>
-		private static string Messages(Action job)
-		{
-			TextWriter console = Console.Out;
-			StringWriter output = new StringWriter();
-			Console.SetOut(output);
-			try
-			{
-				job();
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
-			return output.ToString();
-		}
+		private static readonly string Receipt = Host.Sample("receipt.xml");
 
 		/// <summary>The commands the stand-in received from <paramref name="start"/> on.</summary>
 		private static string[] Since(PrinterStandIn printer, int start)
@@ -85,7 +68,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				FiscalDevice device = host.StartDevice();
 				device.PrintFiscal(Receipt, null);
 				FiscalPrinterClosingData z = null;
-				Assert.Contains("Errore stampante #17", Messages(() => z = device.EndOfDayClosing()));
+				Assert.Contains("Errore stampante #17", Host.Messages(() => z = device.EndOfDayClosing()));
 				Assert.Equal(5, z.ClosingNum);
 				Assert.Equal(25.5m, z.TurnoverAmount);
 				device.Dispose();
@@ -103,7 +86,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				FiscalDevice device = host.StartDevice();
 				Assert.IsType<FPMateFiscalTelematicRecorder>(device);
 				int start = printer.Commands.Length;
-				Messages(() => device.EndOfDayClosing());
+				Host.Messages(() => device.EndOfDayClosing());
 				string[] rewrite = Since(printer, start).SkipWhile(c => !c.StartsWith("4205")).ToArray();
 				Assert.Equal(Enumerable.Range(1, 9).Select(g => "4205 " + g.ToString("00")), rewrite.Take(9));
 				Assert.Equal(Enumerable.Range(90, 9).Select(d => "4202 " + d), rewrite.Skip(9).Take(9));
@@ -126,8 +109,8 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				// the RT does not know the stored password: the default one logs in, then the stored one is set
 				Assert.Equal(new[] { "4238 20", "4038 02segreta", "4038 0212345", "4038 040", "4038 01segreta", "3099 01010326310326" },
 					Since(printer, start).Select(c => c.TrimEnd()));
-				Assert.Contains("Funzione non supportata", Messages(() => device.PrintEJByClosureNumber(1, 5)));
-				Assert.Contains("Errore stampante #10", Messages(() => device.PrintEJByDate(new DateTime(2026, 3, 31), new DateTime(2026, 3, 1))));
+				Assert.Contains("Funzione non supportata", Host.Messages(() => device.PrintEJByClosureNumber(1, 5)));
+				Assert.Contains("Errore stampante #10", Host.Messages(() => device.PrintEJByDate(new DateTime(2026, 3, 31), new DateTime(2026, 3, 1))));
 				device.Dispose();
 			}
 		}
@@ -143,7 +126,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				device.PrintFiscalReportByDate(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
 				device.PrintFiscalReportByClosureNum(1, 12);
 				Assert.Equal(new[] { "3013 01010326310326", "3012 0100010012" }, Since(printer, start));
-				Assert.Contains("Errore stampante #21", Messages(() => device.PrintFiscalReportByClosureNum(12, 1)));
+				Assert.Contains("Errore stampante #21", Host.Messages(() => device.PrintFiscalReportByClosureNum(12, 1)));
 				device.Dispose();
 			}
 		}
@@ -161,7 +144,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				host.DB.Execute(sql, value);
 				FiscalDevice device = host.StartDevice();
 				int start = printer.Commands.Length;
-				string messages = Messages(() => device.UpdateFirmwareProcedure(host.BL));
+				string messages = Host.Messages(() => device.UpdateFirmwareProcedure(host.BL));
 				string[] codes = printer.Codes.Skip(start).Where(c => c.StartsWith("90")).ToArray();
 				Assert.Equal(runs ? new[] { "9010", "9010", "9011" } : new string[0], codes);
 				Assert.Equal(runs, messages.Contains("Printer update firmware NOT successful"));
@@ -223,7 +206,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = null;
-				Assert.Contains("deve essere formattata", Messages(() => device = host.StartDevice()));
+				Assert.Contains("deve essere formattata", Host.Messages(() => device = host.StartDevice()));
 				Assert.Equal(new[] { "1077 01", "1097 01", "3217 01" }, printer.Commands.SkipWhile(c => c != "1077 01").Take(3));
 				device.Dispose();
 			}

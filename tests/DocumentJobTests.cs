@@ -14,11 +14,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 	/// <summary>Document and device jobs: void/refund, invoice, slip, non-fiscal, drawer, display, logos, ESC/POS, departments, reprint.</summary>
 	public class DocumentJobTests
 	{
-		private static string Sample(string name)
-		{
-			return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
-		}
-
 		/// <summary>The journal from <paramref name="start"/> on.</summary>
 		private static string[] Since(PrinterStandIn printer, int start)
 		{
@@ -33,7 +28,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				return message;
 			FiscalTelematicRecorder.deleteSerialNumber = serial;
 			FiscalTelematicRecorder.CurrentDeleteType = mode;
-			device.PrintFiscal(Sample("receipt.xml"), string.Format("1#1#{0}#{1:yyyyMMddHHmmss}", (int)mode, DateTime.Now));
+			device.PrintFiscal(Host.Sample("receipt.xml"), string.Format("1#1#{0}#{1:yyyyMMddHHmmss}", (int)mode, DateTime.Now));
 			FiscalTelematicRecorder.deleteSerialNumber = string.Empty;
 			FiscalTelematicRecorder.CurrentDeleteType = null;
 			FiscalDevice.VoidAbleotherEJ = false;
@@ -47,7 +42,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();
-				device.PrintFiscal(Sample("receipt.xml"), null);
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				var emergency = new DeleteOperationsFiscalManagement(DeleteTypes.EmergencyExit, "");
 				Assert.False(device.ManagesDeleteMode(emergency));
 				Assert.Equal("This operation is not supported by fiscal device", emergency.ErrorMessageNotManaged);
@@ -90,9 +85,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var host = new Host(printer, "PrintInvoices=true", direct))
 			{
 				FiscalDevice device = host.StartDevice();
-				device.PrintFiscal(Sample("receipt.xml"), null);
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				int start = printer.Journal.Length;
-				device.PrintFiscal(Sample("invoice.xml"), null);
+				device.PrintFiscal(Host.Sample("invoice.xml"), null);
 				string[] journal = Since(printer, start);
 				Assert.Contains("> 1078 0150101Ristorante Da Mario s.r.l.              ", journal);
 				Assert.Contains("> 1078 0160501RSSPLA80A01F205X                        ", journal);
@@ -102,7 +97,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.DoesNotContain(journal, l => l.StartsWith("> 1083"));
 				// a number below the printer's: the numbering range is set again (and a non-direct one gets the printer's next)
 				start = printer.Journal.Length;
-				device.PrintFiscal(Sample("invoice.xml").Replace("<invoice-num>7", "<invoice-num>5"), null);
+				device.PrintFiscal(Host.Sample("invoice.xml").Replace("<invoice-num>7", "<invoice-num>5"), null);
 				Assert.Contains("> 4025 000199051              ", Since(printer, start));
 				device.Dispose();
 			}
@@ -116,7 +111,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				host.StartDevice();
 				host.DB.ExecuteScalar("UPDATE rt_setup SET rt_enable_double_invoice = 1 WHERE id = 1");
-				var slip = new SlipPrinterPrinterData { Type = SlipPrinterPrinterData.PrintType.Invoice, Data = Sample("slip.txt").TrimEnd('\n'), Total = 32 };
+				var slip = new SlipPrinterPrinterData { Type = SlipPrinterPrinterData.PrintType.Invoice, Data = Host.Sample("slip.txt").TrimEnd('\n'), Total = 32 };
 				int start = printer.Journal.Length;
 				Assert.True(host.Owner.SlipPrinter.Print(slip));
 				string[] journal = Since(printer, start);
@@ -261,7 +256,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				Assert.False(device.ExecRePrint());
-				device.PrintFiscal(Sample("receipt.xml"), null);
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.True(device.ExecRePrint());
 				string[] journal = Since(printer, 0);
 				Assert.Equal(new[] { "< ERROR12", "< 104701" }, journal.Where((l, i) => i > 0 && journal[i - 1] == "> 1047 01"));

@@ -17,7 +17,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 	{
 		private static FiscalDocumentId PrintReceipt(FiscalDevice device)
 		{
-			return device.PrintFiscal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receipt.xml")), null);
+			return device.PrintFiscal(Host.Sample("receipt.xml"), null);
 		}
 
 		/// <summary>The elements of the last document posted, by name.</summary>

@@ -14,11 +14,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 	/// </summary>
 	public class FormJobTests
 	{
-		private static string ExampleFile(string name)
-		{
-			return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
-		}
-
 		/// <summary>Runs the steps on the form named <paramref name="name"/> once it shows (a timer of the dialog's loop); the messages shown meanwhile are returned.</summary>
 		private static string Drive(string name, Action open, params Action<Form>[] steps)
 		{
@@ -86,7 +81,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 					type("A"), Press(ok), type("AB12CD34"), Press(ok));
 				Assert.Contains("Il Codice Lotteria deve avere lunghezza compresa tra 2 e 15", messages);
 				Assert.IsType<LotteryClass.TransLotteryCode>(host.BL.CurrentTransaction.Items.Single());
-				device.PrintFiscal(ExampleFile("receipt.xml"), null);
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.Equal("1135 01AB12CD34        0000", printer.Commands.Single(c => c.StartsWith("1135")));
 				device.Dispose();
 			}
@@ -103,7 +98,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				host.BL.CurrentTransaction.SetCustomField("RT_LOTTERY_CODE", "AB12CD34");
 				Drive("RemoteFrmLotteryCodeForm", () => plugin.LotteryCode(true), Press("btnCancelCode"));
 				Assert.Equal("", host.BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
-				device.PrintFiscal(ExampleFile("receipt.xml"), null);
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.DoesNotContain("1135", printer.Codes);
 				device.Dispose();
 			}
@@ -126,7 +121,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				string messages = Drive(remote ? "RemoteFrmEReceiptForm" : "EReceiptForm", () => new PluginEpsonFP90III(host.BL, device).EReceipt(remote),
 					Press(ok), type, Press(ok));
 				Assert.Contains("E-Receipt vuoto", messages);
-				device.PrintFiscal(ExampleFile("receipt.xml"), null);
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				string[] frames = printer.Commands.Where(c => c.StartsWith("1133") || c.StartsWith("1132")).Select(c => c.TrimEnd()).ToArray();
 				Assert.Equal(new[] { "1133 010102", "1132 0101mario.rossi@example.it" }, frames);
 				device.Dispose();

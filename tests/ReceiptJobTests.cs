@@ -11,11 +11,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 	/// <summary>J1 probe, J2 start-up and J3 fiscal receipt over raw TCP, through the device class the example creates.</summary>
 	public class ReceiptJobTests
 	{
-		private static string Receipt()
-		{
-			return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receipt.xml"));
-		}
-
 		[Theory]
 		[InlineData("", typeof(FiscalTelematicRecorder))]
 		[InlineData("--rt none", typeof(FiscalDevice))]
@@ -57,7 +52,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				int start = printer.Commands.Length;
-				FiscalDocumentId id = device.PrintFiscal(Receipt(), null);
+				FiscalDocumentId id = device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				string[] codes = printer.Codes.Skip(start).Where(c => c.StartsWith("108")).ToArray();
 				Assert.Equal(new[] { "1085", "1080", "1080", "1080", "1080" }, codes.Take(5));
 				Assert.Equal(new[] { "1084", "1084", "1087" }, codes.Skip(codes.Length - 3));
@@ -77,7 +72,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				XmlDocument receipt = new XmlDocument();
-				receipt.LoadXml(Receipt());
+				receipt.LoadXml(Host.Sample("receipt.xml"));
 				XmlNode bill = receipt.SelectSingleNode("/transaction/fiscal-bill");
 				foreach (string amount in new[] { "10.00", "-10.00" })
 				{

@@ -46,6 +46,29 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 			return device;
 		}
 
+		/// <summary>A sample file of example/, copied beside the tests.</summary>
+		public static string Sample(string name)
+		{
+			return File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
+		}
+
+		/// <summary>What a job shows the operator: the host's messages go to standard output.</summary>
+		public static string Messages(Action job)
+		{
+			TextWriter console = Console.Out;
+			StringWriter output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				job();
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			return output.ToString();
+		}
+
 		public void Dispose()
 		{
 			try
