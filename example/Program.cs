@@ -24,16 +24,23 @@ namespace Example
 	{
 		private const string Usage = "usage: Example.exe SETTINGS.ini DATABASE VERB [ARGS...] [+ VERB [ARGS...]]...\n"
 			+ "  jobs given one after another, separated by +, run in turn on the same device and transaction\n"
-			+ "  receipt FILE [VOIDCODE]   print the transaction XML in FILE as a fiscal receipt"
-			+ "\n  open-day   open the fiscal day\n  closing [HEADER]   Z closing (HEADER: the till's bill header, rows separated by |)"
-			+ "\n  ej-by-date FROM TO, ej-by-closure FROM TO, fiscal-report-by-date FROM TO, fiscal-report-by-closure FROM TO (dates yyyy-MM-dd)"
-			+ "\n  firmware-update   scheduled firmware update\n  save-rt-info   writes an rt_status row\n  totals   reads the totals\n  lock, unlock   shared-printer lock"
-			+ "\n  lottery, remote-lottery, ereceipt, remote-ereceipt, original-document   the plug-in's form for the transaction's lottery code, e-receipt, original document of a return (the following receipt prints it)"
-			+ "\n  lottery-status   the plug-in's lottery status form (queries the printer)"
-			+ "\n  return FILE   prints the returned articles in FILE (e.g. example/return.xml) as a return receipt of negative total, referring to the original document"
-			+ "\n  void FILE CLOSING NUMBER [MODE [SERIAL]]   void/refund receipt NUMBER with the transaction in FILE; function CODE [PARAM]   asks ManagesFunction"
-			+ "\n  invoice FILE   fiscal invoice; slip FILE TOTAL [TYPE]   slip printer; non-fiscal FILE   non-fiscal document (lines, <barcode> lines)"
-			+ "\n  drawer [N], display LINE1 LINE2, logos [BITMAP...], escpos HEX, department PERCENT..., reprint";
+			+ "  receipt FILE [VOIDCODE]   print the transaction XML in FILE as a fiscal receipt\n"
+			+ "  open-day   open the fiscal day\n"
+			+ "  closing [HEADER]   Z closing (HEADER: the till's bill header, rows separated by |)\n"
+			+ "  ej-by-date FROM TO, ej-by-closure FROM TO, fiscal-report-by-date FROM TO, fiscal-report-by-closure FROM TO (dates yyyy-MM-dd)\n"
+			+ "  firmware-update   scheduled firmware update\n"
+			+ "  save-rt-info   writes an rt_status row\n"
+			+ "  totals   reads the totals\n"
+			+ "  lock, unlock   shared-printer lock\n"
+			+ "  lottery, remote-lottery, ereceipt, remote-ereceipt, original-document   the plug-in's form for the transaction's lottery code, e-receipt, original document of a return (the following receipt prints it)\n"
+			+ "  lottery-status   the plug-in's lottery status form (queries the printer)\n"
+			+ "  return FILE   prints the returned articles in FILE (e.g. example/return.xml) as a return receipt of negative total, referring to the original document\n"
+			+ "  void FILE CLOSING NUMBER [MODE [SERIAL]]   void/refund receipt NUMBER with the transaction in FILE\n"
+			+ "  function CODE [PARAM]   asks ManagesFunction\n"
+			+ "  invoice FILE   fiscal invoice\n"
+			+ "  slip FILE TOTAL [TYPE]   slip printer\n"
+			+ "  non-fiscal FILE   non-fiscal document (lines, <barcode> lines)\n"
+			+ "  drawer [N], display LINE1 LINE2, logos [BITMAP...], escpos HEX, department PERCENT..., reprint";
 
 		public static int Main(string[] args)
 		{
