@@ -51,7 +51,10 @@ namespace Example
 			}
 			IniValue settings = IniValue.Load(args[0]);
 			BLogic bl = new BLogic(OpenDatabase(args[1]));
-			FiscalDevice device = CreateDevice(owner = new DevManager(), settings);
+			// the operator's answer to the questions the jobs ask: yes, or no with ANSWER=no
+			owner = new DevManager();
+			owner.QuestionAnswer = bl.QuestionAnswer = Environment.GetEnvironmentVariable("ANSWER") != "no";
+			FiscalDevice device = CreateDevice(owner, settings);
 			if (device == null)
 			{
 				Console.WriteLine("No device class accepts these settings");

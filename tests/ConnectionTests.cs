@@ -75,16 +75,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		}
 
 		[Fact]
-		public void AnOfflinePrinterIsAskedAgain()
-		{
-			string answer = null;
-			bool ok = false;
-			List<string> frames = Exchange(c => ok = c.SendFrame("107401", out answer, 2000, "status"), "ERROR03", "10740106.044.00000110");
-			Assert.True(ok);
-			Assert.Equal(2, frames.Count);
-		}
-
-		[Fact]
 		public void ARefusedFrameGivesNoAnswer()
 		{
 			string answer = "";

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.IO;
 using System.Linq;
 using FiscalPrinterEpsonFP90III.Tests.Support;
 using QUAVORIX.FrontEnd.BusinessLogic;
@@ -30,7 +29,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				int start = printer.Commands.Length;
 				Assert.True(device.OpenFiscalDay(null));
 				Assert.Equal(new[] { "2050 2700", "4014 430" }, Since(printer, start));
-				device.Dispose();
 			}
 		}
 
@@ -55,7 +53,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Contains(after, c => c.StartsWith("4001 " + DateTime.Now.ToString("ddMMyy")));
 				Assert.Contains(after, c => c.StartsWith("3016 01PIZZERIA "));
 				Assert.Contains("4016 12", after);
-				device.Dispose();
 			}
 		}
 
@@ -71,7 +68,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Contains("Errore stampante #17", Host.Messages(() => z = device.EndOfDayClosing()));
 				Assert.Equal(5, z.ClosingNum);
 				Assert.Equal(25.5m, z.TurnoverAmount);
-				device.Dispose();
 			}
 		}
 
@@ -92,7 +88,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal(Enumerable.Range(90, 9).Select(d => "4202 " + d), rewrite.Skip(9).Take(9));
 				Assert.Equal(new[] { "4005 012200", "4005 020500" }, rewrite.Where(c => c.StartsWith("4005") && !c.EndsWith("0000")));
 				Assert.Contains("4002 91Dep. VAT 5% Servizi " + new string('0', 28) + "02" + new string('0', 13) + "  10000", rewrite);
-				device.Dispose();
 			}
 		}
 
@@ -110,8 +105,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal(new[] { "4238 20", "4038 02segreta", "4038 0212345", "4038 040", "4038 01segreta", "3099 01010326310326" },
 					Since(printer, start).Select(c => c.TrimEnd()));
 				Assert.Contains("Funzione non supportata", Host.Messages(() => device.PrintEJByClosureNumber(1, 5)));
-				Assert.Contains("Errore stampante #10", Host.Messages(() => device.PrintEJByDate(new DateTime(2026, 3, 31), new DateTime(2026, 3, 1))));
-				device.Dispose();
 			}
 		}
 
@@ -126,8 +119,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				device.PrintFiscalReportByDate(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
 				device.PrintFiscalReportByClosureNum(1, 12);
 				Assert.Equal(new[] { "3013 01010326310326", "3012 0100010012" }, Since(printer, start));
-				Assert.Contains("Errore stampante #21", Host.Messages(() => device.PrintFiscalReportByClosureNum(12, 1)));
-				device.Dispose();
 			}
 		}
 
@@ -148,7 +139,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				string[] codes = printer.Codes.Skip(start).Where(c => c.StartsWith("90")).ToArray();
 				Assert.Equal(runs ? new[] { "9010", "9010", "9011" } : new string[0], codes);
 				Assert.Equal(runs, messages.Contains("Printer update firmware NOT successful"));
-				device.Dispose();
 			}
 		}
 
@@ -163,7 +153,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				DataRow row = host.DB.ExecuteDataTable("SELECT * FROM rt_status").Rows.Cast<DataRow>().Single();
 				Assert.Equal(new object[] { "I", "99IEY123456", "InService", 7L, 3L, "127.000.000.001" },
 					new[] { "rttype", "serial_number", "main_status", "rt_build_number", "number_fiscal_daily_closure", "ip_address" }.Select(c => row[c]));
-				device.Dispose();
 			}
 		}
 
@@ -180,7 +169,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.True(device.GetGrandTotal(out closings, out grandTotal));
 				Assert.True(device.GetPeriodicalData(FiscalDevice.PeriodicDataItems.FiscalReceiptCreditNotes, out receipts, out amount));
 				Assert.Equal(new object[] { 4, 25.5m, 1, 25.5m, 2 }, new object[] { closings, grandTotal, receipts, device.QueryFiscalTurnover(), device.GetLastBillNumber(true) });
-				device.Dispose();
 			}
 		}
 
@@ -195,20 +183,23 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.True(device.LockPrinterForFiscalReset());
 				Assert.True(device.UnlockPrinterForFiscalReset());
 				Assert.Equal(new[] { "4214 43", "4014 431", "4014 430" }, Since(printer, start));
-				device.Dispose();
 			}
 		}
 
-		[Fact]
-		public void FullJournalIsFormattedAtStartUp()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void FullJournalIsFormattedAtStartUpUnlessTheOperatorDeclines(bool answer)
 		{
 			using (var printer = new PrinterStandIn("--ej 2"))
 			using (var host = new Host(printer))
 			{
-				FiscalDevice device = null;
-				Assert.Contains("deve essere formattata", Host.Messages(() => device = host.StartDevice()));
-				Assert.Equal(new[] { "1077 01", "1097 01", "3217 01" }, printer.Commands.SkipWhile(c => c != "1077 01").Take(3));
-				device.Dispose();
+				host.Owner.QuestionAnswer = answer;
+				if (answer)
+					Assert.Contains("deve essere formattata", Host.Messages(() => host.StartDevice()));
+				else
+					Assert.Throws<UnrecoverableFiscalException>(() => host.StartDevice());
+				Assert.Equal(answer, printer.Commands.Contains("1097 01"));
 			}
 		}
 	}

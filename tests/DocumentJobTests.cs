@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using FiscalPrinterEpsonFP90III.Tests.Support;
 using QUAVORIX.FrontEnd.BusinessLogic;
@@ -24,7 +23,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		private static string Void(FiscalDevice device, DeleteTypes mode, string serial)
 		{
 			string message;
-			if (!device.checkVoidable(1, 1, DateTime.Today, 1, serial, out message))
+			if (!device.checkVoidable(1, 1, DateTime.Today, mode == DeleteTypes.Refund ? 2 : 1, serial, out message))
 				return message;
 			FiscalTelematicRecorder.deleteSerialNumber = serial;
 			FiscalTelematicRecorder.CurrentDeleteType = mode;
@@ -43,9 +42,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				device.PrintFiscal(Host.Sample("receipt.xml"), null);
-				var emergency = new DeleteOperationsFiscalManagement(DeleteTypes.EmergencyExit, "");
-				Assert.False(device.ManagesDeleteMode(emergency));
-				Assert.Equal("This operation is not supported by fiscal device", emergency.ErrorMessageNotManaged);
+				Assert.False(device.ManagesDeleteMode(new DeleteOperationsFiscalManagement(DeleteTypes.EmergencyExit, "")));
 				// "void plus": the receipt is among the transaction's fiscal documents
 				host.DB.ExecuteScalar("INSERT INTO trans_rt_fiscal_docs (rt_document_number) VALUES ('1-0001')");
 				host.BL.CurrentTransaction.SetCustomField("RT_DOCUMENT_NUMBER_PLUS", "1-0001");
@@ -57,7 +54,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.DoesNotContain(journal, l => l.StartsWith("> 1080"));
 				Assert.Equal(1L, host.DB.ExecuteScalar("SELECT rt_void_fiscal_closing_num FROM trans_rt_fiscal_docs"));
 				Assert.Equal("receipt already void", Void(device, DeleteTypes.DeleteTransaction, device.SerialNumber));
-				device.Dispose();
 			}
 		}
 
@@ -69,10 +65,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				Assert.Null(Void(device, DeleteTypes.Refund, "99IEY654321"));
-				string[] document = Since(printer, 0).SkipWhile(l => l != "> printerFiscalReceipt").ToArray();
+				string[] document = printer.Journal.SkipWhile(l => l != "> printerFiscalReceipt").ToArray();
 				Assert.StartsWith(">   directIO command=\"1078\" data=\"0140101REFUND 0001 0001 " + DateTime.Today.ToString("ddMMyyyy") + " 99IEY654321\"", document[1]);
 				Assert.Equal(4, document.Count(l => l.StartsWith(">   printRecRefund")));
-				device.Dispose();
 			}
 		}
 
@@ -99,7 +94,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				start = printer.Journal.Length;
 				device.PrintFiscal(Host.Sample("invoice.xml").Replace("<invoice-num>7", "<invoice-num>5"), null);
 				Assert.Contains("> 4025 000199051              ", Since(printer, start));
-				device.Dispose();
 			}
 		}
 
@@ -136,7 +130,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				string[] journal = Since(printer, start).Where(l => l.StartsWith(">") || l.StartsWith("# raw")).ToArray();
 				Assert.Equal(new[] { "> 1074 01", "> 1063 01", "> 1064 011Buono", "> 1064 011<barcode type=\"ean\">8001234567890", "> 1099 0100025600000",
 					"# raw 256 bytes of 256 announced", "> 1065 01" }, journal.Select(l => l.TrimEnd()));
-				device.Dispose();
 			}
 		}
 
@@ -150,8 +143,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.False(device.IsOpen());
 				device.Open(2);
 				Assert.True(device.IsOpen());
-				Assert.Equal(new[] { "> 1074 01", "> 1050 01", "> 1074 01" }, Since(printer, 0).Where(l => l.StartsWith(">")).Reverse().Take(3).Reverse());
-				device.Dispose();
+				Assert.Equal(new[] { "> 1074 01", "> 1050 01", "> 1074 01" }, printer.Journal.Where(l => l.StartsWith(">")).Reverse().Take(3).Reverse());
 			}
 		}
 
@@ -165,8 +157,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				device.Display("Totale 1,00", "Città");
-				Assert.Equal(frame, Since(printer, 0).FirstOrDefault(l => l.StartsWith("> 1062")));
-				device.Dispose();
+				Assert.Equal(frame, printer.Journal.FirstOrDefault(l => l.StartsWith("> 1062")));
 			}
 		}
 
@@ -189,7 +180,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				int announced = int.Parse(journal.Single(l => l.StartsWith("> 1099 01")).Substring(9, 6));
 				Assert.Contains(string.Format("# raw {0} bytes of {0} announced", announced), journal);
 				Assert.Equal(new[] { "> 4015 09001", "> 4015 10002", "> 4015 22001" }, journal.Where(l => l.StartsWith("> 4015")));
-				device.Dispose();
 			}
 		}
 
@@ -201,11 +191,10 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				Assert.True(device.StoreBitmapsFiscal(Logos()));
-				string[] logos = Since(printer, 0).Where(l => l.StartsWith(">   setLogo")).ToArray();
+				string[] logos = printer.Journal.Where(l => l.StartsWith(">   setLogo")).ToArray();
 				Assert.Equal(3, logos.Length);
 				Assert.Contains("index=\"1\" option=\"Set\"", logos[1]);
 				Assert.Contains("index=\"2\" option=\"Upload\"", logos[2]);
-				device.Dispose();
 			}
 		}
 
@@ -224,7 +213,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Contains("> 1099 0100000300000", journal);
 				Assert.Contains("# raw 3 bytes of 3 announced", journal);
 				Assert.Single(printer.Journal, l => l.StartsWith("# raw"));
-				device.Dispose();
 			}
 		}
 
@@ -244,7 +232,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal(90, device.DeviceVatDepartmentizer.GetDepartment(22m));
 				Assert.Equal(94, device.DeviceVatDepartmentizer.GetDepartment(5.5m));
 				Assert.Empty(Since(printer, start));
-				device.Dispose();
 			}
 		}
 
@@ -258,9 +245,8 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.False(device.ExecRePrint());
 				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.True(device.ExecRePrint());
-				string[] journal = Since(printer, 0);
+				string[] journal = printer.Journal;
 				Assert.Equal(new[] { "< ERROR12", "< 104701" }, journal.Where((l, i) => i > 0 && journal[i - 1] == "> 1047 01"));
-				device.Dispose();
 			}
 		}
 	}

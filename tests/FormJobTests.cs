@@ -18,8 +18,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		private static string Drive(string name, Action open, params Action<Form>[] steps)
 		{
 			Exception failure = null;
-			StringWriter messages = new StringWriter();
-			TextWriter console = Console.Out;
 			Timer timer = new Timer { Interval = 50 };
 			timer.Tick += (s, e) =>
 			{
@@ -38,19 +36,10 @@ namespace FiscalPrinterEpsonFP90III.Tests
 					form.Close();
 				}
 			};
-			Console.SetOut(messages);
-			try
-			{
-				timer.Start();
-				open();
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
+			string messages = Host.Messages(() => { timer.Start(); open(); });
 			if (failure != null)
 				throw failure;
-			return messages.ToString();
+			return messages;
 		}
 
 		private static Action<Form> Set(string control, string text)
@@ -63,6 +52,12 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			return f => ((Button)f.Controls.Find(button, true)[0]).PerformClick();
 		}
 
+		/// <summary>Types <paramref name="text"/> in text box <paramref name="box"/>, or on a remote form (no text box) through its keypad ("Immissione manuale").</summary>
+		private static Action<Form> Type(Host host, bool remote, string box, string text)
+		{
+			return remote ? f => { host.BL.KeypadAnswers.Enqueue(new KeypadResult { StringValue = text }); Press("btnManual")(f); } : Set(box, text);
+		}
+
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
@@ -72,18 +67,13 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();
-				// the remote form has no text box: the code comes from its keypad ("Immissione manuale")
-				Func<string, Action<Form>> type = code => remote
-					? f => { host.BL.KeypadAnswers.Enqueue(new KeypadResult { StringValue = code }); Press("btnManual")(f); }
-					: Set("tbLotteryCode", code);
 				string ok = remote ? "btnOK" : "btnConfirm";
 				string messages = Drive(remote ? "RemoteFrmLotteryCodeForm" : "LotteryCode", () => new PluginEpsonFP90III(host.BL, device).LotteryCode(remote),
-					type("A"), Press(ok), type("AB12CD34"), Press(ok));
+					Type(host, remote, "tbLotteryCode", "A"), Press(ok), Type(host, remote, "tbLotteryCode", "AB12CD34"), Press(ok));
 				Assert.Contains("Il Codice Lotteria deve avere lunghezza compresa tra 2 e 15", messages);
 				Assert.IsType<LotteryClass.TransLotteryCode>(host.BL.CurrentTransaction.Items.Single());
 				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.Equal("1135 01AB12CD34        0000", printer.Commands.Single(c => c.StartsWith("1135")));
-				device.Dispose();
 			}
 		}
 
@@ -100,7 +90,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal("", host.BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
 				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.DoesNotContain("1135", printer.Codes);
-				device.Dispose();
 			}
 		}
 
@@ -115,16 +104,12 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				string ok = remote ? "btnOK" : "btnConfirm";
-				Action<Form> type = remote
-					? f => { host.BL.KeypadAnswers.Enqueue(new KeypadResult { StringValue = "mario.rossi@example.it" }); Press("btnManual")(f); }
-					: Set("tbEReceipt", "mario.rossi@example.it");
 				string messages = Drive(remote ? "RemoteFrmEReceiptForm" : "EReceiptForm", () => new PluginEpsonFP90III(host.BL, device).EReceipt(remote),
-					Press(ok), type, Press(ok));
+					Press(ok), Type(host, remote, "tbEReceipt", "mario.rossi@example.it"), Press(ok));
 				Assert.Contains("E-Receipt vuoto", messages);
 				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				string[] frames = printer.Commands.Where(c => c.StartsWith("1133") || c.StartsWith("1132")).Select(c => c.TrimEnd()).ToArray();
 				Assert.Equal(new[] { "1133 010102", "1132 0101mario.rossi@example.it" }, frames);
-				device.Dispose();
 			}
 		}
 
@@ -141,8 +126,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Contains("Dati Mancanti", messages);
 				Example.Program.Return(device, host.BL, new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "return.xml") });
 				Assert.Contains("1078 0140101REFUND 0012 0034 05032024 99IEY654321", printer.Commands);
-				Assert.Contains(printer.Codes, c => c == "1081");
-				device.Dispose();
+				Assert.Contains("1081", printer.Codes);
 			}
 		}
 
@@ -163,7 +147,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal("Rejected with code", result);
 				Assert.Equal("La data del documento commerciale è nel futuro", error);
 				Assert.StartsWith("Error Warning.", type);
-				device.Dispose();
 			}
 		}
 	}

@@ -1,28 +1,27 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Xml;
 using FiscalPrinterEpsonFP90III.Tests.Support;
 using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using Xunit;
 
 namespace FiscalPrinterEpsonFP90III.Tests
 {
-	/// <summary>J1 probe, J2 start-up and J3 fiscal receipt over raw TCP, through the device class the example creates.</summary>
+	/// <summary>J1 probe (both transports), J2 start-up and J3 fiscal receipt over raw TCP, through the device class the example creates.</summary>
 	public class ReceiptJobTests
 	{
+		/// <summary>FPMateDevice never accepts by itself: the example creates it, without probing, when the settings name it.</summary>
 		[Theory]
-		[InlineData("", typeof(FiscalTelematicRecorder))]
-		[InlineData("--rt none", typeof(FiscalDevice))]
-		public void ProbeChoosesTheClassOfThePrinter(string printerOptions, Type expected)
+		[InlineData("", false, "", typeof(FiscalTelematicRecorder))]
+		[InlineData("--rt none", false, "", typeof(FiscalDevice))]
+		[InlineData("", true, "", typeof(FPMateFiscalTelematicRecorder))]
+		[InlineData("--rt none", true, "Device=FPMateDevice", typeof(FPMateDevice))]
+		public void ProbeChoosesTheClassOfThePrinter(string printerOptions, bool http, string setting, Type expected)
 		{
-			using (var printer = new PrinterStandIn(printerOptions))
-			using (var host = new Host(printer))
+			using (var printer = new PrinterStandIn(printerOptions, http))
+			using (var host = setting == "" ? new Host(printer) : new Host(printer, setting))
 			{
-				FiscalDevice device = host.CreateDevice();
-				Assert.IsType(expected, device);
-				Assert.Equal("1138 01", printer.Commands.First());
-				device.Dispose();
+				Assert.IsType(expected, host.CreateDevice());
+				Assert.Equal(expected == typeof(FPMateDevice) ? null : "1138 01", printer.Commands.FirstOrDefault());
 			}
 		}
 
@@ -38,7 +37,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				// rt_setup of the example: paper saving 1, payments printed 1
 				Assert.Contains("4015 1800100", printer.Commands);
 				Assert.Contains("4014 57100", printer.Commands);
-				device.Dispose();
 			}
 		}
 
@@ -60,7 +58,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Contains(printer.Commands.Skip(start), c => c.StartsWith(transactionDiscount) && c.Contains("000000130"));
 				string next = printer.Journal.Last(l => l.StartsWith("< 1070"));
 				Assert.Equal(int.Parse(next.Substring(8, 4)) - 1, id.FiscalBillNumber);
-				device.Dispose();
 			}
 		}
 
@@ -71,22 +68,29 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();
-				XmlDocument receipt = new XmlDocument();
-				receipt.LoadXml(Host.Sample("receipt.xml"));
-				XmlNode bill = receipt.SelectSingleNode("/transaction/fiscal-bill");
-				foreach (string amount in new[] { "10.00", "-10.00" })
-				{
-					XmlElement cash = receipt.CreateElement("payment");
-					cash.SetAttribute("type", "cash");
-					cash.InnerXml = "<description>Contanti</description><amount>" + amount + "</amount>";
-					bill.AppendChild(cash);
-				}
 				int start = printer.Commands.Length;
-				device.PrintFiscal(receipt.OuterXml, null);
+				device.PrintFiscal(Host.Sample("receipt.xml").Replace("</fiscal-bill>",
+					"<payment type=\"cash\"><amount>10.00</amount></payment><payment type=\"cash\"><amount>-10.00</amount></payment></fiscal-bill>"), null);
 				string[] payments = printer.Commands.Skip(start).Where(c => c.StartsWith("1084")).ToArray();
 				Assert.Equal(2, payments.Length);
 				Assert.DoesNotContain(payments, p => p.Contains("0000001000"));
-				device.Dispose();
+			}
+		}
+
+		/// <summary>An offline printer: a raw frame is sent again (SendFrame), an FPMate document posted again.</summary>
+		[Theory]
+		[InlineData(false, "1084")]
+		[InlineData(true, "printerFiscalReceipt")]
+		public void ARefusalAsOfflineIsSentAgain(bool http, string refused)
+		{
+			using (var printer = new PrinterStandIn("--fail " + refused + ":03:1", http))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				FiscalDocumentId id = null;
+				Assert.Contains("Stampante offline", Host.Messages(() => id = device.PrintFiscal(Host.Sample("receipt.xml"), null)));
+				Assert.Equal(http ? 2 : 3, printer.Commands.Count(c => c.StartsWith(refused)));
+				Assert.Equal(1, id.FiscalBillNumber);
 			}
 		}
 	}

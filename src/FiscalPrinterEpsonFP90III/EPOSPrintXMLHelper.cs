@@ -130,7 +130,7 @@ namespace FiscalPrinterEpsonFP90III
 
 		public static void CloseFreeInvoiceFromTicket(XmlDocument doc, string op, string comment)
 		{
-			Add(doc, "endFiscalDocument", comment, "operator", op);
+			CloseFreeInvoice(doc, op, comment);
 		}
 
 		public static XmlDocument OpenNonFiscalReceipt(string op, string comment)
@@ -162,12 +162,12 @@ namespace FiscalPrinterEpsonFP90III
 		/// </summary>
 		public static void PrintRecItem(XmlDocument doc, string op, string description, decimal quantity, decimal totalPrice, int department, FiscalDevice.DisplayTextAlignement justification, string comment)
 		{
-			Add(doc, "printRecItem", comment, "operator", op, "description", description, "quantity", quantity, "unitPrice", totalPrice, "department", department, "justification", (int)justification);
+			RecItem(doc, "printRecItem", op, description, quantity, totalPrice, department, justification, comment);
 		}
 
 		public static void PrintRecRefund(XmlDocument doc, string op, string description, decimal quantity, decimal totalPrice, int department, FiscalDevice.DisplayTextAlignement justification, string comment)
 		{
-			Add(doc, "printRecRefund", comment, "operator", op, "description", description, "quantity", quantity, "unitPrice", totalPrice, "department", department, "justification", (int)justification);
+			RecItem(doc, "printRecRefund", op, description, quantity, totalPrice, department, justification, comment);
 		}
 
 		/// <summary>
@@ -176,19 +176,22 @@ namespace FiscalPrinterEpsonFP90III
 		/// </summary>
 		public static void PrintRecAdjustment(XmlDocument doc, string op, FiscalDevice.DiscountSupplementType type, string description, decimal amount, int department, int justification, string comment)
 		{
-			if (type.IsTransactionApplied())
-			{
-				Add(doc, "printRecSubtotalAdjustment", comment, "operator", op, "adjustmentType", (int)type, "description", description, "amount", amount, "department", department, "justification", justification);
-			}
-			else
-			{
-				PrintRecItemAdjustment(doc, op, description, amount, (int)type, department, justification, comment);
-			}
+			Adjustment(doc, type.IsTransactionApplied() ? "printRecSubtotalAdjustment" : "printRecItemAdjustment", op, description, amount, (int)type, department, justification, comment);
 		}
 
 		public static void PrintRecItemAdjustment(XmlDocument doc, string op, string description, decimal amount, int adjustmentType, int department, int justification, string comment)
 		{
-			Add(doc, "printRecItemAdjustment", comment, "operator", op, "adjustmentType", adjustmentType, "description", description, "amount", amount, "department", department, "justification", justification);
+			Adjustment(doc, "printRecItemAdjustment", op, description, amount, adjustmentType, department, justification, comment);
+		}
+
+		static void RecItem(XmlDocument doc, string name, string op, string description, decimal quantity, decimal price, int department, FiscalDevice.DisplayTextAlignement justification, string comment)
+		{
+			Add(doc, name, comment, "operator", op, "description", description, "quantity", quantity, "unitPrice", price, "department", department, "justification", (int)justification);
+		}
+
+		static void Adjustment(XmlDocument doc, string name, string op, string description, decimal amount, int adjustmentType, int department, int justification, string comment)
+		{
+			Add(doc, name, comment, "operator", op, "adjustmentType", adjustmentType, "description", description, "amount", amount, "department", department, "justification", justification);
 		}
 
 		public static void PrintRecMessage(XmlDocument doc, string op, FiscalDevice.RowTypes rowType, int index, FiscalDevice.EpsonFontAttributes font, string message, string comment)

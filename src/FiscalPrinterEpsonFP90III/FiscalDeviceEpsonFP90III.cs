@@ -531,7 +531,6 @@ namespace FiscalPrinterEpsonFP90III {
 				}
 			}
 
-			// an invoice starts clean as a receipt does (payments, texts and barcodes of the previous document)
 			CleanOpenBills(node, -1);
 			frame = "4225";   //query printer for invoice parameters
 			MyConnection.SendFrame(frame, out reply, 10000, Trl.T("Query printer for invoice parameters"));

@@ -24,15 +24,17 @@ namespace EpsonPrinter
 	/// </summary>
 	class Printer
 	{
-		public string ModelCode = "EY";
 		/// <summary>RT type of the 1138 answer; empty = not an RT (1138 refused).</summary>
 		public string RtType = "I";
+		/// <summary>Model letters of the 3217 answer (EY FP-90III, EX FP-81II, EM FP-90II, EO FP-81, ER FP-H6000, ...).</summary>
+		public string ModelCode = "EY";
 		public string SfRelease = "06.04";
 		public string MfRelease = "4.000";
+		/// <summary>Non-working period digit of the 1138 answer; the Z clears it.</summary>
+		public int NonWorkingPeriod;
 		public string Build = "0001";
 		public string Serial = "123456";
 		public char EjState = '0';
-		public int NonWorkingPeriod;
 		public int Closings;
 		public readonly List<Fail> Fails = new List<Fail>();
 
@@ -59,7 +61,7 @@ namespace EpsonPrinter
 		Match reference;
 		static readonly Regex References = new Regex(@"(VOID|REFUND) (\d{4}) (\d{4}) \d{8} ?(\S*)");
 
-		/// <summary>FPMate printerStatus: printer, DGFE, drawer, document, mode.</summary>
+		/// <summary>Printer, DGFE, drawer, document, mode: FPMate printerStatus and 1074 [16..20].</summary>
 		public string Status
 		{
 			get { return "00" + (drawerOpen ? "0" : "1") + doc + "0"; }
@@ -82,12 +84,6 @@ namespace EpsonPrinter
 			return f.Code;
 		}
 
-		static string Err(string code)
-		{
-			int n;
-			return "ERROR" + (int.TryParse(code, out n) ? n.ToString("00") : code);
-		}
-
 		static string Get(Dictionary<string, string> d, string key, string def)
 		{
 			string v;
@@ -99,13 +95,23 @@ namespace EpsonPrinter
 			return long.Parse(s, CultureInfo.InvariantCulture);
 		}
 
-		void OpenFiscal(char state)
+		static decimal Parse(XmlElement e, string attribute)
 		{
+			return decimal.Parse(e.GetAttribute(attribute), CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>Opens a document ('0' fiscal, '2' non-fiscal, '8' invoice); false when one is open.</summary>
+		bool Open(char state)
+		{
+			if (doc != '1')
+			{
+				return false;
+			}
 			doc = state;
 			docTotal = docPaid = docDiscount = 0;
 			docCash = null;
-			dayOpen = true;
 			reference = null;
+			return true;
 		}
 
 		/// <summary>
@@ -121,8 +127,7 @@ namespace EpsonPrinter
 			long total = 0;
 			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecItem' or local-name()='printRecRefund']"))
 			{
-				string q = e.GetAttribute("quantity");
-				long amount = (long)Math.Round(decimal.Parse(e.GetAttribute("unitPrice"), CultureInfo.InvariantCulture) * decimal.Parse(q == "" ? "1" : q, CultureInfo.InvariantCulture) * 100);
+				long amount = (long)Math.Round(Parse(e, "unitPrice") * Parse(e, "quantity") * 100);
 				if (e.LocalName == "printRecItem")
 				{
 					total += amount;
@@ -136,9 +141,16 @@ namespace EpsonPrinter
 			{
 				reference = References.Match(e.GetAttribute("data"));
 			}
+			// discounts (types 0-4) as 1083 counts them
+			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecItemAdjustment' or local-name()='printRecSubtotalAdjustment'][@adjustmentType < 5]"))
+			{
+				long discount = (long)Math.Round(Parse(e, "amount") * 100);
+				dayDiscounts += discount;
+				docDiscount += discount;
+			}
 			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecTotal']"))
 			{
-				Pay(int.Parse(e.GetAttribute("paymentType")), int.Parse(e.GetAttribute("index")).ToString("00"), (long)Math.Round(decimal.Parse(e.GetAttribute("payment"), CultureInfo.InvariantCulture) * 100));
+				Pay(int.Parse(e.GetAttribute("paymentType")), int.Parse(e.GetAttribute("index")).ToString("00"), (long)Math.Round(Parse(e, "payment") * 100));
 			}
 			return CloseReceipt(total);
 		}
@@ -193,17 +205,17 @@ namespace EpsonPrinter
 			string fail = FailCode(f);
 			if (fail != null)
 			{
-				return Err(fail);
+				return "ERROR" + fail;
 			}
 			string code = f.Substring(0, 4);
 			string op = f.Length >= 6 ? f.Substring(4, 2) : "";
 			string echo = f.Substring(0, Math.Min(6, f.Length));
-			string seq = Err("11");
+			string seq = "ERROR11";
 			Match m;
 			switch (code)
 			{
 				case "1074":
-					string a = code + op + SfRelease.PadRight(5).Substring(0, 5) + MfRelease.PadRight(5).Substring(0, 5) + "00" + (drawerOpen ? "0" : "1") + doc + "0";
+					string a = code + op + SfRelease + MfRelease + Status;
 					drawerOpen = false;
 					return a;
 				case "3217":
@@ -211,11 +223,11 @@ namespace EpsonPrinter
 				case "1138":
 					if (RtType == "")
 					{
-						return Err("16");
+						return "ERROR16";
 					}
 					return code + op + RtType + "02" + "08" + (dayOpen ? "1" : "0") + NonWorkingPeriod + "000000000000" + "311230311230" + Build + "000" + "0000" + "00";
 				case "1077":
-					return code + op + EjState + (EjState == '0' ? "10" : "95") + "00100000" + (Closings % 1000).ToString("000") + (Closings % 1000).ToString("000") + "00000" + "00";
+					return code + op + EjState + (EjState == '0' ? "10" : "95");
 				case "1097":
 					if (f.Length <= 6)
 					{
@@ -231,13 +243,10 @@ namespace EpsonPrinter
 					return code + op + nextReceipt.ToString("0000");
 				case "1051":
 					return doc == '0' ? code + op + Math.Max(0, docTotal).ToString("000000000") : seq;
+				case "1063":
 				case "1085":
-					if (doc != '1')
-					{
-						return seq;
-					}
-					OpenFiscal('0');
-					return echo;
+				case "1095":
+					return Open(code == "1085" ? '0' : code == "1063" ? '2' : '8') ? echo : seq;
 				case "1089":
 				case "1052":
 					// 105201 + 5 digits numbers an RT document; 1052 + op + 4 digits opens an invoice.
@@ -245,26 +254,18 @@ namespace EpsonPrinter
 					{
 						return echo;
 					}
-					if (doc != '1')
+					if (!Open('8'))
 					{
 						return seq;
 					}
 					int n = int.Parse(f.Substring(6), CultureInfo.InvariantCulture);
-					OpenFiscal('8');
 					invoiceNum = code == "1052" && n <= invoiceNum ? invoiceNum + 1 : n;
 					return code == "1052" ? code + op + "0000000000" + (invoiceNum % 10000).ToString("0000") : echo;
-				case "1095":
-					if (doc != '1')
-					{
-						return seq;
-					}
-					OpenFiscal('8');
-					return echo;
 				case "1078":
 					// A description row with no document open starts one (void / refund reference).
-					if (doc == '1' && f.Length > 6 && f[6] == '4')
+					if (f.Length > 6 && f[6] == '4')
 					{
-						OpenFiscal('0');
+						Open('0');
 					}
 					if ((m = References.Match(f)).Success)
 					{
@@ -281,13 +282,17 @@ namespace EpsonPrinter
 						return seq;
 					}
 					string tail = f.Length > 38 ? f.Substring(38) : "";
-					if (code == "1080" && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
+					if ((code == "1080" || code == "1081") && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
 					{
-						docTotal += Number(m.Groups[2].Value) * Number(m.Groups[1].Value) / 1000;
-					}
-					else if (code == "1081" && (m = Regex.Match(tail, @"^(-?\d{7})(-?\d{9})\d{3}$")).Success)
-					{
-						dayRefunds += Number(m.Groups[2].Value) * Number(m.Groups[1].Value) / 1000;
+						long amount = Number(m.Groups[2].Value) * Number(m.Groups[1].Value) / 1000;
+						if (code == "1080")
+						{
+							docTotal += amount;
+						}
+						else
+						{
+							dayRefunds += amount;
+						}
 					}
 					else if (code == "1083" && (m = Regex.Match(tail, @"^(-?\d{9})(\d+)\d{3}$")).Success)
 					{
@@ -311,13 +316,6 @@ namespace EpsonPrinter
 				case "1088":
 					doc = '1';
 					reference = null;
-					return echo;
-				case "1063":
-					if (doc != '1')
-					{
-						return seq;
-					}
-					doc = '2';
 					return echo;
 				case "1064":
 					return doc == '2' || doc == '8' ? echo : seq;
@@ -349,7 +347,7 @@ namespace EpsonPrinter
 					return code + Math.Max(0, grandTotal).ToString("00000000000000") + (Closings % 10000).ToString("0000");
 				case "2050":
 					long count = 0, value = 0;
-					switch (f.Length >= 6 ? f.Substring(4, 2) : "")
+					switch (op)
 					{
 						case "24":
 							count = value = dayReceipts;
@@ -368,11 +366,8 @@ namespace EpsonPrinter
 						case "06":
 							value = dayDiscounts;
 							break;
-						case "12":
-						case "17":
-						case "18":
-						case "19":
-						case "29":
+						default:
+							// payments: 29NN, 17NN, 18NN, 19NN
 							payments.TryGetValue(f.Substring(4), out value);
 							break;
 					}
@@ -398,8 +393,8 @@ namespace EpsonPrinter
 					departments[op] = f.Substring(6);
 					return echo;
 				case "4202":
-					int dep;
-					string group = int.TryParse(op, out dep) && dep >= 90 && dep <= 93 ? (dep - 89).ToString("00") : "00";
+					int dep = int.Parse(op);
+					string group = dep >= 90 && dep <= 93 ? (dep - 89).ToString("00") : "00";
 					// a department with no VAT group is described as the plug-in's VAT rebuild leaves it
 					string record = Get(departments, op, (group == "00" ? "Dep. VAT 0%" : "REPARTO " + op).PadRight(20) + new string('0', 28) + group + new string('0', 13) + "  0");
 					return (code + op + record).PadRight(72, '0');
@@ -411,10 +406,10 @@ namespace EpsonPrinter
 				case "4225":
 					return code + (invoiceNum % 10000).ToString("0000") + invoiceRange;
 				case "4025":
-					invoiceRange = f.Length > 8 ? f.Substring(8) : "";
+					invoiceRange = f.Substring(8);
 					return echo;
 				case "4219":
-					return f.PadRight(7, '0').Substring(0, 7) + (f.EndsWith("10") ? "127.000.000.001" : f.EndsWith("20") ? "255.000.000.000" : "000.000.000.000");
+					return f + (f.EndsWith("10") ? "127.000.000.001" : f.EndsWith("20") ? "255.000.000.000" : "000.000.000.000");
 				case "4238":
 					return "423820" + (wizardLogged ? "0" : "1");
 				case "4038":
@@ -422,7 +417,7 @@ namespace EpsonPrinter
 					string password = f.Substring(6).Trim();
 					if (op == "02" && password != wizardPassword || op != "02" && !wizardLogged)
 					{
-						return Err("08");
+						return "ERROR08";
 					}
 					wizardLogged = true;
 					wizardPassword = op == "01" ? password : wizardPassword;
@@ -434,7 +429,7 @@ namespace EpsonPrinter
 					string from = f.Substring(6, (f.Length - 6) / 2), to = f.Substring(6 + from.Length);
 					bool dates = code != "3012";
 					return (dates ? DateTime.ParseExact(from, "ddMMyy", CultureInfo.InvariantCulture) > DateTime.ParseExact(to, "ddMMyy", CultureInfo.InvariantCulture)
-						: int.Parse(from) > int.Parse(to)) ? Err(dates ? "10" : "21") : echo;
+						: int.Parse(from) > int.Parse(to)) ? (dates ? "ERROR10" : "ERROR21") : echo;
 				case "9205":
 					// 9205 + kind + serial(11) + ddMMyyyy + document(4) + closing(4): 1 another printer's, 2 not issued, else its void state
 					int closing = int.Parse(f.Substring(28, 4)), number = int.Parse(f.Substring(24, 4));
@@ -447,15 +442,16 @@ namespace EpsonPrinter
 						: number == 0 || closing > Closings + 1 || closing == Closings + 1 && number >= nextReceipt ? '2' : '0');
 				case "1047":
 					// reprint of the day's last receipt: none yet, no data
-					return nextReceipt > 1 ? echo : Err("12");
+					return nextReceipt > 1 ? echo : "ERROR12";
 				case "9218":
+					// closing [12..15], document [16..19], date ddMMyy [20..25]: a document dated after the printer's
+					// clock is rejected (result 03) with error 00307, date in the future; others are 00, sent
+					DateTime day = DateTime.ParseExact(f.Substring(20, 6), "ddMMyy", CultureInfo.InvariantCulture);
+					return f.Substring(0, 26) + (day > (DateTime.Now + ClockOffset).Date ? "0300307" : "0000000") + new string(' ', 50);
 				case "1134":
 				case "1131":
-					string head = f.PadRight(26, '0').Substring(0, 26);
-					// 9218 (closing [12..15], document [16..19], date ddMMyy [20..25]): a document dated after the
-					// printer's clock is rejected (result 03) with error 00307, date in the future; others are 00, sent
-					bool future = DateTime.TryParseExact("20" + head.Substring(24, 2) + head.Substring(22, 2) + head.Substring(20, 2), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day) && day > (DateTime.Now + ClockOffset).Date;
-					return code == "9218" ? head + (future ? "0300307" : "0000000") + new string(' ', 50) : head + new string('0', code == "1134" ? 28 : 12);
+					// the request (closing [14..17], date [18..23], kind [24..25]) and its counters, all 0
+					return f + new string('0', code == "1134" ? 28 : 12);
 				case "9224":
 					return "922400001";
 				default:

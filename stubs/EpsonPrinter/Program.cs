@@ -12,10 +12,9 @@ namespace EpsonPrinter
 {
 	static class Program
 	{
-		const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NAK = 0x15;
-		const string Usage = "usage: EpsonPrinter.exe [--raw PORT] [--http PORT] [--model FP-90III|FP-81II|FP-90II|FP-81|FP-H6000|FP90|XX]"
-			+ " [--rt I|E|P|M|S|none] [--fw SF_RELEASE] [--mf MF_RELEASE] [--build NNNN] [--serial NNNNNN] [--z CLOSINGS]"
-			+ " [--ej 0|1|2] [--nwp 0|1] [--drift CLOCK_MINUTES] [--fail CODE:ERR[:TIMES]]...";
+		const byte STX = 0x02, ETX = 0x03, ACK = 0x06;
+		const string Usage = "usage: EpsonPrinter.exe [--raw PORT] [--http PORT] [--model XX] [--rt I|E|P|M|S|none] [--fw NN.NN] [--mf N.NNN] [--build NNNN]"
+			+ " [--serial NNNNNN] [--z CLOSINGS] [--ej 0|1|2] [--nwp 0|1] [--drift CLOCK_MINUTES] [--fail CODE:ERR[:TIMES]]...";
 		static readonly Printer printer = new Printer();
 		static readonly object sync = new object();
 
@@ -31,12 +30,12 @@ namespace EpsonPrinter
 					{
 						case "--raw": raw = int.Parse(v); break;
 						case "--http": http = int.Parse(v); break;
-						case "--model": printer.ModelCode = Model(v); break;
-						case "--rt": printer.RtType = v == "none" || v == "0" ? "" : v; break;
+						case "--model": printer.ModelCode = v; break;
+						case "--rt": printer.RtType = v == "none" ? "" : v; break;
 						case "--fw": printer.SfRelease = v; break;
 						case "--mf": printer.MfRelease = v; break;
-						case "--build": printer.Build = v.PadLeft(4, '0'); break;
-						case "--serial": printer.Serial = v.PadLeft(6, '0'); break;
+						case "--build": printer.Build = v; break;
+						case "--serial": printer.Serial = v; break;
 						case "--z": printer.Closings = int.Parse(v); break;
 						case "--ej": printer.EjState = v[0]; break;
 						case "--nwp": printer.NonWorkingPeriod = int.Parse(v); break;
@@ -59,44 +58,22 @@ namespace EpsonPrinter
 				return 2;
 			}
 
-			var stop = new ManualResetEvent(false);
-			Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-			TcpListener tcp = null;
-			HttpListener web = null;
 			if (raw > 0)
 			{
-				tcp = new TcpListener(IPAddress.Loopback, raw);
+				var tcp = new TcpListener(IPAddress.Loopback, raw);
 				tcp.Start();
 				Run(() => Accept(tcp));
 			}
 			if (http > 0)
 			{
-				web = new HttpListener();
+				var web = new HttpListener();
 				web.Prefixes.Add("http://127.0.0.1:" + http + "/");
 				web.Start();
 				Run(() => Listen(web));
 			}
-			Journal(string.Format("# printer ready: raw {0}, http {1}, 3217 {2}, 1138 type {3}, 1074 releases {4}/{5}", raw, http, printer.ModelCode, printer.RtType == "" ? "none" : printer.RtType, printer.SfRelease, printer.MfRelease));
-			stop.WaitOne();
-			tcp?.Stop();
-			web?.Close();
-			Journal("# printer stopped");
+			Journal(string.Format("# printer ready: raw {0}, http {1}, model {2}, RT type {3}, releases {4}/{5}", raw, http, printer.ModelCode, printer.RtType == "" ? "none" : printer.RtType, printer.SfRelease, printer.MfRelease));
+			Thread.Sleep(Timeout.Infinite);
 			return 0;
-		}
-
-		/// <summary>Model name to the two letters of the 3217 answer (any 2 letters are taken as they are).</summary>
-		static string Model(string v)
-		{
-			switch (v.ToUpperInvariant().Replace("-", ""))
-			{
-				case "FP90III": return "EY";
-				case "FP81II": return "EX";
-				case "FP90II": return "EM";
-				case "FP81": return "EO";
-				case "FPH6000": return "ER";
-				case "FP90": return "EA";
-				default: return v.Length == 2 ? v : throw new ArgumentException(v);
-			}
 		}
 
 		static void Run(ThreadStart body)
@@ -113,46 +90,38 @@ namespace EpsonPrinter
 			}
 		}
 
-		/// <summary>Journals one frame and its answer; null answer = frame refused (NAK).</summary>
+		/// <summary>Journals one frame and its answer.</summary>
 		static string Exchange(string f)
 		{
 			lock (sync)
 			{
 				Journal("> " + (f.Length > 4 ? f.Substring(0, 4) + " " + f.Substring(4) : f));
-				bool valid = f.Length >= 4 && char.IsDigit(f[0]) && char.IsDigit(f[1]) && char.IsDigit(f[2]) && char.IsDigit(f[3]);
-				string a = null;
+				string a;
 				try
 				{
-					a = valid ? printer.Answer(f) : null;
+					a = printer.Answer(f);
 				}
 				catch (Exception)
 				{
 					// data not where the command has it: wrong value
 					a = "ERROR13";
 				}
-				Journal(a == null ? "< NAK" : "< " + a);
+				Journal("< " + a);
 				return a;
 			}
 		}
 
 		static void Accept(TcpListener tcp)
 		{
-			try
+			while (true)
 			{
-				while (true)
-				{
-					Socket s = tcp.AcceptSocket();
-					Run(() => Serve(s));
-				}
-			}
-			catch (Exception)
-			{
-				// listener stopped
+				Socket s = tcp.AcceptSocket();
+				Run(() => Serve(s));
 			}
 		}
 
 		/// <summary>
-		/// One raw TCP client: STX + command + ETX in, ACK (or NAK) + STX + answer + ETX out.
+		/// One raw TCP client: STX + command + ETX in, ACK + STX + answer + ETX out.
 		/// After a 1099 the announced number of raw bytes is read unframed when it comes.
 		/// </summary>
 		static void Serve(Socket s)
@@ -190,11 +159,6 @@ namespace EpsonPrinter
 							break;
 						}
 						string frame = f.ToString(), a = Exchange(frame);
-						if (a == null)
-						{
-							s.Send(new[] { NAK });
-							continue;
-						}
 						byte[] o = new byte[a.Length + 3];
 						o[0] = ACK;
 						o[1] = STX;
@@ -227,17 +191,9 @@ namespace EpsonPrinter
 
 		static void Listen(HttpListener web)
 		{
-			while (web.IsListening)
+			while (true)
 			{
-				HttpListenerContext c;
-				try
-				{
-					c = web.GetContext();
-				}
-				catch (Exception)
-				{
-					return;
-				}
+				HttpListenerContext c = web.GetContext();
 				try
 				{
 					Reply(c);
@@ -276,12 +232,6 @@ namespace EpsonPrinter
 		/// </summary>
 		static void Reply(HttpListenerContext c)
 		{
-			if (c.Request.HttpMethod != "POST" || c.Request.Url.AbsolutePath != "/cgi-bin/fpmate.cgi")
-			{
-				c.Response.StatusCode = 404;
-				c.Response.Close();
-				return;
-			}
 			var doc = new XmlDocument();
 			using (var r = new StreamReader(c.Request.InputStream, Encoding.UTF8))
 			{
@@ -291,16 +241,13 @@ namespace EpsonPrinter
 			string success = "true", code = "", status = "2", info = "";
 			if (cmd.LocalName == "printerCommand")
 			{
-				string a = null;
-				foreach (XmlElement d in cmd.SelectNodes("*"))
-				{
-					a = Exchange(d.GetAttribute("command") + d.GetAttribute("data"));
-				}
-				if (a == null || a.StartsWith("ERR"))
+				var d = (XmlElement)cmd.FirstChild;
+				string a = Exchange(d.GetAttribute("command") + d.GetAttribute("data"));
+				if (a.StartsWith("ERR"))
 				{
 					success = "false";
 					code = "PRINTER_ERROR";
-					status = a == null ? "0" : a.Substring(5);
+					status = a.Substring(5);
 				}
 				else
 				{
@@ -321,9 +268,8 @@ namespace EpsonPrinter
 					if (fail != null)
 					{
 						success = "false";
-						bool numeric = int.TryParse(fail, out n);
-						code = numeric ? "PRINTER_ERROR" : fail;
-						status = numeric ? fail : "0";
+						code = "PRINTER_ERROR";
+						status = fail;
 					}
 					else if ((n = printer.Document(cmd)) > 0)
 					{

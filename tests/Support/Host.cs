@@ -17,6 +17,7 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 	public sealed class Host : IDisposable
 	{
 		private readonly string directory = Path.Combine(Path.GetTempPath(), "fp90iii-" + Guid.NewGuid().ToString("N"));
+		private FiscalDevice device;
 
 		public DevManager Owner { get; } = new DevManager();
 		public IniValue Settings { get; }
@@ -32,10 +33,10 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 			BL = new BLogic(DB) { CurrentTransaction = new Transaction() };
 		}
 
-		/// <summary>The device class the example creates for these settings (null when none accepts).</summary>
+		/// <summary>The device class the example creates for these settings (null when none accepts); disposed with the host.</summary>
 		public FiscalDevice CreateDevice()
 		{
-			return Example.Program.CreateDevice(Owner, Settings);
+			return device = Example.Program.CreateDevice(Owner, Settings);
 		}
 
 		/// <summary>The device the example creates, initialised as the example does.</summary>
@@ -49,7 +50,7 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 		/// <summary>A sample file of example/, copied beside the tests.</summary>
 		public static string Sample(string name)
 		{
-			return File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
+			return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
 		}
 
 		/// <summary>What a job shows the operator: the host's messages go to standard output.</summary>
@@ -71,6 +72,8 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 
 		public void Dispose()
 		{
+			if (device != null)
+				device.Dispose();
 			try
 			{
 				Directory.Delete(directory, true);

@@ -39,20 +39,21 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 					RedirectStandardOutput = true,
 				},
 			};
-			process.OutputDataReceived += (s, e) =>
-			{
-				if (e.Data == null)
-					return;
-				lock (journal)
-				{
-					journal.Add(e.Data);
-					lastLine = DateTime.UtcNow;
-				}
-				if (e.Data.StartsWith("# printer ready"))
-					ready.Set();
-			};
 			process.Start();
-			process.BeginOutputReadLine();
+			// a thread of its own: the pool's asynchronous reads can lag behind for longer than Journal waits
+			new Thread(() =>
+			{
+				for (string line; (line = process.StandardOutput.ReadLine()) != null; )
+				{
+					lock (journal)
+					{
+						journal.Add(line);
+						lastLine = DateTime.UtcNow;
+					}
+					if (line.StartsWith("# printer ready"))
+						ready.Set();
+				}
+			}) { IsBackground = true }.Start();
 			if (!ready.WaitOne(20000))
 				throw new InvalidOperationException("printer stand-in did not start");
 		}

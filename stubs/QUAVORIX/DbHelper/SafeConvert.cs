@@ -30,19 +30,11 @@ namespace QUAVORIX.DbHelper
 			}
 		}
 
-		/// <summary>True for true, nonzero numbers and "1"/"true" text.</summary>
+		/// <summary>True for "1" and "true" (any case); false for anything else.</summary>
 		public static bool ToBoolean(object o)
 		{
-			if (o is string s)
-				return s.Trim() == "1" || string.Equals(s.Trim(), "true", StringComparison.OrdinalIgnoreCase);
-			try
-			{
-				return !IsNull(o) && Convert.ToBoolean(o, CultureInfo.InvariantCulture);
-			}
-			catch (Exception)
-			{
-				return false;
-			}
+			string s = ToString(o).Trim();
+			return s == "1" || string.Equals(s, "true", StringComparison.OrdinalIgnoreCase);
 		}
 
 		public static string ToString(object o)
@@ -55,21 +47,11 @@ namespace QUAVORIX.DbHelper
 			return ToDate(o, DateTime.MinValue);
 		}
 
-		/// <summary>
-		/// Text is read as ddMMyyyy or ddMMyy (the forms the lottery dialogs fill in), else in the
-		/// current culture; unparsable values give <paramref name="def"/>.
-		/// </summary>
+		/// <summary>Text in the form ddMMyyyy or ddMMyy (what the lottery dialogs fill in); anything else gives <paramref name="def"/>.</summary>
 		public static DateTime ToDate(object o, DateTime def)
 		{
-			if (o is DateTime d)
-				return d;
-			if (IsNull(o))
-				return def;
 			DateTime r;
-			string s = o.ToString();
-			if (DateTime.TryParseExact(s, new[] { "ddMMyyyy", "ddMMyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out r) || DateTime.TryParse(s, out r))
-				return r;
-			return def;
+			return DateTime.TryParseExact(ToString(o), new[] { "ddMMyyyy", "ddMMyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out r) ? r : def;
 		}
 
 		private static bool IsNull(object o)

@@ -1,5 +1,4 @@
-// Stand-in for the host program's translation service (QUAVORIX.Translation): no dictionary,
-// the text is returned as written, formatted with its arguments.
+// Stand-in for the host program's translation service (QUAVORIX.Translation): no dictionary, the text comes back as written, formatted with its arguments.
 using System;
 using System.Reflection;
 

@@ -1,6 +1,7 @@
 // Stand-in for the host program's device settings (QUAVORIX.Utilities): one device's KEY=VALUE section.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace QUAVORIX.Utilities
 {
@@ -15,39 +16,21 @@ namespace QUAVORIX.Utilities
 		/// <summary>Keys present, in the order they were given.</summary>
 		public List<string> Parameters { get; } = new List<string>();
 
-		public IniValue()
-		{
-		}
-
 		public IniValue(IEnumerable<KeyValuePair<string, string>> pairs)
 		{
 			foreach (KeyValuePair<string, string> pair in pairs)
-				Set(pair.Key, pair.Value);
+			{
+				if (!values.ContainsKey(pair.Key))
+					Parameters.Add(pair.Key);
+				values[pair.Key] = pair.Value;
+			}
 		}
 
-		/// <summary>
-		/// Reads KEY=VALUE lines; blank lines, lines without '=', "[section]" lines and lines
-		/// starting with ';' or '#' are skipped. Keys and values are trimmed.
-		/// </summary>
+		/// <summary>Reads KEY=VALUE lines (lines without '=' are skipped); keys and values are trimmed.</summary>
 		public static IniValue Load(string path)
 		{
-			IniValue ini = new IniValue();
-			foreach (string raw in File.ReadAllLines(path))
-			{
-				string line = raw.Trim();
-				int eq = line.IndexOf('=');
-				if (eq <= 0 || line.StartsWith(";") || line.StartsWith("#") || line.StartsWith("["))
-					continue;
-				ini.Set(line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim());
-			}
-			return ini;
-		}
-
-		private void Set(string key, string value)
-		{
-			if (!values.ContainsKey(key))
-				Parameters.Add(key);
-			values[key] = value;
+			return new IniValue(File.ReadAllLines(path).Select(l => l.Split(new[] { '=' }, 2)).Where(p => p.Length == 2)
+				.Select(p => new KeyValuePair<string, string>(p[0].Trim(), p[1].Trim())));
 		}
 
 		/// <summary>Value of the key, or null when it is absent.</summary>

@@ -13,13 +13,10 @@ namespace QUAVORIX.Utilities
 			return value != null && decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out d);
 		}
 
-		/// <summary>True for a date other than DateTime.MinValue (the "no date" value), or for text that reads as a date.</summary>
+		/// <summary>True for a date other than DateTime.MinValue (the "no date" value).</summary>
 		public static bool IsDateTime(this object value)
 		{
-			DateTime d;
-			if (value is DateTime)
-				return (DateTime)value != DateTime.MinValue;
-			return value != null && DateTime.TryParse(Convert.ToString(value), out d);
+			return value is DateTime && (DateTime)value != DateTime.MinValue;
 		}
 	}
 }

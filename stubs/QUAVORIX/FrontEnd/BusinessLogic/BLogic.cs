@@ -9,13 +9,11 @@ using QUAVORIX.FrontEnd.UserInterface.Interfaces;
 namespace QUAVORIX.FrontEnd.BusinessLogic
 {
 	/// <summary>
-	/// Business-logic root handed to the plug-in. Messages go to the console; questions answer
-	/// from a value set beforehand, keypads from values set beforehand or else in a keypad window.
+	/// Business-logic root handed to the plug-in. Messages go to the console; questions are
+	/// answered with QuestionAnswer, keypads from values set beforehand or else in a keypad window.
 	/// </summary>
 	public class BLogic
 	{
-		private DateTime? systemTime;
-
 		public BLogic(LocalDB db)
 		{
 			DB = db;
@@ -31,15 +29,10 @@ namespace QUAVORIX.FrontEnd.BusinessLogic
 
 		public PrepaymentManager PPM { get; } = new PrepaymentManager();
 
-		/// <summary>Current time; DateTime.Now unless set.</summary>
 		public DateTime SystemTime
 		{
-			get { return systemTime ?? DateTime.Now; }
-			set { systemTime = value; }
+			get { return DateTime.Now; }
 		}
-
-		/// <summary>Answer MsgQuestion gives (default yes).</summary>
-		public bool QuestionAnswer { get; set; } = true;
 
 		/// <summary>Answers of AlphaKeypad/NumericKeypad, taken in order (a null one means cancelled); none left, the keypad window asks.</summary>
 		public Queue<KeypadResult> KeypadAnswers { get; } = new Queue<KeypadResult>();
@@ -53,6 +46,9 @@ namespace QUAVORIX.FrontEnd.BusinessLogic
 		{
 			Console.WriteLine("[Warning] {0}", message);
 		}
+
+		/// <summary>The operator's answer to every question (set by the example and the tests).</summary>
+		public bool QuestionAnswer { get; set; } = true;
 
 		public bool MsgQuestion(string message, int timeout)
 		{
@@ -83,12 +79,10 @@ namespace QUAVORIX.FrontEnd.BusinessLogic
 
 	public class PluginManager
 	{
-		/// <summary>Answer of IsPluginDisabled (default false).</summary>
-		public bool PluginDisabled { get; set; }
-
+		/// <summary>No plug-in is disabled.</summary>
 		public bool IsPluginDisabled(object plugin)
 		{
-			return PluginDisabled;
+			return false;
 		}
 	}
 

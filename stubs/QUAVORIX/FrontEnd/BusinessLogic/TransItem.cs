@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using QUAVORIX.FrontEnd.DataClasses;
 
 namespace QUAVORIX.FrontEnd.BusinessLogic
@@ -36,31 +37,21 @@ namespace QUAVORIX.FrontEnd.BusinessLogic
 		/// <summary>Sub-items of the given type (or derived), at every depth.</summary>
 		public IEnumerable GetItems(Type type)
 		{
-			ArrayList found = new ArrayList();
-			Collect(type, true, found);
-			return found;
+			return GetTransactionItems<TransItem>(true).Where(type.IsInstanceOfType).ToList();
 		}
 
-		/// <summary>Sub-items of type T; with <paramref name="recursive"/> also those held by sub-items.</summary>
+		/// <summary>Sub-items of type T, each before its own; with <paramref name="recursive"/> also those held by sub-items.</summary>
 		public List<T> GetTransactionItems<T>(bool recursive)
 		{
-			ArrayList found = new ArrayList();
-			Collect(typeof(T), recursive, found);
-			List<T> list = new List<T>();
-			foreach (T item in found)
-				list.Add(item);
-			return list;
-		}
-
-		private void Collect(Type type, bool recursive, ArrayList found)
-		{
+			List<T> found = new List<T>();
 			foreach (TransItem item in Items)
 			{
-				if (type.IsInstanceOfType(item))
-					found.Add(item);
+				if (item is T t)
+					found.Add(t);
 				if (recursive)
-					item.Collect(type, true, found);
+					found.AddRange(item.GetTransactionItems<T>(true));
 			}
+			return found;
 		}
 	}
 

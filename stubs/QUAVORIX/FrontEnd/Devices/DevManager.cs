@@ -5,8 +5,8 @@ using QUAVORIX.FrontEnd.Devices.Interfaces;
 namespace QUAVORIX.FrontEnd.Devices
 {
 	/// <summary>
-	/// Owns the devices. Messages and the busy banner go to the console; questions answer from
-	/// QuestionAnswer.
+	/// Owns the devices. Messages and the busy banner go to the console; questions are answered
+	/// with QuestionAnswer.
 	/// </summary>
 	public class DevManager
 	{
@@ -20,9 +20,6 @@ namespace QUAVORIX.FrontEnd.Devices
 
 		/// <summary>The slip printer registered with AddSlipPrinter.</summary>
 		public ISlipPrinter SlipPrinter { get; private set; }
-
-		/// <summary>Answer MsgQuestion gives (default yes).</summary>
-		public bool QuestionAnswer { get; set; } = true;
 
 		public void AddSlipPrinter(ISlipPrinter printer)
 		{
@@ -43,6 +40,9 @@ namespace QUAVORIX.FrontEnd.Devices
 		{
 			Console.WriteLine("[Warning] {0}", message);
 		}
+
+		/// <summary>The operator's answer to every question (set by the example and the tests).</summary>
+		public bool QuestionAnswer { get; set; } = true;
 
 		public bool MsgQuestion(string message)
 		{

@@ -19,12 +19,10 @@ namespace QUAVORIX.FrontEnd.LocalDatabase
 	public class LocalDB
 	{
 		private readonly string connectionString;
-		private readonly int tillID;
 
-		/// <summary>Opens (creating if missing) <paramref name="file"/> and creates the missing tables of schema.sql; <paramref name="tillID"/> is the id of this till in table tills.</summary>
-		public LocalDB(string file, int tillID = 1)
+		/// <summary>Opens (creating if missing) <paramref name="file"/> and creates the missing tables of schema.sql.</summary>
+		public LocalDB(string file)
 		{
-			this.tillID = tillID;
 			connectionString = "Data Source=" + file;
 			LocalDbDirectory = Path.GetDirectoryName(Path.GetFullPath(file)) + Path.DirectorySeparatorChar;
 			using (StreamReader reader = new StreamReader(typeof(LocalDB).Assembly.GetManifestResourceStream("schema.sql")))
@@ -39,10 +37,10 @@ namespace QUAVORIX.FrontEnd.LocalDatabase
 
 		public DbSystemParameters SystemParameters { get; set; } = new DbSystemParameters();
 
-		/// <summary>The row of table tills for this till; null when missing.</summary>
+		/// <summary>This till: the first row of table tills; null when empty.</summary>
 		public DbTill Till
 		{
-			get { return Map<DbTill>(Query("SELECT * FROM tills WHERE id = @p0", tillID)).FirstOrDefault(); }
+			get { return Map<DbTill>(Query("SELECT * FROM tills ORDER BY id")).FirstOrDefault(); }
 		}
 
 		/// <summary>The first row of table shops; null when empty.</summary>

@@ -8,12 +8,12 @@ namespace QUAVORIX.FrontEnd.UserInterface
 	/// <summary>Modal form with a text box and OK/Cancel buttons, the keypad of BLogic.AlphaKeypad / NumericKeypad.</summary>
 	public class KeypadForm : Form
 	{
-		private readonly TextBox box = new TextBox { Name = "box", Bounds = new Rectangle(10, 10, 360, 30) };
+		private readonly TextBox box = new TextBox { Bounds = new Rectangle(10, 10, 360, 30) };
 
 		public KeypadForm(KeypadParameters parameters)
 		{
-			Button ok = new Button { Name = "ok", Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(10, 50, 100, 40) };
-			Button cancel = new Button { Name = "cancel", Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(270, 50, 100, 40) };
+			Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(10, 50, 100, 40) };
+			Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(270, 50, 100, 40) };
 			if (parameters.MaxLength > 0)
 				box.MaxLength = parameters.MaxLength;
 			Controls.Add(box);

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using QUAVORIX.Translation;
 
 namespace QUAVORIX.FrontEnd.UserInterface
 {
@@ -14,21 +13,9 @@ namespace QUAVORIX.FrontEnd.UserInterface
 			get { return Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList(); }
 		}
 
-		/// <summary>Passes the captions of the form and of its controls (not typed text) through Trl.T.</summary>
+		/// <summary>There is no dictionary (Trl.T gives a caption back as it is), so the captions stay as written.</summary>
 		public static void TranslateForm(Form f)
 		{
-			f.Text = Trl.T(f.Text);
-			TranslateControls(f.Controls);
-		}
-
-		private static void TranslateControls(Control.ControlCollection controls)
-		{
-			foreach (Control c in controls)
-			{
-				if (!(c is TextBoxBase) && !(c is ComboBox) && !string.IsNullOrEmpty(c.Text))
-					c.Text = Trl.T(c.Text);
-				TranslateControls(c.Controls);
-			}
 		}
 	}
 }

@@ -9,20 +9,11 @@ namespace QUAVORIX.FrontEnd.Devices.FiscalPrinters
 	/// </summary>
 	public class DeleteOperationsFiscalManagement
 	{
-		/// <summary>Same numbers as TransactionResumeData.DeleteTypes; SuspendTransaction is Suspend here.</summary>
+		/// <summary>Same numbers as TransactionResumeData.DeleteTypes (SuspendTransaction is Suspend here); only the values the plug-in names.</summary>
 		public enum DeleteTypes
 		{
-			NormalDelete = 0,
-			DeleteAndDontEmptyResume = 1,
-			DeleteLine = 2,
-			DeleteTransaction = 3,
-			ReplaceByReturn = 4,
-			RestoreTransaction = 5,
-			FreezeReturnLine = 6,
 			Suspend = 7,
-			Shutdown = 8,
-			EmergencyExit = 9,
-			Refund = 10
+			EmergencyExit = 9
 		}
 
 		/// <param name="deleteType">Mode asked about.</param>

@@ -6,8 +6,6 @@ namespace QUAVORIX.FrontEnd.Devices.Interfaces
 	/// <summary>Cash drawer(s) driven by a device.</summary>
 	public interface IDrawer
 	{
-		int NumDrawers { get; }
-
 		bool IsOpen();
 
 		void Open(int drawerNum);

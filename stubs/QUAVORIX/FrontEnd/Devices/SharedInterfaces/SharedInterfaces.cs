@@ -20,7 +20,6 @@ namespace QUAVORIX.FrontEnd.Devices.SharedInterfaces
 	/// <summary>Customer display.</summary>
 	public interface IDisplay
 	{
-		void Display(string line1, string line2);
 	}
 
 	/// <summary>A document for a slip printer.</summary>
