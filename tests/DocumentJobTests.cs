@@ -43,6 +43,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				FiscalDevice device = host.StartDevice();
 				device.PrintFiscal(Host.Sample("receipt.xml"), null);
 				Assert.False(device.ManagesDeleteMode(new DeleteOperationsFiscalManagement(DeleteTypes.EmergencyExit, "")));
+				Assert.False(device.ManagesFunction(new QUAVORIXFunctionsFiscalManagement { FunctionCode = 23 }));
+				Assert.False(device.ManagesFunction(new QUAVORIXFunctionsFiscalManagement { FunctionCode = 2001, FunctionParameter = 1 }));
+				Assert.True(device.ManagesFunction(new QUAVORIXFunctionsFiscalManagement { FunctionCode = 2001 }));
 				// "void plus": the receipt is among the transaction's fiscal documents
 				host.DB.ExecuteScalar("INSERT INTO trans_rt_fiscal_docs (rt_document_number) VALUES ('1-0001')");
 				host.BL.CurrentTransaction.SetCustomField("RT_DOCUMENT_NUMBER_PLUS", "1-0001");
