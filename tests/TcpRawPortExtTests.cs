@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,57 +10,50 @@ namespace FiscalPrinterEpsonFP90III.Tests
 	/// <summary>The raw TCP port the printer frames travel on, against a listener on loopback.</summary>
 	public class TcpRawPortExtTests
 	{
-		private static TcpRawPortExt Connect(TcpListener listener, out Socket peer)
-		{
-			var port = new TcpRawPortExt("raw://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, 2000, "test");
-			Assert.True(port.OpenPort());
-			peer = listener.AcceptSocket();
-			return port;
-		}
-
-		[Fact]
-		public void ReadDropsTheTerminatorAndReadExKeepsIt()
+		/// <summary>Runs <paramref name="use"/> on a port connected to a listener on loopback, with the listener's end of the connection.</summary>
+		private static void Connected(Action<TcpRawPortExt, Socket> use)
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			try
 			{
-				Socket peer;
-				TcpRawPortExt port = Connect(listener, out peer);
+				var port = new TcpRawPortExt("raw://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, 2000, "test");
+				Assert.True(port.OpenPort());
+				using (Socket peer = listener.AcceptSocket())
+				{
+					use(port, peer);
+					port.ClosePort();
+				}
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void ReadDropsTheTerminatorAndReadExKeepsIt()
+		{
+			Connected((port, peer) =>
+			{
 				peer.Send(Encoding.ASCII.GetBytes("1074OK\u0003" + "3217AB\u0003"));
 				string frame;
 				Assert.True(port.Read(out frame, 2000, '\u0003'));
 				Assert.Equal("1074OK", frame);
 				Assert.True(port.ReadEx(out frame, 2000, '\u0003'));
 				Assert.Equal("3217AB\u0003", frame);
-				port.ClosePort();
-				peer.Close();
-			}
-			finally
-			{
-				listener.Stop();
-			}
+			});
 		}
 
 		[Fact]
 		public void ReadWithNothingSentTimesOut()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			try
+			Connected((port, peer) =>
 			{
-				Socket peer;
-				TcpRawPortExt port = Connect(listener, out peer);
 				string frame;
 				Assert.False(port.Read(out frame, 300, '\u0003'));
 				Assert.Equal("", frame);
-				port.ClosePort();
-				peer.Close();
-			}
-			finally
-			{
-				listener.Stop();
-			}
+			});
 		}
 	}
 }
