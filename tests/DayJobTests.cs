@@ -35,7 +35,8 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		[Fact]
 		public void ClosingAfterTwoReceiptsReturnsTheDayAndSetsClockAndHeader()
 		{
-			using (var printer = new PrinterStandIn("--z 5 --drift 30"))
+			// the first write of the clock is refused: written again after 35 s, then read back
+			using (var printer = new PrinterStandIn("--z 5 --drift 30 --fail 4001:11:1"))
 			using (var host = new Host(printer))
 			{
 				host.DB.Execute("UPDATE rt_setup SET rt_financial_report_on_closing = @p0", 1);
@@ -51,6 +52,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal(new object[] { 6, 2, 51m, 48m, 3m }, new object[] { z.ClosingNum, z.FiscalBillsPrinted, z.TurnoverAmount, z.CollectedAmount, z.DiscountsAmount });
 				string[] after = printer.Commands.SkipWhile(c => c != "3002 01").ToArray();
 				Assert.Contains(after, c => c.StartsWith("4001 " + DateTime.Now.ToString("ddMMyy")));
+				Assert.Equal(new[] { "4201", "4001", "4001", "4201" }, after.Select(c => c.Substring(0, 4)).Where(c => c == "4001" || c == "4201"));
 				Assert.Contains(after, c => c.StartsWith("3016 01PIZZERIA "));
 				Assert.Contains("4016 12", after);
 			}
@@ -77,8 +79,8 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var printer = new PrinterStandIn("", true))
 			using (var host = new Host(printer))
 			{
-				// rt_vats: 22% goods in department 1 (as the RT has it), 5% services in 2 (the RT has 10% there)
-				host.DB.Execute("UPDATE rt_vats SET vat_percent = @p0, rt_sale_types = @p1, rt_date = NULL WHERE id = @p2", 5, 2, 2);
+				// rt_vats: 22% goods in department 1 (as the RT has it), 5.5% services in 2 (the RT has 10% there)
+				host.DB.Execute("UPDATE rt_vats SET vat_percent = @p0, rt_sale_types = @p1, rt_date = NULL WHERE id = @p2", 5.5m, 2, 2);
 				FiscalDevice device = host.StartDevice();
 				Assert.IsType<FPMateFiscalTelematicRecorder>(device);
 				int start = printer.Commands.Length;
@@ -86,8 +88,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				string[] rewrite = Since(printer, start).SkipWhile(c => !c.StartsWith("4205")).ToArray();
 				Assert.Equal(Enumerable.Range(1, 9).Select(g => "4205 " + g.ToString("00")), rewrite.Take(9));
 				Assert.Equal(Enumerable.Range(90, 9).Select(d => "4202 " + d), rewrite.Skip(9).Take(9));
-				Assert.Equal(new[] { "4005 012200", "4005 020500" }, rewrite.Where(c => c.StartsWith("4005") && !c.EndsWith("0000")));
-				Assert.Contains("4002 91Dep. VAT 5% Servizi " + new string('0', 28) + "02" + new string('0', 13) + "  10000", rewrite);
+				Assert.Equal(new[] { "4005 012200", "4005 020550" }, rewrite.Where(c => c.StartsWith("4005") && !c.EndsWith("0000")));
+				// the description is cut to its 20 characters
+				Assert.Contains("4002 91Dep. VAT 5.5% Serviz" + new string('0', 28) + "02" + new string('0', 13) + "  10000", rewrite);
 			}
 		}
 
@@ -181,8 +184,14 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				FiscalDevice device = host.StartDevice();
 				int start = printer.Commands.Length;
 				Assert.True(device.LockPrinterForFiscalReset());
+				// held: not taken a second time
+				Assert.False(device.LockPrinterForFiscalReset());
 				Assert.True(device.UnlockPrinterForFiscalReset());
-				Assert.Equal(new[] { "4214 43", "4014 431", "4014 430" }, Since(printer, start));
+				Assert.True(device.LockPrinterForFiscalReset());
+				Assert.Equal(new[] { "4214 43", "4014 431", "4214 43", "4014 430", "4214 43", "4014 431" }, Since(printer, start));
+				// the lock's polls stay silent when the printer does not answer
+				printer.Dispose();
+				Assert.DoesNotContain("non risponde", Host.Messages(() => { device.LockPrinterForFiscalReset(); device.UnlockPrinterForFiscalReset(); }));
 			}
 		}
 

@@ -137,6 +137,18 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		}
 
 		[Fact]
+		public void ACodabarBarcodeIsPrintedAloneWhenBarcodesAreNotCollected()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer, "MultipleBarcodes=false"))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.PrintNonFiscal("<barcode type=\"codabar\">A40156B</barcode>");
+				Assert.Contains("1071 016A40156B", printer.Commands);
+			}
+		}
+
+		[Fact]
 		public void DrawerOpensAndReportsItsState()
 		{
 			using (var printer = new PrinterStandIn())
@@ -166,8 +178,11 @@ namespace FiscalPrinterEpsonFP90III.Tests
 
 		private static Bitmap[] Logos()
 		{
-			// the second is not a multiple of 8 dots: the code pads it
-			return new[] { new Bitmap(64, 16), new Bitmap(60, 20) };
+			// the second, black, is not a multiple of 8 dots: the code pads it with white
+			Bitmap odd = new Bitmap(60, 20);
+			using (Graphics g = Graphics.FromImage(odd))
+				g.Clear(Color.Black);
+			return new[] { new Bitmap(64, 16), odd };
 		}
 
 		[Fact]
@@ -178,7 +193,11 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				int start = printer.Journal.Length;
-				Assert.True(device.StoreBitmapsFiscal(Logos()));
+				Bitmap[] logos = Logos();
+				Assert.True(device.StoreBitmapsFiscal(logos));
+				// padded to 64 x 24 with the logo in the middle: white border of 2 dots all round
+				Assert.Equal(new[] { Color.White.ToArgb(), Color.Black.ToArgb(), Color.Black.ToArgb(), Color.White.ToArgb() },
+					new[] { logos[1].GetPixel(1, 1), logos[1].GetPixel(2, 2), logos[1].GetPixel(61, 21), logos[1].GetPixel(62, 22) }.Select(c => c.ToArgb()));
 				string[] journal = Since(printer, start);
 				int announced = int.Parse(journal.Single(l => l.StartsWith("> 1099 01")).Substring(9, 6));
 				Assert.Contains(string.Format("# raw {0} bytes of {0} announced", announced), journal);

@@ -49,5 +49,24 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Contains("<fiscalReceiptNumber>" + id.FiscalBillNumber + "<", journal.Last(l => l.Contains("<fiscalReceiptNumber>")));
 			}
 		}
+
+		[Fact]
+		public void NonDirectInvoiceAfterAReceiptIsADocumentOfItsOwn()
+		{
+			using (var printer = new PrinterStandIn(http: true))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				device.PrintFiscal(Host.Sample("receipt.xml"), null);
+				int start = printer.Journal.Length;
+				FiscalDocumentId id = device.PrintFiscal(Host.Sample("invoice.xml"), null);
+				string[] journal = printer.Journal.Skip(start).ToArray();
+				Assert.Contains("> 1052 010007", journal);
+				string[] document = journal.SkipWhile(l => l != "> printerFiscalReceipt").Skip(1).TakeWhile(l => l.StartsWith(">   ")).ToArray();
+				Assert.Equal(new[] { "Menu pranzo", "Vino della casa" }, document.Where(l => l.StartsWith(">   printRecItem")).Select(l => l.Split('"')[3]));
+				Assert.Single(document, l => l.StartsWith(">   printRecTotal"));
+				Assert.Equal(2, id.FiscalBillNumber);
+			}
+		}
 	}
 }

@@ -28,31 +28,41 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		[Fact]
 		public void StartUpReadsThePrinterAndSendsTheSetup()
 		{
-			using (var printer = new PrinterStandIn("--serial 654321 --fw 06.05"))
+			// an MF release x.1xx is refused only below firmware 3
+			using (var printer = new PrinterStandIn("--serial 654321 --fw 10.05 --mf 4.100"))
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();
 				Assert.Equal("99IEY654321", device.SerialNumber);
-				Assert.Equal("06.05", device.CpuSwRelease);
+				Assert.Equal("10.05", device.CpuSwRelease);
 				// rt_setup of the example: paper saving 1, payments printed 1
 				Assert.Contains("4015 1800100", printer.Commands);
 				Assert.Contains("4014 57100", printer.Commands);
 			}
+			using (var printer = new PrinterStandIn("--fw 02.01 --mf 4.100"))
+			using (var host = new Host(printer))
+				Assert.StartsWith("Versione firmware stampante non valida", Assert.Throws<Exception>(() => host.StartDevice()).Message);
 		}
 
+		/// <summary>Departments: rt_vats id 1 (22%) 90, id 2 (10%) 91, and id 4, a second row at 22%, its own 93; a printer that is not an RT gets 99.</summary>
 		[Theory]
-		[InlineData("", "1083 01Discount")]
-		[InlineData("--rt none", "1083 01Sconto cliente")]
-		public void ReceiptSendsItsLinesAndReturnsTheReceiptNumber(string printerOptions, string transactionDiscount)
+		[InlineData("", "1083 01Discount", "91 90 93 91")]
+		[InlineData("--rt none", "1083 01Sconto cliente", "99 99 99 99")]
+		public void ReceiptSendsItsLinesAndReturnsTheReceiptNumber(string printerOptions, string transactionDiscount, string departments)
 		{
 			using (var printer = new PrinterStandIn(printerOptions))
 			using (var host = new Host(printer))
 			{
+				host.DB.Execute("INSERT INTO rt_vats (id, dep, vat_percent, rt_date, rt_sale_types, rt_snd_vat) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", 4, 4, 22, "2026-01-01 00:00:00", 1, 1);
 				FiscalDevice device = host.StartDevice();
 				int start = printer.Commands.Length;
-				FiscalDocumentId id = device.PrintFiscal(Host.Sample("receipt.xml"), null);
+				FiscalDocumentId id = device.PrintFiscal(Host.Sample("receipt.xml").Replace("<description>Birra</description>", "<description>Birra</description><rt-vat-id>4</rt-vat-id>")
+					.Replace("<payment type=\"creditcard\">", "<text bold=\"true\" big=\"true\">Grazie</text><payment type=\"creditcard\">"), null);
 				string[] codes = printer.Codes.Skip(start).Where(c => c.StartsWith("108")).ToArray();
 				Assert.Equal(new[] { "1085", "1080", "1080", "1080", "1080" }, codes.Take(5));
+				Assert.Equal(departments, string.Join(" ", printer.Commands.Skip(start).Where(c => c.StartsWith("1080")).Select(c => c.Substring(c.Length - 3, 2))));
+				// bold and big: font 4, double height plus bold
+				Assert.Contains(printer.Commands.Skip(start), c => c.StartsWith("1078 0140004Grazie"));
 				Assert.Equal(new[] { "1084", "1084", "1087" }, codes.Skip(codes.Length - 3));
 				// the transaction discount goes before the payments (on an RT through DiscountsDepartimentizer)
 				Assert.Contains(printer.Commands.Skip(start), c => c.StartsWith(transactionDiscount) && c.Contains("000000130"));

@@ -671,10 +671,10 @@ namespace FiscalPrinterEpsonFP90III
                 comment += " [Bold]";
             }
 
-            // If both Bold and Big are set, double height wins, although the comment lists both.
+            // Both Bold and Big set give double height plus bold.
             if ((attributes & FontAttributes.Big) > 0)
             {
-                fontAttributes = EpsonFontAttributes.DoubleHeight;
+                fontAttributes = fontAttributes == EpsonFontAttributes.Bold ? EpsonFontAttributes.DoubleHeightBold : EpsonFontAttributes.DoubleHeight;
                 comment += " [High]";
             }
 

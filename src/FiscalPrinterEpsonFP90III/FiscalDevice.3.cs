@@ -766,6 +766,7 @@ namespace FiscalPrinterEpsonFP90III
                 case BarcodeType.EAN13:
                 case BarcodeType.CODE39:
                 case BarcodeType.ITF:
+                case BarcodeType.CODABAR:
                 case BarcodeType.UPCAEV:
                 case BarcodeType.UPCEEV:
                 case BarcodeType.EAN8EV:
@@ -783,8 +784,7 @@ namespace FiscalPrinterEpsonFP90III
                     result = QRModel == 0x31 ? 0x5B : 0x5C;
                     break;
                 default:
-                    // CODABAR without the EV suffix, and any numeric type not listed, end up here
-                    // and throw.
+                    // Any numeric type not listed ends up here and throws.
                     throw new ApplicationException("Missing type value for barcode type: " + bt.ToString());
             }
             return result;

@@ -879,36 +879,34 @@ namespace FiscalPrinterEpsonFP90III
 
                     if (rtHour == null || (rtHour.Length >= 3 && rtHour.Substring(0, 3) == "ERR"))
                     {
-                        // retry to read device date time
-                        comment = string.Format("{0}: ReadDateTime", Name);
-                        cmdStr = string.Format("4201");
+                        Trace.Trc(Trl.T("setting date time on rt error"));
+                    }
 
-                        MyConnection.SendFrame(cmdStr, out rtHour, MyTimeOut, comment);
+                    // retry to read device date time
+                    comment = string.Format("{0}: ReadDateTime", Name);
+                    cmdStr = string.Format("4201");
 
-                        rtHourObj = DateTime.ParseExact(rtHour.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
+                    MyConnection.SendFrame(cmdStr, out rtHour, MyTimeOut, comment);
 
-                        Trace.Trc(Trl.T("RT date:{0}", rtHourObj.ToString("ddMMyyyyHHmm")));
+                    rtHourObj = DateTime.ParseExact(rtHour.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
 
-                        currHourObj = DateTime.Now;
+                    Trace.Trc(Trl.T("RT date:{0}", rtHourObj.ToString("ddMMyyyyHHmm")));
 
-                        Trace.Trc(Trl.T("system date:{0}", currHourObj.ToString("ddMMyyyyHHmm")));
+                    currHourObj = DateTime.Now;
 
-                        // Success is judged by reading the clock back, not by the reply to the
-                        // second write.
-                        if (Math.Abs((rtHourObj - currHourObj).TotalMinutes) > 5)
-                        {
-                            Owner.MsgWarning(Trl.T("Impossibile impostare l'ora sul registratore fiscale"), 20);
-                        }
-                        else
-                        {
-                            Trace.Trc(Trl.T("setting date time on rt successed"));
-                            // hide force set date error
-                            MyInstance.InternalOwner.WarningClose();
-                        }
+                    Trace.Trc(Trl.T("system date:{0}", currHourObj.ToString("ddMMyyyyHHmm")));
+
+                    // Success is judged by reading the clock back, not by the reply to the
+                    // second write.
+                    if (Math.Abs((rtHourObj - currHourObj).TotalMinutes) > 5)
+                    {
+                        Owner.MsgWarning(Trl.T("Impossibile impostare l'ora sul registratore fiscale"), 20);
                     }
                     else
                     {
-                        Trace.Trc(Trl.T("setting date time on rt error"));
+                        Trace.Trc(Trl.T("setting date time on rt successed"));
+                        // hide force set date error
+                        MyInstance.InternalOwner.WarningClose();
                     }
                 }
                 else

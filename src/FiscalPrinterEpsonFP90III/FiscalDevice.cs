@@ -162,10 +162,9 @@ namespace FiscalPrinterEpsonFP90III
                 }
 
                 // The trim is repeated because CpuSwRelease may be assigned through a property
-                // whose getter is not shown. The major version is taken as the first character
-                // only, so "10.04" reads as major 1.
+                // whose getter is not shown. The major version is the whole number before the dot.
                 CpuSwRelease = CpuSwRelease.Trim();
-                int cpuVerMajor = Convert.ToInt32(CpuSwRelease.Substring(0, 1));
+                int cpuVerMajor = (int)CpuSwReleaseNumber;
                 // Taking the third character of the MF release works only if that string has at
                 // least three characters. An empty MfSwRelease throws here.
                 int mfVerMinor = Convert.ToInt32(MfSwRelease.Substring(2, 1));
@@ -311,6 +310,8 @@ namespace FiscalPrinterEpsonFP90III
                 // NumberOfVATGroups must be set before this call, because the departmentizer is
                 // created only once with that count.
                 CheckVatDepartmentizer();
+                // The RT type and firmware are known now: map the rt_vats ids to their departments.
+                VatConverter.LoadQUAVORIXVats(BL);
             }
         }
 
@@ -807,9 +808,8 @@ namespace FiscalPrinterEpsonFP90III
                     Bitmap tmp = new Bitmap(dx, dy);
                     Graphics g = Graphics.FromImage(tmp);
                     g.FillRectangle(Brushes.White, 0, 0, tmp.Width, tmp.Height);
-                    // Both offsets are computed from the widths, so the vertical placement also
-                    // follows the difference in width.
-                    g.DrawImageUnscaled(bitmap, (bitmap.Width - tmp.Width) / 2, (bitmap.Width - tmp.Width) / 2);
+                    // The bitmap is centred on the canvas.
+                    g.DrawImageUnscaled(bitmap, (tmp.Width - bitmap.Width) / 2, (tmp.Height - bitmap.Height) / 2);
                     bitmaps[j] = tmp;
                 }
             }

@@ -638,6 +638,8 @@ namespace FiscalPrinterEpsonFP90III {
 				// number it actually assigned, at index 16, which replaces invoiceNum.
 				frame = string.Format("1052{0:00}{1:0000}", PrinterOperatorCode, invoiceNum);
 				MyConnection.SendFrame(frame, out reply, MyTimeOut, Trl.T("Print non direct invoice"));
+				// FPMate collects the invoice's rows in a document of its own, as for a receipt.
+				OpenFiscalReceipt(Trl.T("Print non direct invoice"));
 				//se la fattura è indiretta viene restituito nella risposta il numero assegnato
 				if (reply.Length > 4) {
 					invoiceNum = Convert.ToInt32(reply.Substring(16, 4));

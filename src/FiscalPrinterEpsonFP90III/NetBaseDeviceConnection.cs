@@ -231,7 +231,7 @@ namespace FiscalPrinterEpsonFP90III
                 else
                 {
                     FiscalDevice.MyInstance.Utils.Log("{0}->No answer (ACK/NAK)", Name);
-                    if ((!string.IsNullOrEmpty(comment) && comment != "RT FirmwareUpdate ask printer status" && comment != "QUAVORIX checking lock status of shared net printer for fiscal reset") || comment != "QUAVORIX unlocking of shared net printer")
+                    if (!string.IsNullOrEmpty(comment) && comment != "RT FirmwareUpdate ask printer status" && comment != "QUAVORIX checking lock status of shared net printer for fiscal reset" && comment != "QUAVORIX unlocking of shared net printer")
                     {
                         if (comment != "FP-90III: SetDateTime")
                         {

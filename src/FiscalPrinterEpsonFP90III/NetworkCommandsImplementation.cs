@@ -281,6 +281,10 @@ namespace FiscalPrinterEpsonFP90III
                         bOk = reply.Substring(0, 4) == ("401443").Substring(0, 4);
                     }
                 }
+                else
+                {
+                    bOk = false;
+                }
             }
 
             return bOk;

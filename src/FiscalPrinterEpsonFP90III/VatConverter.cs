@@ -154,6 +154,10 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                             }
                         }
+                        if (vatsRTIDDep.ContainsKey(rtvat.ID))
+                            vatsRTIDDep[rtvat.ID] = rtvat.DEP + 90 - 1;
+                        else
+                            vatsRTIDDep.Add(rtvat.ID, rtvat.DEP + 90 - 1);
                         if (present)
                             continue;
 
@@ -182,10 +186,6 @@ namespace FiscalPrinterEpsonFP90III
                         {
                             vatsDate[rtvat.DEP] = rtvat.RTDATE;
                         }
-                        if (vatsRTIDDep.ContainsKey(rtvat.ID))
-                            vatsRTIDDep[rtvat.ID] = rtvat.DEP + 90 - 1;
-                        else
-                            vatsRTIDDep.Add(rtvat.ID, rtvat.DEP + 90 - 1);
                     }
                 }
                 VatConverter.AddVat(vats, vatsQuavorixRTTable);
@@ -426,7 +426,7 @@ namespace FiscalPrinterEpsonFP90III
 
             tx = cmdSetDEP +    //  Command
                 index.ToString("00") + //  Department No
-                depDescription.PadRight(20) +  // Dep Description
+                depDescription.PadRight(20).Substring(0, 20) +  // Dep Description
                 FiscalDevice.MyInstance.Utils.FormatPrice(DepPLU) +
                 FiscalDevice.MyInstance.Utils.FormatPrice(DepPLU) +
                 FiscalDevice.MyInstance.Utils.FormatPrice(DepPLU) + // Dep Price

@@ -75,7 +75,7 @@ namespace QUAVORIX.FrontEnd.Devices.FiscalPrinters
 		///     total-price (line amount before the article's own discounts), taxable-amount, vat-percent,
 		///     discounts/*/amount (summed as the discount), rt-vat-id, vat-code, ... &lt;/article&gt;
 		///   &lt;discount&gt; or &lt;supplement&gt; description, total-price, applied-on/@numeric-value, ... &lt;/...&gt;
-		///   &lt;text&gt;line&lt;/text&gt;
+		///   &lt;text&gt;line&lt;/text&gt; (attributes bold="true" and big="true" print it bold and double height)
 		///   &lt;tax&gt; description, vat-percent, taxable-amount, tax-amount &lt;/tax&gt;
 		///   &lt;barcode type="qr" ...&gt;data&lt;/barcode&gt;
 		///   &lt;fiscal-vat-code&gt;code&lt;/fiscal-vat-code&gt;
@@ -121,7 +121,9 @@ namespace QUAVORIX.FrontEnd.Devices.FiscalPrinters
 						PrintSupplement(item, description, totalPrice);
 						break;
 					case "text":
-						PrintText(item.InnerText);
+						FontAttributes font = (item.Attributes["bold"]?.Value == "true" ? FontAttributes.Bold : FontAttributes.Normal)
+							| (item.Attributes["big"]?.Value == "true" ? FontAttributes.Big : FontAttributes.Normal);
+						PrintText(item.InnerText, font);
 						break;
 					case "tax":
 						PrintTax(item, description, false, GetDecimalNodeValue(item, "vat-percent"), GetDecimalNodeValue(item, "taxable-amount"), GetDecimalNodeValue(item, "tax-amount"), 0, 0, 0);
