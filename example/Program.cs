@@ -61,11 +61,11 @@ namespace Example
 				return 1;
 			}
 			Console.WriteLine("Device class: {0}", device.GetType().Name);
-			device.InitPrinter(bl);
-			Console.WriteLine("Serial number: {0}", device.SerialNumber);
-			bl.CurrentTransaction = new Transaction();
 			try
 			{
+				device.InitPrinter(bl);
+				Console.WriteLine("Serial number: {0}", device.SerialNumber);
+				bl.CurrentTransaction = new Transaction();
 				for (int start = 2, end; start < args.Length; start = end + 1)
 				{
 					end = Array.IndexOf(args, "+", start);
@@ -78,6 +78,12 @@ namespace Example
 						return status;
 				}
 				return 0;
+			}
+			catch (UnrecoverableFiscalException e)
+			{
+				// the printer cannot go on: the host shows why and stops
+				Console.WriteLine("[Error] {0}", e.Message);
+				return 1;
 			}
 			finally
 			{
@@ -338,9 +344,9 @@ namespace Example
 				Console.WriteLine("{0}: {1}", mode, delete.ErrorMessageNotManaged);
 				return 0;
 			}
-			// kind of check: 1 void, 2 refund
+			// kind of check: 1 refund, 2 void
 			bool refund = mode == TransactionResumeData.DeleteTypes.ReplaceByReturn || mode == TransactionResumeData.DeleteTypes.RestoreTransaction || mode == TransactionResumeData.DeleteTypes.Refund;
-			if (!device.checkVoidable(closing, number, DateTime.Today, refund ? 2 : 1, serial, out message))
+			if (!device.checkVoidable(closing, number, DateTime.Today, refund ? 1 : 2, serial, out message))
 			{
 				Console.WriteLine("Receipt {0} of closing {1} not voidable: {2}", number, closing, message);
 				return 0;

@@ -23,7 +23,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		private static string Void(FiscalDevice device, DeleteTypes mode, string serial)
 		{
 			string message;
-			if (!device.checkVoidable(1, 1, DateTime.Today, mode == DeleteTypes.Refund ? 2 : 1, serial, out message))
+			if (!device.checkVoidable(1, 1, DateTime.Today, mode == DeleteTypes.Refund ? 1 : 2, serial, out message))
 				return message;
 			FiscalTelematicRecorder.deleteSerialNumber = serial;
 			FiscalTelematicRecorder.CurrentDeleteType = mode;

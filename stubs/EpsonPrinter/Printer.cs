@@ -20,7 +20,10 @@ namespace EpsonPrinter
 
 	/// <summary>
 	/// Printer state kept between commands and the answers built from it. Amounts in cents; the
-	/// day's total is the sum of the sold items (1080), discounts (1083) are counted apart.
+	/// day's total is the sum of the sold items (1080), discounts (1083) are counted apart. The
+	/// returned items (1081) of a document opened by a VOID reference are the day's and grand
+	/// total's voids, those of any other document refunds; a document opened by 1052 or 1089 is
+	/// an invoice, counted apart from the receipts.
 	/// </summary>
 	class Printer
 	{
@@ -38,8 +41,8 @@ namespace EpsonPrinter
 		public int Closings;
 		public readonly List<Fail> Fails = new List<Fail>();
 
-		int nextReceipt = 1, dayReceipts, invoiceNum;
-		long docTotal, dayTotal, dayRefunds, dayDiscounts, grandTotal;
+		int nextReceipt = 1, dayReceipts, dayInvoices, dayVoidDocs, invoiceNum;
+		long docTotal, docReturns, dayTotal, dayRefunds, dayVoids, dayDiscounts, dayInvoiceTotal, grandTotal, grandRefunds, grandVoids;
 		/// <summary>Document state as 1074 [19]: '1' none, '0' fiscal, '2' non-fiscal, '8' invoice.</summary>
 		char doc = '1';
 		bool dayOpen, drawerOpen;
@@ -50,7 +53,8 @@ namespace EpsonPrinter
 		readonly Dictionary<string, string> flags = new Dictionary<string, string>();
 		/// <summary>Day's payments by 2050 counter: 29NN cash, 17NN cheques, 18NN cards, 19NN tickets (type 0-3 + index of 1084); change comes off the cash.</summary>
 		readonly Dictionary<string, long> payments = new Dictionary<string, long>();
-		long docPaid, docDiscount;
+		/// <summary>The open document's payments, its discounts (1083 types 0-4) and surcharges (types 5-8).</summary>
+		long docPaid, docDiscount, docSurcharge;
 		string docCash;
 		/// <summary>RT memory (wizard) password and login state (4238 / 4038).</summary>
 		string wizardPassword = "12345";
@@ -108,7 +112,7 @@ namespace EpsonPrinter
 				return false;
 			}
 			doc = state;
-			docTotal = docPaid = docDiscount = 0;
+			docTotal = docReturns = docPaid = docDiscount = docSurcharge = 0;
 			docCash = null;
 			reference = null;
 			return true;
@@ -116,7 +120,8 @@ namespace EpsonPrinter
 
 		/// <summary>
 		/// An FPMate document: a fiscal one (printerFiscalReceipt / printerFiscalDocument) is
-		/// issued as a receipt of its printRecItem lines and its number returned; others give 0.
+		/// issued as a receipt of its printRecItem lines (an invoice after the 1052 directIO or as a
+		/// direct invoice) and its number returned; others give 0.
 		/// </summary>
 		public int Document(XmlElement root)
 		{
@@ -134,25 +139,41 @@ namespace EpsonPrinter
 				}
 				else
 				{
-					dayRefunds += amount;
+					docReturns += amount;
 				}
 			}
 			foreach (XmlElement e in root.SelectNodes("*[local-name()='directIO'][@command='1078']"))
 			{
 				reference = References.Match(e.GetAttribute("data"));
 			}
-			// discounts (types 0-4) as 1083 counts them
-			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecItemAdjustment' or local-name()='printRecSubtotalAdjustment'][@adjustmentType < 5]"))
+			// discounts (types 0-4) and surcharges as 1083 counts them
+			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecItemAdjustment' or local-name()='printRecSubtotalAdjustment']"))
 			{
-				long discount = (long)Math.Round(Parse(e, "amount") * 100);
-				dayDiscounts += discount;
-				docDiscount += discount;
+				Adjust(int.Parse(e.GetAttribute("adjustmentType")), (long)Math.Round(Parse(e, "amount") * 100));
+			}
+			if (root.SelectSingleNode("*[local-name()='beginFiscalDocument'][@documentType='directInvoice']") != null)
+			{
+				doc = '8';
 			}
 			foreach (XmlElement e in root.SelectNodes("*[local-name()='printRecTotal']"))
 			{
 				Pay(int.Parse(e.GetAttribute("paymentType")), int.Parse(e.GetAttribute("index")).ToString("00"), (long)Math.Round(Parse(e, "payment") * 100));
 			}
 			return CloseReceipt(total);
+		}
+
+		/// <summary>A discount (types 0-4) or surcharge (types 5-8) of the open document.</summary>
+		void Adjust(int type, long amount)
+		{
+			if (type < 5)
+			{
+				dayDiscounts += amount;
+				docDiscount += amount;
+			}
+			else if (type <= 8)
+			{
+				docSurcharge += amount;
+			}
 		}
 
 		/// <summary>A payment of the open receipt: type 0 cash, 1 cheque, 2 card, 3 ticket (others not counted), and its index.</summary>
@@ -170,20 +191,35 @@ namespace EpsonPrinter
 			docCash = type == 0 ? counter : docCash;
 		}
 
-		/// <summary>Closes the fiscal document as a receipt of the given total and returns its number.</summary>
+		/// <summary>Closes the fiscal document as a receipt (an invoice when one is open) of the given total and returns its number.</summary>
 		int CloseReceipt(long total)
 		{
+			bool invoice = doc == '8';
 			doc = '1';
 			dayOpen = true;
-			if (docCash != null && docPaid > total - docDiscount)
+			// the change: what is paid over the document's total (discounts off, surcharges on)
+			long due = total - docDiscount + docSurcharge;
+			if (docCash != null && docPaid > due)
 			{
-				payments[docCash] -= Math.Min(payments[docCash], docPaid - total + docDiscount);
+				payments[docCash] -= Math.Min(payments[docCash], docPaid - due);
 			}
-			docPaid = docDiscount = 0;
+			docPaid = docDiscount = docSurcharge = 0;
 			docCash = null;
+			bool voided = reference != null && reference.Success && reference.Groups[1].Value == "VOID";
+			if (voided)
+			{
+				dayVoids += docReturns;
+				grandVoids += docReturns;
+				dayVoidDocs++;
+			}
+			else
+			{
+				dayRefunds += docReturns;
+				grandRefunds += docReturns;
+			}
+			docReturns = 0;
 			if (reference != null && reference.Success)
 			{
-				bool voided = reference.Groups[1].Value == "VOID";
 				if (reference.Groups[4].Value.EndsWith(Serial))
 				{
 					voids[int.Parse(reference.Groups[2].Value) + "-" + int.Parse(reference.Groups[3].Value)] = voided ? '4' : '3';
@@ -191,7 +227,15 @@ namespace EpsonPrinter
 				voids[(Closings + 1) + "-" + nextReceipt] = voided ? '6' : '5';
 				reference = null;
 			}
-			dayReceipts++;
+			if (invoice)
+			{
+				dayInvoices++;
+				dayInvoiceTotal += total;
+			}
+			else
+			{
+				dayReceipts++;
+			}
 			dayTotal += total;
 			grandTotal += total;
 			return nextReceipt++;
@@ -291,14 +335,12 @@ namespace EpsonPrinter
 						}
 						else
 						{
-							dayRefunds += amount;
+							docReturns += amount;
 						}
 					}
 					else if (code == "1083" && (m = Regex.Match(tail, @"^(-?\d{9})(\d+)\d{3}$")).Success)
 					{
-						long discount = int.Parse(m.Groups[2].Value) < 5 ? Number(m.Groups[1].Value) : 0;
-						dayDiscounts += discount;
-						docDiscount += discount;
+						Adjust(int.Parse(m.Groups[2].Value), Number(m.Groups[1].Value));
 					}
 					else if (code == "1084" && (m = Regex.Match(tail, @"^(\d{9})([0-3])(\d\d)\d$")).Success)
 					{
@@ -316,6 +358,7 @@ namespace EpsonPrinter
 				case "1088":
 					doc = '1';
 					reference = null;
+					docReturns = 0;
 					return echo;
 				case "1064":
 					return doc == '2' || doc == '8' ? echo : seq;
@@ -337,8 +380,8 @@ namespace EpsonPrinter
 					}
 					Closings++;
 					nextReceipt = 1;
-					dayReceipts = 0;
-					dayTotal = dayRefunds = dayDiscounts = 0;
+					dayReceipts = dayInvoices = dayVoidDocs = 0;
+					dayTotal = dayRefunds = dayVoids = dayDiscounts = dayInvoiceTotal = 0;
 					payments.Clear();
 					dayOpen = false;
 					NonWorkingPeriod = 0;
@@ -351,6 +394,14 @@ namespace EpsonPrinter
 					{
 						case "24":
 							count = value = dayReceipts;
+							break;
+						case "22":
+							count = dayInvoices;
+							value = dayInvoiceTotal;
+							break;
+						case "37":
+							count = dayVoidDocs;
+							value = dayVoids;
 							break;
 						case "27":
 							value = Closings;
@@ -373,7 +424,9 @@ namespace EpsonPrinter
 					}
 					return f.PadRight(8, '0').Substring(0, 8) + Math.Max(0, count).ToString("0000000000") + Math.Max(0, value).ToString("0000000000");
 				case "2051":
-					return f.PadRight(8, '0').Substring(0, 8) + new string('0', 24);
+					// grand totals: 38 refunds, 39 voids (14 digits at [18])
+					long grand = op == "38" ? grandRefunds : op == "39" ? grandVoids : 0;
+					return f.PadRight(8, '0').Substring(0, 8) + new string('0', 10) + Math.Max(0, grand).ToString("00000000000000");
 				case "4201":
 					return code + (DateTime.Now + ClockOffset).ToString("ddMMyyHHmm", CultureInfo.InvariantCulture);
 				case "4001":
@@ -431,7 +484,7 @@ namespace EpsonPrinter
 					return (dates ? DateTime.ParseExact(from, "ddMMyy", CultureInfo.InvariantCulture) > DateTime.ParseExact(to, "ddMMyy", CultureInfo.InvariantCulture)
 						: int.Parse(from) > int.Parse(to)) ? (dates ? "ERROR10" : "ERROR21") : echo;
 				case "9205":
-					// 9205 + kind + serial(11) + ddMMyyyy + document(4) + closing(4): 1 another printer's, 2 not issued, else its void state
+					// 9205 + kind (1 refund, 2 void) + serial(11) + ddMMyyyy + document(4) + closing(4): 1 another printer's, 2 not issued, else its void state
 					int closing = int.Parse(f.Substring(28, 4)), number = int.Parse(f.Substring(24, 4));
 					char state;
 					if (!f.Substring(5, 11).Trim().EndsWith(Serial))

@@ -7,7 +7,7 @@ using QUAVORIX.FrontEnd.DataClasses;
 namespace QUAVORIX.FrontEnd.UserInterface.Controls
 {
 	/// <summary>
-	/// On-screen keyboard: digits, letters, '-', '.', a space bar and a backspace key. A key types
+	/// On-screen keyboard: digits, letters, '-', '.', '@', a space bar and a backspace key. A key types
 	/// at the caret of TextBox (nothing while it is null) and gives the focus back to it.
 	/// </summary>
 	public class PosKeyboard : UserControl
@@ -23,7 +23,7 @@ namespace QUAVORIX.FrontEnd.UserInterface.Controls
 		}
 
 		private const string Backspace = "<-";
-		private static readonly string[] Rows = { "1234567890", "QWERTYUIOP", "ASDFGHJKL", "ZXCVBNM-." };
+		private static readonly string[] Rows = { "1234567890", "QWERTYUIOP", "ASDFGHJKL", "ZXCVBNM-.@" };
 
 		public PosKeyboard()
 		{
