@@ -23,24 +23,8 @@ namespace Example
 	public static class Program
 	{
 		private const string Usage = "usage: Example.exe SETTINGS.ini DATABASE VERB [ARGS...] [+ VERB [ARGS...]]...\n"
-			+ "  jobs given one after another, separated by +, run in turn on the same device and transaction\n"
-			+ "  receipt FILE [VOIDCODE]   print the transaction XML in FILE as a fiscal receipt\n"
-			+ "  open-day   open the fiscal day\n"
-			+ "  closing [HEADER]   Z closing (HEADER: the till's bill header, rows separated by |)\n"
-			+ "  ej-by-date FROM TO, ej-by-closure FROM TO, fiscal-report-by-date FROM TO, fiscal-report-by-closure FROM TO (dates yyyy-MM-dd)\n"
-			+ "  firmware-update   scheduled firmware update\n"
-			+ "  save-rt-info   writes an rt_status row\n"
-			+ "  totals   reads the totals\n"
-			+ "  lock, unlock   shared-printer lock\n"
-			+ "  lottery, remote-lottery, ereceipt, remote-ereceipt, original-document   the plug-in's form for the transaction's lottery code, e-receipt, original document of a return (the following receipt prints it)\n"
-			+ "  lottery-status   the plug-in's lottery status form (queries the printer)\n"
-			+ "  return FILE   prints the returned articles in FILE (e.g. example/return.xml) as a return receipt of negative total, referring to the original document\n"
-			+ "  void FILE CLOSING NUMBER [MODE [SERIAL]]   void/refund receipt NUMBER with the transaction in FILE\n"
-			+ "  function CODE [PARAM]   asks ManagesFunction\n"
-			+ "  invoice FILE   fiscal invoice\n"
-			+ "  slip FILE TOTAL [TYPE]   slip printer\n"
-			+ "  non-fiscal FILE   non-fiscal document (lines, <barcode> lines)\n"
-			+ "  drawer [N], display LINE1 LINE2, logos [BITMAP...], escpos HEX, department PERCENT..., reprint";
+			+ "  verbs (see README): receipt, open-day, closing, ej-by-date, ej-by-closure, fiscal-report-by-date, fiscal-report-by-closure, firmware-update, save-rt-info, totals, lock, unlock, "
+			+ "lottery, remote-lottery, ereceipt, remote-ereceipt, original-document, lottery-status, return, void, function, invoice, slip, non-fiscal, drawer, display, logos, escpos, department, reprint";
 
 		public static int Main(string[] args)
 		{
@@ -332,7 +316,7 @@ namespace Example
 		/// with the void code closing#number#mode#date. When trans_rt_fiscal_docs records the receipt
 		/// ("closing-number") the host also hands it on as RT_DOCUMENT_NUMBER_PLUS.
 		/// </summary>
-		private static int Void(FiscalDevice device, BLogic bl, string[] args)
+		public static int Void(FiscalDevice device, BLogic bl, string[] args)
 		{
 			int closing = int.Parse(args[1]), number = int.Parse(args[2]);
 			TransactionResumeData.DeleteTypes mode = args.Length > 3 ? (TransactionResumeData.DeleteTypes)Enum.Parse(typeof(TransactionResumeData.DeleteTypes), args[3], true)

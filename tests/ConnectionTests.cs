@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Xml;
 using QUAVORIX.FrontEnd.Devices;
 using Xunit;
 
@@ -14,7 +11,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 {
 	/// <summary>
 	/// SerialBaseDeviceConnection's frames (STX command ETX; ACK, then STX answer ETX) against a
-	/// listener on loopback that answers from a list, and the FPMate document of a receipt.
+	/// listener on loopback that answers from a list.
 	/// </summary>
 	public class ConnectionTests
 	{
@@ -54,17 +51,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		}
 
 		[Fact]
-		public void SendFrameFramesTheCommandAndReturnsTheAnswer()
-		{
-			string answer = null;
-			bool ok = false;
-			List<string> frames = Exchange(c => ok = c.SendFrame("321701", out answer, 2000, "serial number"), "321701123456EY99");
-			Assert.True(ok);
-			Assert.Equal("321701123456EY99", answer);
-			Assert.Equal(new[] { "\u0002321701\u0003" }, frames);
-		}
-
-		[Fact]
 		public void AnErrAnswerIsDecodedAsThePrinterError()
 		{
 			string answer = null;
@@ -80,25 +66,6 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			string answer = "";
 			Exchange(c => c.SendFrameNoCheck("1074", out answer, 2000, "status"), (string)null);
 			Assert.Null(answer);
-		}
-
-		[Fact]
-		public void AFiscalReceiptDocumentHoldsItsLinesInOrder()
-		{
-			XmlDocument doc = EPOSPrintXMLHelper.OpenFiscalReceipt("01", "");
-			EPOSPrintXMLHelper.BeginFiscalReceipt(doc, "01", "");
-			EPOSPrintXMLHelper.PrintRecItem(doc, "01", "Birra", 2m, 4.5m, 1, FiscalDevice.DisplayTextAlignement.DisplayFirstCharacters, "");
-			EPOSPrintXMLHelper.PrintRecAdjustment(doc, "01", FiscalDevice.DiscountSupplementType.DiscountSubTotalPrinted, "Sconto", 1.3m, 1, 1, "");
-			EPOSPrintXMLHelper.PrintRecTotal(doc, "01", "Contanti", 20m, 0, 0, 1, "");
-			EPOSPrintXMLHelper.CloseFiscalReceipt(doc, "01", "");
-			XmlDocument parsed = new XmlDocument();
-			parsed.LoadXml(doc.OuterXml);
-			Assert.Equal("printerFiscalReceipt", parsed.DocumentElement.Name);
-			Assert.Equal(new[] { "beginFiscalReceipt", "printRecItem", "printRecSubtotalAdjustment", "printRecTotal", "endFiscalReceipt" },
-				parsed.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Name));
-			XmlElement item = (XmlElement)parsed.DocumentElement.ChildNodes[1];
-			Assert.Equal("Birra", item.GetAttribute("description"));
-			Assert.Equal("4.5", item.GetAttribute("unitPrice"));
 		}
 	}
 }

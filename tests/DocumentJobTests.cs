@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using FiscalPrinterEpsonFP90III.Tests.Support;
 using QUAVORIX.FrontEnd.BusinessLogic;
@@ -19,19 +20,11 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			return printer.Journal.Skip(start).ToArray();
 		}
 
-		/// <summary>Voids receipt 1 of closing 1 as the example does; the refusal of checkVoidable, else null.</summary>
-		private static string Void(FiscalDevice device, DeleteTypes mode, string serial)
+		/// <summary>The example's void job on receipt 1 of closing 1 with the sample receipt: MODE and SERIAL, when given, after them.</summary>
+		private static string Void(FiscalDevice device, Host host, params string[] modeAndSerial)
 		{
-			string message;
-			if (!device.checkVoidable(1, 1, DateTime.Today, mode == DeleteTypes.Refund ? 1 : 2, serial, out message))
-				return message;
-			FiscalTelematicRecorder.deleteSerialNumber = serial;
-			FiscalTelematicRecorder.CurrentDeleteType = mode;
-			device.PrintFiscal(Host.Sample("receipt.xml"), string.Format("1#1#{0}#{1:yyyyMMddHHmmss}", (int)mode, DateTime.Now));
-			FiscalTelematicRecorder.deleteSerialNumber = string.Empty;
-			FiscalTelematicRecorder.CurrentDeleteType = null;
-			FiscalDevice.VoidAbleotherEJ = false;
-			return null;
+			string receipt = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receipt.xml");
+			return Host.Messages(() => Example.Program.Void(device, host.BL, new[] { receipt, "1", "1" }.Concat(modeAndSerial).ToArray()));
 		}
 
 		[Fact]
@@ -48,15 +41,14 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.True(device.ManagesFunction(new QUAVORIXFunctionsFiscalManagement { FunctionCode = 2001 }));
 				// "void plus": the receipt is among the transaction's fiscal documents
 				host.DB.ExecuteScalar("INSERT INTO trans_rt_fiscal_docs (rt_document_number) VALUES ('1-0001')");
-				host.BL.CurrentTransaction.SetCustomField("RT_DOCUMENT_NUMBER_PLUS", "1-0001");
 				int start = printer.Journal.Length;
-				Assert.Null(Void(device, DeleteTypes.DeleteTransaction, device.SerialNumber));
+				Assert.Contains("DeleteTransaction printed", Void(device, host));
 				string[] journal = Since(printer, start);
 				Assert.Contains("> 1078 0140101VOID 0001 0001 " + DateTime.Today.ToString("ddMMyyyy") + " 99IEY123456", journal);
 				Assert.Equal(4, journal.Count(l => l.StartsWith("> 1081")));
 				Assert.DoesNotContain(journal, l => l.StartsWith("> 1080"));
 				Assert.Equal(1L, host.DB.ExecuteScalar("SELECT rt_void_fiscal_closing_num FROM trans_rt_fiscal_docs"));
-				Assert.Equal("receipt already void", Void(device, DeleteTypes.DeleteTransaction, device.SerialNumber));
+				Assert.Contains("not voidable: receipt already void", Void(device, host));
 			}
 		}
 
@@ -67,7 +59,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();
-				Assert.Null(Void(device, DeleteTypes.Refund, "99IEY654321"));
+				Assert.Contains("Refund printed", Void(device, host, "Refund", "99IEY654321"));
 				string[] document = printer.Journal.SkipWhile(l => l != "> printerFiscalReceipt").ToArray();
 				Assert.StartsWith(">   directIO command=\"1078\" data=\"0140101REFUND 0001 0001 " + DateTime.Today.ToString("ddMMyyyy") + " 99IEY654321\"", document[1]);
 				Assert.Equal(4, document.Count(l => l.StartsWith(">   printRecRefund")));

@@ -6,7 +6,7 @@ using Xunit;
 namespace FiscalPrinterEpsonFP90III.Tests
 {
 	/// <summary>
-	/// J2 start-up and J3 fiscal receipt over the printer's FPMate web service (HTTP), through the
+	/// The start-up and the fiscal receipt over the printer's FPMate web service (HTTP), through the
 	/// device class the example creates (probe and offline retry: ReceiptJobTests). The stand-in's
 	/// defaults (RT type I, firmware 06.04) are an "RT2" printer.
 	/// </summary>

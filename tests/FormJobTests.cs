@@ -9,8 +9,9 @@ using Xunit;
 namespace FiscalPrinterEpsonFP90III.Tests
 {
 	/// <summary>
-	/// J19-J21: the plug-in's forms opened through PluginEpsonFP90III as the example does, driven
-	/// here (fields set, buttons pressed) from the modal loop that shows them, then the receipt.
+	/// The lottery code, e-receipt and original document jobs: the plug-in's forms opened through
+	/// PluginEpsonFP90III as the example does, driven here (fields set, buttons pressed) from the
+	/// modal loop that shows them, then the receipt.
 	/// </summary>
 	public class FormJobTests
 	{

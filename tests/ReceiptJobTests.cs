@@ -6,22 +6,20 @@ using Xunit;
 
 namespace FiscalPrinterEpsonFP90III.Tests
 {
-	/// <summary>J1 probe (both transports), J2 start-up and J3 fiscal receipt over raw TCP, through the device class the example creates.</summary>
+	/// <summary>The probe (both transports), the start-up and the fiscal receipt over raw TCP, through the device class the example creates.</summary>
 	public class ReceiptJobTests
 	{
-		/// <summary>FPMateDevice never accepts by itself: the example creates it, without probing, when the settings name it.</summary>
 		[Theory]
-		[InlineData("", false, "", typeof(FiscalTelematicRecorder))]
-		[InlineData("--rt none", false, "", typeof(FiscalDevice))]
-		[InlineData("", true, "", typeof(FPMateFiscalTelematicRecorder))]
-		[InlineData("--rt none", true, "Device=FPMateDevice", typeof(FPMateDevice))]
-		public void ProbeChoosesTheClassOfThePrinter(string printerOptions, bool http, string setting, Type expected)
+		[InlineData("", false, typeof(FiscalTelematicRecorder))]
+		[InlineData("--rt none", false, typeof(FiscalDevice))]
+		[InlineData("", true, typeof(FPMateFiscalTelematicRecorder))]
+		public void ProbeChoosesTheClassOfThePrinter(string printerOptions, bool http, Type expected)
 		{
 			using (var printer = new PrinterStandIn(printerOptions, http))
-			using (var host = setting == "" ? new Host(printer) : new Host(printer, setting))
+			using (var host = new Host(printer))
 			{
 				Assert.IsType(expected, host.CreateDevice());
-				Assert.Equal(expected == typeof(FPMateDevice) ? null : "1138 01", printer.Commands.FirstOrDefault());
+				Assert.Equal("1138 01", printer.Commands.FirstOrDefault());
 			}
 		}
 

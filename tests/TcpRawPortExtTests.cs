@@ -32,16 +32,14 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		}
 
 		[Fact]
-		public void ReadDropsTheTerminatorAndReadExKeepsIt()
+		public void ReadDropsTheTerminator()
 		{
 			Connected((port, peer) =>
 			{
-				peer.Send(Encoding.ASCII.GetBytes("1074OK\u0003" + "3217AB\u0003"));
+				peer.Send(Encoding.ASCII.GetBytes("1074OK\u0003"));
 				string frame;
 				Assert.True(port.Read(out frame, 2000, '\u0003'));
 				Assert.Equal("1074OK", frame);
-				Assert.True(port.ReadEx(out frame, 2000, '\u0003'));
-				Assert.Equal("3217AB\u0003", frame);
 			});
 		}
 

@@ -13,20 +13,26 @@ namespace FiscalPrinterEpsonFP90III
 	/// </summary>
 	public static class EPOSPrintXMLHelper
 	{
-		/// <summary>Image encoding of a graphic (R = raster, base64).</summary>
+		/// <summary>
+		/// Image encoding of a graphic (R = raster, base64).
+		/// </summary>
 		public enum GraphicFormat
 		{
 			R
 		}
 
-		/// <summary>Where a logo is printed.</summary>
+		/// <summary>
+		/// Where a logo is printed.
+		/// </summary>
 		public enum GraphicLocation
 		{
 			All,
 			ReceiptHeader
 		}
 
-		/// <summary>Logo operation: Set15 clears every location, Set sets the logo of a location, Upload only loads the bitmap.</summary>
+		/// <summary>
+		/// Logo operation: Set15 clears every location, Set sets the logo of a location, Upload only loads the bitmap.
+		/// </summary>
 		public enum GraphicOption
 		{
 			Set,
@@ -34,9 +40,9 @@ namespace FiscalPrinterEpsonFP90III
 			Upload
 		}
 
-		const string FiscalDocumentRoot = "printerFiscalDocument";
+		private const string FiscalDocumentRoot = "printerFiscalDocument";
 
-		static XmlDocument Open(string root)
+		private static XmlDocument Open(string root)
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.AppendChild(doc.CreateElement(root));
@@ -46,7 +52,7 @@ namespace FiscalPrinterEpsonFP90III
 		/// <summary>
 		/// Appends an element to the root; attributes are given as name, value pairs.
 		/// </summary>
-		static XmlElement Add(XmlDocument doc, string name, string comment, params object[] attributes)
+		private static XmlElement Add(XmlDocument doc, string name, string comment, params object[] attributes)
 		{
 			XmlElement element = doc.CreateElement(name);
 			for (int i = 0; i < attributes.Length; i += 2)
@@ -63,7 +69,7 @@ namespace FiscalPrinterEpsonFP90III
 		/// <summary>
 		/// Invoice: the document opens with beginFiscalDocument carrying the type and one more attribute.
 		/// </summary>
-		static XmlDocument OpenFiscalDocument(string op, string documentType, string comment, string name, object value)
+		private static XmlDocument OpenFiscalDocument(string op, string documentType, string comment, string name, object value)
 		{
 			XmlDocument doc = Open(FiscalDocumentRoot);
 			Add(doc, "beginFiscalDocument", comment, "operator", op, "documentType", documentType, name, value);
@@ -153,7 +159,7 @@ namespace FiscalPrinterEpsonFP90III
 			Add(doc, "endNonFiscal", comment, "operator", op);
 		}
 
-		#endregion Documents
+		#endregion
 
 		#region Receipt body
 
@@ -184,12 +190,12 @@ namespace FiscalPrinterEpsonFP90III
 			Adjustment(doc, "printRecItemAdjustment", op, description, amount, adjustmentType, department, justification, comment);
 		}
 
-		static void RecItem(XmlDocument doc, string name, string op, string description, decimal quantity, decimal price, int department, FiscalDevice.DisplayTextAlignement justification, string comment)
+		private static void RecItem(XmlDocument doc, string name, string op, string description, decimal quantity, decimal price, int department, FiscalDevice.DisplayTextAlignement justification, string comment)
 		{
 			Add(doc, name, comment, "operator", op, "description", description, "quantity", quantity, "unitPrice", price, "department", department, "justification", (int)justification);
 		}
 
-		static void Adjustment(XmlDocument doc, string name, string op, string description, decimal amount, int adjustmentType, int department, int justification, string comment)
+		private static void Adjustment(XmlDocument doc, string name, string op, string description, decimal amount, int adjustmentType, int department, int justification, string comment)
 		{
 			Add(doc, name, comment, "operator", op, "adjustmentType", adjustmentType, "description", description, "amount", amount, "department", department, "justification", justification);
 		}
@@ -227,7 +233,7 @@ namespace FiscalPrinterEpsonFP90III
 			Add(doc, "directIO", comment, "command", command, "data", data);
 		}
 
-		#endregion Receipt body
+		#endregion
 
 		#region Graphics
 
@@ -247,6 +253,6 @@ namespace FiscalPrinterEpsonFP90III
 			Add(doc, "setLogo", comment, "location", location, "index", index, "option", option, "graphicFormat", format).InnerText = base64;
 		}
 
-		#endregion Graphics
+		#endregion
 	}
 }

@@ -19,7 +19,9 @@ namespace FiscalPrinterEpsonFP90III
 			Device = device;
 		}
 
-		/// <summary>Lottery code of the receipt (RT_LOTTERY_CODE, sent as 1135 at close).</summary>
+		/// <summary>
+		/// Lottery code of the receipt (RT_LOTTERY_CODE, sent as 1135 at close).
+		/// </summary>
 		public void LotteryCode(bool remoteTerminal)
 		{
 			string code = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
@@ -33,7 +35,9 @@ namespace FiscalPrinterEpsonFP90III
 			SetCode("RT_LOTTERY_CODE", result, code, new LotteryClass.TransLotteryCode(code));
 		}
 
-		/// <summary>Customer's e-mail, phone or ID for the e-receipt (RT_ERECEIPT, sent as 1133/1132 at the opening).</summary>
+		/// <summary>
+		/// Customer's e-mail, phone or ID for the e-receipt (RT_ERECEIPT, sent as 1133/1132 at the opening).
+		/// </summary>
 		public void EReceipt(bool remoteTerminal)
 		{
 			string code = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
@@ -59,14 +63,18 @@ namespace FiscalPrinterEpsonFP90III
 					BL.CurrentTransaction.SetCustomField("RT_VOID_CODE", string.Join("#", closing, document, serial, date));
 		}
 
-		/// <summary>Lottery status of one document, queried on the device from the form.</summary>
+		/// <summary>
+		/// Lottery status of one document, queried on the device from the form.
+		/// </summary>
 		public void LotteryStatus()
 		{
 			using (LotterySingleStatus form = new LotterySingleStatus())
 				form.OpenForm(BL, Device);
 		}
 
-		/// <summary>OK sets the code, Cancel (the form's delete button) clears it, Abort leaves it.</summary>
+		/// <summary>
+		/// OK sets the code, Cancel (the form's delete button) clears it, Abort leaves it.
+		/// </summary>
 		private void SetCode(string field, int result, string code, TransItem item)
 		{
 			if (result != (int)DialogResult.OK && result != (int)DialogResult.Cancel)
