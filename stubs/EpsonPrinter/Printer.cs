@@ -205,7 +205,8 @@ namespace EpsonPrinter
 			}
 			docPaid = docDiscount = docSurcharge = 0;
 			docCash = null;
-			bool voided = reference != null && reference.Success && reference.Groups[1].Value == "VOID";
+			bool referenced = reference != null && reference.Success;
+			bool voided = referenced && reference.Groups[1].Value == "VOID";
 			if (voided)
 			{
 				dayVoids += docReturns;
@@ -218,7 +219,7 @@ namespace EpsonPrinter
 				grandRefunds += docReturns;
 			}
 			docReturns = 0;
-			if (reference != null && reference.Success)
+			if (referenced)
 			{
 				if (reference.Groups[4].Value.EndsWith(Serial))
 				{
