@@ -8,7 +8,8 @@ using System.Xml;
 namespace EpsonPrinter
 {
 	/// <summary>
-	/// A command code (prefix of the frame, or document element name) refused with an error code.
+	/// A command code (prefix of the frame, or document element name) refused with an error code,
+	/// left unanswered (code "none") or answered with other text (code "=TEXT").
 	/// </summary>
 	class Fail
 	{
@@ -243,14 +244,14 @@ namespace EpsonPrinter
 		}
 
 		/// <summary>
-		/// The answer to one frame (4-digit code + data): the code echoed with its data, or ERR.
+		/// The answer to one frame (4-digit code + data): the code echoed with its data, or ERR; null for none.
 		/// </summary>
 		public string Answer(string f)
 		{
 			string fail = FailCode(f);
 			if (fail != null)
 			{
-				return "ERROR" + fail;
+				return fail == "none" ? null : fail.StartsWith("=") ? fail.Substring(1) : "ERROR" + fail;
 			}
 			string code = f.Substring(0, 4);
 			string op = f.Length >= 6 ? f.Substring(4, 2) : "";

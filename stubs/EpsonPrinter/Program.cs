@@ -12,9 +12,9 @@ namespace EpsonPrinter
 {
 	static class Program
 	{
-		const byte STX = 0x02, ETX = 0x03, ACK = 0x06;
+		const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NAK = 0x15;
 		const string Usage = "usage: EpsonPrinter.exe [--raw PORT] [--http PORT] [--model XX] [--rt I|E|P|M|S|none] [--fw NN.NN] [--mf N.NNN] [--build NNNN]"
-			+ " [--serial NNNNNN] [--z CLOSINGS] [--ej 0|1|2] [--nwp 0|1] [--drift CLOCK_MINUTES] [--fail CODE:ERR[:TIMES]]...";
+			+ " [--serial NNNNNN] [--z CLOSINGS] [--ej 0|1|2] [--nwp 0|1] [--drift CLOCK_MINUTES] [--fail CODE:ERR|none|=ANSWER[:TIMES]]...";
 		static readonly Printer printer = new Printer();
 		static readonly object sync = new object();
 
@@ -106,7 +106,7 @@ namespace EpsonPrinter
 					// data not where the command has it: wrong value
 					a = "ERROR13";
 				}
-				Journal("< " + a);
+				Journal("< " + (a ?? "(no answer)"));
 				return a;
 			}
 		}
@@ -121,7 +121,7 @@ namespace EpsonPrinter
 		}
 
 		/// <summary>
-		/// One raw TCP client: STX + command + ETX in, ACK + STX + answer + ETX out.
+		/// One raw TCP client: STX + command + ETX in, ACK + STX + answer + ETX out (NAK when no answer).
 		/// After a 1099 the announced number of raw bytes is read unframed when it comes.
 		/// </summary>
 		static void Serve(Socket s)
@@ -159,6 +159,11 @@ namespace EpsonPrinter
 							break;
 						}
 						string frame = f.ToString(), a = Exchange(frame);
+						if (a == null)
+						{
+							s.Send(new[] { NAK });
+							continue;
+						}
 						byte[] o = new byte[a.Length + 3];
 						o[0] = ACK;
 						o[1] = STX;
@@ -228,7 +233,8 @@ namespace EpsonPrinter
 
 		/// <summary>
 		/// FPMate: POST /cgi-bin/fpmate.cgi with a SOAP envelope holding a printerCommand (directIO
-		/// frames, answered as the frame protocol answers) or a document (journalled, answered with success).
+		/// frames, answered as the frame protocol answers) or a document (journalled, answered with success);
+		/// HTTP 503 when the printer gives no answer.
 		/// </summary>
 		static void Reply(HttpListenerContext c)
 		{
@@ -243,7 +249,11 @@ namespace EpsonPrinter
 			{
 				var d = (XmlElement)cmd.FirstChild;
 				string a = Exchange(d.GetAttribute("command") + d.GetAttribute("data"));
-				if (a.StartsWith("ERR"))
+				if (a == null)
+				{
+					success = null;
+				}
+				else if (a.StartsWith("ERR"))
 				{
 					success = "false";
 					code = "PRINTER_ERROR";
@@ -265,7 +275,12 @@ namespace EpsonPrinter
 					}
 					string fail = printer.FailCode(cmd.LocalName);
 					int n;
-					if (fail != null)
+					if (fail == "none")
+					{
+						success = null;
+						Journal("< (no answer)");
+					}
+					else if (fail != null)
 					{
 						success = "false";
 						code = "PRINTER_ERROR";
@@ -275,9 +290,19 @@ namespace EpsonPrinter
 					{
 						info = "<fiscalReceiptNumber>" + n + "</fiscalReceiptNumber>";
 					}
-					info = "<printerStatus>" + printer.Status + "</printerStatus>" + info;
-					Journal(string.Format("< success={0} code={1} status={2} {3}", success, code, status, info));
+					if (success != null)
+					{
+						info = "<printerStatus>" + printer.Status + "</printerStatus>" + info;
+						Journal(string.Format("< success={0} code={1} status={2} {3}", success, code, status, info));
+					}
 				}
+			}
+			if (success == null)
+			{
+				// no answer: the request fails
+				c.Response.StatusCode = 503;
+				c.Response.Close();
+				return;
 			}
 			string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Body>"
 				+ string.Format("<response success=\"{0}\" code=\"{1}\" status=\"{2}\"><addInfo>{3}</addInfo></response>", success, Esc(code), Esc(status), info)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using QUAVORIX.FrontEnd.BusinessLogic;
 using QUAVORIX.FrontEnd.Devices;
 using QUAVORIX.FrontEnd.LocalDatabase;
@@ -68,6 +69,32 @@ namespace FiscalPrinterEpsonFP90III.Tests.Support
 				Console.SetOut(console);
 			}
 			return output.ToString();
+		}
+
+		/// <summary>
+		/// Runs the job on a thread of its own: false when it has not ended within
+		/// <paramref name="seconds"/> (a job that hangs); the job's exception is thrown again.
+		/// </summary>
+		public static bool EndsWithin(int seconds, Action job)
+		{
+			Exception failure = null;
+			Thread thread = new Thread(() =>
+			{
+				try
+				{
+					job();
+				}
+				catch (Exception ex)
+				{
+					failure = ex;
+				}
+			}) { IsBackground = true };
+			thread.Start();
+			if (!thread.Join(seconds * 1000))
+				return false;
+			if (failure != null)
+				throw failure;
+			return true;
 		}
 
 		public void Dispose()
