@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using QUAVORIX.FrontEnd.Devices;
+using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
 using Xunit;
 
 namespace FiscalPrinterEpsonFP90III.Tests
@@ -58,6 +59,20 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			string messages = Support.Host.Messages(() => Exchange(c => ok = c.SendFrame("108001X", out answer, 2000, "article"), "ERROR13"));
 			Assert.False(ok);
 			Assert.Contains("Errore stampante #13\nValore errato", messages);
+		}
+
+		/// <summary>A wrong sequence stops the job, but on a close the caller checks the printer's status.</summary>
+		[Fact]
+		public void AWrongSequenceIsUnrecoverableButOnAnOpenOrClose()
+		{
+			bool closed = true;
+			string answer;
+			Support.Host.Messages(() => Exchange(c =>
+			{
+				Assert.Throws<UnrecoverableFiscalException>(() => c.SendFrame("108001X", out answer, 2000, "article"));
+				closed = c.SendFrame("108701", out answer, 2000, "close");
+			}, "ERROR11", "ERROR11"));
+			Assert.False(closed);
 		}
 
 		[Fact]

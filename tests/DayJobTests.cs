@@ -36,7 +36,7 @@ namespace FiscalPrinterEpsonFP90III.Tests
 		public void ClosingAfterTwoReceiptsReturnsTheDayAndSetsClockAndHeader()
 		{
 			// the first write of the clock is refused: written again after 35 s, then read back
-			using (var printer = new PrinterStandIn("--z 5 --drift 30 --fail 4001:11:1"))
+			using (var printer = new PrinterStandIn("--z 5 --drift 30 --fail 4001:17:1"))
 			using (var host = new Host(printer))
 			{
 				host.DB.Execute("UPDATE rt_setup SET rt_financial_report_on_closing = @p0", 1);
@@ -172,6 +172,18 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.True(device.GetGrandTotal(out closings, out grandTotal));
 				Assert.True(device.GetPeriodicalData(FiscalDevice.PeriodicDataItems.FiscalReceiptCreditNotes, out receipts, out amount));
 				Assert.Equal(new object[] { 4, 25.5m, 1, 25.5m, 2 }, new object[] { closings, grandTotal, receipts, device.QueryFiscalTurnover(), device.GetLastBillNumber(true) });
+			}
+			// a printer that does not answer the grand total: asked 3 times and once more, then none
+			using (var printer = new PrinterStandIn("--fail 2052:none"))
+			using (var host = new Host(printer))
+			{
+				int closings = 0;
+				decimal grandTotal;
+				bool read = true;
+				Assert.True(Host.EndsWithin(60, () => read = host.StartDevice().GetGrandTotal(out closings, out grandTotal)));
+				Assert.False(read);
+				Assert.Equal(-1, closings);
+				Assert.Equal(4, printer.Codes.Count(c => c == "2052"));
 			}
 		}
 

@@ -52,6 +52,29 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			}
 		}
 
+		/// <summary>A return handed a void code while its own original document (RT_VOID_CODE) is empty prints with no reference.</summary>
+		[Fact]
+		public void ReturnOnFPMateWithNoOriginalDocumentHasNoReference()
+		{
+			using (var printer = new PrinterStandIn(http: true))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				FiscalDevice.FlagArticleNegative = true;
+				try
+				{
+					device.PrintFiscal(Host.Sample("return.xml"), "1#1#0#" + DateTime.Now.ToString("yyyyMMddHHmmss"));
+				}
+				finally
+				{
+					FiscalDevice.FlagArticleNegative = false;
+				}
+				string[] document = printer.Journal.SkipWhile(l => l != "> printerFiscalReceipt").ToArray();
+				Assert.Single(document, l => l.StartsWith(">   printRecRefund"));
+				Assert.DoesNotContain(document, l => l.Contains("REFUND "));
+			}
+		}
+
 		[Fact]
 		public void RefundOnFPMateGoesInTheDocument()
 		{
@@ -66,12 +89,14 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			}
 		}
 
+		/// <summary>The invoice also goes on when the printer refuses to tell its invoice numbering (4225).</summary>
 		[Theory]
-		[InlineData("DirectInvoices=false", "> 1052 010007")]
-		[InlineData("DirectInvoices=true", "> 1089 0100007")]
-		public void InvoiceSendsLenderAndCustomerLinesAndItsNumber(string direct, string open)
+		[InlineData("DirectInvoices=false", "> 1052 010007", "")]
+		[InlineData("DirectInvoices=true", "> 1089 0100007", "")]
+		[InlineData("DirectInvoices=true", "> 1089 0100007", "--fail 4225:13:1")]
+		public void InvoiceSendsLenderAndCustomerLinesAndItsNumber(string direct, string open, string printerOptions)
 		{
-			using (var printer = new PrinterStandIn())
+			using (var printer = new PrinterStandIn(printerOptions))
 			using (var host = new Host(printer, "PrintInvoices=true", direct))
 			{
 				FiscalDevice device = host.StartDevice();
@@ -123,8 +148,22 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				// the last line is not a whole barcode element: it is printed as text
 				device.PrintNonFiscal("Buono\n<barcode type=\"ean\">8001234567890</barcode>\n<barcode type=\"ean\">8001234567890");
 				string[] journal = Since(printer, start).Where(l => l.StartsWith(">") || l.StartsWith("# raw")).ToArray();
-				Assert.Equal(new[] { "> 1074 01", "> 1063 01", "> 1064 011Buono", "> 1064 011<barcode type=\"ean\">8001234567890", "> 1099 0100025600000",
-					"# raw 256 bytes of 256 announced", "> 1065 01" }, journal.Select(l => l.TrimEnd()));
+				Assert.Equal(new[] { "> 1074 01", "> 1063 01", "> 1064 011Buono", "> 1064 011<barcode type=\"ean\">8001234567890", "> 1099 0100004000000",
+					"# raw 40 bytes of 40 announced", "> 1065 01" }, journal.Select(l => l.TrimEnd()));
+			}
+		}
+
+		[Fact]
+		public void NonFiscalEndsWhenItsCloseGetsNoAnswer()
+		{
+			using (var printer = new PrinterStandIn("--fail 1065:none"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				// no fiscal document done yet (the host clears the flag as a sale begins)
+				FiscalDevice.flagDocFiscalOK = false;
+				Assert.True(Host.EndsWithin(60, () => device.PrintNonFiscal("Buono")));
+				Assert.Equal(3, printer.Codes.Count(c => c == "1065"));
 			}
 		}
 
@@ -191,8 +230,9 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.Equal(new[] { Color.White.ToArgb(), Color.Black.ToArgb(), Color.Black.ToArgb(), Color.White.ToArgb() },
 					new[] { logos[1].GetPixel(1, 1), logos[1].GetPixel(2, 2), logos[1].GetPixel(61, 21), logos[1].GetPixel(62, 22) }.Select(c => c.ToArgb()));
 				string[] journal = Since(printer, start);
-				int announced = int.Parse(journal.Single(l => l.StartsWith("> 1099 01")).Substring(9, 6));
-				Assert.Contains(string.Format("# raw {0} bytes of {0} announced", announced), journal);
+				// 27 + 37 bytes of text around the logos, each logo 18 bytes of header and its dots (64 x 16, 64 x 24)
+				Assert.Contains("> 1099 0100042000000", journal);
+				Assert.Contains("# raw 420 bytes of 420 announced", journal);
 				Assert.Equal(new[] { "> 4015 09001", "> 4015 10002", "> 4015 22001" }, journal.Where(l => l.StartsWith("> 4015")));
 			}
 		}

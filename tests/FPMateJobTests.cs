@@ -50,10 +50,45 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			}
 		}
 
-		[Fact]
-		public void NonDirectInvoiceAfterAReceiptIsADocumentOfItsOwn()
+		/// <summary>
+		/// A printer that stops answering: the close of a non-fiscal receipt left open at the start
+		/// (1065), a non-fiscal document, the bill number read around a receipt (1070); each is asked
+		/// 3 times at most and the job ends.
+		/// </summary>
+		[Theory]
+		[InlineData("--fail 1065:none", "start", "> 1065 01")]
+		[InlineData("--fail printerNonFiscal:none", "non-fiscal", "> printerNonFiscal")]
+		[InlineData("--fail 1070:none", "receipt", "> printerFiscalReceipt")]
+		public void JobsEndWhenThePrinterStopsAnswering(string fail, string job, string asked)
 		{
-			using (var printer = new PrinterStandIn(http: true))
+			using (var printer = new PrinterStandIn(fail, true))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.CreateDevice();
+				// no fiscal document done yet (the host clears the flag as a sale begins)
+				FiscalDevice.flagDocFiscalOK = false;
+				string answer;
+				if (job == "start")
+					device.MyConnection.SendFrame("106301", out answer, 5000, "open");
+				Assert.True(Host.EndsWithin(90, () => Host.Messages(() =>
+				{
+					device.InitPrinter(host.BL);
+					if (job == "non-fiscal")
+						device.PrintNonFiscal("Buono");
+					else if (job == "receipt")
+						device.PrintFiscal(Host.Sample("receipt.xml"), null);
+				})));
+				Assert.InRange(printer.Journal.Count(l => l == asked), 1, 3);
+			}
+		}
+
+		/// <summary>The invoice also goes on when the printer refuses its opening frame (1052).</summary>
+		[Theory]
+		[InlineData("")]
+		[InlineData("--fail 1052:13:1")]
+		public void NonDirectInvoiceAfterAReceiptIsADocumentOfItsOwn(string printerOptions)
+		{
+			using (var printer = new PrinterStandIn(printerOptions, true))
 			using (var host = new Host(printer))
 			{
 				FiscalDevice device = host.StartDevice();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using FiscalPrinterEpsonFP90III.Tests.Support;
+using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
 using QUAVORIX.FrontEnd.UserInterface.Interfaces;
 using Xunit;
 
@@ -128,6 +129,29 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Example.Program.Return(device, host.BL, new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "return.xml") });
 				Assert.Contains("1078 0140101REFUND 0012 0034 05032024 99IEY654321", printer.Commands);
 				Assert.Contains("1081", printer.Codes);
+			}
+		}
+
+		/// <summary>A scanned transaction fills in its closing and document; one whose document number has no closing part is refused.</summary>
+		[Fact]
+		public void LotteryStatusTakesTheDocumentOfAScannedTransaction()
+		{
+			using (var printer = new PrinterStandIn())
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				// transaction number, till 1, days since 1 January 2009
+				string till = "0001" + (DateTime.Today - new DateTime(2009, 1, 1)).Days.ToString("0000");
+				host.DB.Execute("INSERT INTO transactions (till_id, trans_num, bookkeeping_date, rt_document_number) VALUES (@p0, @p1, @p2, @p3)", 1, 15, DateTime.Today, "12-0034");
+				host.DB.Execute("INSERT INTO transactions (till_id, trans_num, bookkeeping_date, rt_document_number) VALUES (@p0, @p1, @p2, @p3)", 1, 16, DateTime.Today, "");
+				bool[] scanned = null;
+				string[] fields = null;
+				Drive("LotterySingleStatus", () => new PluginEpsonFP90III(host.BL, device).LotteryStatus(),
+					f => scanned = new[] { "00015", "00016" }.Select(n => ((LotterySingleStatus)f).ProcessBarcode(new BarcodeInfo(n + till))).ToArray(),
+					f => fields = new[] { "tbNumChiusura", "tbNumDoc" }.Select(c => f.Controls.Find(c, true)[0].Text).ToArray(),
+					Press("posButton2"));
+				Assert.Equal(new[] { true, false }, scanned);
+				Assert.Equal(new[] { "12", "0034" }, fields);
 			}
 		}
 

@@ -42,6 +42,46 @@ namespace FiscalPrinterEpsonFP90III.Tests
 				Assert.StartsWith("Versione firmware stampante non valida", Assert.Throws<Exception>(() => host.StartDevice()).Message);
 		}
 
+		/// <summary>A receipt left open is voided at the start, which goes on when the printer does not answer its close.</summary>
+		[Fact]
+		public void StartUpVoidsAReceiptLeftOpen()
+		{
+			using (var printer = new PrinterStandIn("--fail 1087:none"))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.CreateDevice();
+				string answer;
+				device.MyConnection.SendFrame("108501", out answer, 5000, "open");
+				Assert.True(Host.EndsWithin(60, () => device.InitPrinter(host.BL)));
+				Assert.Equal(new[] { "1028", "1087", "1087", "1087" }, printer.Codes.SkipWhile(c => c != "1028").Where(c => c == "1028" || c == "1087"));
+				Assert.Equal("99IEY123456", device.SerialNumber);
+			}
+		}
+
+		/// <summary>
+		/// An open answered with another command's echo is sent again; a close refused twice then
+		/// accepted keeps the receipt; a close never answered voids the receipt (1028) and the job ends.
+		/// </summary>
+		[Theory]
+		[InlineData("--fail 1085:=107001:1", 2, 1, false)]
+		[InlineData("--fail 1087:13:2", 1, 3, false)]
+		[InlineData("--fail 1087:none", 1, 6, true)]
+		public void ReceiptGetsThroughAnOpenOrCloseThatFails(string fail, int opens, int closes, bool voided)
+		{
+			using (var printer = new PrinterStandIn(fail))
+			using (var host = new Host(printer))
+			{
+				FiscalDevice device = host.StartDevice();
+				string messages = null;
+				Assert.True(Host.EndsWithin(60, () => messages = Host.Messages(() => device.PrintFiscal(Host.Sample("receipt.xml"), null))));
+				Assert.Equal(opens, printer.Codes.Count(c => c == "1085"));
+				Assert.Equal(closes, printer.Codes.Count(c => c == "1087"));
+				Assert.Equal(voided, printer.Codes.Contains("1028"));
+				Assert.Equal(voided, messages.Contains("scontrino non valido"));
+				Assert.DoesNotContain("< ERROR11", printer.Journal);
+			}
+		}
+
 		/// <summary>Departments: rt_vats id 1 (22%) 90, id 2 (10%) 91, and id 4, a second row at 22%, its own 93; a printer that is not an RT gets 99.</summary>
 		[Theory]
 		[InlineData("", "1083 01Discount", "91 90 93 91")]

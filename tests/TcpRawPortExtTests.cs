@@ -31,15 +31,29 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			}
 		}
 
-		[Fact]
-		public void ReadDropsTheTerminator()
+		[Theory]
+		[InlineData("\u0003")]
+		[InlineData("\u0015\u0003")]
+		public void ReadDropsTheTerminator(string terminators)
 		{
 			Connected((port, peer) =>
 			{
 				peer.Send(Encoding.ASCII.GetBytes("1074OK\u0003"));
 				string frame;
-				Assert.True(port.Read(out frame, 2000, '\u0003'));
+				Assert.True(port.Read(out frame, 2000, terminators.ToCharArray()));
 				Assert.Equal("1074OK", frame);
+			});
+		}
+
+		[Fact]
+		public void ReadAllReturnsEveryByteReceived()
+		{
+			Connected((port, peer) =>
+			{
+				peer.Send(Encoding.ASCII.GetBytes("\u0006"));
+				byte[] bytes;
+				Assert.True(port.ReadAll(out bytes, 2000));
+				Assert.Equal(new byte[] { 6 }, bytes);
 			});
 		}
 

@@ -52,8 +52,9 @@ namespace FiscalPrinterEpsonFP90III
 
         /// <summary>
         /// Returns true, meaning the answer counts as OK, only for the two low-paper codes.
-        /// mayRetryCommand becomes true only for Offline. Any exception raised here is shown with
-        /// the error number alone and gives false.
+        /// mayRetryCommand becomes true only for Offline. A wrong sequence throws
+        /// UnrecoverableFiscalException to the caller; any other exception raised here is shown
+        /// with the error number alone and gives false.
         /// </summary>
         protected bool ManagePrinterPDUError(int error, out bool mayRetryCommand)
         {
@@ -79,8 +80,10 @@ namespace FiscalPrinterEpsonFP90III
                                 bool fNoPaper = false;
                                 FiscalDevice.MyInstance.BL.MsgInfo("Cambiare la carta!!", Int32.MaxValue);
                                 // Keeps querying status until an answer of the expected 1074 form
-                                // arrives. Malformed or null answers repeat the query.
-                                while (!fNoPaper)
+                                // arrives. Malformed or null answers repeat the query, at most 3
+                                // times.
+                                int retryCounter = 0;
+                                while (!fNoPaper && retryCounter++ < 3)
                                 {
                                     string GetDayDataAnsw = string.Empty;
                                     FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out GetDayDataAnsw, 5000, string.Format(Translation.T("Printer operator") + " {0} " + Translation.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
@@ -134,7 +137,7 @@ namespace FiscalPrinterEpsonFP90III
                         break;
                 }
             }
-            catch (Exception exc)
+            catch (Exception exc) when (!(exc is UnrecoverableFiscalException))
             {
                 manageSignalled = false;
                 Owner.MsgError(Translation.T("Errore stampante #{0}", error));
@@ -186,7 +189,16 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 else
                 {
-                    ok = CheckErrorsInAnswer(answ, out mayRetryCommand);
+                    try
+                    {
+                        ok = CheckErrorsInAnswer(answ, out mayRetryCommand);
+                    }
+                    catch (UnrecoverableFiscalException) when (command.StartsWith("1063") || command.StartsWith("1085") || command.StartsWith("1065") || command.StartsWith("1087"))
+                    {
+                        // A wrong sequence on an open or close is left to the caller's status
+                        // check below, as any other failure of these commands.
+                        ok = false;
+                    }
                     // A failed open or close of a fiscal or non-fiscal document stops the retry
                     // loop at once, even when the error allowed retry, and leaves the status check
                     // to the caller.

@@ -41,6 +41,8 @@ namespace FiscalPrinterEpsonFP90III
                 // there gives numClosings = 15. This figure is also the one shown in the space
                 // warning.
                 numClosings = 100 - p;
+                if (res.Length >= 17)
+                    numLines = int.Parse(res.Substring(9, 8));
                 // State '0' needs no message.
                 if (res[6] == '0')
                     return;
@@ -140,10 +142,10 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                             }
 
-                            // This loop ends only when the close succeeds, or when an ERR reply is
-                            // followed by status '1'. Any other failure, including no reply,
-                            // repeats the close.
-                            while (!res)
+                            // This loop ends when the close succeeds, when an ERR reply is followed
+                            // by status '1', or after 3 attempts.
+                            int retryCounter = 0;
+                            while (!res && retryCounter++ < 3)
                             {
                                 res = MyConnection.SendFrame("1087" + PrinterOperatorCode, out resp, 15000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("close fiscal bill"), PrinterOperatorCode));
 
@@ -235,12 +237,12 @@ namespace FiscalPrinterEpsonFP90III
             string res = string.Empty;
             bool ok = false;
             int retryCounter = 0;
-            while (!ok)
+            while (!ok && retryCounter < 3)
             {
                 retryCounter++;
                 ok = MyConnection.SendFrame(cmd, out res, MyTimeOut, Trl.T(comment));                
                 // A reply that succeeds but does not echo the command also triggers a status
-                // check. Because ok is already true, the loop still ends after that check.
+                // check, and the status then tells whether the receipt is open.
                 if ((!ok && res != null && res.StartsWith("ERR")) || (ok && null != res && res.Substring(0, 4) != cmdBeginNonFiscalReceipt))
                 {
                     string controlFrame = string.Empty;
@@ -255,7 +257,8 @@ namespace FiscalPrinterEpsonFP90III
                         }
                         Trace.Trc("Error on OpenNonFiscalBill, Check status : {0}", controlFrame);
                         // Status '2' means a non-fiscal receipt is already open, so it counts as
-                        // success.
+                        // success; any other status is a receipt not opened.
+                        ok = false;
                         if (controlFrame[19] == '2')
                         {
                             Trace.Trc("NonFiscalBill Already Opened, continue!!!");
@@ -267,8 +270,8 @@ namespace FiscalPrinterEpsonFP90III
                             Trace.Trc("NonFiscalBill Not Yet Opened, RT OFFLINE, reset and retry!!!");
                             string respRest = string.Empty;
                             MyConnection.SendFrameNoCheck("1088" + PrinterOperatorCode, out respRest, MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("reset printer"), PrinterOperatorCode));
-                            // The three-attempt cap applies only to the status '3' path, and it
-                            // returns false. Other failures retry with no limit.
+                            // After three attempts the method gives up and returns false, here
+                            // as after any other failure.
                             if (retryCounter >= 3)
                             {
                                 Trace.Trc("Too many retry, exit!!!");
@@ -300,11 +303,12 @@ namespace FiscalPrinterEpsonFP90III
             {
                 // Barcodes go ahead of the buffered ESC data, and both must reach the printer
                 // before the close command.
-                SendBarcodesESCCommand();
-                MySerialBaseConnection.SendBuffer(escModeBuffer);
+                if (SendBarcodesESCCommand())
+                    MySerialBaseConnection.SendBuffer(escModeBuffer);
             }
 
-            while (!res)
+            int retryCounter = 0;
+            while (!res && retryCounter++ < 3)
             {
                 string resp2;
                 res = MySerialBaseConnection.SendFrame("1065" + PrinterOperatorCode, out resp2, 20000, Trl.T(comment));
@@ -491,7 +495,8 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     string[] args = null;
                     // For negative-article receipts the reference comes from the RT_VOID_CODE
-                    // custom field, not from voidCode. If that field is empty, args stays null.
+                    // custom field, not from voidCode. If that field is empty, args stays null and
+                    // the receipt opens with no reference.
                     if (FlagArticleNegative)
                     {
                         if (!string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE"))))
@@ -506,7 +511,7 @@ namespace FiscalPrinterEpsonFP90III
                     // For a refund whose code carries closing 0 and bill 0, the numbers come from
                     // the additional transaction. args[2] is replaced by the numeric delete type.
                     // This needs args to have at least three elements already.
-                    if (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.Refund
+                    if (args != null && FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.Refund
                         && (SafeConvert.ToInt32(args[0]) == 0 && SafeConvert.ToInt32(args[1]) == 0))
                     {
                         args[0] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalClosingNum);
@@ -515,7 +520,7 @@ namespace FiscalPrinterEpsonFP90III
                     }
                     // A void or refund reference is sent only when both the closing number and the
                     // bill number are positive. Otherwise the receipt opens with no reference.
-                    if (SafeConvert.ToInt32(args[0]) > 0 && SafeConvert.ToInt32(args[1]) > 0)
+                    if (args != null && SafeConvert.ToInt32(args[0]) > 0 && SafeConvert.ToInt32(args[1]) > 0)
                     {
                         DateTime p;
                         // args[3] holds one of two date layouts. A value longer than eight

@@ -328,7 +328,8 @@ namespace FiscalPrinterEpsonFP90III
             if (isMultiPayment)
             {
                 // A node is removed only when its value is exactly zero; negative payments stay.
-                foreach (XmlNode paymentNode in node.SelectNodes("*"))
+                // The nodes are listed first, so removing one does not end the walk early.
+                foreach (XmlNode paymentNode in node.SelectNodes("*").Cast<XmlNode>().ToList())
                 {
                     if (paymentNode.Name.ToLower() == "payment")
                     {

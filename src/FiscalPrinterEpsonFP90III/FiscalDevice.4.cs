@@ -166,10 +166,10 @@ namespace FiscalPrinterEpsonFP90III
                     try
                     {
                         var comment = String.Format("Printer operator {0} sending barcode ESC command", PrinterOperatorCode);
-                        // The length announced to the printer is the stream's Capacity,
+                        // The length announced to the printer is the bytes written to the stream,
                         // zero-padded to 6 digits. The buffer itself is written later, in
                         // PerformClosingBillFinalOperations, after the close command.
-                        var cmd = String.Format("109901{0:000000}00000", escModeBuffer.Capacity);
+                        var cmd = String.Format("109901{0:000000}00000", escModeBuffer.Length);
                         string answer;
                         MySerialBaseConnection.SendFrame(cmd, out answer, MyTimeOut, Trl.T(comment));
 
@@ -287,8 +287,9 @@ namespace FiscalPrinterEpsonFP90III
 
             
             #endregion
-            // Send barcode with ESC command.
-            SendBarcodesESCCommand();
+            // Send barcode with ESC command; on a serial line, barcodes the printer was not told of
+            // are not sent at close.
+            if (!SendBarcodesESCCommand() && MySerialBaseConnection != null) ClearBarcodes();
 
             int numPayment = 0;
             foreach (var pay in payments)
@@ -652,9 +653,9 @@ namespace FiscalPrinterEpsonFP90III
                         }
                     }
                 }
-                // After the third attempt RetryInnerNumber is set, which sends the receipt down
-                // the voiding path below.
-                if (RetryNumber >= 3)
+                // After a third failed attempt RetryInnerNumber is set, which sends the receipt
+                // down the voiding path below.
+                if (!done && RetryNumber >= 3)
                 {
                     Trace.Trc("Too many retry, exit!!!");
                     RetryInnerNumber = 1;
@@ -783,8 +784,9 @@ namespace FiscalPrinterEpsonFP90III
                 }
 
             // Repeats close until the printer accepts it or the status shows the receipt already
-            // closed. There is no attempt limit here.
-            while(done == false)
+            // closed, at most 3 times.
+            int retryNumber = 0;
+            while(done == false && retryNumber++ < 3)
             {
                 done = MyConnection.SendFrame(
                               "1087" + PrinterOperatorCode,
@@ -842,8 +844,9 @@ namespace FiscalPrinterEpsonFP90III
             
             MyConnection.SendFrame(cmdStr, out rtHour, MyTimeOut, comment);
 
-            // The reply echoes the 4-character command, followed by the date as ddMMyyHHmm. A null
-            // reply throws here.
+            // The reply echoes the 4-character command, followed by the date as ddMMyyHHmm. With
+            // no reply the clock cannot be compared, so it is left as it is.
+            if (rtHour == null) return;
             var rtHourObj = DateTime.ParseExact(rtHour.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
 
             Trace.Trc(Trl.T("RT date:{0}", rtHourObj.ToString("ddMMyyyyHHmm")));
@@ -888,7 +891,8 @@ namespace FiscalPrinterEpsonFP90III
 
                     MyConnection.SendFrame(cmdStr, out rtHour, MyTimeOut, comment);
 
-                    rtHourObj = DateTime.ParseExact(rtHour.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
+                    // No reply counts as a clock that could not be set.
+                    rtHourObj = rtHour == null ? DateTime.MinValue : DateTime.ParseExact(rtHour.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
 
                     Trace.Trc(Trl.T("RT date:{0}", rtHourObj.ToString("ddMMyyyyHHmm")));
 

@@ -120,7 +120,7 @@ namespace FiscalPrinterEpsonFP90III
                         string myInfoString2 = String.Empty;
                         string serialNumber = String.Empty;
                         MyInstance.MyConnection.SendFrame("3217" + MyInstance.PrinterOperatorCode, out myInfoString2, MyTimeOut, string.Format("Operator {0} asking printer serial number", MyInstance.PrinterOperatorCode));
-                        if (myInfoString2 != null && myInfoString2.Length >= 12)
+                        if (myInfoString2 != null && myInfoString2.Length >= 16)
                         {
                             // The serial is built from the 4 characters at offset 12 followed by
                             // the 6 at offset 6. The model tags EX, EB, EY and EC are then
@@ -417,6 +417,8 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 string myInfoString = String.Empty;
                 // Any other exception resets the printer with 1088 and releases the shared lock.
+                mess = count == 1 ? String.Format(Trl.T("Printer update NOT successful.\nThe till is NOT operational, contact support!"))
+                    : String.Format(Trl.T("Printer update firmware NOT successful.\nThe till is operational but the printer is not updated.\nA new update will be attempted automatically"));
                 MyInstance.MyConnection.SendFrameNoCheck("1088" + MyInstance.PrinterOperatorCode, out myInfoString, MyTimeOut, string.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
                 MyInstance.UnlockPrinterForFiscalReset();
                 return;
@@ -726,9 +728,10 @@ namespace FiscalPrinterEpsonFP90III
             grandTotal = decimal.MinValue;
             bool success = false;
             string myInfoString = string.Empty;
-            // This loop has no retry limit. It keeps sending until a reply starts with the grand
-            // total command.
-            while (!success)
+            // This loop keeps sending until a reply starts with the grand total command, at most 3
+            // times.
+            int retryCounter = 0;
+            while (!success && retryCounter++ < 3)
             {
                 myInfoString = String.Empty;
                 Trace.Trc("GetGrandTotal: Querying grand totals ");
@@ -746,7 +749,7 @@ namespace FiscalPrinterEpsonFP90III
             {
                 // This branch sends the query a second time, and its result decides the return
                 // value.
-                Trace.Trc("GetGrandTotal: ReQuerying grand totals, answer {0}-length {1}", myInfoString, myInfoString.Length);
+                Trace.Trc("GetGrandTotal: ReQuerying grand totals, answer {0}-length {1}", myInfoString, myInfoString?.Length);
                 success = MyConnection.SendFrame(cmdReadGrandTotal, out myInfoString, MyTimeOut, Trl.T("Querying grand totals"))
                         && myInfoString.IndexOf(cmdReadGrandTotal) == 0;
                 if (myInfoString != null && myInfoString.Length >= 20 && myInfoString.Substring(0, 4) == cmdReadGrandTotal)

@@ -546,7 +546,7 @@ namespace FiscalPrinterEpsonFP90III
             MyConnection.SendFrame(cmd, out answer, 10000, Translation.Trl.T(desc));
             // The reply must echo the whole command, department included. The amount is 10 digits
             // of cents at offset 18.
-            if (answer != null && answer.Length >= 6 && (answer.Substring(0, cmd.Length) == cmd))
+            if (answer != null && answer.Length >= 28 && answer.StartsWith(cmd))
             {
                 amount = decimal.Parse(answer.Substring(18, 10)) / 100;
             }

@@ -271,8 +271,8 @@ namespace FiscalPrinterEpsonFP90III
 		#endregion
 
         /// <summary>
-        /// Resends the open command until the printer confirms. The loop exits only with fOpened
-        /// true, so the method returns true or keeps retrying.
+        /// Resends the open command until the printer confirms, at most 3 times; false when the
+        /// receipt could not be opened.
         /// </summary>
         public virtual bool BeginFiscalReceipt(string comment)
         {
@@ -280,7 +280,8 @@ namespace FiscalPrinterEpsonFP90III
             string sCmd = cmdBeginFiscalReceipt + this.PrinterOperatorCode;
             string sAnsw = string.Empty;
             bool fOpened = false;
-            while (!fOpened)
+            int retryCounter = 0;
+            while (!fOpened && retryCounter++ < 3)
             {
                 fOpened = this.MyConnection.SendFrame(sCmd, out sAnsw, MyTimeOut, Trl.T(comment));
 
@@ -307,7 +308,9 @@ namespace FiscalPrinterEpsonFP90III
 
                         Debug.Trace.Trc("Error on OpenFiscalBill, Check status : {0}", GetDayDataAnsw);
                         // '0' at index 19 is taken as the receipt already open, so the open counts
-                        // as done instead of being sent again.
+                        // as done instead of being sent again; any other status is a receipt not
+                        // opened.
+                        fOpened = false;
                         if (GetDayDataAnsw[(16 + 3)] == '0')
                         {
                             Debug.Trace.Trc("FiscalBill Already Opened, continue!!!");

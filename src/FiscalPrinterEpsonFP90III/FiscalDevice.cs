@@ -48,13 +48,11 @@ namespace FiscalPrinterEpsonFP90III
                 // last 4 digits are the firmware release
                 // following 2 digits are a check over the previous 2
                 // followed by the 6 digits fp serial number
-                if (MyResponse != null && MyResponse.Length >= 12)
+                if (MyResponse != null && MyResponse.Length >= 16)
                 {
                     // The serial number is the four characters at offset 12 followed by the six at
                     // offset 6, so the last six characters of SerialNumber are the ones parsed as
-                    // the registration number. The guard only checks for 12 characters, but
-                    // Substring(12, 4) needs at least 16, so a response of 12 to 15 characters
-                    // throws here.
+                    // the registration number.
                     SerialNumber = MyResponse.Substring(12, 4) + MyResponse.Substring(6, 6);
                     // Convert.ToInt32 throws if those six characters are not all digits. A partial
                     // or corrupted response therefore stops initialisation here.
@@ -102,7 +100,7 @@ namespace FiscalPrinterEpsonFP90III
                     valueOfType = PrinterType.FP90III;
                 }
 
-                if (isTR)
+                if (isTR && MyResponse.Length >= 16)
                 {
                     // In TR mode the serial number is rebuilt with TRType placed between two
                     // slices of the response. This replaces the value computed above, but the
@@ -470,8 +468,8 @@ namespace FiscalPrinterEpsonFP90III
         }
 
         /// <summary>
-        /// Unlike LoginAndSettingMemRT, success here is judged only by reply length and not by the
-        /// "4038" prefix. It has no fallback passwords and never rewrites the password.
+        /// Like LoginAndSettingMemRT, success is a reply of at least 6 characters starting "4038".
+        /// It has no fallback passwords and never rewrites the password.
         /// </summary>
         public void LoginMemRT()
         {
@@ -492,13 +490,13 @@ namespace FiscalPrinterEpsonFP90III
                     MyConnection.SendFrame(frame, out MyResponse, MyTimeOut + 15000, Trl.T("RT WIzard Login con rt_setup.rt_wizard_passwd"));
 
                     // Manca il controllo del timeout di risposta
-                    if (MyResponse != null && MyResponse.Length >= 6 )
+                    if (MyResponse != null && MyResponse.Length >= 6 && MyResponse.Substring(0, 4) == @"4038")
                     {
                         Trace.Trc(@"RT Wizard Login OK con passwd rt_setup.rt_wizard_passwd");
                         // FEPOS-4447 //
                         frame = string.Format(@"403804{0}", rtWizardTimeout.PadRight(40, ' '));
                         MyConnection.SendFrame(frame, out MyResponse, MyTimeOut + 15000, Trl.T("RT WIzard setting Timeout con rt_setup.rt_wizard_timeout"));
-                        if (MyResponse != null && MyResponse.Length >= 6)
+                        if (MyResponse != null && MyResponse.Length >= 6 && MyResponse.Substring(0, 4) == @"4038")
                         {
                             Trace.Trc(@"RT Wizard setting Timeout OK con rt_setup.rt_wizard_timeout");
                         }
@@ -642,9 +640,8 @@ namespace FiscalPrinterEpsonFP90III
                         string frame = "1099" + "01" + string.Format("{0:000000}", byteArray.Length) + "00000";
                         string MyResponse;
                         MyConnection.SendFrame(frame, out MyResponse, MyTimeOut, "");
-                        // Because the three conditions are joined with &&, a null reply, a reply
-                        // of length 6, or a reply starting "1099" all let the data be sent.
-                        if (MyResponse != null && MyResponse.Length != 6 && MyResponse.Substring(0, 4) != @"1099")
+                        // Only a reply of length 6 starting "1099" lets the data be sent.
+                        if (MyResponse == null || MyResponse.Length != 6 || MyResponse.Substring(0, 4) != @"1099")
                         {
                             Trace.Trc(@"Error on enable the printer to receive ESC/POS commands!!!");
                             return false;
@@ -703,10 +700,9 @@ namespace FiscalPrinterEpsonFP90III
                         }
 
                         string text = string.Format(@"{0}" + " {1} " + @"{2}", Trl.T("Printer operator"), PrinterOperatorCode, Trl.T("sending ESC commands"));
-                        // The announced length uses the stream capacities, not their lengths. The
-                        // logo buffer capacity may be larger than the bytes actually written, so
-                        // the count can exceed the data that follows.
-                        string frame = "1099" + "01" + string.Format("{0:000000}", ms1.Capacity + buffer.Capacity + ms2.Capacity) + "00000";
+                        // The announced length is the bytes written to the three streams, the
+                        // data that follows.
+                        string frame = "1099" + "01" + string.Format("{0:000000}", ms1.Length + buffer.Length + ms2.Length) + "00000";
                         string MyResponse;
                         MyConnection.SendFrame(frame, out MyResponse, MyTimeOut, text);
                         // Send data to serial port
@@ -721,6 +717,7 @@ namespace FiscalPrinterEpsonFP90III
                     catch (Exception ex)
                     {
                         Utils.LogException(ex);
+                        return false;
                     }
             }
             // On the network path nothing is sent here, and the result depends on flagDocFiscalOK.
@@ -810,6 +807,7 @@ namespace FiscalPrinterEpsonFP90III
                     g.FillRectangle(Brushes.White, 0, 0, tmp.Width, tmp.Height);
                     // The bitmap is centred on the canvas.
                     g.DrawImageUnscaled(bitmap, (tmp.Width - bitmap.Width) / 2, (tmp.Height - bitmap.Height) / 2);
+                    g.Dispose();
                     bitmaps[j] = tmp;
                 }
             }

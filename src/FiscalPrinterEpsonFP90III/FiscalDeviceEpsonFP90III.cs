@@ -269,7 +269,7 @@ namespace FiscalPrinterEpsonFP90III {
 			string reply;
 			MyConnection.SendFrame("1074" + PrinterOperatorCode, out reply, MyTimeOut, desc);
 			// A missing or short reply is reported as not open.
-			if (reply == null || reply.Length < 18) return false;
+			if (reply == null || reply.Length < 19) return false;
 			// A '0' at index 16 resets the retry counter and the near flag.
 			if (reply[16] == '0') { MaxRetrycounter = 1; FlagRispostaNear = false; }
 			// Returns true only when the character at index 18 is '0'.
@@ -542,10 +542,11 @@ namespace FiscalPrinterEpsonFP90III {
 				}
 			}
 			// The printer's current invoice number is in the four characters at index 4. The range
-			// is also rewritten when the local number is lower than the printer's.
-			var printerInvoiceNum = Convert.ToInt32(reply.Substring(4, 4));
+			// is also rewritten when the local number is lower than the printer's. With no reply, or
+			// another error, the invoice goes on with the printer's range as it is.
+			var printerInvoiceNum = reply != null && !reply.StartsWith("ERR") ? Convert.ToInt32(reply.Substring(4, 4)) : 0;
 			string numInvoiceRange = "99051" + (new string(' ', 14));
-			if (reply != null && (reply.Substring(8) != numInvoiceRange || invoiceNum < printerInvoiceNum)) {
+			if (reply != null && !reply.StartsWith("ERR") && (reply.Substring(8) != numInvoiceRange || invoiceNum < printerInvoiceNum)) {
 				frame = "40250001" + numInvoiceRange;   //settings suffisso numerici fatture/NC
 				MyConnection.SendFrame(frame, out reply, 10000, Trl.T("Setting invoicing parameters in printer"));
 			}
@@ -641,7 +642,7 @@ namespace FiscalPrinterEpsonFP90III {
 				// FPMate collects the invoice's rows in a document of its own, as for a receipt.
 				OpenFiscalReceipt(Trl.T("Print non direct invoice"));
 				//se la fattura è indiretta viene restituito nella risposta il numero assegnato
-				if (reply.Length > 4) {
+				if (reply != null && reply.Length >= 20) {
 					invoiceNum = Convert.ToInt32(reply.Substring(16, 4));
 				}
 			}

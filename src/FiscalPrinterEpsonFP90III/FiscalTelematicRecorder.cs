@@ -434,7 +434,7 @@ namespace FiscalPrinterEpsonFP90III
             {
                 if (!String.IsNullOrEmpty(Convert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE"))))
                 {
-                    // RT_VOID_CODE is split on '#' into closing, document, date and serial, and
+                    // RT_VOID_CODE is split on '#' into closing, document, serial and date, and
                     // all four parts must be present. The date part is passed through as text.
                     string[] rt_void = Convert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")).Split('#');
                     succeeded = SendTextCommand(FormatRefundTextNew(true, SafeConvert.ToInt32(rt_void[0]), SafeConvert.ToInt32(rt_void[1]), rt_void[2], rt_void[3]), Trl.T("Switching to 'Return' mode"), RowTypes.AdditionalDescription, EpsonFontAttributes.Normal, 1);

@@ -141,13 +141,13 @@ namespace FiscalPrinterEpsonFP90III
             
             if (flag_know_doc == 1) 
             {
-                if (!SafeConvert.ToInt32(tbNumChiusura.Text).IsNumeric())
+                if (!tbNumChiusura.Text.IsNumeric())
                 {
                     _bl.MsgWarning(Trl.T("Num Chiusura Non Numerica"), Int32.MaxValue);
                     return false;
                 }
 
-                if (!SafeConvert.ToInt32(tbNumDoc.Text).IsNumeric())
+                if (!tbNumDoc.Text.IsNumeric())
                 {
                     _bl.MsgWarning(Trl.T("Num Documento Non Numerica"), Int32.MaxValue);
                     return false;

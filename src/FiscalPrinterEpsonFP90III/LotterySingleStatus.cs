@@ -52,12 +52,12 @@ namespace FiscalPrinterEpsonFP90III
                 _bl.MsgWarning(Trl.T("Dati Mancanti"));
                 return false;
             }
-            else if (!SafeConvert.ToInt32(tbNumChiusura.Text).IsNumeric())
+            else if (!tbNumChiusura.Text.IsNumeric())
             {
                 _bl.MsgWarning(Trl.T("Num Chiusura Non Numerica"));
                 return false;
             }
-            else if (!SafeConvert.ToInt32(tbNumDoc.Text).IsNumeric())
+            else if (!tbNumDoc.Text.IsNumeric())
             {
                 _bl.MsgWarning(Trl.T("Num Documento Non Numerica"));
                 return false;
@@ -215,7 +215,10 @@ namespace FiscalPrinterEpsonFP90III
                     string docRef = SafeConvert.ToString(myDataTable.Rows[0]["rt_document_number"]);
 
                     // The document reference is split at its first "-". For example, "0012-0345"
-                    // gives document "0345" and closing "0012".
+                    // gives document "0345" and closing "0012". A reference without one names no
+                    // document.
+                    if (docRef.IndexOf("-") < 0)
+                        return false;
                     string strDocNum = docRef.Substring(docRef.IndexOf("-") + 1);
                     string strClosing = docRef.Substring(0, docRef.Length - strDocNum.Length - 1);
 

@@ -309,7 +309,7 @@ namespace FiscalPrinterEpsonFP90III
 
                 // The status is parsed before success is checked, because both branches below may
                 // need the document status.
-                bool statusOK = ParsePrinterStatus(XML_Answer_ResponseNode.SelectSingleNode("addInfo/printerStatus"), out statusPrinter, out statusDGFE, out statusDrawer, out statusDocument, out statusOperative);
+                bool statusOK = ParsePrinterStatus(XML_Answer_ResponseNode == null ? null : XML_Answer_ResponseNode.SelectSingleNode("addInfo/printerStatus"), out statusPrinter, out statusDGFE, out statusDrawer, out statusDocument, out statusOperative);
 
                 if (ret)
                 {
@@ -336,9 +336,11 @@ namespace FiscalPrinterEpsonFP90III
                                         bool changedPaper = false;
                                         FiscalDevice.MyInstance.BL.MsgInfo("Cambiare la carta!!", int.MaxValue);
 
-                                        // The loop ends only after a valid 1074 answer. It keeps
-                                        // sending the status query until the printer gives one.
-                                        while (changedPaper == false)
+                                        // The loop ends after a valid 1074 answer. It keeps
+                                        // sending the status query until the printer gives one,
+                                        // at most 3 times.
+                                        int retryCounter = 0;
+                                        while (changedPaper == false && retryCounter++ < 3)
                                         {
                                             string answer2;
                                             FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out answer2, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
@@ -387,7 +389,7 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 else
                 {
-                    XmlNode XML_Answer_ResponseNode_Code = XML_Answer_ResponseNode.SelectSingleNode("@code");
+                    XmlNode XML_Answer_ResponseNode_Code = XML_Answer_ResponseNode == null ? null : XML_Answer_ResponseNode.SelectSingleNode("@code");
 
                     if (XML_Answer_ResponseNode_Code != null)
                     {
@@ -481,8 +483,9 @@ namespace FiscalPrinterEpsonFP90III
             }
 
             // The loop keeps going while the command has not succeeded and CheckErrorsInAnswer
-            // allows another attempt. A send that does not fail keeps resetRetry true, so a
-            // non-receipt command that keeps failing keeps being sent.
+            // allows another attempt. A non-receipt command that gets no answer is sent at most 3
+            // times.
+            int noAnswerCounter = 0;
             while (!ret && resetRetry)
             {
                 string answ;
@@ -533,6 +536,10 @@ namespace FiscalPrinterEpsonFP90III
 
                         }
                     }
+                    else
+                    {
+                        resetRetry = ++noAnswerCounter < 3;
+                    }
                 }
 
 
@@ -551,9 +558,10 @@ namespace FiscalPrinterEpsonFP90III
         {
             string answer = string.Empty;
 
-            // The query is repeated while the answer is null or empty. An answer that is present
-            // but does not match returns 0.
-            while(String.IsNullOrEmpty(answer))
+            // The query is repeated while the answer is null or empty, at most 3 times. An answer
+            // that is present but does not match, or none, returns 0.
+            int retryCounter = 0;
+            while(String.IsNullOrEmpty(answer) && retryCounter++ < 3)
             {
                 SendFrameNoCheck("1070" + FiscalDevice.MyInstance.PrinterOperatorCode, out answer, timeout, string.Format("Printer operator {0} Get last bill number", FiscalDevice.MyInstance.PrinterOperatorCode));
                 if (answer != null && answer.Length >= 10 && answer.Substring(0, 4) == "1070")

@@ -472,7 +472,8 @@ namespace FiscalPrinterEpsonFP90III
             }
             else
             {
-                while (!isOk)
+                int retryCounter = 0;
+                while (!isOk && retryCounter++ < 3)
                 {
                     string reply;
                     isOk = MyNetBaseConnection.SendFrame("1065" + PrinterOperatorCode, out reply, 20000, Trl.T(comment));

@@ -79,11 +79,11 @@ namespace FiscalPrinterEpsonFP90III
         }
 
         /// <summary>
-        /// Writes the whole underlying buffer (Capacity bytes, the length announced by 1099).
+        /// Writes the bytes written to the stream (Length bytes, the length announced by 1099).
         /// </summary>
         public void SendBuffer(MemoryStream ms)
         {
-            port.SendData(ms.GetBuffer());
+            port.SendData(ms.ToArray());
         }
     }
 }

@@ -708,7 +708,9 @@ namespace FiscalPrinterEpsonFP90III
                                     areEqual = false;
 
                             }
-                            break;
+                            // A tolerated difference goes on to the next keys.
+                            if (!areEqual)
+                                break;
                         }
                         else
                         {

@@ -58,11 +58,8 @@ namespace FiscalPrinterEpsonFP90III.IO
 					{
 						return true;
 					}
-					else
-					{
-						stringRead += charRead.ToString();
-					}
 				}
+				stringRead += charRead.ToString();
 			}
 
 			return false;

@@ -71,14 +71,11 @@ namespace FiscalPrinterEpsonFP90III.IO
 					{
 						return true;
 					}
-					else
-					{
-						stringRead += Convert.ToString(charRead);
-						// After the first character, later reads use a 99 ms timeout so the end of
-						// a frame is detected fast.
-						timeout = 99; // brute force fast read
-					}
 				}
+				stringRead += Convert.ToString(charRead);
+				// After the first character, later reads use a 99 ms timeout so the end of
+				// a frame is detected fast.
+				timeout = 99; // brute force fast read
 			}
 			// On timeout the partial data is discarded.
 			stringRead = "";

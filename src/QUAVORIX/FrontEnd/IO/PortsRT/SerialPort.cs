@@ -166,7 +166,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 			{
 				rc2 = Marshal.GetLastWin32Error();
 				this.Close();
-				err = "Error " + Win32.FormatMessage() + "\nwhile opening port {0} for device '{1}'\nduring GetCommState";
+				err = "Error " + Win32.FormatMessage(rc2) + "\nwhile opening port {0} for device '{1}'\nduring GetCommState";
 				throw new CommPortException(rc2, String.Format(err, this.PortName, this.DeviceName));
 			}
 
@@ -214,9 +214,8 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 				dcb.PackedValues |= Win32Serial.fOutxDsrFlow | Win32Serial.fOutxCtsFlow;
 				break;
 
-			// CTS-only leaves the DSR flag as it was read from the port.
 			case Handshaking.HardwareCTSOnly:
-				dcb.PackedValues &= ~(Win32Serial.fInX | Win32Serial.fOutX);
+				dcb.PackedValues &= ~(Win32Serial.fInX | Win32Serial.fOutX | Win32Serial.fOutxDsrFlow);
 				dcb.PackedValues |= Win32Serial.fOutxCtsFlow;
 				break;
 

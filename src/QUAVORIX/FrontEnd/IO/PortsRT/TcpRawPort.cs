@@ -23,6 +23,12 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		public bool PortIsOpen { get { return !this.portClosed && !this.openInProgress; } }
 		private volatile bool portClosed = true;
 		private volatile bool openInProgress;
+		/// <summary>
+		/// Moved on by each Close: a connect keeps its socket only while no Close, nor another
+		/// Open, has come since the Open that started it.
+		/// </summary>
+		private int openCount;
+		private readonly object openLock = new object();
 
 		public TcpRawPort(string portName, int jobTimeout, string deviceName)
 		{
@@ -55,6 +61,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		public bool Open()
 		{
 			this.Close();
+			int open = this.openCount;
 			this.openInProgress = true;
 			this.portClosed = false;
 			// this job could take a while. Use a thread so that operator can abort the console, in case it is just hanging.
@@ -63,26 +70,37 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 			// while the connect keeps going.
 			System.Threading.ThreadPool.QueueUserWorkItem(status => 
 			{
+				TcpClient newSocket = null;
 				try
 				{
-					TcpClient newSocket = new TcpClient();
+					newSocket = new TcpClient();
 					newSocket.Connect(this.ipAddress, this.tcpPort);
-					// A Close during the connect sets portClosed, so the new socket is dropped
-					// rather than kept.
-					if (this.portClosed) // user closed the connection when connection just happened
+					// A Close or another Open during the connect moves openCount on, so the new
+					// socket is dropped rather than kept.
+					lock (this.openLock)
 					{
-						newSocket.Close();
+						if (this.portClosed || open != this.openCount) // user closed the connection when connection just happened
+						{
+							newSocket.Close();
+						}
+						else
+						{
+							this.socket = newSocket;
+							this.stream = this.socket.GetStream();
+						}
+						// On connect failure this stays true and the exception is passed back instead.
+						if (open == this.openCount)
+						{
+							this.openInProgress = false;
+						}
 					}
-					else
-					{
-						this.socket = newSocket;
-						this.stream = this.socket.GetStream();
-					}
-					// On connect failure this stays true and the exception is passed back instead.
-					this.openInProgress = false;
 				}
 				catch (Exception ex)
 				{
+					if (newSocket != null)
+					{
+						newSocket.Close();
+					}
 					openException = ex;
 				}
 			});
@@ -107,6 +125,10 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		/// </summary>
 		public void Close()
 		{
+			lock (this.openLock)
+			{
+				this.openCount++;
+			}
 			if (this.stream != null)
 			{
 				try
@@ -237,8 +259,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 						{
 							return false;
 						}
-						// Writes i - 1 bytes, so the last byte received is left out of the result.
-						memoryStream.Write(data, 0, i - 1);
+						memoryStream.Write(data, 0, i);
 						byteRead = memoryStream.ToArray();
 						return true;
 					}
