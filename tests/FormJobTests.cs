@@ -141,13 +141,13 @@ namespace FiscalPrinterEpsonFP90III.Tests
 			{
 				FiscalDevice device = host.StartDevice();
 				// transaction number, till 1, days since 1 January 2009
-				string till = "0001" + (DateTime.Today - new DateTime(2009, 1, 1)).Days.ToString("0000");
+				string tillDay = "0001" + (DateTime.Today - new DateTime(2009, 1, 1)).Days.ToString("0000");
 				host.DB.Execute("INSERT INTO transactions (till_id, trans_num, bookkeeping_date, rt_document_number) VALUES (@p0, @p1, @p2, @p3)", 1, 15, DateTime.Today, "12-0034");
 				host.DB.Execute("INSERT INTO transactions (till_id, trans_num, bookkeeping_date, rt_document_number) VALUES (@p0, @p1, @p2, @p3)", 1, 16, DateTime.Today, "");
 				bool[] scanned = null;
 				string[] fields = null;
 				Drive("LotterySingleStatus", () => new PluginEpsonFP90III(host.BL, device).LotteryStatus(),
-					f => scanned = new[] { "00015", "00016" }.Select(n => ((LotterySingleStatus)f).ProcessBarcode(new BarcodeInfo(n + till))).ToArray(),
+					f => scanned = new[] { "00015", "00016" }.Select(n => ((LotterySingleStatus)f).ProcessBarcode(new BarcodeInfo(n + tillDay))).ToArray(),
 					f => fields = new[] { "tbNumChiusura", "tbNumDoc" }.Select(c => f.Controls.Find(c, true)[0].Text).ToArray(),
 					Press("posButton2"));
 				Assert.Equal(new[] { true, false }, scanned);
