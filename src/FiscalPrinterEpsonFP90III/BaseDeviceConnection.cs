@@ -189,11 +189,12 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 else
                 {
+                    bool openOrClose = command.StartsWith("1063") || command.StartsWith("1085") || command.StartsWith("1065") || command.StartsWith("1087");
                     try
                     {
                         ok = CheckErrorsInAnswer(answ, out mayRetryCommand);
                     }
-                    catch (UnrecoverableFiscalException) when (command.StartsWith("1063") || command.StartsWith("1085") || command.StartsWith("1065") || command.StartsWith("1087"))
+                    catch (UnrecoverableFiscalException) when (openOrClose)
                     {
                         // A wrong sequence on an open or close is left to the caller's status
                         // check below, as any other failure of these commands.
@@ -202,7 +203,7 @@ namespace FiscalPrinterEpsonFP90III
                     // A failed open or close of a fiscal or non-fiscal document stops the retry
                     // loop at once, even when the error allowed retry, and leaves the status check
                     // to the caller.
-                    if (!ok && (command.StartsWith("1063") || command.StartsWith("1085") || command.StartsWith("1065") || command.StartsWith("1087")))
+                    if (!ok && openOrClose)
                     {
                         if (command.StartsWith("1063"))
                         {
