@@ -35,8 +35,8 @@ namespace FiscalPrinterEpsonFP90III
                 VoidOpenBills();
                 // Controlla se è pieno il giornale elettronico, se non c'è spazio sufficiente
                 // riscontra un errore costringendolo a fare un backup e a liberare la memoria MF
-                int fe, me;
-                CheckElectronicJournal(out fe, out me);
+                int numClosings, numLines;
+                CheckElectronicJournal(out numClosings, out numLines);
 
                 // Asking printer serial number
                 string MyResponse;
@@ -552,7 +552,7 @@ namespace FiscalPrinterEpsonFP90III
         /// it is over-loaded to provide the MF with the logo Bitmap needed to print the fiscal invoices
         /// NVSetLogo and nvSetBitMap eso-commands are sent to MF
         /// </summary>
-        /// <param name="bitmap">bitmap to be printed as header and footer</param>
+        /// <param name="bitmaps">bitmap to be printed as header and footer</param>
         /// <returns>true if all ESC commands were properly sent to MF</returns>
         public override bool StoreBitmapsFiscal(Bitmap[] bitmaps)
         {
@@ -565,12 +565,12 @@ namespace FiscalPrinterEpsonFP90III
                 sw = new Stopwatch();
                 sw.Start();
                 UTF8Encoding encoding = new UTF8Encoding();
-                byte[] bytesCmd1 = encoding.GetBytes("AGGIORNAMENTO IMMAGINI...\n\r");
-                MemoryStream ms1 = new MemoryStream(bytesCmd1.Length);
-                ms1.Write(bytesCmd1, 0, bytesCmd1.Length);
-                byte[] bytesCmd2 = encoding.GetBytes("...AGGIORNAMENTO IMMAGINI TERMINATO\n\r");
-                MemoryStream ms2 = new MemoryStream(bytesCmd2.Length);
-                ms2.Write(bytesCmd2, 0, bytesCmd2.Length);
+                byte[] startTextBytes = encoding.GetBytes("AGGIORNAMENTO IMMAGINI...\n\r");
+                MemoryStream startText = new MemoryStream(startTextBytes.Length);
+                startText.Write(startTextBytes, 0, startTextBytes.Length);
+                byte[] endTextBytes = encoding.GetBytes("...AGGIORNAMENTO IMMAGINI TERMINATO\n\r");
+                MemoryStream endText = new MemoryStream(endTextBytes.Length);
+                endText.Write(endTextBytes, 0, endTextBytes.Length);
                 MemoryStream buffer;
 
                 // The FP81 uses the older column-ordered NV format. Every other model uses raster
@@ -587,7 +587,7 @@ namespace FiscalPrinterEpsonFP90III
                 sw.Restart();
 
                 // Attenzione in base al modello di stampante il tempo di trasmissione del bitmap puo' cambiare molto
-                if (!SendESCCommands(ms1, buffer, ms2))
+                if (!SendESCCommands(startText, buffer, endText))
                 {
                     return false;
                 }
@@ -612,12 +612,11 @@ namespace FiscalPrinterEpsonFP90III
         {
             // Bytes are grouped by index / BufferSize. For example, 10 bytes with a BufferSize of
             // 4 give chunks of 4, 4 and 2.
-            byte[][] chunks =
-                (from item in byteData.Select((value, index) => new { PairNum = Math.Floor(index / (double)BufferSize), value })
-                 group item by item.PairNum into pair
-                 select pair.Select(g => g.value).ToArray())
+            return
+                (from item in byteData.Select((value, index) => new { ChunkNum = Math.Floor(index / (double)BufferSize), value })
+                 group item by item.ChunkNum into chunk
+                 select chunk.Select(g => g.value).ToArray())
                 .ToArray();
-            return chunks;
         }
 
         public bool PrintEscpCommand(byte[] byteArray)
@@ -627,8 +626,8 @@ namespace FiscalPrinterEpsonFP90III
                 lock (this)
                     try
                     {
-                        bool boolean = OpenNonFiscalBill();
-                        if (boolean == false)
+                        bool opened = OpenNonFiscalBill();
+                        if (opened == false)
                         {
                             Trace.Trc("Stampante OFFLINE, salto la stampa della parte non fiscale!!!");
                             return false;
@@ -669,11 +668,11 @@ namespace FiscalPrinterEpsonFP90III
                         EPOSPrintXMLHelper.PrintGraphicCoupon(root, PrinterOperatorCode, EPOSPrintXMLHelper.GraphicFormat.R,
                             Convert.ToBase64String(byteArray), String.Format("{0}: Sending ESC mode commands encoded as base64 string", Name));
                         EPOSPrintXMLHelper.CloseNonFiscalReceipt(root, PrinterOperatorCode, "");
-                        XmlDocument rreply;
+                        XmlDocument reply;
                         // The network path wraps the bytes as a base64 graphic coupon in a
                         // non-fiscal receipt, with a 180-second timeout. The SOAP reply is not
                         // inspected.
-                        MyNetBaseConnection.SOAPSendCommand(root.InnerXml, out rreply, 180000);
+                        MyNetBaseConnection.SOAPSendCommand(root.InnerXml, out reply, 180000);
                         return true;
                     }
                     catch (Exception ex)
@@ -684,7 +683,7 @@ namespace FiscalPrinterEpsonFP90III
             return false;
         }
 
-        private bool SendESCCommands(MemoryStream ms1, MemoryStream buffer, MemoryStream ms2)
+        private bool SendESCCommands(MemoryStream startText, MemoryStream buffer, MemoryStream endText)
         {
             if (MySerialBaseConnection != null)
             {
@@ -692,23 +691,23 @@ namespace FiscalPrinterEpsonFP90III
                     try
                     {
                         // Open non fiscal bill
-                        bool boolean = OpenNonFiscalBill();
-                        if (boolean == false)
+                        bool opened = OpenNonFiscalBill();
+                        if (opened == false)
                         {
                             Trace.Trc("Stampante OFFLINE, salto la stampa della parte non fiscale!!!");
                             return false;
                         }
 
-                        string text = string.Format(@"{0}" + " {1} " + @"{2}", Trl.T("Printer operator"), PrinterOperatorCode, Trl.T("sending ESC commands"));
+                        string comment = string.Format(@"{0}" + " {1} " + @"{2}", Trl.T("Printer operator"), PrinterOperatorCode, Trl.T("sending ESC commands"));
                         // The announced length is the bytes written to the three streams, the
                         // data that follows.
-                        string frame = "1099" + "01" + string.Format("{0:000000}", ms1.Length + buffer.Length + ms2.Length) + "00000";
+                        string frame = "1099" + "01" + string.Format("{0:000000}", startText.Length + buffer.Length + endText.Length) + "00000";
                         string MyResponse;
-                        MyConnection.SendFrame(frame, out MyResponse, MyTimeOut, text);
+                        MyConnection.SendFrame(frame, out MyResponse, MyTimeOut, comment);
                         // Send data to serial port
-                        MySerialBaseConnection.SendBuffer(ms1);
+                        MySerialBaseConnection.SendBuffer(startText);
                         MySerialBaseConnection.SendBuffer(buffer);
-                        MySerialBaseConnection.SendBuffer(ms2);
+                        MySerialBaseConnection.SendBuffer(endText);
 
                         CloseNonFiscalBill();
 
@@ -737,8 +736,8 @@ namespace FiscalPrinterEpsonFP90III
         {
             // This must run first: it pads or clips the bitmaps in place. The byte total it
             // returns is computed from the sizes before padding.
-            int w = CheckBitmapsSize(bitmaps);
-            MemoryStream buffer = new MemoryStream(3 + 5 + bitmaps.Length * 4 + w);
+            int totalBytes = CheckBitmapsSize(bitmaps);
+            MemoryStream buffer = new MemoryStream(3 + 5 + bitmaps.Length * 4 + totalBytes);
             buffer.WriteByte(0x1B); // ESC 
             buffer.WriteByte(0x40); // @ - Cancel mode
             buffer.WriteByte(0x1b);
@@ -789,11 +788,11 @@ namespace FiscalPrinterEpsonFP90III
         // so if bitmap width is greater, then NVDef will fail with roll length error.
         private int CheckBitmapsSize(Bitmap[] bitmaps)
         {
-            int w = 0;        //dimensiones totales de la imagen
+            int totalBytes = 0;        //dimensiones totales de la imagen
             for (int j = 0; j < bitmaps.Length; j++)
             {
                 Bitmap bitmap = bitmaps[j];
-                w += bitmap.Width * bitmap.Height / 8;
+                totalBytes += bitmap.Width * bitmap.Height / 8;
                 // Bitmaps that are not a multiple of 8 in either dimension, or wider than 512
                 // pixels, are redrawn on a white canvas rounded up to the next multiple of 8 and
                 // capped at 512. For example, 500 by 130 becomes 504 by 136. A dimension that is
@@ -811,7 +810,7 @@ namespace FiscalPrinterEpsonFP90III
                     bitmaps[j] = tmp;
                 }
             }
-            return w;
+            return totalBytes;
         }
 
         //  Convert bitmap in NV format to be stored into MF for Epson FP mini series,
@@ -822,8 +821,8 @@ namespace FiscalPrinterEpsonFP90III
         // - default invoice header or footer bitmaps can not be overwritten so first non default index will start at 2
         internal MemoryStream ConvertBitmapToNVRaster(Bitmap[] bitmaps, int indexOffset)
         {
-            int w = CheckBitmapsSize(bitmaps);    
-            MemoryStream buffer = new MemoryStream(w + 18 * bitmaps.Length);
+            int totalBytes = CheckBitmapsSize(bitmaps);    
+            MemoryStream buffer = new MemoryStream(totalBytes + 18 * bitmaps.Length);
             // 1D 38 4C pL pH Cy Cx bX bY xL xH yL yH [d1...dk]
             // - Function 48 allows to download a logo bit map of up to full MF size, but only the first logo stored in memory can be printed (use function 50 
             //   prior to page 10 of programing manual and are programed as soon as cutter is called.
@@ -858,7 +857,7 @@ namespace FiscalPrinterEpsonFP90III
                 buffer.WriteByte((byte)48);          // 48 = '0' : model (not used parameter)
                 buffer.WriteByte((byte)67);          // 67 = 'C' : function code
                 buffer.WriteByte((byte)48);          // 48 = '0' : Color Palette (not used parameter)
-                buffer.WriteByte(Convert.ToByte(kc1));    // kc1 = 0x1F = 31 for firmware less than 4.00.08 (not used parameter) 
+                buffer.WriteByte(kc1);    // kc1 = 0x1F = 31 for firmware less than 4.00.08 (not used parameter) 
                 // The key code is the base kc1 plus the NV index, so each bitmap goes to its own
                 // slot.
                 buffer.WriteByte(Convert.ToByte(kc1 + j));// kc2 = Logo index (min = 0x1F?, max=0x26=38 (FP81) | 0x2E=46 (FP90III))
