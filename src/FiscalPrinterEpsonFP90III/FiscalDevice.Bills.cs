@@ -36,11 +36,11 @@ namespace FiscalPrinterEpsonFP90III
             if (res != null && res.Length >= 4 && res.Substring(0, 4) == "1077")
             {
                 // 1077w+xx+nnnnnnnn+yyy+yyy+zzzzz+kk thw=result, xx=percentage rem, nnnnnnnn=number of lines rem, yyy=last closing saved, yyy=last closing printed, zzzzz=last line saved on e.j., kk=error code
-                int p = int.Parse(res.Substring(7, 2));
+                int percentage = int.Parse(res.Substring(7, 2));
                 // The two digits at offsets 7-8 are subtracted from 100, so a reply carrying 85
                 // there gives numClosings = 15. This figure is also the one shown in the space
                 // warning.
-                numClosings = 100 - p;
+                numClosings = 100 - percentage;
                 if (res.Length >= 17)
                     numLines = int.Parse(res.Substring(9, 8));
                 // State '0' needs no message.
@@ -121,7 +121,7 @@ namespace FiscalPrinterEpsonFP90III
                                 // The nine characters after offset 6 of the subtotal reply are
                                 // kept. They are sent back as the cash amount if the void below
                                 // asks for payment.
-                                string bc = resp.Substring(6, 9);
+                                string subtotal = resp.Substring(6, 9);
                                 // Each line is a row digit (1-4) followed by text padded to
                                 // exactly 40 characters. Keep that width when changing the
                                 // wording.
@@ -138,7 +138,7 @@ namespace FiscalPrinterEpsonFP90III
                                     // The cash payment is sent only when the void reply has "11"
                                     // at offsets 5-6.
                                     if (resp.Substring(5, 2) == "11")
-                                        MyConnection.SendFrameNoCheck("1069" + PrinterOperatorCode + "01" + bc, out resp, MyTimeOut, string.Format(Trl.T("Printer operator") + " {1} " + Trl.T("Cash") + " {0}", bc, PrinterOperatorCode));
+                                        MyConnection.SendFrameNoCheck("1069" + PrinterOperatorCode + "01" + subtotal, out resp, MyTimeOut, string.Format(Trl.T("Printer operator") + " {1} " + Trl.T("Cash") + " {0}", subtotal, PrinterOperatorCode));
                                 }
                             }
 
@@ -399,8 +399,7 @@ namespace FiscalPrinterEpsonFP90III
         public static bool EmailIsValid(string email)
         {
             // This throws on null input. The caller checks for null or empty first.
-            bool isValidEmail = Regex.IsMatch(email, @"^([\w-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([\w-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$");
-            return isValidEmail;
+            return Regex.IsMatch(email, @"^([\w-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([\w-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$");
         }
 
         public static bool IsPhoneNumber(string number)
@@ -457,19 +456,17 @@ namespace FiscalPrinterEpsonFP90III
                {
                 if (FiscalTelematicRecorder.cont_dim_array_split > 0 && FiscalTelematicRecorder.array_split!=null)
                 {
-                    int ub = MyInstance.GetLastBillNumber(true);
-                    int lcn;
+                    int lastBillNumber = MyInstance.GetLastBillNumber(true);
+                    int closingNumber;
                     decimal granTot;
-                    if (MyInstance.GetGrandTotal(out lcn, out granTot))
-                        lcn++;
+                    if (MyInstance.GetGrandTotal(out closingNumber, out granTot))
+                        closingNumber++;
                     // Builds "closing-bill", with the bill number padded to four digits. For
                     // example, a closing count of 12 (incremented to 13 when GetGrandTotal
-                    // succeeds) and bill 7 give "13-0007". If GetGrandTotal fails, lcn is used
+                    // succeeds) and bill 7 give "13-0007". If GetGrandTotal fails, closingNumber is used
                     // without the increment.
-                    string doctotnumber = string.Format("{0}-{1}", SafeConvert.ToString(lcn), SafeConvert.ToString(ub).PadLeft(4, '0'));
+                    string doctotnumber = string.Format("{0}-{1}", SafeConvert.ToString(closingNumber), SafeConvert.ToString(lastBillNumber).PadLeft(4, '0'));
 
-                    XmlNode ctv = null;
-                    ctv = node.SelectSingleNode("split-num");
                     foreach (XmlNode xNode in node.SelectNodes("*"))
                     {
                         // Only the first "transaction" child is used. The loop breaks after
@@ -522,14 +519,14 @@ namespace FiscalPrinterEpsonFP90III
                     // bill number are positive. Otherwise the receipt opens with no reference.
                     if (args != null && SafeConvert.ToInt32(args[0]) > 0 && SafeConvert.ToInt32(args[1]) > 0)
                     {
-                        DateTime p;
+                        DateTime documentDate;
                         // args[3] holds one of two date layouts. A value longer than eight
                         // characters is read as yyyyMMddHHmmss and needs all fourteen digits.
                         // Anything shorter must be exactly ddMMyyyy, or ParseExact throws.
                         if (args[3].Length > 8)
-                            p = new DateTime(int.Parse(args[3].Substring(0, 4)), int.Parse(args[3].Substring(4, 2)), int.Parse(args[3].Substring(6, 2)), int.Parse(args[3].Substring(8, 2)), int.Parse(args[3].Substring(10, 2)), int.Parse(args[3].Substring(12, 2)));
+                            documentDate = new DateTime(int.Parse(args[3].Substring(0, 4)), int.Parse(args[3].Substring(4, 2)), int.Parse(args[3].Substring(6, 2)), int.Parse(args[3].Substring(8, 2)), int.Parse(args[3].Substring(10, 2)), int.Parse(args[3].Substring(12, 2)));
                         else
-                            p = DateTime.ParseExact(args[3], "ddMMyyyy", CultureInfo.InvariantCulture);
+                            documentDate = DateTime.ParseExact(args[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                         if (FlagArticleNegative || FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.Refund)
                         {
                             // References whose third field starts with POS, VR or ND are sent
@@ -537,14 +534,14 @@ namespace FiscalPrinterEpsonFP90III
                             // is set.
                             if (args[2].StartsWith("POS") || args[2].StartsWith("VR") || args[2].StartsWith("ND"))
                             {
-                                this.SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + p.ToString("ddMMyyyy") + " " + args[2], "Refund");
+                                this.SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + args[2], "Refund");
                             }
                             else
                             {                           
                                     if (!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber))
-                                        this.SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + p.ToString("ddMMyyyy") + " " + FiscalTelematicRecorder.deleteSerialNumber, "Refund");
+                                        this.SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + FiscalTelematicRecorder.deleteSerialNumber, "Refund");
                                     else
-                                         this.SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + p.ToString("ddMMyyyy") + " " + args[2], "Refund");
+                                         this.SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + args[2], "Refund");
                             }
                         }
                         else
@@ -555,9 +552,9 @@ namespace FiscalPrinterEpsonFP90III
                             // 10-second timeout. deleteSerialNumber takes priority over the third
                             // field of the code.
                             if (!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber))
-                                MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + p.ToString("ddMMyyyy") + " " + FiscalTelematicRecorder.deleteSerialNumber, out answ, 10000, "Void ");
+                                MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + FiscalTelematicRecorder.deleteSerialNumber, out answ, 10000, "Void ");
                             else
-                                MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + p.ToString("ddMMyyyy") + " " + args[2], out answ, 10000, "Void ");
+                                MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(args[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + args[2], out answ, 10000, "Void ");
                         }
                     }
                 }
@@ -592,26 +589,26 @@ namespace FiscalPrinterEpsonFP90III
                                 voidCode = string.Format("{0}#{1}#{2}#{3}", args[0], numdoc.ToString(), args[2], args[3]);
                                 // No ddMMyyyy fallback exists here, so args[3] must be a full
                                 // 14-digit timestamp.
-                                DateTime p = new DateTime(int.Parse(args[3].Substring(0, 4)), int.Parse(args[3].Substring(4, 2)), int.Parse(args[3].Substring(6, 2)), int.Parse(args[3].Substring(8, 2)), int.Parse(args[3].Substring(10, 2)), int.Parse(args[3].Substring(12, 2)));
+                                DateTime documentDate = new DateTime(int.Parse(args[3].Substring(0, 4)), int.Parse(args[3].Substring(4, 2)), int.Parse(args[3].Substring(6, 2)), int.Parse(args[3].Substring(8, 2)), int.Parse(args[3].Substring(10, 2)), int.Parse(args[3].Substring(12, 2)));
 
                                 if (string.IsNullOrEmpty(IPAddress)) ProcessVoidCode(voidCode);
                                 else
                                 {
                                     string answ;
-                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(numdoc), 4) + " " + p.ToString("ddMMyyyy") + " " + SerialNumber, out answ, 10000, "Void Plus");
+                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(args[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(numdoc), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + SerialNumber, out answ, 10000, "Void Plus");
                                 }
                                 string SQlQuery = String.Empty;
                                 // The voiding document is recorded as the last bill number minus
                                 // one. The closing number is the grand-total count plus one when
                                 // that query succeeds.
-                                int numCont = MyInstance.GetLastBillNumber(true) - 1;
-                                int nuFisc;
+                                int voidBillNum = MyInstance.GetLastBillNumber(true) - 1;
+                                int voidClosingNum;
                                 decimal granTot;
-                                if (MyInstance.GetGrandTotal(out nuFisc, out granTot))
-                                    nuFisc += 1;
+                                if (MyInstance.GetGrandTotal(out voidClosingNum, out granTot))
+                                    voidClosingNum += 1;
                                 // Single quotes in the document number are doubled so the literal
                                 // stays intact in the statement.
-                                SQlQuery = string.Format("UPDATE trans_rt_fiscal_docs SET rt_void_fiscal_closing_num = {0}, rt_void_fiscal_bill_num = {1}  WHERE rt_document_number = '{2}' ", nuFisc, numCont, doctotnumber.Replace("'", "''"));
+                                SQlQuery = string.Format("UPDATE trans_rt_fiscal_docs SET rt_void_fiscal_closing_num = {0}, rt_void_fiscal_bill_num = {1}  WHERE rt_document_number = '{2}' ", voidClosingNum, voidBillNum, doctotnumber.Replace("'", "''"));
                                 DbComplexRecord dcrPayment = new DbComplexRecord();
                                 dcrPayment.PreStatements.Add(SQlQuery);
                                 BL.DB.InsertComplexRecord(dcrPayment);
@@ -705,11 +702,11 @@ namespace FiscalPrinterEpsonFP90III
         {
             if (isTR && vatPercent == 0)
             {
-                XmlNode ctva = null;
-                ctva = node.SelectSingleNode("rt-vat-id");
-                if (ctva != null)
+                XmlNode rtVatIdNode = null;
+                rtVatIdNode = node.SelectSingleNode("rt-vat-id");
+                if (rtVatIdNode != null)
                 {
-                    _vatId = ctva.InnerText;
+                    _vatId = rtVatIdNode.InnerText;
                     // "0" from rt-vat-id is treated as no id. _vatId persists for later articles
                     // until CleanOpenBills resets it.
                     if (_vatId == "0") _vatId = string.Empty;
@@ -744,29 +741,29 @@ namespace FiscalPrinterEpsonFP90III
             // this receipt.
             if (isTR && (vatPercent == 0 || string.IsNullOrEmpty(_vatId)))
             {
-                XmlNode ctva = null;
-                ctva = node.SelectSingleNode("rt-vat-id");
-                if (ctva != null)
+                XmlNode rtVatIdNode = null;
+                rtVatIdNode = node.SelectSingleNode("rt-vat-id");
+                if (rtVatIdNode != null)
                 {
-                    _vatId = ctva.InnerText;
+                    _vatId = rtVatIdNode.InnerText;
                     if (_vatId == "0") _vatId = string.Empty;
                 }
                 else
                 {
                     if (node.SelectSingleNode("vat-code") != null)
                     {
-                        DbVat v = null;
+                        DbVat matchingVat = null;
                         // When several VAT rows share the code, the last match is the one used.
                         foreach (DbVat vat in BL.DB.Vats)
                         {
                             if (vat.Code == node.SelectSingleNode("vat-code").InnerText)
                             {
-                                v = vat;
+                                matchingVat = vat;
                             }
                         }
-                        if (v != null)
+                        if (matchingVat != null)
                         {
-                            NonStandardField nsf = v.GetOtherFieldByname("rt_vat_id");
+                            NonStandardField nsf = matchingVat.GetOtherFieldByname("rt_vat_id");
                             if (nsf != null)
                             {
                                 _vatId = nsf.Value.ToString();
