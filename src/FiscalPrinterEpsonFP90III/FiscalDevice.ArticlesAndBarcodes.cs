@@ -28,7 +28,7 @@ namespace FiscalPrinterEpsonFP90III
 		{
 			// The department is chosen before splitting because both the article commands and
 			// later discounts or supplements (through _lastArticleDepartment) use it.
-			bool eanVat = CheckVatDep();
+			bool hasVatDepartments = CheckVatDep();
 
             // With isTR set, a zero VAT rate and a VAT id of "5" to "9" map to departments 10 to
             // 14; every other case falls back to the VatConverter lookup, or to department 99 when
@@ -55,13 +55,13 @@ namespace FiscalPrinterEpsonFP90III
                     default:
                         // An id that is not in vatsRTIDDep yields department 99, the same value
                         // used when CheckVatDep returns false.
-                        _lastArticleDepartment = eanVat ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
+                        _lastArticleDepartment = hasVatDepartments ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
                         break;
                 }
             }
             else
             {
-                _lastArticleDepartment = eanVat ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
+                _lastArticleDepartment = hasVatDepartments ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
             }
 
             // The taxableAmount argument is overwritten with zero here, so DoPartialVatExemption
@@ -207,8 +207,7 @@ namespace FiscalPrinterEpsonFP90III
 		{
 			XmlAttribute appliedOnAttribute = nodeDiscount?.SelectSingleNode("applied-on/@numeric-value") as XmlAttribute;
 			// When the applied-on attribute is missing or not a number, the subtotal type is used.
-			DbDiscount.ApplicationType discountTypeApplicationCode = (appliedOnAttribute != null && int.TryParse(appliedOnAttribute.InnerText, out int appliedOnValue)) ? ((DbDiscount.ApplicationType)appliedOnValue) : DbDiscount.ApplicationType.Subtotal;
-			return discountTypeApplicationCode;
+			return (appliedOnAttribute != null && int.TryParse(appliedOnAttribute.InnerText, out int appliedOnValue)) ? ((DbDiscount.ApplicationType)appliedOnValue) : DbDiscount.ApplicationType.Subtotal;
 		}
 
 		/// <summary>
@@ -304,7 +303,7 @@ namespace FiscalPrinterEpsonFP90III
             }
 
             //When a payment with an amount exists, payment methods that were not used are removed.
-            bool isMultiPayment = false;
+            bool hasPositivePayment = false;
             // For each payment, cash-given takes the place of amount when it is positive. Payments
             // with zero are removed only when at least one payment is positive; if all are zero,
             // all are kept.
@@ -320,12 +319,12 @@ namespace FiscalPrinterEpsonFP90III
                     }
                     if (amount > 0)
                     {
-                        isMultiPayment = true;
+                        hasPositivePayment = true;
                         break;
                     }
                 }
             }
-            if (isMultiPayment)
+            if (hasPositivePayment)
             {
                 // A node is removed only when its value is exactly zero; negative payments stay.
                 // The nodes are listed first, so removing one does not end the walk early.
@@ -472,7 +471,7 @@ namespace FiscalPrinterEpsonFP90III
                 // The store command length is the data plus the three bytes cn, fn and m. It is
                 // sent as pL and pH, low byte first. Example: a 300-character code gives 303, so
                 // pL is 0x2F and pH is 0x01.
-                short barcodeSize = (short)((short)barcode.Length + (short)3);
+                short barcodeSize = (short)(barcode.Length + 3);
                 escModeBuffer.WriteByte(0x1d);// GS*)
                 escModeBuffer.WriteByte(0x28);// GS(k)
                 escModeBuffer.WriteByte(0x6b);// Function 165
