@@ -137,8 +137,8 @@ namespace FiscalPrinterEpsonFP90III
             {
                 // The key byte pair is kc1 followed by kc1 plus the index. For example, on an
                 // FP90III index 40 gives 0x20 + 40 = 0x48.
-                var cmdStr = new byte[] { 0x1D, 0x28, 0x4C, 0x06, 0x00, 0x30, 0x45, kc1, (Byte)(kc1 + imageIndex), 0x01, 0x01 };
-                MySerialBaseConnection.SendBuffer(cmdStr);
+                var cmdBytes = new byte[] { 0x1D, 0x28, 0x4C, 0x06, 0x00, 0x30, 0x45, kc1, (Byte)(kc1 + imageIndex), 0x01, 0x01 };
+                MySerialBaseConnection.SendBuffer(cmdBytes);
             }
             else
             {
@@ -258,15 +258,15 @@ namespace FiscalPrinterEpsonFP90III
             {
                 if (foundScontoAPagareBuoniMultiuso)
                 {
-                    payments.Add(new TmpPayment("voucher", "Buono Reso", (decimal)Decimal.Zero, (int)RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso));
+                    payments.Add(new TmpPayment("voucher", "Buono Reso", Decimal.Zero, (int)RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso));
                 }
                 else if (foundNonRiscosso)
                 {
-                    payments.Add(new TmpPayment("debitor", "debitor", (decimal)Decimal.Zero, (int)RTPaymentsTypeEnum.NonRiscosso));
+                    payments.Add(new TmpPayment("debitor", "debitor", Decimal.Zero, (int)RTPaymentsTypeEnum.NonRiscosso));
                 }
                 else
                 {
-                    payments.Add(new TmpPayment("cash", "Contanti", (decimal)Decimal.Zero));
+                    payments.Add(new TmpPayment("cash", "Contanti", Decimal.Zero));
                 }
 
                 // Check the amount on stored payments. Now no other
@@ -373,12 +373,12 @@ namespace FiscalPrinterEpsonFP90III
                             // is printed once.
                             if (FlagPaymentDifference > 0 && pay.Amount <= 0.05m && paymentType != 503 && payments.Count > 1)
                             {
-                                TmpPayment pay2 = new TmpPayment("cash", "Arro. DL N. 50/2017", FlagPaymentDifference);
+                                TmpPayment roundingPayment = new TmpPayment("cash", "Arro. DL N. 50/2017", FlagPaymentDifference);
                                 paymentType = 6;
                                 index = 0;
-                                commentPay = string.Format("Payment {0}: {1}", pay2.Type, pay2.Amount);
+                                commentPay = string.Format("Payment {0}: {1}", roundingPayment.Type, roundingPayment.Amount);
 
-                                SendPrintRecTotalCommand(pay2, paymentType, index, justification, commentPay);
+                                SendPrintRecTotalCommand(roundingPayment, paymentType, index, justification, commentPay);
                                 FlagPaymentDifference = 0;
 
                                 // Skips the normal total command for this payment; it has been
@@ -568,7 +568,7 @@ namespace FiscalPrinterEpsonFP90III
                                        paymentType,
                                        index,
                                        justification);
-                var result = MyConnection.SendFrame(cmdStr, out string answer, MyTimeOut, Trl.T(commentPay));
+                MyConnection.SendFrame(cmdStr, out string answer, MyTimeOut, Trl.T(commentPay));
         }
         public virtual void SendPrintRecItemAdjustment(TmpPayment pay, int paymentType, int index, int justification, string commentPay)
         {
@@ -583,13 +583,13 @@ namespace FiscalPrinterEpsonFP90III
                                        paymentType,
                                        index,
                                        justification);
-            var result = MyConnection.SendFrame(cmdStr, out answer, MyTimeOut, Trl.T(commentPay));
+            MyConnection.SendFrame(cmdStr, out answer, MyTimeOut, Trl.T(commentPay));
         }
         public virtual void SendLotteryCodeCommand(string LotteryCode, string commentPay)
         {
             // The lottery code field is fixed at 16 characters, padded with spaces on the right.
             var cmdStr = String.Format("1135{0}{1}0000", PrinterOperatorCode, LotteryCode.PadRight(16, ' '));
-            var result = MyConnection.SendFrame(cmdStr, out string answer, MyTimeOut, commentPay);
+            MyConnection.SendFrame(cmdStr, out string answer, MyTimeOut, commentPay);
 
         }
 
@@ -604,7 +604,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             bool done = false;
             Int32 RetryNumber = 0;
-            Int32 RetryInnerNumber = 0;
+            Int32 RetriesExhausted = 0;
 
             // Sends close (1087) at most 3 times. After an ERR reply the status (1074) is read.
             // Position 16 is a state flag that resets the static retry settings. A '1' at position
@@ -622,26 +622,26 @@ namespace FiscalPrinterEpsonFP90III
 
                 if (done == false && answer != null && answer.StartsWith("ERR"))
                 {
-                    string answer2 = string.Empty;
+                    string statusAnswer = string.Empty;
 
                     MyConnection.SendFrameNoCheck(
                                  "1074" + PrinterOperatorCode,
-                                 out answer2,
+                                 out statusAnswer,
                                  MyTimeOut,
                                  String.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"),
                                  PrinterOperatorCode));
 
-                    if (answer2 != null && answer2.StartsWith("1074") && answer2.Length > 19)
+                    if (statusAnswer != null && statusAnswer.StartsWith("1074") && statusAnswer.Length > 19)
                     {
-                        if (answer2.Substring(16, 1) == "0")
+                        if (statusAnswer.Substring(16, 1) == "0")
                         {
                             FiscalPrinterEpsonFP90III.FiscalDevice.MaxRetrycounter = 1;
                             FiscalPrinterEpsonFP90III.FiscalDevice.FlagRispostaNear = false;
                         }
-                        Trace.Trc("Error on CloseFiscalBill, Check status : {0}", answer2);
+                        Trace.Trc("Error on CloseFiscalBill, Check status : {0}", statusAnswer);
 
                         // Check if close coil
-                        if (answer2.Substring(19, 1) == "1")
+                        if (statusAnswer.Substring(19, 1) == "1")
                         {
                             Trace.Trc("FiscalBill Already Closed, continue!!!");
                             done = true;
@@ -653,12 +653,12 @@ namespace FiscalPrinterEpsonFP90III
                         }
                     }
                 }
-                // After a third failed attempt RetryInnerNumber is set, which sends the receipt
+                // After a third failed attempt RetriesExhausted is set, which sends the receipt
                 // down the voiding path below.
                 if (!done && RetryNumber >= 3)
                 {
                     Trace.Trc("Too many retry, exit!!!");
-                    RetryInnerNumber = 1;
+                    RetriesExhausted = 1;
                     break;
                 }
             }
@@ -682,7 +682,7 @@ namespace FiscalPrinterEpsonFP90III
                 MySerialBaseConnection.SendBuffer(escModeBuffer);
             }
 
-            if (RetryInnerNumber == 1)
+            if (RetriesExhausted == 1)
             {
                 transNum = calculateTransNum;
                 // When closing could not be confirmed, the number falls back to calculateTransNum
@@ -797,26 +797,26 @@ namespace FiscalPrinterEpsonFP90III
 
                 if(done == false && answer != null && answer.StartsWith("ERR"))
                 {
-                    string answer2 = string.Empty;
+                    string statusAnswer = string.Empty;
 
                     MyConnection.SendFrameNoCheck(
                                  "1074" + PrinterOperatorCode,
-                                 out answer2,
+                                 out statusAnswer,
                                  MyTimeOut,
                                  String.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"),
                                  PrinterOperatorCode));
 
-                    if (answer2 != null && answer2.StartsWith("1074") && answer2.Length > 19)
+                    if (statusAnswer != null && statusAnswer.StartsWith("1074") && statusAnswer.Length > 19)
                     {
-                        if (answer2.Substring(16, 1) == "0")
+                        if (statusAnswer.Substring(16, 1) == "0")
                         {
                             FiscalPrinterEpsonFP90III.FiscalDevice.MaxRetrycounter = 1;
                             FiscalPrinterEpsonFP90III.FiscalDevice.FlagRispostaNear = false;
                         }
-                        Trace.Trc("Error on CloseFiscalBill, Check status : {0}", answer2);
+                        Trace.Trc("Error on CloseFiscalBill, Check status : {0}", statusAnswer);
 
                         // Check if close coil
-                        if (answer2.Substring(19, 1) == "1")
+                        if (statusAnswer.Substring(19, 1) == "1")
                         {
                             Trace.Trc("FiscalBill Already Closed, continue!!!");
                             done = true;
