@@ -389,8 +389,8 @@ namespace FiscalPrinterEpsonFP90III
                 Utils.Trc("Printer operator {0} printing fiscal barcode {1} of type {2} to EscBuffer", PrinterOperatorCode, barcode, barcodeType);
 
                 //New line before the barcode is sent to print
-                escModeBuffer.WriteByte(0x0d);
-                escModeBuffer.WriteByte(0x0a);
+                escModeBuffer.WriteByte(bCR);
+                escModeBuffer.WriteByte(bLF);
 
                 switch (barcodeType)
                 {
@@ -416,16 +416,16 @@ namespace FiscalPrinterEpsonFP90III
 
                 // ESC @ resets the printer both before and after the QR block, so earlier style
                 // settings do not carry over and the QR settings do not affect later text.
-                escModeBuffer.WriteByte(0x1b);// ESC
-                escModeBuffer.WriteByte(0x40);// @
+                escModeBuffer.WriteByte(bEsc);// ESC
+                escModeBuffer.WriteByte(bSnail);// @
 
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x28);// GS(k)
-                escModeBuffer.WriteByte(0x6b);// Function 165
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bParenthesis);// GS(k)
+                escModeBuffer.WriteByte(bk);// Function 165
                 escModeBuffer.WriteByte(0x04);// pL
                 escModeBuffer.WriteByte(0x00);// pH
-                escModeBuffer.WriteByte(0x31);// cn
-                escModeBuffer.WriteByte(0x41);// fn
+                escModeBuffer.WriteByte(b2DTypeQRCode);// cn
+                escModeBuffer.WriteByte(b2DFuncSetModel);// fn
                 escModeBuffer.WriteByte(QRModel);
                 escModeBuffer.WriteByte(0x00);
 
@@ -437,13 +437,13 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     dim = 8; //Default: 32 dots 
                 }
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x28);// GS(k)
-                escModeBuffer.WriteByte(0x6b);// Function 165
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bParenthesis);// GS(k)
+                escModeBuffer.WriteByte(bk);// Function 165
                 escModeBuffer.WriteByte(0x03);// pL
                 escModeBuffer.WriteByte(0x00);// pH
-                escModeBuffer.WriteByte(0x31);// cn
-                escModeBuffer.WriteByte(0x43);// fn
+                escModeBuffer.WriteByte(b2DTypeQRCode);// cn
+                escModeBuffer.WriteByte(b2DFuncModuleWidth);// fn
                 escModeBuffer.WriteByte((byte)dim);
 
                 //ECorrection
@@ -451,34 +451,34 @@ namespace FiscalPrinterEpsonFP90III
                 int ecor;
                 if (string.IsNullOrEmpty(attributes[attrNameECor]) || !int.TryParse(attributes[attrNameECor], out ecor))
                 {
-                    eCorrection = 48; // Level L at 7%
+                    eCorrection = b2DErrorCorrectionLow; // Level L at 7%
                 }
                 else
                 {
                     // Example of the mapping: 0 or below gives 48 (L), 1 gives 49 (M), 2 gives 50
                     // (Q), and 3 or above gives 51 (H).
-                    eCorrection = ecor <= 0 ? (byte)48 : ecor == 1 ? (byte)49 : (ecor == 2 ? (byte)50 : (byte)51);// 48=L 7%, 49=M 15%, 50=Q 25%, 51=H 30%
+                    eCorrection = ecor <= 0 ? b2DErrorCorrectionLow : ecor == 1 ? b2DErrorCorrectionMiddleLow : (ecor == 2 ? b2DErrorCorrectionMiddleHigh : b2DErrorCorrectionHigh);// 48=L 7%, 49=M 15%, 50=Q 25%, 51=H 30%
                 }
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x28);// GS(k)
-                escModeBuffer.WriteByte(0x6b);// Function 165
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bParenthesis);// GS(k)
+                escModeBuffer.WriteByte(bk);// Function 165
                 escModeBuffer.WriteByte(0x03);// pL
                 escModeBuffer.WriteByte(0x00);// pH
-                escModeBuffer.WriteByte(0x31);// cn
-                escModeBuffer.WriteByte(0x45);// fn
+                escModeBuffer.WriteByte(b2DTypeQRCode);// cn
+                escModeBuffer.WriteByte(b2DFuncSetErrorCorrectionLevel);// fn
                 escModeBuffer.WriteByte(eCorrection);// n
 
                 // The store command length is the data plus the three bytes cn, fn and m. It is
                 // sent as pL and pH, low byte first. Example: a 300-character code gives 303, so
                 // pL is 0x2F and pH is 0x01.
                 short barcodeSize = (short)(barcode.Length + 3);
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x28);// GS(k)
-                escModeBuffer.WriteByte(0x6b);// Function 165
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bParenthesis);// GS(k)
+                escModeBuffer.WriteByte(bk);// Function 165
                 escModeBuffer.WriteByte((byte)(barcodeSize & 0xFF));// pL
                 escModeBuffer.WriteByte((byte)((barcodeSize & 0xFF00) / 0x100));// pH
-                escModeBuffer.WriteByte(0x31);// cn
-                escModeBuffer.WriteByte(0x50);// fn
+                escModeBuffer.WriteByte(b2DTypeQRCode);// cn
+                escModeBuffer.WriteByte(b2DFuncStoreData);// fn
                 escModeBuffer.WriteByte(0x30);// m
 
                 // Each character is written as its low byte, so characters outside single-byte
@@ -492,17 +492,17 @@ namespace FiscalPrinterEpsonFP90III
                 // 0x51), because it applies when the code is printed.
                 WriteAlignmentToEscBuffer(attributes);
 
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x28);// GS(k)
-                escModeBuffer.WriteByte(0x6b);// Function 165
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bParenthesis);// GS(k)
+                escModeBuffer.WriteByte(bk);// Function 165
                 escModeBuffer.WriteByte(0x03);// pL
                 escModeBuffer.WriteByte(0x00);// pH
-                escModeBuffer.WriteByte(0x31);// cn
-                escModeBuffer.WriteByte(0x51);// fn
+                escModeBuffer.WriteByte(b2DTypeQRCode);// cn
+                escModeBuffer.WriteByte(b2DFuncPrintStoredData);// fn
                 escModeBuffer.WriteByte(0x30);//m
 
-                escModeBuffer.WriteByte(0x1b);// ESC
-                escModeBuffer.WriteByte(0x40);// @
+                escModeBuffer.WriteByte(bEsc);// ESC
+                escModeBuffer.WriteByte(bSnail);// @
             }
         }
 
@@ -528,19 +528,19 @@ namespace FiscalPrinterEpsonFP90III
                     barHeight = SafeConvert.ToInt32(attributes[attrNameHeight]);
                     if (barHeight > 255) barHeight = 255;
                 }
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x68);// GSh
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bh);// GSh
                 escModeBuffer.WriteByte((byte)barHeight);
 
                 //GS w W
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x77);// GSw
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bw);// GSw
                 escModeBuffer.WriteByte((byte)barcodeWidth);
 
                 //GS H
                 BarcodeDigitsPosition barcodeHRI = BarcodeDigitsPosition.Below;
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x48);// GSH
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bH);// GSH
                 if (!string.IsNullOrEmpty(attributes[attrNameHRI]))
                 {
                     // int.Parse throws on text that is not a number; values outside 0 to 3 leave
@@ -568,8 +568,8 @@ namespace FiscalPrinterEpsonFP90III
                         Utils.Log("Invalid value for hriFont attribute: {0}", attributes[attrNameHriFont]);
                     }
                 }
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x66);// GSf
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bf);// GSf
                 escModeBuffer.WriteByte((byte)barcodeFont);
 
                 //ESC \ nL nH
@@ -585,16 +585,16 @@ namespace FiscalPrinterEpsonFP90III
                         Utils.Log("Invalid value for pos attribute: {0}", attributes[attrNamePOS]);
                     }
                 }
-                escModeBuffer.WriteByte(0x1b);// ESC*)
-                escModeBuffer.WriteByte(0x5c);// ESC\
+                escModeBuffer.WriteByte(bEsc);// ESC*)
+                escModeBuffer.WriteByte(bSlash);// ESC\
                 escModeBuffer.WriteByte((byte)(barcodePosition & 0xFF));
                 escModeBuffer.WriteByte((byte)((barcodePosition & 0xFF00) / 0x100));
 
                 WriteAlignmentToEscBuffer(attributes);
 
                 // GS k m d1...dk 0x00
-                escModeBuffer.WriteByte(0x1d);// GS*)
-                escModeBuffer.WriteByte(0x6b);// GS k
+                escModeBuffer.WriteByte(bGS);// GS*)
+                escModeBuffer.WriteByte(bk);// GS k
                 escModeBuffer.WriteByte((byte)barcodeType);
 
                 // CODE128 data starts with the two bytes "{" and the charset byte, so they are
@@ -607,10 +607,10 @@ namespace FiscalPrinterEpsonFP90III
                 string barcodeCharset;
                 if (barcodeType == BarcodeType.CODE128)
                 {
-                    cs = 0x41;//A
+                    cs = bCharsetA;//A
                     ParseCODE128BarcodeCharSet(attributes, out barcodeCharset, out cs);
 
-                    escModeBuffer.WriteByte(0x7b);//char '{'
+                    escModeBuffer.WriteByte(bSelectCharSet);//char '{'
                     escModeBuffer.WriteByte(cs);
                 }
 
@@ -619,8 +619,8 @@ namespace FiscalPrinterEpsonFP90III
                     escModeBuffer.WriteByte((byte)c);
                 }
 
-                escModeBuffer.WriteByte(0x0d);
-                escModeBuffer.WriteByte(0x0a);
+                escModeBuffer.WriteByte(bCR);
+                escModeBuffer.WriteByte(bLF);
             }
         }
 
@@ -638,8 +638,8 @@ namespace FiscalPrinterEpsonFP90III
                     Utils.Log("Invalid value for alignment attribute: {0}", attributes[attrNameAlignment]);
                 }
             }
-            escModeBuffer.WriteByte(0x1b);// ESC
-            escModeBuffer.WriteByte(0x61);// a
+            escModeBuffer.WriteByte(bEsc);// ESC
+            escModeBuffer.WriteByte(ba);// a
             escModeBuffer.WriteByte((byte)barcodeAlignment);
         }
 
@@ -781,7 +781,7 @@ namespace FiscalPrinterEpsonFP90III
                 case BarcodeType.QR:
                     // Model 0x31 (model 1) gives type 0x5B, and every other model value gives
                     // 0x5C.
-                    result = QRModel == 0x31 ? 0x5B : 0x5C;
+                    result = QRModel == b2DModel1 ? 0x5B : 0x5C;
                     break;
                 default:
                     // Any numeric type not listed ends up here and throws.
@@ -843,15 +843,15 @@ namespace FiscalPrinterEpsonFP90III
                     result = BarcodeType.CODE128;//Code-128
                     break;
                 case attrValueTypeQRCode1://qrcode1
-                    QRModel = 0x31;// 49
+                    QRModel = b2DModel1;// 49
                     result = BarcodeType.QR;
                     break;
                 case attrValueTypeQRCode://qr
-                    QRModel = 0x31;// 49
+                    QRModel = b2DModel1;// 49
                     result = BarcodeType.QR;
                     break;
                 case attrValueTypeQRCode2://qrcode2
-                    QRModel = 0x32;// 50
+                    QRModel = b2DModel2;// 50
                     result = BarcodeType.QR;
                     break;
                 default:

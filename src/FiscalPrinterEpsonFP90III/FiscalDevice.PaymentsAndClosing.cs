@@ -137,7 +137,7 @@ namespace FiscalPrinterEpsonFP90III
             {
                 // The key byte pair is kc1 followed by kc1 plus the index. For example, on an
                 // FP90III index 40 gives 0x20 + 40 = 0x48.
-                var cmdBytes = new byte[] { 0x1D, 0x28, 0x4C, 0x06, 0x00, 0x30, 0x45, kc1, (Byte)(kc1 + imageIndex), 0x01, 0x01 };
+                var cmdBytes = new byte[] { bGS, bParenthesis, 0x4C, 0x06, 0x00, 0x30, 0x45, kc1, (Byte)(kc1 + imageIndex), 0x01, 0x01 };
                 MySerialBaseConnection.SendBuffer(cmdBytes);
             }
             else

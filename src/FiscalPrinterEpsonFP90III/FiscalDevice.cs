@@ -738,9 +738,9 @@ namespace FiscalPrinterEpsonFP90III
             // returns is computed from the sizes before padding.
             int totalBytes = CheckBitmapsSize(bitmaps);
             MemoryStream buffer = new MemoryStream(3 + 5 + bitmaps.Length * 4 + totalBytes);
-            buffer.WriteByte(0x1B); // ESC 
-            buffer.WriteByte(0x40); // @ - Cancel mode
-            buffer.WriteByte(0x1b);
+            buffer.WriteByte(bEsc); // ESC 
+            buffer.WriteByte(bSnail); // @ - Cancel mode
+            buffer.WriteByte(bEsc);
             buffer.WriteByte(0x3d);
             buffer.WriteByte(0x01); // Printer On line
             buffer.WriteByte(0x1C); // FS 
@@ -838,7 +838,7 @@ namespace FiscalPrinterEpsonFP90III
             for (int j = indexOffset; j - indexOffset < bitmaps.Length; j++) // NV index: j starts from indexOffset (1) until indexOffset + bitmaps.Length
             {
                 Bitmap bitmap = bitmaps[j - indexOffset];            // Bitmaps array starts from zero
-                buffer.WriteByte((byte)29);          // GS character: 1D 
+                buffer.WriteByte(bGS);          // GS character: 1D 
                 buffer.WriteByte((byte)56);          // Function 56: 38
                 buffer.WriteByte((byte)76);          // Function 48: 'L'
                 int dx = bitmap.Width;
