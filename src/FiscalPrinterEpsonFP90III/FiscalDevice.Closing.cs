@@ -47,8 +47,8 @@ namespace FiscalPrinterEpsonFP90III
                         bool r;
                         DataTable dt;
 
-                        // The same firmware condition appears again at 143 and 223. The sums at
-                        // 147 read dataXML, which GetDataXML fills only under this condition, so
+                        // The same firmware condition appears twice again below. The sums below
+                        // read dataXML, which GetDataXML fills only under this condition, so
                         // all three must stay identical. decimal.Parse throws on a CpuSwRelease
                         // that isn't a plain invariant-culture number.
                         if (!string.IsNullOrEmpty(MyInstance.TRType) &&
@@ -202,7 +202,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
 
                         // This polls up to 6 times for a non-zero closing number. If every reply
-                        // is 0, the value predicted at 190 is used instead.
+                        // is 0, the value predicted above is used instead.
                         for (int i = 0; i <= 5; i++)
                         {
                             fclosing.ClosingNum = QueryClosingNumber();
@@ -339,7 +339,7 @@ namespace FiscalPrinterEpsonFP90III
         /// <summary>
         /// This checks whether a scheduled firmware update is due for this till and starts it. Only
         /// one run can be active at a time because of lockObj. Every return path must release
-        /// lockObj exactly once: the early exits release it themselves, and the rest reach 534.
+        /// lockObj exactly once: the early exits release it themselves, and the rest reach the end.
         /// </summary>
         public void UpdateFirmwareProcedure(BLogic _bLogic)
         {
@@ -451,7 +451,7 @@ namespace FiscalPrinterEpsonFP90III
 
                             DateTime systemDate = BL.SystemTime;
                             // This is minutes since midnight; for example, 14:30 gives 870.
-                            // updStart and updEnd use the same unit, as the traces at 444–445
+                            // updStart and updEnd use the same unit, as the traces below
                             // show; for example, 120–240 means 02:00–04:00. The window is
                             // inclusive, and a window with start > end never matches.
                             int systemMinutes = BL.SystemTime.Hour * 60 + BL.SystemTime.Minute;
@@ -461,7 +461,7 @@ namespace FiscalPrinterEpsonFP90III
                             FiscalTelematicRecorder.GetTRInfo(MyInstance.MyConnection, out frame);
 
                             // If the 1138 reply is bad, these blocking defaults are never used,
-                            // because the else branch at 498 skips the update.
+                            // because the else branch below skips the update.
                             bool dailyOpen = true;
                             bool demoFlag = true;
                             int buildNumber = 0;
@@ -558,7 +558,7 @@ namespace FiscalPrinterEpsonFP90III
                                     {
                                         Trace.Trc(Trl.T("RT FirmwareUpdate - conditions verified, proceed with the firmware update"));
                                         // mess is filled by reference and shown only after the
-                                        // monitor is released, at 536.
+                                        // monitor is released, at the end.
                                         UpdateFirmware(updTable, rtTable, tentativo, ref mess);
                                     }
                                     else
