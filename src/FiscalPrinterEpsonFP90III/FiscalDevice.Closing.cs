@@ -259,10 +259,10 @@ namespace FiscalPrinterEpsonFP90III
                                 {
                                     Trace.Trc("Wrong RT Table");
                                     bool dailyOpen;
-                                    int printertatus, vatlevel, telematicdutymode;
+                                    int numberOfSentFiles, numberOfOldFiles, numberOfRejectedFiles;
                                     // This refreshes isTR as a side effect. It is true only when
                                     // the status query succeeds and SubStatus is available.
-                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out printertatus, out vatlevel, out telematicdutymode) &&                                                                                                                                               
+                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles) &&                                                                                                                                               
                                                       MyInstance.SubStatus != SubStatus.NotAvailable;
                                     
                                     Trace.Trc($"isTelematicRecorder: {MyInstance.isTR} dailyOpen {dailyOpen}");

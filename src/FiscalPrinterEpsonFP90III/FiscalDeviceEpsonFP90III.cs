@@ -685,11 +685,11 @@ namespace FiscalPrinterEpsonFP90III {
 		public bool IsConnectedDeviceTelematicRecorder(IniValue param) {
 			Connect();
 			try {
-				bool isTelematicRecorder;
-				int fiscalDocumentOpen, registrationModeInProgress, paperRollRunningOut;
+				bool dailyOpen;
+				int numberOfSentFiles, numberOfOldFiles, numberOfRejectedFiles;
 				// The device counts as a telematic recorder only if the status query succeeds and
 				// the sub-status is available.
-				isTR = FiscalTelematicRecorder.GetTRStatus(MyConnection, PrinterOperatorCode, out isTelematicRecorder, out fiscalDocumentOpen, out registrationModeInProgress, out paperRollRunningOut)
+				isTR = FiscalTelematicRecorder.GetTRStatus(MyConnection, PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles)
 					&& (MyInstance.SubStatus != Enums.SubStatus.NotAvailable);
 				Utils.Trc("isTelematicRecorder: {0}", isTR);
 
