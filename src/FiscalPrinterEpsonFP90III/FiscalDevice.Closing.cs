@@ -43,8 +43,8 @@ namespace FiscalPrinterEpsonFP90III
                     FiscalPrinterClosingData fclosing = new FiscalPrinterClosingData();
                     try
                     {
-                        string t;
-                        bool r;
+                        string answer;
+                        bool sent;
                         DataTable dt;
 
                         // The same firmware condition appears twice again below. The sums below
@@ -69,29 +69,29 @@ namespace FiscalPrinterEpsonFP90III
                         
                         fclosing.TurnoverAmount = QueryFiscalTurnover();
                         
-                        MyConnection.SendFrame("20500200", out t, 10000, Trl.T("Read overall refunds amount"));
+                        MyConnection.SendFrame("20500200", out answer, 10000, Trl.T("Read overall refunds amount"));
                         // A valid reply echoes the six-character command prefix. Any other reply
                         // leaves the field unchanged.
-                        if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205002")
+                        if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205002")
                         {
                             // The amount is 10 digits in cents starting at offset 18; for example,
                             // "0000012345" becomes 123.45.
-                            fclosing.RefundsAmount = decimal.Parse(t.Substring(18, 10)) / 100;
+                            fclosing.RefundsAmount = decimal.Parse(answer.Substring(18, 10)) / 100;
                         }
                         
-                        MyConnection.SendFrame("20500600", out t, 10000, Trl.T("Read overall discounts amount"));
-                        if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205006")
+                        MyConnection.SendFrame("20500600", out answer, 10000, Trl.T("Read overall discounts amount"));
+                        if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205006")
                         {
-                            fclosing.DiscountsAmount = decimal.Parse(t.Substring(18, 10)) / 100;
+                            fclosing.DiscountsAmount = decimal.Parse(answer.Substring(18, 10)) / 100;
                         }
                         
-                        MyConnection.SendFrame("20503100", out t, 10000, Trl.T("Read overall credit notes amount"));
-                        if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205031")
+                        MyConnection.SendFrame("20503100", out answer, 10000, Trl.T("Read overall credit notes amount"));
+                        if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205031")
                         {
                             // In this reply the count sits at offsets 8–17 and the amount at
                             // offsets 18–27.
-                            fclosing.ReturnTransactions = int.Parse(t.Substring(8, 10));
-                            fclosing.ReturnTransactionsAmount = decimal.Parse(t.Substring(18, 10))/100;
+                            fclosing.ReturnTransactions = int.Parse(answer.Substring(8, 10));
+                            fclosing.ReturnTransactionsAmount = decimal.Parse(answer.Substring(18, 10))/100;
                         }
                         
                         fclosing.CollectedAmount = 0;
@@ -101,37 +101,37 @@ namespace FiscalPrinterEpsonFP90III
                         // CollectedAmount, with index ranges of 1–5, 0–6, 0–10 and 0–6.
                         for (int i = 1; i <= 5; i++)
                         {
-                            MyConnection.SendFrameNoCheck("205029" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall cash payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205029")
+                            MyConnection.SendFrameNoCheck("205029" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall cash payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205029")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
                         for (int i = 0; i <= 6; i++)
                         {
-                            MyConnection.SendFrame("205017" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall cheques payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205017")
+                            MyConnection.SendFrame("205017" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall cheques payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205017")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
                         for (int i = 0; i <= 10; i++)
                         {
-                            MyConnection.SendFrame("205018" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall credit cards payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205018")
+                            MyConnection.SendFrame("205018" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall credit cards payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205018")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
                         for (int i = 0; i <= 6; i++)
                         {
-                            MyConnection.SendFrame("205012" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall currency payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205012")
+                            MyConnection.SendFrame("205012" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall currency payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205012")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
@@ -139,10 +139,10 @@ namespace FiscalPrinterEpsonFP90III
                         // Ticket slots 1–10 count as non-collected, not collected.
                         for (int i = 1; i <= 10; i++)
                         {
-                            MyConnection.SendFrameNoCheck("205019" + string.Format("{0:00}", i), out t, MyTimeOut, string.Format(Trl.T("Read overall ticket payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205019")
+                            MyConnection.SendFrameNoCheck("205019" + string.Format("{0:00}", i), out answer, MyTimeOut, string.Format(Trl.T("Read overall ticket payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205019")
                             {
-                                fclosing.NonCollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.NonCollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
                         if (!string.IsNullOrEmpty(MyInstance.TRType) &&
@@ -173,7 +173,7 @@ namespace FiscalPrinterEpsonFP90III
                             int closingmode = 0;
 
                             // A missing rt_setup row behaves like mode 1 and sends "3002". Any
-                            // value other than 1 sends "3001". The result r is not checked.
+                            // value other than 1 sends "3001". The result in sent is not checked.
                             dt = BL.DB.ExecuteDataTable(queryClosingMode);
                             if (dt.Rows.Count > 0)
                             {
@@ -181,18 +181,18 @@ namespace FiscalPrinterEpsonFP90III
 
                                 if (closingmode == 1)
                                 {
-                                    r = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
+                                    sent = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
                                         string.Format(@Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                                 }
                                 else
                                 {
-                                    r = MyConnection.SendFrame("3001" + PrinterOperatorCode, out resultFrame, 20000,
+                                    sent = MyConnection.SendFrame("3001" + PrinterOperatorCode, out resultFrame, 20000,
                                        string.Format(@Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                                 }
                             } 
                             else
                             {
-                                r = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
+                                sent = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
                                     string.Format(@Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
 
                             }
