@@ -528,13 +528,13 @@ namespace FiscalPrinterEpsonFP90III
                                     serializatorFileName = BL.DB.LocalDbDirectory + "RetryUpdFrmw.xml";
                                     // This is the attempt counter that EndOfDayClosing resets to
                                     // 0. A missing value counts as 0.
-                                    object res1 = serializator.Deserialize(serializatorFileName);
+                                    object savedAttempts = serializator.Deserialize(serializatorFileName);
 
                                     int tentativo = 0;
 
-                                    if (res1 != null)
+                                    if (savedAttempts != null)
                                     {
-                                        tentativo = QUAVORIX.DbHelper.SafeConvert.ToInt32(res1);
+                                        tentativo = QUAVORIX.DbHelper.SafeConvert.ToInt32(savedAttempts);
                                     }
 
                                     Trace.Trc(Trl.T("RT FirmwareUpdate - attempts already made {0}", tentativo));
