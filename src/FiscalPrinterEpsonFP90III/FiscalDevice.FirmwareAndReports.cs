@@ -37,7 +37,7 @@ namespace FiscalPrinterEpsonFP90III
                 BL.OperatorLogout();
                 Thread.Sleep(2000);
             }
-            var count = 0;
+            var updateRunning = 0;
             try
             {
                 if (BL.CurrentOperator == null)
@@ -220,11 +220,11 @@ namespace FiscalPrinterEpsonFP90III
                                         if (secondFrame != null && (secondFrame.StartsWith("9011") || !string.IsNullOrEmpty(MyInstance.IPAddress) && secondFrame == "ERROR0"))
                                         {
                                             Trace.Trc(Trl.T("RT FirmwareUpdate - firmware update started"));
-                                            count = 1;
+                                            updateRunning = 1;
 
                                             secondFrame = String.Empty;
 
-                                            int seconds = 0;
+                                            int waitedMs = 0;
 
                                             // The counter holds milliseconds. Each pass adds
                                             // 300000 ms, sleeps five minutes and then polls status
@@ -232,10 +232,10 @@ namespace FiscalPrinterEpsonFP90III
                                             // reply. With the 15 minute default (900000 ms), the
                                             // test passes at 0, 300000, 600000 and 900000, so
                                             // there can be four five-minute waits.
-                                            while (seconds <= timeOut)
+                                            while (waitedMs <= timeOut)
                                             {
                                                 //Sleep (5 minute)
-                                                seconds = seconds + (60 * 5 * 1000);
+                                                waitedMs = waitedMs + (60 * 5 * 1000);
                                                 Trace.Trc(Trl.T("RT FirmwareUpdate - Sleep 5 min"));
                                                 Thread.Sleep(60 * 5 * 1000);
                                                 //la stampante Scrive: DGFE|0502000037|1074sequenziale (10)|0|
@@ -255,10 +255,10 @@ namespace FiscalPrinterEpsonFP90III
                                             }
                                             // This last wait and poll run only when some of the
                                             // budget remains and no reply has been captured.
-                                            if (timeOut > seconds && String.IsNullOrEmpty(secondFrame))
+                                            if (timeOut > waitedMs && String.IsNullOrEmpty(secondFrame))
                                             {
-                                                Trace.Trc(Trl.T("RT FirmwareUpdate - Sleep {0} min", timeOut - seconds));
-                                                Thread.Sleep(timeOut - seconds);
+                                                Trace.Trc(Trl.T("RT FirmwareUpdate - Sleep {0} min", timeOut - waitedMs));
+                                                Thread.Sleep(timeOut - waitedMs);
                                                 //mentre la stampante Scrive: DGFE|0502000037|1074sequenziale (10)|0|
                                                 MyInstance.MyConnection.SendFrameNoCheck("1074" + MyInstance.PrinterOperatorCode, out secondFrame, MyTimeOut, string.Format("RT FirmwareUpdate ask printer status"));
                                             }
@@ -285,7 +285,7 @@ namespace FiscalPrinterEpsonFP90III
                                                     MyInstance.InternalOwner.WarningClose();
                                                     if (lastFWresult == 0)//RTDR_NO_ERROR
                                                     {
-                                                        count = 0;
+                                                        updateRunning = 0;
                                                         mess = String.Format(Trl.T("Printer update firmware was successful. operating till"));
                                                         Trace.Trc(Trl.T("RT FirmwareUpdate - Firmware Update {0} successful", secondFrame.Substring(6, 5)));//6+5(02.00) Firmware updated
                                                         serializatorFileName = BL.DB.LocalDbDirectory + "RetryUpdFrmw.xml";
@@ -394,7 +394,7 @@ namespace FiscalPrinterEpsonFP90III
                 Trace.Trc(Trl.T("RT FirmwareUpdate - dopo il timeout di {0} min, la stamapnte non risponde", rtSetup.RTTimeoutUpd));
                 // A timeout after the update has started resets the printer. A timeout before the
                 // start does nothing here beyond logging, and finally then unlocks.
-                if (count == 1)
+                if (updateRunning == 1)
                 {
                     mess = String.Format(Trl.T("Printer update NOT successful.\nThe till is NOT operational, contact support!"));
                     Trace.Trc(Trl.T("RT FirmwareUpdate - reset the printer"));
@@ -417,7 +417,7 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 string myInfoString = String.Empty;
                 // Any other exception resets the printer with 1088 and releases the shared lock.
-                mess = count == 1 ? String.Format(Trl.T("Printer update NOT successful.\nThe till is NOT operational, contact support!"))
+                mess = updateRunning == 1 ? String.Format(Trl.T("Printer update NOT successful.\nThe till is NOT operational, contact support!"))
                     : String.Format(Trl.T("Printer update firmware NOT successful.\nThe till is operational but the printer is not updated.\nA new update will be attempted automatically"));
                 MyInstance.MyConnection.SendFrameNoCheck("1088" + MyInstance.PrinterOperatorCode, out myInfoString, MyTimeOut, string.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
                 MyInstance.UnlockPrinterForFiscalReset();
