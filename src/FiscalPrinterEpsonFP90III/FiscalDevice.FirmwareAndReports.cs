@@ -662,15 +662,15 @@ namespace FiscalPrinterEpsonFP90III
             else
             {
                 Utils.Trc("{0}: Set new bill header", Name);
-                string[] array = Owner.TillData.BillHeader.Split('\n');
+                string[] headerRows = Owner.TillData.BillHeader.Split('\n');
                 // Exactly six header rows are handled. Rows beyond the split text are left empty
                 // and are not sent.
                 for (int numRow = 0; numRow < 6; numRow++)
                 {
                     int numFont = 0;
-                    if (numRow < array.Length)
+                    if (numRow < headerRows.Length)
                     {
-                        myInfoString = array[numRow];
+                        myInfoString = headerRows[numRow];
                         // A leading "&n" selects font n and is removed from the text. A non-digit
                         // leaves the font at 0, which then falls back to the default.
                         if (myInfoString.Length > 0 && myInfoString[0] == '&') //specifica del codice font nel formato &4testo
