@@ -472,7 +472,7 @@ namespace FiscalPrinterEpsonFP90III
             string myInfoString2;
             // Success requires the reply to start with the same 4 characters as cmdSetFlag. A null
             // or short reply returns false.
-            MyConnection.SendFrame("4014430", out myInfoString2, MyTimeOut, Trl.T("QUAVORIX unlocking of shared net printer"));
+            MyConnection.SendFrame(cmdSetFlag + flagValueUnLocked, out myInfoString2, MyTimeOut, Trl.T("QUAVORIX unlocking of shared net printer"));
             if (myInfoString2 == null)
                 return false;
             if (myInfoString2.Length < 4)
