@@ -62,8 +62,8 @@ namespace FiscalPrinterEpsonFP90III
                 }
 
                 MyInstance.InternalOwner.WarningInformation(Trl.T("Fiscal Printer Firmware Update, do not turn off till until the end!"));
-                // When the lock fails, nothing is sent to the printer and the caller only gets the
-                // failure message.
+                // When the lock fails, nothing but the unlock in finally is sent to the printer and
+                // the caller only gets the failure message.
                 if (MyInstance.LockPrinterForFiscalReset())
                 {
                     // The network test runs only on firmware 10.01 or later for type M and 6.01 or
