@@ -16,13 +16,13 @@ namespace FiscalPrinterEpsonFP90III
 {
     public partial class FiscalDevice : FiscalPrinterBase, IDrawer
     {
-        public bool checkVoidable(int numFiscalClosing, int numFiscalDocument, DateTime documentDateTime, int i, string deleteSerialNumber, out string mess)
+        public bool checkVoidable(int numFiscalClosing, int numFiscalDocument, DateTime documentDateTime, int kind, string deleteSerialNumber, out string mess)
         {
-            // The frame is "9205", then i, the serial number right-padded to 11 characters (for
+            // The frame is "9205", then kind, the serial number right-padded to 11 characters (for
             // example "ABC" becomes "ABC" plus 8 spaces), the date as ddMMyyyy, then the document
             // and closing numbers.
             string sendString = String.Format("9205{0}{1}{2}{3:0000}{4:0000}",
-                        i, deleteSerialNumber.PadRight(11, ' '), documentDateTime.ToString("ddMMyyyy"),
+                        kind, deleteSerialNumber.PadRight(11, ' '), documentDateTime.ToString("ddMMyyyy"),
                         Utils.FormatInteger(numFiscalDocument, 4),//nrForStandardization
                         Utils.FormatInteger(numFiscalClosing, 4)
                     );
