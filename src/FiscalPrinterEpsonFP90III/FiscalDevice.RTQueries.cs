@@ -222,8 +222,8 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     // The result code sits at offsets 26–27, the error code at 28–32 and the
                     // answer id at 33–82.
-                    LotteryClass.LotterySSResult errCode = (LotteryClass.LotterySSResult)int.Parse(answer.Substring(26, 2));
-                    _result = LotteryClass.GetEnumDescription(errCode);
+                    LotteryClass.LotterySSResult resultCode = (LotteryClass.LotterySSResult)int.Parse(answer.Substring(26, 2));
+                    _result = LotteryClass.GetEnumDescription(resultCode);
                     _idAnsw = SafeConvert.ToString(answer.Substring(33, 50));
                     // Only result codes 03 and 04 return false, whether or not the error code is
                     // known. An empty answer, a different echo or any other result returns true,
@@ -231,10 +231,10 @@ namespace FiscalPrinterEpsonFP90III
                     // caller's values.
                     if (answer.Substring(26, 2) == "03" || answer.Substring(26, 2) == "04")
                     {
-                        LotteryClass.LotterySSErrCode ele = (LotteryClass.LotterySSErrCode)int.Parse(answer.Substring(28, 5));
-                        _errCode = LotteryClass.GetEnumDescription(ele);
-                        string tmp_ele_errCode = SafeConvert.ToString(answer.Substring(28, 5));
-                        switch (tmp_ele_errCode)
+                        LotteryClass.LotterySSErrCode errorCode = (LotteryClass.LotterySSErrCode)int.Parse(answer.Substring(28, 5));
+                        _errCode = LotteryClass.GetEnumDescription(errorCode);
+                        string errorCodeText = SafeConvert.ToString(answer.Substring(28, 5));
+                        switch (errorCodeText)
                         {
                             case "00000":
                             case "00300":
