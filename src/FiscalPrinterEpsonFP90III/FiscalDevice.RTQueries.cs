@@ -345,8 +345,6 @@ namespace FiscalPrinterEpsonFP90III
             string Dns2 = string.Empty;
             Dns2 = GetLanInfo("60");
 
-            string tmp_frm = ValueOfCpuSwRelease;
-
             // TRInfo must hold at least 49 characters with digits at every parsed offset. A short
             // or non-numeric status makes Substring or int.Parse throw, and nothing is inserted.
             DbRtData rtData = new DbRtData()
@@ -386,7 +384,7 @@ namespace FiscalPrinterEpsonFP90III
                 IpPro = IpProxy,
                 IpDns1 = Dns1,
                 IpDns2 = Dns2,
-                Firmware = tmp_frm,
+                Firmware = ValueOfCpuSwRelease,
                 LotteryZrepNum = (String.IsNullOrEmpty(TRLottery)) ? 0 : int.Parse(TRLottery.Substring(14, 4)),
                 LotteryRequestDate = (String.IsNullOrEmpty(TRLottery)) ? DateTime.ParseExact("010101", "ddMMyy", CultureInfo.InvariantCulture) : DateTime.ParseExact(TRLottery.Substring(18, 6), "ddMMyy", CultureInfo.InvariantCulture),
                 LotteryFilesToSend = (String.IsNullOrEmpty(TRLottery)) ? 0 : int.Parse(TRLottery.Substring(26, 4)),
