@@ -345,7 +345,7 @@ namespace FiscalPrinterEpsonFP90III
             string Dns2 = string.Empty;
             Dns2 = GetLanInfo("60");
 
-            // TRInfo must hold at least 49 characters with digits at every parsed offset. A short
+            // TRInfo must hold at least 50 characters with digits at every parsed offset. A short
             // or non-numeric status makes Substring or int.Parse throw, and nothing is inserted.
             DbRtData rtData = new DbRtData()
             {
