@@ -611,12 +611,12 @@ namespace FiscalPrinterEpsonFP90III
             string fullCmd = cmd + "00";
 
             bool ok;
-            string s;
+            string answer;
 
 
             // ok needs a successful send, a non-empty reply and a reply starting with cmd;
             // otherwise number and amount stay 0.
-            ok = (MyConnection.SendFrame(fullCmd, out s, MyTimeOut, Translation.Trl.T("Querying periodic data")) && !String.IsNullOrEmpty(s) && (s.IndexOf(cmd) == 0));
+            ok = (MyConnection.SendFrame(fullCmd, out answer, MyTimeOut, Translation.Trl.T("Querying periodic data")) && !String.IsNullOrEmpty(answer) && (answer.IndexOf(cmd) == 0));
 
 
             if (ok)
@@ -627,11 +627,11 @@ namespace FiscalPrinterEpsonFP90III
                 switch (whichItem)
                 {
                     case PeriodicDataItems.Invoices:
-                        number = Utils.ParseInteger(s, 9, 9);
-                        amount = Utils.ParseCents(s, 18, 10);
+                        number = Utils.ParseInteger(answer, 9, 9);
+                        amount = Utils.ParseCents(answer, 18, 10);
                         break;
                     case PeriodicDataItems.FiscalReceiptCreditNotes:
-                        number = Utils.ParseInteger(s, 18, 10);
+                        number = Utils.ParseInteger(answer, 18, 10);
                         break;
                 }
             }
