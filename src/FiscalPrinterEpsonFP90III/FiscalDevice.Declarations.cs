@@ -291,27 +291,27 @@ namespace FiscalPrinterEpsonFP90III
                 if (!fOpened && sAnsw != null && sAnsw.StartsWith("ERR") || (fOpened && sAnsw != null && sAnsw.Substring(0, 4) != cmdBeginFiscalReceipt))
                 {
                     //Stampante in errore, controllo per sapere se ho iniziato lo scontrino
-                    string GetDayDataAnsw = string.Empty;
+                    string statusAnsw = string.Empty;
                     // The 1074 status query goes through SendFrameNoCheck, so its own errors skip
                     // the error handling and retry of SendFrame.
-                    this.MyConnection.SendFrameNoCheck("1074" + this.PrinterOperatorCode, out GetDayDataAnsw, MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), this.PrinterOperatorCode));
+                    this.MyConnection.SendFrameNoCheck("1074" + this.PrinterOperatorCode, out statusAnsw, MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), this.PrinterOperatorCode));
                     // Length above 19 makes indexes 16 and 19 safe to read. Index 16 at '0' also
                     // clears the low-paper counter, as in ManagePrinterPDUError.
-                    if (GetDayDataAnsw != null && GetDayDataAnsw.StartsWith("1074") && GetDayDataAnsw.Length > 19)
+                    if (statusAnsw != null && statusAnsw.StartsWith("1074") && statusAnsw.Length > 19)
                     {
                         //in caso di errore da parte della stampante devo resettare i blocchi "near"
-                        if (GetDayDataAnsw[(13 + 3)] == '0')
+                        if (statusAnsw[(13 + 3)] == '0')
                         {
                             MaxRetrycounter = 1;
                             FlagRispostaNear = false;
                         }
 
-                        Debug.Trace.Trc("Error on OpenFiscalBill, Check status : {0}", GetDayDataAnsw);
+                        Debug.Trace.Trc("Error on OpenFiscalBill, Check status : {0}", statusAnsw);
                         // '0' at index 19 is taken as the receipt already open, so the open counts
                         // as done instead of being sent again; any other status is a receipt not
                         // opened.
                         fOpened = false;
-                        if (GetDayDataAnsw[(16 + 3)] == '0')
+                        if (statusAnsw[(16 + 3)] == '0')
                         {
                             Debug.Trace.Trc("FiscalBill Already Opened, continue!!!");
                             fOpened = true;
