@@ -206,10 +206,10 @@ namespace FiscalPrinterEpsonFP90III
             #region IComparable Members
             public int CompareTo(object obj)
             {
-                FiscalDevice.TmpPayment TmpPayment = (FiscalDevice.TmpPayment)obj;
+                FiscalDevice.TmpPayment other = (FiscalDevice.TmpPayment)obj;
                 // Compares the difference in cents, e.g. 12.50 against 10.00 gives 250. obj must
                 // be a TmpPayment, or the cast throws.
-                return Convert.ToInt32(this.Amount * 100 - TmpPayment.Amount * 100);
+                return Convert.ToInt32(this.Amount * 100 - other.Amount * 100);
             }
             #endregion
         }
