@@ -438,11 +438,6 @@ namespace FiscalPrinterEpsonFP90III {
 								maxLenLine = lines[k].Length;
 							}
 						}
-							string r1 = string.Empty;
-							string r2 = string.Empty;
-							string r3 = string.Empty;
-							string r4 = string.Empty;
-							string r5 = string.Empty;
 							int r = 0;
 							int rCount = 0;
 							foreach (string line in lines) {
