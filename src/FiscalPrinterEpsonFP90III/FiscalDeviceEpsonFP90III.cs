@@ -438,18 +438,18 @@ namespace FiscalPrinterEpsonFP90III {
 								maxLenLine = lines[k].Length;
 							}
 						}
-							int r = 0;
+							int lineNumber = 0;
 							int rCount = 0;
 							foreach (string line in lines) {
-								r++;
+								lineNumber++;
 
 								// The first five lines go into rows 01 to 05 of block 015, each
 								// padded to 40 characters.
-								if (r < 6) {
+								if (lineNumber < 6) {
 											 rowInvoice = "";
 											rowInvoice = line;
 											rowInvoice = rowInvoice.PadRight(40, ' ');
-											string Number = string.Format("{0}", r.ToString("00"));
+											string Number = string.Format("{0}", lineNumber.ToString("00"));
 											frame = string.Format("1078015{0}01{1}", Number, rowInvoice);
 											MyConnection.SendFrame(frame, out response, MyTimeOut, Trl.T("Adding additional description"));
 							   } else {
