@@ -401,7 +401,7 @@ namespace FiscalPrinterEpsonFP90III {
 					// rt_enable_double_invoice = 1. The central database is read when online and
 					// the local one otherwise. If there is no row, only one copy is printed.
 					string sqlCopieFiscali = string.Format("select rt_enable_double_invoice from rt_setup where id = 1");
-					int Defval = 0;
+					int doubleInvoice = 0;
 					DataTable dt;
 					if (BL.DB.Online) {
 						dt = BL.DB.CentralDbSelectDataTable(sqlCopieFiscali);
@@ -409,8 +409,8 @@ namespace FiscalPrinterEpsonFP90III {
 						dt = BL.DB.ExecuteDataTable(sqlCopieFiscali);
 					}
 					if (dt.Rows.Count > 0) {
-					  Defval = SafeConvert.ToInt32(dt.Rows[0]["rt_enable_double_invoice"]);
-					  if (Defval == 1) {
+					  doubleInvoice = SafeConvert.ToInt32(dt.Rows[0]["rt_enable_double_invoice"]);
+					  if (doubleInvoice == 1) {
 							foreach (StringBuilder pageLines in pagesBuffer) {
 								string[] lines = pageLines.ToString().Split('\n');
 								int maxLenLine = 0;
