@@ -557,16 +557,16 @@ namespace FiscalPrinterEpsonFP90III {
 				if (n > 5) {
 					continue;
 				}
-				var row5 = "";
-				row5 = lenderLinesList[n];
-				row5 = row5.PadRight(40, ' ');
+				var lenderLine = "";
+				lenderLine = lenderLinesList[n];
+				lenderLine = lenderLine.PadRight(40, ' ');
 				// Lender lines fill rows 01 onward of block 015. Customer lines fill block 016
 				// without gaps, so a missing address shifts the later lines up one row.
 				frame = "1078015{0:00}01{1}";
 				// Header rows are sent only when IPAddress is empty. Otherwise the same lines are
 				// passed to OpenDirectInvoice below.
 				if (string.IsNullOrEmpty(MyInstance.IPAddress)) {
-					MyConnection.SendFrame(string.Format(frame, row, row5), out _, MyTimeOut, Trl.T("Invoice text"));
+					MyConnection.SendFrame(string.Format(frame, row, lenderLine), out _, MyTimeOut, Trl.T("Invoice text"));
 				}
 				row++;
 			}
