@@ -401,7 +401,7 @@ namespace FiscalPrinterEpsonFP90III {
 					// rt_enable_double_invoice = 1. The central database is read when online and
 					// the local one otherwise. If there is no row, only one copy is printed.
 					string sqlCopieFiscali = string.Format("select rt_enable_double_invoice from rt_setup where id = 1");
-					int Defval = 0;
+					int doubleInvoice = 0;
 					DataTable dt;
 					if (BL.DB.Online) {
 						dt = BL.DB.CentralDbSelectDataTable(sqlCopieFiscali);
@@ -409,8 +409,8 @@ namespace FiscalPrinterEpsonFP90III {
 						dt = BL.DB.ExecuteDataTable(sqlCopieFiscali);
 					}
 					if (dt.Rows.Count > 0) {
-					  Defval = SafeConvert.ToInt32(dt.Rows[0]["rt_enable_double_invoice"]);
-					  if (Defval == 1) {
+					  doubleInvoice = SafeConvert.ToInt32(dt.Rows[0]["rt_enable_double_invoice"]);
+					  if (doubleInvoice == 1) {
 							foreach (StringBuilder pageLines in pagesBuffer) {
 								string[] lines = pageLines.ToString().Split('\n');
 								int maxLenLine = 0;
@@ -438,23 +438,18 @@ namespace FiscalPrinterEpsonFP90III {
 								maxLenLine = lines[k].Length;
 							}
 						}
-							string r1 = string.Empty;
-							string r2 = string.Empty;
-							string r3 = string.Empty;
-							string r4 = string.Empty;
-							string r5 = string.Empty;
-							int r = 0;
+							int lineNumber = 0;
 							int rCount = 0;
 							foreach (string line in lines) {
-								r++;
+								lineNumber++;
 
 								// The first five lines go into rows 01 to 05 of block 015, each
 								// padded to 40 characters.
-								if (r < 6) {
+								if (lineNumber < 6) {
 											 rowInvoice = "";
 											rowInvoice = line;
 											rowInvoice = rowInvoice.PadRight(40, ' ');
-											string Number = string.Format("{0}", r.ToString("00"));
+											string Number = string.Format("{0}", lineNumber.ToString("00"));
 											frame = string.Format("1078015{0}01{1}", Number, rowInvoice);
 											MyConnection.SendFrame(frame, out response, MyTimeOut, Trl.T("Adding additional description"));
 							   } else {
@@ -562,16 +557,16 @@ namespace FiscalPrinterEpsonFP90III {
 				if (n > 5) {
 					continue;
 				}
-				var row5 = "";
-				row5 = lenderLinesList[n];
-				row5 = row5.PadRight(40, ' ');
+				var lenderLine = "";
+				lenderLine = lenderLinesList[n];
+				lenderLine = lenderLine.PadRight(40, ' ');
 				// Lender lines fill rows 01 onward of block 015. Customer lines fill block 016
 				// without gaps, so a missing address shifts the later lines up one row.
 				frame = "1078015{0:00}01{1}";
 				// Header rows are sent only when IPAddress is empty. Otherwise the same lines are
 				// passed to OpenDirectInvoice below.
 				if (string.IsNullOrEmpty(MyInstance.IPAddress)) {
-					MyConnection.SendFrame(string.Format(frame, row, row5), out _, MyTimeOut, Trl.T("Invoice text"));
+					MyConnection.SendFrame(string.Format(frame, row, lenderLine), out _, MyTimeOut, Trl.T("Invoice text"));
 				}
 				row++;
 			}
@@ -685,11 +680,11 @@ namespace FiscalPrinterEpsonFP90III {
 		public bool IsConnectedDeviceTelematicRecorder(IniValue param) {
 			Connect();
 			try {
-				bool isTelematicRecorder;
-				int fiscalDocumentOpen, registrationModeInProgress, paperRollRunningOut;
+				bool dailyOpen;
+				int numberOfSentFiles, numberOfOldFiles, numberOfRejectedFiles;
 				// The device counts as a telematic recorder only if the status query succeeds and
 				// the sub-status is available.
-				isTR = FiscalTelematicRecorder.GetTRStatus(MyConnection, PrinterOperatorCode, out isTelematicRecorder, out fiscalDocumentOpen, out registrationModeInProgress, out paperRollRunningOut)
+				isTR = FiscalTelematicRecorder.GetTRStatus(MyConnection, PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles)
 					&& (MyInstance.SubStatus != Enums.SubStatus.NotAvailable);
 				Utils.Trc("isTelematicRecorder: {0}", isTR);
 

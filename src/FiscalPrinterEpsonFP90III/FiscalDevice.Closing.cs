@@ -43,12 +43,12 @@ namespace FiscalPrinterEpsonFP90III
                     FiscalPrinterClosingData fclosing = new FiscalPrinterClosingData();
                     try
                     {
-                        string t;
-                        bool r;
+                        string answer;
+                        bool sent;
                         DataTable dt;
 
-                        // The same firmware condition appears again at 143 and 223. The sums at
-                        // 147 read dataXML, which GetDataXML fills only under this condition, so
+                        // The same firmware condition appears twice again below. The sums below
+                        // read dataXML, which GetDataXML fills only under this condition, so
                         // all three must stay identical. decimal.Parse throws on a CpuSwRelease
                         // that isn't a plain invariant-culture number.
                         if (!string.IsNullOrEmpty(MyInstance.TRType) &&
@@ -69,29 +69,29 @@ namespace FiscalPrinterEpsonFP90III
                         
                         fclosing.TurnoverAmount = QueryFiscalTurnover();
                         
-                        MyConnection.SendFrame("20500200", out t, 10000, Trl.T("Read overall refunds amount"));
+                        MyConnection.SendFrame("20500200", out answer, 10000, Trl.T("Read overall refunds amount"));
                         // A valid reply echoes the six-character command prefix. Any other reply
                         // leaves the field unchanged.
-                        if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205002")
+                        if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205002")
                         {
                             // The amount is 10 digits in cents starting at offset 18; for example,
                             // "0000012345" becomes 123.45.
-                            fclosing.RefundsAmount = decimal.Parse(t.Substring(18, 10)) / 100;
+                            fclosing.RefundsAmount = decimal.Parse(answer.Substring(18, 10)) / 100;
                         }
                         
-                        MyConnection.SendFrame("20500600", out t, 10000, Trl.T("Read overall discounts amount"));
-                        if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205006")
+                        MyConnection.SendFrame("20500600", out answer, 10000, Trl.T("Read overall discounts amount"));
+                        if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205006")
                         {
-                            fclosing.DiscountsAmount = decimal.Parse(t.Substring(18, 10)) / 100;
+                            fclosing.DiscountsAmount = decimal.Parse(answer.Substring(18, 10)) / 100;
                         }
                         
-                        MyConnection.SendFrame("20503100", out t, 10000, Trl.T("Read overall credit notes amount"));
-                        if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205031")
+                        MyConnection.SendFrame("20503100", out answer, 10000, Trl.T("Read overall credit notes amount"));
+                        if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205031")
                         {
                             // In this reply the count sits at offsets 8–17 and the amount at
                             // offsets 18–27.
-                            fclosing.ReturnTransactions = int.Parse(t.Substring(8, 10));
-                            fclosing.ReturnTransactionsAmount = decimal.Parse(t.Substring(18, 10))/100;
+                            fclosing.ReturnTransactions = int.Parse(answer.Substring(8, 10));
+                            fclosing.ReturnTransactionsAmount = decimal.Parse(answer.Substring(18, 10))/100;
                         }
                         
                         fclosing.CollectedAmount = 0;
@@ -101,37 +101,37 @@ namespace FiscalPrinterEpsonFP90III
                         // CollectedAmount, with index ranges of 1–5, 0–6, 0–10 and 0–6.
                         for (int i = 1; i <= 5; i++)
                         {
-                            MyConnection.SendFrameNoCheck("205029" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall cash payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205029")
+                            MyConnection.SendFrameNoCheck("205029" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall cash payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205029")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
                         for (int i = 0; i <= 6; i++)
                         {
-                            MyConnection.SendFrame("205017" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall cheques payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205017")
+                            MyConnection.SendFrame("205017" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall cheques payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205017")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
                         for (int i = 0; i <= 10; i++)
                         {
-                            MyConnection.SendFrame("205018" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall credit cards payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205018")
+                            MyConnection.SendFrame("205018" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall credit cards payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205018")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
                         for (int i = 0; i <= 6; i++)
                         {
-                            MyConnection.SendFrame("205012" + string.Format("{0:00}", i), out t, 10000, string.Format(Trl.T("Read overall currency payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205012")
+                            MyConnection.SendFrame("205012" + string.Format("{0:00}", i), out answer, 10000, string.Format(Trl.T("Read overall currency payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205012")
                             {
-                                fclosing.CollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.CollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
 
@@ -139,10 +139,10 @@ namespace FiscalPrinterEpsonFP90III
                         // Ticket slots 1–10 count as non-collected, not collected.
                         for (int i = 1; i <= 10; i++)
                         {
-                            MyConnection.SendFrameNoCheck("205019" + string.Format("{0:00}", i), out t, MyTimeOut, string.Format(Trl.T("Read overall ticket payments") + " {0}", i));
-                            if (t != null && t.Length >= 6 && t.Substring(0, 6) == "205019")
+                            MyConnection.SendFrameNoCheck("205019" + string.Format("{0:00}", i), out answer, MyTimeOut, string.Format(Trl.T("Read overall ticket payments") + " {0}", i));
+                            if (answer != null && answer.Length >= 6 && answer.Substring(0, 6) == "205019")
                             {
-                                fclosing.NonCollectedAmount += decimal.Parse(t.Substring(18, 10)) / 100;
+                                fclosing.NonCollectedAmount += decimal.Parse(answer.Substring(18, 10)) / 100;
                             }
                         }
                         if (!string.IsNullOrEmpty(MyInstance.TRType) &&
@@ -173,7 +173,7 @@ namespace FiscalPrinterEpsonFP90III
                             int closingmode = 0;
 
                             // A missing rt_setup row behaves like mode 1 and sends "3002". Any
-                            // value other than 1 sends "3001". The result r is not checked.
+                            // value other than 1 sends "3001". The result in sent is not checked.
                             dt = BL.DB.ExecuteDataTable(queryClosingMode);
                             if (dt.Rows.Count > 0)
                             {
@@ -181,18 +181,18 @@ namespace FiscalPrinterEpsonFP90III
 
                                 if (closingmode == 1)
                                 {
-                                    r = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
+                                    sent = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
                                         string.Format(@Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                                 }
                                 else
                                 {
-                                    r = MyConnection.SendFrame("3001" + PrinterOperatorCode, out resultFrame, 20000,
+                                    sent = MyConnection.SendFrame("3001" + PrinterOperatorCode, out resultFrame, 20000,
                                        string.Format(@Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                                 }
                             } 
                             else
                             {
-                                r = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
+                                sent = MyConnection.SendFrame("3002" + PrinterOperatorCode, out resultFrame, 20000,
                                     string.Format(@Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
 
                             }
@@ -202,7 +202,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
 
                         // This polls up to 6 times for a non-zero closing number. If every reply
-                        // is 0, the value predicted at 190 is used instead.
+                        // is 0, the value predicted above is used instead.
                         for (int i = 0; i <= 5; i++)
                         {
                             fclosing.ClosingNum = QueryClosingNumber();
@@ -259,10 +259,10 @@ namespace FiscalPrinterEpsonFP90III
                                 {
                                     Trace.Trc("Wrong RT Table");
                                     bool dailyOpen;
-                                    int printertatus, vatlevel, telematicdutymode;
+                                    int numberOfSentFiles, numberOfOldFiles, numberOfRejectedFiles;
                                     // This refreshes isTR as a side effect. It is true only when
                                     // the status query succeeds and SubStatus is available.
-                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out printertatus, out vatlevel, out telematicdutymode) &&                                                                                                                                               
+                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles) &&                                                                                                                                               
                                                       MyInstance.SubStatus != SubStatus.NotAvailable;
                                     
                                     Trace.Trc($"isTelematicRecorder: {MyInstance.isTR} dailyOpen {dailyOpen}");
@@ -339,7 +339,7 @@ namespace FiscalPrinterEpsonFP90III
         /// <summary>
         /// This checks whether a scheduled firmware update is due for this till and starts it. Only
         /// one run can be active at a time because of lockObj. Every return path must release
-        /// lockObj exactly once: the early exits release it themselves, and the rest reach 534.
+        /// lockObj exactly once: the early exits release it themselves, and the rest reach the end.
         /// </summary>
         public void UpdateFirmwareProcedure(BLogic _bLogic)
         {
@@ -451,7 +451,7 @@ namespace FiscalPrinterEpsonFP90III
 
                             DateTime systemDate = BL.SystemTime;
                             // This is minutes since midnight; for example, 14:30 gives 870.
-                            // updStart and updEnd use the same unit, as the traces at 444–445
+                            // updStart and updEnd use the same unit, as the traces below
                             // show; for example, 120–240 means 02:00–04:00. The window is
                             // inclusive, and a window with start > end never matches.
                             int systemMinutes = BL.SystemTime.Hour * 60 + BL.SystemTime.Minute;
@@ -461,7 +461,7 @@ namespace FiscalPrinterEpsonFP90III
                             FiscalTelematicRecorder.GetTRInfo(MyInstance.MyConnection, out frame);
 
                             // If the 1138 reply is bad, these blocking defaults are never used,
-                            // because the else branch at 498 skips the update.
+                            // because the else branch below skips the update.
                             bool dailyOpen = true;
                             bool demoFlag = true;
                             int buildNumber = 0;
@@ -528,13 +528,13 @@ namespace FiscalPrinterEpsonFP90III
                                     serializatorFileName = BL.DB.LocalDbDirectory + "RetryUpdFrmw.xml";
                                     // This is the attempt counter that EndOfDayClosing resets to
                                     // 0. A missing value counts as 0.
-                                    object res1 = serializator.Deserialize(serializatorFileName);
+                                    object savedAttempts = serializator.Deserialize(serializatorFileName);
 
                                     int tentativo = 0;
 
-                                    if (res1 != null)
+                                    if (savedAttempts != null)
                                     {
-                                        tentativo = QUAVORIX.DbHelper.SafeConvert.ToInt32(res1);
+                                        tentativo = QUAVORIX.DbHelper.SafeConvert.ToInt32(savedAttempts);
                                     }
 
                                     Trace.Trc(Trl.T("RT FirmwareUpdate - attempts already made {0}", tentativo));
@@ -558,7 +558,7 @@ namespace FiscalPrinterEpsonFP90III
                                     {
                                         Trace.Trc(Trl.T("RT FirmwareUpdate - conditions verified, proceed with the firmware update"));
                                         // mess is filled by reference and shown only after the
-                                        // monitor is released, at 536.
+                                        // monitor is released, at the end.
                                         UpdateFirmware(updTable, rtTable, tentativo, ref mess);
                                     }
                                     else

@@ -16,13 +16,13 @@ namespace FiscalPrinterEpsonFP90III
 {
     public partial class FiscalDevice : FiscalPrinterBase, IDrawer
     {
-        public bool checkVoidable(int numFiscalClosing, int numFiscalDocument, DateTime documentDateTime, int i, string deleteSerialNumber, out string mess)
+        public bool checkVoidable(int numFiscalClosing, int numFiscalDocument, DateTime documentDateTime, int kind, string deleteSerialNumber, out string mess)
         {
-            // The frame is "9205", then i, the serial number right-padded to 11 characters (for
+            // The frame is "9205", then kind, the serial number right-padded to 11 characters (for
             // example "ABC" becomes "ABC" plus 8 spaces), the date as ddMMyyyy, then the document
             // and closing numbers.
             string sendString = String.Format("9205{0}{1}{2}{3:0000}{4:0000}",
-                        i, deleteSerialNumber.PadRight(11, ' '), documentDateTime.ToString("ddMMyyyy"),
+                        kind, deleteSerialNumber.PadRight(11, ' '), documentDateTime.ToString("ddMMyyyy"),
                         Utils.FormatInteger(numFiscalDocument, 4),//nrForStandardization
                         Utils.FormatInteger(numFiscalClosing, 4)
                     );
@@ -222,8 +222,8 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     // The result code sits at offsets 26–27, the error code at 28–32 and the
                     // answer id at 33–82.
-                    LotteryClass.LotterySSResult errCode = (LotteryClass.LotterySSResult)int.Parse(answer.Substring(26, 2));
-                    _result = LotteryClass.GetEnumDescription(errCode);
+                    LotteryClass.LotterySSResult resultCode = (LotteryClass.LotterySSResult)int.Parse(answer.Substring(26, 2));
+                    _result = LotteryClass.GetEnumDescription(resultCode);
                     _idAnsw = SafeConvert.ToString(answer.Substring(33, 50));
                     // Only result codes 03 and 04 return false, whether or not the error code is
                     // known. An empty answer, a different echo or any other result returns true,
@@ -231,10 +231,10 @@ namespace FiscalPrinterEpsonFP90III
                     // caller's values.
                     if (answer.Substring(26, 2) == "03" || answer.Substring(26, 2) == "04")
                     {
-                        LotteryClass.LotterySSErrCode ele = (LotteryClass.LotterySSErrCode)int.Parse(answer.Substring(28, 5));
-                        _errCode = LotteryClass.GetEnumDescription(ele);
-                        string tmp_ele_errCode = SafeConvert.ToString(answer.Substring(28, 5));
-                        switch (tmp_ele_errCode)
+                        LotteryClass.LotterySSErrCode errorCode = (LotteryClass.LotterySSErrCode)int.Parse(answer.Substring(28, 5));
+                        _errCode = LotteryClass.GetEnumDescription(errorCode);
+                        string errorCodeText = SafeConvert.ToString(answer.Substring(28, 5));
+                        switch (errorCodeText)
                         {
                             case "00000":
                             case "00300":
@@ -345,9 +345,7 @@ namespace FiscalPrinterEpsonFP90III
             string Dns2 = string.Empty;
             Dns2 = GetLanInfo("60");
 
-            string tmp_frm = ValueOfCpuSwRelease;
-
-            // TRInfo must hold at least 49 characters with digits at every parsed offset. A short
+            // TRInfo must hold at least 50 characters with digits at every parsed offset. A short
             // or non-numeric status makes Substring or int.Parse throw, and nothing is inserted.
             DbRtData rtData = new DbRtData()
             {
@@ -386,7 +384,7 @@ namespace FiscalPrinterEpsonFP90III
                 IpPro = IpProxy,
                 IpDns1 = Dns1,
                 IpDns2 = Dns2,
-                Firmware = tmp_frm,
+                Firmware = ValueOfCpuSwRelease,
                 LotteryZrepNum = (String.IsNullOrEmpty(TRLottery)) ? 0 : int.Parse(TRLottery.Substring(14, 4)),
                 LotteryRequestDate = (String.IsNullOrEmpty(TRLottery)) ? DateTime.ParseExact("010101", "ddMMyy", CultureInfo.InvariantCulture) : DateTime.ParseExact(TRLottery.Substring(18, 6), "ddMMyy", CultureInfo.InvariantCulture),
                 LotteryFilesToSend = (String.IsNullOrEmpty(TRLottery)) ? 0 : int.Parse(TRLottery.Substring(26, 4)),
@@ -613,12 +611,12 @@ namespace FiscalPrinterEpsonFP90III
             string fullCmd = cmd + "00";
 
             bool ok;
-            string s;
+            string answer;
 
 
             // ok needs a successful send, a non-empty reply and a reply starting with cmd;
             // otherwise number and amount stay 0.
-            ok = (MyConnection.SendFrame(fullCmd, out s, MyTimeOut, Translation.Trl.T("Querying periodic data")) && !String.IsNullOrEmpty(s) && (s.IndexOf(cmd) == 0));
+            ok = (MyConnection.SendFrame(fullCmd, out answer, MyTimeOut, Translation.Trl.T("Querying periodic data")) && !String.IsNullOrEmpty(answer) && (answer.IndexOf(cmd) == 0));
 
 
             if (ok)
@@ -629,11 +627,11 @@ namespace FiscalPrinterEpsonFP90III
                 switch (whichItem)
                 {
                     case PeriodicDataItems.Invoices:
-                        number = Utils.ParseInteger(s, 9, 9);
-                        amount = Utils.ParseCents(s, 18, 10);
+                        number = Utils.ParseInteger(answer, 9, 9);
+                        amount = Utils.ParseCents(answer, 18, 10);
                         break;
                     case PeriodicDataItems.FiscalReceiptCreditNotes:
-                        number = Utils.ParseInteger(s, 18, 10);
+                        number = Utils.ParseInteger(answer, 18, 10);
                         break;
                 }
             }
