@@ -1315,7 +1315,7 @@ namespace FiscalPrinterEpsonFP90III
             XmlNode fiscalBillNode = xmlDoc.SelectSingleNode(@"/transaction/fiscal-bill");
             if (fiscalBillNode != null)
             {
-                List<XmlNode> ret = new List<XmlNode>();
+                List<XmlNode> reorderedPayments = new List<XmlNode>();
                 XmlNodeList paymentNodes = fiscalBillNode.SelectNodes("payment");
                 if (paymentNodes.Count > 1)
                 {
@@ -1355,18 +1355,18 @@ namespace FiscalPrinterEpsonFP90III
 
                         bool foundPayment = false;
                         XmlNode cmpNode = null;
-                        foreach (XmlNode node in ret)
+                        foreach (XmlNode node in reorderedPayments)
                         {
-                            string tY = node.Attributes[attrNameType].Value;         //Tipo Pagamento ret
-                            string tY1 = paymentNode.Attributes[attrNameType].Value; //Tipo Pagamento paymentNode
+                            string earlierType = node.Attributes[attrNameType].Value;         //Tipo Pagamento reorderedPayments
+                            string currentType = paymentNode.Attributes[attrNameType].Value; //Tipo Pagamento paymentNode
                             // Two payments of the same type whose amounts sum to zero cancel each
-                            // other. The earlier one is dropped from ret and the current one is
+                            // other. The earlier one is dropped from reorderedPayments and the current one is
                             // never added, so neither reaches the device. For example, cash 10.00
                             // followed by cash -10.00 leaves no cash line.
-                            decimal am0 = GetDecimalNodeValue(node, "amount") + GetDecimalNodeValue(paymentNode, "amount");
+                            decimal amountSum = GetDecimalNodeValue(node, "amount") + GetDecimalNodeValue(paymentNode, "amount");
                             // When several earlier payments match, cmpNode ends up as the last
-                            // matching one in ret, so only that one is removed.
-                            if (tY == tY1 && am0 == 0) //se i DUE pagamenti di tipo hanno importo eguale e contrario
+                            // matching one in reorderedPayments, so only that one is removed.
+                            if (earlierType == currentType && amountSum == 0) //se i DUE pagamenti di tipo hanno importo eguale e contrario
                             {
                                 foundPayment = true;
                                 cmpNode = node;
@@ -1378,13 +1378,13 @@ namespace FiscalPrinterEpsonFP90III
                             // isCustomerCardEdgePresent is set, every customercard payment is left
                             // out of the reordered list.
                             if (!isCustomerCardEdgePresent || !(paymentNode.Attributes[attrNameType].Value == "customercard"))
-                                ret.Add(paymentNode);
+                                reorderedPayments.Add(paymentNode);
                         }
                         else
                         {
                             if (cmpNode != null)
                             {
-                                ret.Remove(cmpNode);
+                                reorderedPayments.Remove(cmpNode);
                                 cmpNode = null;
                             }
                         }
@@ -1394,9 +1394,9 @@ namespace FiscalPrinterEpsonFP90III
                     // ascending order, then negative amounts by descending magnitude. For example,
                     // voucher 5, cash 2, cash 10, cash -3 becomes voucher 5, cash 2, cash 10, cash
                     // -3, with the negative line last.
-                    ret.Sort(PaymentSortLegacy);
+                    reorderedPayments.Sort(PaymentSortLegacy);
 
-                    foreach (XmlNode node in ret)
+                    foreach (XmlNode node in reorderedPayments)
                     {
                         lastNode = fiscalBillNode.InsertAfter(node, lastNode);
                     }
