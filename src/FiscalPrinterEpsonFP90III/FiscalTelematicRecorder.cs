@@ -876,10 +876,10 @@ namespace FiscalPrinterEpsonFP90III
                                 return;
                             FiscalDevice.TmpPayment Payment = new FiscalDevice.TmpPayment("cash", "Contanti", totalPrice);
                             String strSinglePayment = String.Format("Payment {0}: {1}", Payment.Type, Payment.Amount);
-                            int Position = 1;
-                            int Quantity = 1;
+                            int paymentType = 1;
+                            int justification = 1;
                             _rt_vat_id_dep = toConvert ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
-                            SendPrintRecItemAdjustment(Payment, Position, _rt_vat_id_dep, Quantity, strSinglePayment);
+                            SendPrintRecItemAdjustment(Payment, paymentType, _rt_vat_id_dep, justification, strSinglePayment);
                         }
                         #endregion
                     }
