@@ -561,7 +561,7 @@ namespace FiscalPrinterEpsonFP90III
 
             int skipArticle = 0;
             string strDescriptionPagaento = Trl.T("VAT collection");
-            XmlNode test = null;
+            XmlNode childNode = null;
 
             // Only on telematic receipts that are not being skipped: articles are remapped to RT
             // departments, and payment-difference lines become discounts or supplements.
@@ -592,10 +592,10 @@ namespace FiscalPrinterEpsonFP90III
                         description = "VOUCHER";
                     }
 
-                    test = node.SelectSingleNode("rt-vat-id");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("rt-vat-id");
+                    if (childNode != null)
                     {
-                        _vatId = test.InnerText;
+                        _vatId = childNode.InnerText;
                         // Zero-VAT RT ids 5 through 9 map to departments 10 through 14. Other ids
                         // go through VatConverter, and 99 marks an id with no mapping.
                         if (vatPercent == decimal.Zero)
@@ -648,20 +648,20 @@ namespace FiscalPrinterEpsonFP90III
                         _rt_vat_id_dep = toConvert ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
                     }
 
-                    test = node.SelectSingleNode("rt-vat-percent");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("rt-vat-percent");
+                    if (childNode != null)
                     {
                         // An explicit RT VAT percent overrides the passed-in one and clears the
                         // taxable amount.
-                        String2Decimal(test.InnerText, out vatPercent);
+                        String2Decimal(childNode.InnerText, out vatPercent);
                         taxableAmount = 0;
                     }
 
-                    test = node.SelectSingleNode("promotion-discount");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("promotion-discount");
+                    if (childNode != null)
                     {
-                        String2Decimal(test.InnerText, out discount);
-                        Trace.Trc("Promotion: {0} -> {1}", test.InnerText, discount);
+                        String2Decimal(childNode.InnerText, out discount);
+                        Trace.Trc("Promotion: {0} -> {1}", childNode.InnerText, discount);
                     }
                 }
             }
@@ -759,10 +759,10 @@ namespace FiscalPrinterEpsonFP90III
                 string articleCausalType = "";
                 if (!String.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) && (FiscalDevice.MyInstance.TRType == TRTypeMFConverted && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= decimal.Parse("10.04", CultureInfo.InvariantCulture) || FiscalDevice.MyInstance.TRType == TRTypeInternal && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= decimal.Parse("6.04", CultureInfo.InvariantCulture)))
                 {
-                    test = node.SelectSingleNode("article-causal-type");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("article-causal-type");
+                    if (childNode != null)
                     {
-                        articleCausalType = test.InnerText.ToUpper();
+                        articleCausalType = childNode.InnerText.ToUpper();
                         if (!string.IsNullOrEmpty(articleCausalType) && articleCausalType == "OFFER")
                         {
                             string offeredPrefix = Trl.T("(OFFERED)   ");
@@ -786,8 +786,8 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 #endregion
 
-                test = node.SelectSingleNode("menu-type");
-                if (test != null)
+                childNode = node.SelectSingleNode("menu-type");
+                if (childNode != null)
                 {
                     // Menu headers print as text only, and not at all in the multi-payment subsidy
                     // case. A zero-priced article also prints as text.
@@ -807,11 +807,11 @@ namespace FiscalPrinterEpsonFP90III
 
                     if (skipRounding == 0)
                     {
-                        test = node.SelectSingleNode("discounts");
-                        if (test != null)
+                        childNode = node.SelectSingleNode("discounts");
+                        if (childNode != null)
                         {
 
-                            foreach (System.Xml.XmlNode node_discounts in test.SelectNodes("*"))
+                            foreach (System.Xml.XmlNode node_discounts in childNode.SelectNodes("*"))
                             {
                                 skipArticle = 1;
 
@@ -827,10 +827,10 @@ namespace FiscalPrinterEpsonFP90III
                             }
                         }
 
-                        XmlNode test2 = node.SelectSingleNode("promotions");
-                        if (test2 != null)
+                        XmlNode promotionsNode = node.SelectSingleNode("promotions");
+                        if (promotionsNode != null)
                         {
-                            foreach (System.Xml.XmlNode node_promotions in test2.SelectNodes("*"))
+                            foreach (System.Xml.XmlNode node_promotions in promotionsNode.SelectNodes("*"))
                             {
                                 skipArticle = 1;
                                 DiscountDescription = GetStringNodeValue(node_promotions, "promotion-description");
@@ -963,10 +963,10 @@ namespace FiscalPrinterEpsonFP90III
 				#region Gestione omaggi DGFE  
 				if(vatPercent==decimal.Zero && (FiscalDevice.foundScontoAPagareBuoniMultiuso || FiscalDevice.foundNonRiscosso))
 				{
-					XmlNode test = node.SelectSingleNode("rt-vat-percent");
-					if (test != null)
+					XmlNode vatPercentNode = node.SelectSingleNode("rt-vat-percent");
+					if (vatPercentNode != null)
 					{
-						String2Decimal(test.InnerText, out vatPercent);
+						String2Decimal(vatPercentNode.InnerText, out vatPercent);
 					}    
 				} 
 				#endregion
@@ -982,10 +982,10 @@ namespace FiscalPrinterEpsonFP90III
 
 
                 // add a reduction
-                XmlNode test2 = node.SelectSingleNode("discounts");
-                if (test2 != null)
+                XmlNode discountsNode = node.SelectSingleNode("discounts");
+                if (discountsNode != null)
                 {
-                    foreach (System.Xml.XmlNode node_discounts in test2.SelectNodes("*"))
+                    foreach (System.Xml.XmlNode node_discounts in discountsNode.SelectNodes("*"))
                     {
                         skipArticle = 1;
                         discountDescription = GetStringNodeValue(node_discounts, "discount-description");
@@ -1000,10 +1000,10 @@ namespace FiscalPrinterEpsonFP90III
                     }
                 }
 
-                XmlNode test3 = node.SelectSingleNode("promotions");
-                if (test3 != null)
+                XmlNode promotionsNode = node.SelectSingleNode("promotions");
+                if (promotionsNode != null)
                 {
-                    foreach (System.Xml.XmlNode node_promotions in test3.SelectNodes("*"))
+                    foreach (System.Xml.XmlNode node_promotions in promotionsNode.SelectNodes("*"))
                     {
                         skipArticle = 1;
                         discountDescription = GetStringNodeValue(node_promotions, "promotion-description");
@@ -1056,13 +1056,13 @@ namespace FiscalPrinterEpsonFP90III
 
             if (!ShouldSkipFiscalDeviceCommands)
             {
-                XmlNode test;
-                test = node.SelectSingleNode("total-price");
+                XmlNode totalPriceNode;
+                totalPriceNode = node.SelectSingleNode("total-price");
                 string strEntered = GetStringNodeValue(node, "entered");
                 string strServiceAmount = string.Empty;
-                if (test != null)
+                if (totalPriceNode != null)
                 {
-                    strServiceAmount = GetStringNodeValue(test, "service-amount");
+                    strServiceAmount = GetStringNodeValue(totalPriceNode, "service-amount");
                 }
 
 
@@ -1487,10 +1487,10 @@ namespace FiscalPrinterEpsonFP90III
                     if (!string.IsNullOrEmpty(entered))
                     {
                       
-                            XmlNode test=node.SelectSingleNode("rt-payment-type"); //[G7] Payment Type
-                            if (test != null)
+                            XmlNode paymentTypeNode=node.SelectSingleNode("rt-payment-type"); //[G7] Payment Type
+                            if (paymentTypeNode != null)
                             {
-                                _rt_payment_type = SafeConvert.ToInt32(test.InnerText);
+                                _rt_payment_type = SafeConvert.ToInt32(paymentTypeNode.InnerText);
                             }
                         
                     }
