@@ -1479,12 +1479,12 @@ namespace FiscalPrinterEpsonFP90III
                     #region Gestione pagamenti con credenziali.DGFE
 
                     
-                    string entered = string.Empty;
+                    string paymentCode = string.Empty;
                     if(node.SelectSingleNode("code") !=null)
-                        entered = node.SelectSingleNode("code").InnerText;
+                        paymentCode = node.SelectSingleNode("code").InnerText;
                     // The rt-payment-type node is read only when the payment carries a non-empty
                     // code. Otherwise the type stays 0.
-                    if (!string.IsNullOrEmpty(entered))
+                    if (!string.IsNullOrEmpty(paymentCode))
                     {
                       
                             XmlNode paymentTypeNode=node.SelectSingleNode("rt-payment-type"); //[G7] Payment Type
