@@ -896,10 +896,9 @@ namespace FiscalPrinterEpsonFP90III
         {
             // Commas are accepted as decimal separators. Thousands separators are not, and on a
             // parse failure the value becomes 0.
-            bool retVar = decimal.TryParse(text.Replace(",", "."),
+            return decimal.TryParse(text.Replace(",", "."),
                             NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
                             CultureInfo.InvariantCulture, out value);
-            return retVar;
         }
         protected void AccountDiscountByArticle(ArticleInfo articleInfo)
         {
