@@ -36,7 +36,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             // Slot 0 is never read, so key 0 of the table always holds 0.
             decimal[] rtvats = new decimal[10];
-            bool flag = false;
+            bool anyVatSet = false;
             for (int rtIndex = 1; rtIndex < 10; rtIndex++)
             {
                 decimal vatPercent = new decimal();
@@ -44,10 +44,10 @@ namespace FiscalPrinterEpsonFP90III
                 if (vatPercent != 0)
                 {
                     rtvats[rtIndex] = vatPercent;
-                    flag = true;
+                    anyVatSet = true;
                 }
             }
-            if (flag)
+            if (anyVatSet)
             {
                 if (vatsRTTable == null)
                 {
