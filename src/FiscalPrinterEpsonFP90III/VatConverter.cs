@@ -139,7 +139,7 @@ namespace FiscalPrinterEpsonFP90III
                             // slots whose date is null.
                             if (rtvat.RTDATE == DateTime.MinValue)
                             {
-                                if (rtvat.VatPercent == vats[j] && !vatsDate[j].HasValue && rtvat.RTSaleTypes == (decimal)saleTypes[j])
+                                if (rtvat.VatPercent == vats[j] && !vatsDate[j].HasValue && rtvat.RTSaleTypes == saleTypes[j])
                                 {
                                     present = true;
                                     break;
@@ -147,7 +147,7 @@ namespace FiscalPrinterEpsonFP90III
                             }
                             else
                             {
-                                if (rtvat.VatPercent == vats[j] && rtvat.RTDATE == vatsDate[j] && rtvat.RTSaleTypes == (decimal)saleTypes[j])
+                                if (rtvat.VatPercent == vats[j] && rtvat.RTDATE == vatsDate[j] && rtvat.RTSaleTypes == saleTypes[j])
                                 {
                                     present = true;
                                     break;
@@ -169,7 +169,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
                             if (rtvat.RTSaleTypes != 0)
                             {
-                                saleTypes[rtvat.DEP] = (int)rtvat.RTSaleTypes;
+                                saleTypes[rtvat.DEP] = rtvat.RTSaleTypes;
                             }
                             else
                             {
