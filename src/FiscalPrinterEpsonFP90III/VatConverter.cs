@@ -213,48 +213,45 @@ namespace FiscalPrinterEpsonFP90III
             for (int i = 0; i < vats.Length; i++)
             {
                 decimal vat = vats[i];
-                int flagRT = i;
-                if (vatsTable.ContainsKey(flagRT))
+                if (vatsTable.ContainsKey(i))
                 {
-                    vatsTable[flagRT] = vat;
+                    vatsTable[i] = vat;
                 }
                 else
                 {
-                    vatsTable.Add(flagRT, vat);
+                    vatsTable.Add(i, vat);
                 }
             }
         }
 
-        public static void AddSaleType(decimal[] vats, Dictionary<int, int> vatsSaleType)
+        public static void AddSaleType(decimal[] saleTypes, Dictionary<int, int> vatsSaleType)
         {
-            for (int i = 0; i < vats.Length; i++)
+            for (int i = 0; i < saleTypes.Length; i++)
             {
-                int vat = SafeConvert.ToInt32(vats[i]);
-                int flagRT = i;
-                if (vatsSaleType.ContainsKey(flagRT))
+                int saleType = SafeConvert.ToInt32(saleTypes[i]);
+                if (vatsSaleType.ContainsKey(i))
                 {
-                    vatsSaleType[flagRT] = vat;
+                    vatsSaleType[i] = saleType;
                 }
                 else
                 {
-                    vatsSaleType.Add(flagRT, vat);
+                    vatsSaleType.Add(i, saleType);
                 }
             }
         }
 
-        public static void AddVatDate(DateTime?[] vats, Dictionary<int, DateTime?> vatsTableDate)
+        public static void AddVatDate(DateTime?[] vatDates, Dictionary<int, DateTime?> vatsTableDate)
         {
-            for (int i = 0; i < vats.Length; i++)
+            for (int i = 0; i < vatDates.Length; i++)
             {
-                DateTime? vat = vats?[i];
-                int flagRT = i;
-                if (vatsTableDate.ContainsKey(flagRT))
+                DateTime? vatDate = vatDates?[i];
+                if (vatsTableDate.ContainsKey(i))
                 {
-                    vatsTableDate[flagRT] = vat;
+                    vatsTableDate[i] = vatDate;
                 }
                 else
                 {
-                    vatsTableDate.Add(flagRT, vat);
+                    vatsTableDate.Add(i, vatDate);
                 }
             }
         }
