@@ -29,7 +29,7 @@ namespace FiscalPrinterEpsonFP90III
 		protected const string cmdGetDepartment = "4202";
 
 		private FiscalDevice myPrinter;
-		private int myTimeout = 5000;
+		private int myTimeout = FiscalDevice.MyTimeOut;
 
 		public VATDepartmentCommands(FiscalDevice myPrinter)
 		{

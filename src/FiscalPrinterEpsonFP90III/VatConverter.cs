@@ -265,7 +265,7 @@ namespace FiscalPrinterEpsonFP90III
                 // Sends the parse command with the fixed argument "0101".
                 string strRTparse = cmdTRparse + "0101";
 
-                MyConnection.SendFrame(strRTparse, out rx, 5000, Trl.T("Setting parse command"));
+                MyConnection.SendFrame(strRTparse, out rx, FiscalDevice.MyTimeOut, Trl.T("Setting parse command"));
                 if (!rx.StartsWith("ERR") && !string.IsNullOrEmpty(rx))
                 {
                     Trace.Trc("OK set RT parse command");
@@ -294,7 +294,7 @@ namespace FiscalPrinterEpsonFP90III
                 tx += tecFiscalCode.PadRight(16, ' ') + vatLab.PadRight(30, ' ') + custVat.PadRight(30, ' ');
                 txRT = tx + rtservicedate;
 
-                MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Setting service date command"));
+                MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Setting service date command"));
                 if (!rx.StartsWith("ERR") && !string.IsNullOrEmpty(rx))
                 {
                     Trace.Trc("OK set RT service date command");
@@ -318,7 +318,7 @@ namespace FiscalPrinterEpsonFP90III
                 // Reads the service record with the fixed suffix "03000".
                 string txRT = cmdTRReadService + "03" + "000";
                 string rx = string.Empty;
-                MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Querying rt service reading"));
+                MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Querying rt service reading"));
                 if (!rx.StartsWith("ERR") && !string.IsNullOrEmpty(rx))
                 {
                     // In the reply, characters 10 to 21 hold the date as ddMMyyHHmmss and
@@ -341,7 +341,7 @@ namespace FiscalPrinterEpsonFP90III
             string cmdgetVats = "4205";
             string txRT = cmdgetVats + group.ToString("00");
             string rx;
-            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Reading VAT% currently assigned to VAT group ") + group.ToString());
+            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Reading VAT% currently assigned to VAT group ") + group.ToString());
 
             decimal vatPercent = new decimal();
 
@@ -362,7 +362,7 @@ namespace FiscalPrinterEpsonFP90III
             string cmdgetVats = "4202";
             string txRT = cmdgetVats + group.ToString("00");
             string rx = string.Empty;
-            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Querying information for department ") + group.ToString());
+            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Querying information for department ") + group.ToString());
             if (!string.IsNullOrEmpty(rx))
             {
                 // In the department reply, characters 54 and 55 hold the VAT group and character
@@ -387,13 +387,13 @@ namespace FiscalPrinterEpsonFP90III
             tx = cmdSetIVA + index.ToString("00") +
                 Convert.ToInt32(Math.Round(vatPercent * 100, 0)).ToString("0000");
 
-            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
             // An ERR reply is retried once. A second ERR only shows a message; nothing is thrown
             // and the caller is not told.
             if (rx != null && rx.StartsWith("ERR"))
             {
                 rx = string.Empty;
-                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
                 if (rx != null && rx.StartsWith("ERR"))
                 {
                     FiscalDevice.MyInstance.InternalOwner.MsgInfo(Trl.T("Error on " + trace));
@@ -443,12 +443,12 @@ namespace FiscalPrinterEpsonFP90III
                 else
                     tx += "00000";
             }
-            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
             // An ERR reply is retried once, then a message is shown. No exception is thrown.
             if (rx != null && rx.StartsWith("ERR"))
             {
                 rx = string.Empty;
-                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
                 if (rx != null && rx.StartsWith("ERR"))
                 {
                     FiscalDevice.MyInstance.InternalOwner.MsgInfo(Trl.T("Error on " + trace));
