@@ -595,7 +595,7 @@ namespace FiscalPrinterEpsonFP90III
                 List<decimal> DepVats = vatsRTDepTable.Values.Distinct().ToList();
 
                 bool vatsEqual = false;
-                vatsEqual = AreDictionariesEqual(Rtvats, DepVats);
+                vatsEqual = AreListsEqual(Rtvats, DepVats);
                 if (!vatsEqual)
                 {
                     Trace.Trc("Check RT Table - RT Dep Table");
@@ -636,7 +636,7 @@ namespace FiscalPrinterEpsonFP90III
             }
         }
 
-        public static bool AreDictionariesEqual(List<decimal> listValue1, List<decimal> listValue2)
+        public static bool AreListsEqual(List<decimal> listValue1, List<decimal> listValue2)
         {
             return listValue1.SequenceEqual(listValue2);
         }
