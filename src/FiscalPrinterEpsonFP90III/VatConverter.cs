@@ -669,7 +669,7 @@ namespace FiscalPrinterEpsonFP90III
         /// strictMode picks the comparison. With 1, any rate difference fails. With 0, a difference
         /// fails only if dict1 holds that rate once, because a repeated rate can sit in another
         /// group. A key whose date in dict3 is set is skipped and sets rt_date_next instead. The
-        /// loop stops at the first undated difference, even a tolerated one, so later keys are not
+        /// loop stops at the first undated difference that is not tolerated, so later keys are not
         /// checked.
         /// </summary>
         public static bool AreDictionariesEqual(Dictionary<int, decimal> dict1, Dictionary<int, decimal> dict2, Dictionary<int, DateTime?> dict3, int strictMode)
