@@ -439,7 +439,7 @@ namespace FiscalPrinterEpsonFP90III
 				try
 				{
 					List<int> unusedIndexes = new List<int>();
-					int dummyVatGroupNum = Int32.MinValue;
+					int departmentVatGroupNum = Int32.MinValue;
 					string nr0Desc = GetDepartmentDescription(0);
 					string departmentDescription;
 					decimal departmentUnitPrice1;
@@ -457,13 +457,13 @@ namespace FiscalPrinterEpsonFP90III
 					for (; result < NumDepartments; result++)
 					{
 						// get department info
-						MyDevice.GetDepartment(result, out departmentDescription, out departmentUnitPrice1, out departmentUnitPrice2, out departmentUnitPrice3, out departmentIsSingleItemReceipt, out dummyVatGroupNum, out departmentPriceLimit, out departmentPrintGroup, out departmentProductGroup, out departmentInvoiceUnitOfMeasure);
+						MyDevice.GetDepartment(result, out departmentDescription, out departmentUnitPrice1, out departmentUnitPrice2, out departmentUnitPrice3, out departmentIsSingleItemReceipt, out departmentVatGroupNum, out departmentPriceLimit, out departmentPrintGroup, out departmentProductGroup, out departmentInvoiceUnitOfMeasure);
 
 						// update cache
-						UpdateCachedVATDepartment(dummyVatGroupNum, result);
+						UpdateCachedVATDepartment(departmentVatGroupNum, result);
 
 						// found one associated with specified group
-						if (dummyVatGroupNum == vatGroupNum)
+						if (departmentVatGroupNum == vatGroupNum)
 						{
 							break;
 						}
@@ -478,7 +478,7 @@ namespace FiscalPrinterEpsonFP90III
 
 					// Reached when the loop ended without a match, including when it ran to
 					// NumDepartments.
-					if (dummyVatGroupNum != vatGroupNum)
+					if (departmentVatGroupNum != vatGroupNum)
 					{
 						result = GetProgrammableDepartmentIndex(unusedIndexes);
 						MyDevice.SetDepartment(result, GetDepartmentDescription(requestedVATPercent),
