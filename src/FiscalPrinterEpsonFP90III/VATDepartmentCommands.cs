@@ -440,7 +440,7 @@ namespace FiscalPrinterEpsonFP90III
 				{
 					List<int> unusedIndexes = new List<int>();
 					int departmentVatGroupNum = Int32.MinValue;
-					string nr0Desc = GetDepartmentDescription(0);
+					string zeroVatDescription = GetDepartmentDescription(0);
 					string departmentDescription;
 					decimal departmentUnitPrice1;
 					decimal departmentUnitPrice2;
@@ -470,7 +470,7 @@ namespace FiscalPrinterEpsonFP90III
 
 						// A department counts as free when its description starts with the 0%
 						// description written by ResetProgrammableDepartments.
-						if ((departmentDescription.IndexOf(nr0Desc) == 0) && (result > FirstProgrammableDepartment))
+						if ((departmentDescription.IndexOf(zeroVatDescription) == 0) && (result > FirstProgrammableDepartment))
 						{
 							unusedIndexes.Add(result);
 						}
