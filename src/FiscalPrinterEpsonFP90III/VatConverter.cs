@@ -357,12 +357,12 @@ namespace FiscalPrinterEpsonFP90III
             return vatPercent;
         }
 
-        public static void GetDepVatValues(int group, ref int VATGroup, ref int saleType)
+        public static void GetDepVatValues(int department, ref int VATGroup, ref int saleType)
         {
             string cmdgetVats = "4202";
-            string txRT = cmdgetVats + group.ToString("00");
+            string txRT = cmdgetVats + department.ToString("00");
             string rx = string.Empty;
-            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Querying information for department ") + group.ToString());
+            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Querying information for department ") + department.ToString());
             if (!string.IsNullOrEmpty(rx))
             {
                 // In the department reply, characters 54 and 55 hold the VAT group and character
@@ -372,7 +372,7 @@ namespace FiscalPrinterEpsonFP90III
                     saleType = int.Parse(rx.Substring(71, 1));
             }
 
-            Trace.Trc("IVA su RT Dep. {0} - {1} - {2}", group, VATGroup, saleType);
+            Trace.Trc("IVA su RT Dep. {0} - {1} - {2}", department, VATGroup, saleType);
         }
 
         public static void SetIVAs(int index, decimal vatPercent)
