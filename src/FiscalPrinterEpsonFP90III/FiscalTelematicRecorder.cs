@@ -561,7 +561,7 @@ namespace FiscalPrinterEpsonFP90III
 
             int skipArticle = 0;
             string strDescriptionPagaento = Trl.T("VAT collection");
-            XmlNode test = null;
+            XmlNode childNode = null;
 
             // Only on telematic receipts that are not being skipped: articles are remapped to RT
             // departments, and payment-difference lines become discounts or supplements.
@@ -592,10 +592,10 @@ namespace FiscalPrinterEpsonFP90III
                         description = "VOUCHER";
                     }
 
-                    test = node.SelectSingleNode("rt-vat-id");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("rt-vat-id");
+                    if (childNode != null)
                     {
-                        _vatId = test.InnerText;
+                        _vatId = childNode.InnerText;
                         // Zero-VAT RT ids 5 through 9 map to departments 10 through 14. Other ids
                         // go through VatConverter, and 99 marks an id with no mapping.
                         if (vatPercent == decimal.Zero)
@@ -648,20 +648,20 @@ namespace FiscalPrinterEpsonFP90III
                         _rt_vat_id_dep = toConvert ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
                     }
 
-                    test = node.SelectSingleNode("rt-vat-percent");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("rt-vat-percent");
+                    if (childNode != null)
                     {
                         // An explicit RT VAT percent overrides the passed-in one and clears the
                         // taxable amount.
-                        String2Decimal(test.InnerText, out vatPercent);
+                        String2Decimal(childNode.InnerText, out vatPercent);
                         taxableAmount = 0;
                     }
 
-                    test = node.SelectSingleNode("promotion-discount");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("promotion-discount");
+                    if (childNode != null)
                     {
-                        String2Decimal(test.InnerText, out discount);
-                        Trace.Trc("Promotion: {0} -> {1}", test.InnerText, discount);
+                        String2Decimal(childNode.InnerText, out discount);
+                        Trace.Trc("Promotion: {0} -> {1}", childNode.InnerText, discount);
                     }
                 }
             }
@@ -759,10 +759,10 @@ namespace FiscalPrinterEpsonFP90III
                 string articleCausalType = "";
                 if (!String.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) && (FiscalDevice.MyInstance.TRType == TRTypeMFConverted && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= decimal.Parse("10.04", CultureInfo.InvariantCulture) || FiscalDevice.MyInstance.TRType == TRTypeInternal && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= decimal.Parse("6.04", CultureInfo.InvariantCulture)))
                 {
-                    test = node.SelectSingleNode("article-causal-type");
-                    if (test != null)
+                    childNode = node.SelectSingleNode("article-causal-type");
+                    if (childNode != null)
                     {
-                        articleCausalType = test.InnerText.ToUpper();
+                        articleCausalType = childNode.InnerText.ToUpper();
                         if (!string.IsNullOrEmpty(articleCausalType) && articleCausalType == "OFFER")
                         {
                             string offeredPrefix = Trl.T("(OFFERED)   ");
@@ -786,8 +786,8 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 #endregion
 
-                test = node.SelectSingleNode("menu-type");
-                if (test != null)
+                childNode = node.SelectSingleNode("menu-type");
+                if (childNode != null)
                 {
                     // Menu headers print as text only, and not at all in the multi-payment subsidy
                     // case. A zero-priced article also prints as text.
@@ -807,11 +807,11 @@ namespace FiscalPrinterEpsonFP90III
 
                     if (skipRounding == 0)
                     {
-                        test = node.SelectSingleNode("discounts");
-                        if (test != null)
+                        childNode = node.SelectSingleNode("discounts");
+                        if (childNode != null)
                         {
 
-                            foreach (System.Xml.XmlNode node_discounts in test.SelectNodes("*"))
+                            foreach (System.Xml.XmlNode node_discounts in childNode.SelectNodes("*"))
                             {
                                 skipArticle = 1;
 
@@ -827,10 +827,10 @@ namespace FiscalPrinterEpsonFP90III
                             }
                         }
 
-                        XmlNode test2 = node.SelectSingleNode("promotions");
-                        if (test2 != null)
+                        XmlNode promotionsNode = node.SelectSingleNode("promotions");
+                        if (promotionsNode != null)
                         {
-                            foreach (System.Xml.XmlNode node_promotions in test2.SelectNodes("*"))
+                            foreach (System.Xml.XmlNode node_promotions in promotionsNode.SelectNodes("*"))
                             {
                                 skipArticle = 1;
                                 DiscountDescription = GetStringNodeValue(node_promotions, "promotion-description");
@@ -876,10 +876,10 @@ namespace FiscalPrinterEpsonFP90III
                                 return;
                             FiscalDevice.TmpPayment Payment = new FiscalDevice.TmpPayment("cash", "Contanti", totalPrice);
                             String strSinglePayment = String.Format("Payment {0}: {1}", Payment.Type, Payment.Amount);
-                            int Position = 1;
-                            int Quantity = 1;
+                            int paymentType = 1;
+                            int justification = 1;
                             _rt_vat_id_dep = toConvert ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : 99) : 99;
-                            SendPrintRecItemAdjustment(Payment, Position, _rt_vat_id_dep, Quantity, strSinglePayment);
+                            SendPrintRecItemAdjustment(Payment, paymentType, _rt_vat_id_dep, justification, strSinglePayment);
                         }
                         #endregion
                     }
@@ -896,10 +896,9 @@ namespace FiscalPrinterEpsonFP90III
         {
             // Commas are accepted as decimal separators. Thousands separators are not, and on a
             // parse failure the value becomes 0.
-            bool retVar = decimal.TryParse(text.Replace(",", "."),
+            return decimal.TryParse(text.Replace(",", "."),
                             NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
                             CultureInfo.InvariantCulture, out value);
-            return retVar;
         }
         protected void AccountDiscountByArticle(ArticleInfo articleInfo)
         {
@@ -963,10 +962,10 @@ namespace FiscalPrinterEpsonFP90III
 				#region Gestione omaggi DGFE  
 				if(vatPercent==decimal.Zero && (FiscalDevice.foundScontoAPagareBuoniMultiuso || FiscalDevice.foundNonRiscosso))
 				{
-					XmlNode test = node.SelectSingleNode("rt-vat-percent");
-					if (test != null)
+					XmlNode vatPercentNode = node.SelectSingleNode("rt-vat-percent");
+					if (vatPercentNode != null)
 					{
-						String2Decimal(test.InnerText, out vatPercent);
+						String2Decimal(vatPercentNode.InnerText, out vatPercent);
 					}    
 				} 
 				#endregion
@@ -982,10 +981,10 @@ namespace FiscalPrinterEpsonFP90III
 
 
                 // add a reduction
-                XmlNode test2 = node.SelectSingleNode("discounts");
-                if (test2 != null)
+                XmlNode discountsNode = node.SelectSingleNode("discounts");
+                if (discountsNode != null)
                 {
-                    foreach (System.Xml.XmlNode node_discounts in test2.SelectNodes("*"))
+                    foreach (System.Xml.XmlNode node_discounts in discountsNode.SelectNodes("*"))
                     {
                         skipArticle = 1;
                         discountDescription = GetStringNodeValue(node_discounts, "discount-description");
@@ -1000,10 +999,10 @@ namespace FiscalPrinterEpsonFP90III
                     }
                 }
 
-                XmlNode test3 = node.SelectSingleNode("promotions");
-                if (test3 != null)
+                XmlNode promotionsNode = node.SelectSingleNode("promotions");
+                if (promotionsNode != null)
                 {
-                    foreach (System.Xml.XmlNode node_promotions in test3.SelectNodes("*"))
+                    foreach (System.Xml.XmlNode node_promotions in promotionsNode.SelectNodes("*"))
                     {
                         skipArticle = 1;
                         discountDescription = GetStringNodeValue(node_promotions, "promotion-description");
@@ -1056,13 +1055,13 @@ namespace FiscalPrinterEpsonFP90III
 
             if (!ShouldSkipFiscalDeviceCommands)
             {
-                XmlNode test;
-                test = node.SelectSingleNode("total-price");
+                XmlNode totalPriceNode;
+                totalPriceNode = node.SelectSingleNode("total-price");
                 string strEntered = GetStringNodeValue(node, "entered");
                 string strServiceAmount = string.Empty;
-                if (test != null)
+                if (totalPriceNode != null)
                 {
-                    strServiceAmount = GetStringNodeValue(test, "service-amount");
+                    strServiceAmount = GetStringNodeValue(totalPriceNode, "service-amount");
                 }
 
 
@@ -1315,7 +1314,7 @@ namespace FiscalPrinterEpsonFP90III
             XmlNode fiscalBillNode = xmlDoc.SelectSingleNode(@"/transaction/fiscal-bill");
             if (fiscalBillNode != null)
             {
-                List<XmlNode> ret = new List<XmlNode>();
+                List<XmlNode> reorderedPayments = new List<XmlNode>();
                 XmlNodeList paymentNodes = fiscalBillNode.SelectNodes("payment");
                 if (paymentNodes.Count > 1)
                 {
@@ -1355,18 +1354,18 @@ namespace FiscalPrinterEpsonFP90III
 
                         bool foundPayment = false;
                         XmlNode cmpNode = null;
-                        foreach (XmlNode node in ret)
+                        foreach (XmlNode node in reorderedPayments)
                         {
-                            string tY = node.Attributes[attrNameType].Value;         //Tipo Pagamento ret
-                            string tY1 = paymentNode.Attributes[attrNameType].Value; //Tipo Pagamento paymentNode
+                            string earlierType = node.Attributes[attrNameType].Value;         //Tipo Pagamento reorderedPayments
+                            string currentType = paymentNode.Attributes[attrNameType].Value; //Tipo Pagamento paymentNode
                             // Two payments of the same type whose amounts sum to zero cancel each
-                            // other. The earlier one is dropped from ret and the current one is
+                            // other. The earlier one is dropped from reorderedPayments and the current one is
                             // never added, so neither reaches the device. For example, cash 10.00
                             // followed by cash -10.00 leaves no cash line.
-                            decimal am0 = GetDecimalNodeValue(node, "amount") + GetDecimalNodeValue(paymentNode, "amount");
+                            decimal amountSum = GetDecimalNodeValue(node, "amount") + GetDecimalNodeValue(paymentNode, "amount");
                             // When several earlier payments match, cmpNode ends up as the last
-                            // matching one in ret, so only that one is removed.
-                            if (tY == tY1 && am0 == 0) //se i DUE pagamenti di tipo hanno importo eguale e contrario
+                            // matching one in reorderedPayments, so only that one is removed.
+                            if (earlierType == currentType && amountSum == 0) //se i DUE pagamenti di tipo hanno importo eguale e contrario
                             {
                                 foundPayment = true;
                                 cmpNode = node;
@@ -1378,13 +1377,13 @@ namespace FiscalPrinterEpsonFP90III
                             // isCustomerCardEdgePresent is set, every customercard payment is left
                             // out of the reordered list.
                             if (!isCustomerCardEdgePresent || !(paymentNode.Attributes[attrNameType].Value == "customercard"))
-                                ret.Add(paymentNode);
+                                reorderedPayments.Add(paymentNode);
                         }
                         else
                         {
                             if (cmpNode != null)
                             {
-                                ret.Remove(cmpNode);
+                                reorderedPayments.Remove(cmpNode);
                                 cmpNode = null;
                             }
                         }
@@ -1394,9 +1393,9 @@ namespace FiscalPrinterEpsonFP90III
                     // ascending order, then negative amounts by descending magnitude. For example,
                     // voucher 5, cash 2, cash 10, cash -3 becomes voucher 5, cash 2, cash 10, cash
                     // -3, with the negative line last.
-                    ret.Sort(PaymentSortLegacy);
+                    reorderedPayments.Sort(PaymentSortLegacy);
 
-                    foreach (XmlNode node in ret)
+                    foreach (XmlNode node in reorderedPayments)
                     {
                         lastNode = fiscalBillNode.InsertAfter(node, lastNode);
                     }
@@ -1479,18 +1478,18 @@ namespace FiscalPrinterEpsonFP90III
                     #region Gestione pagamenti con credenziali.DGFE
 
                     
-                    string entered = string.Empty;
+                    string paymentCode = string.Empty;
                     if(node.SelectSingleNode("code") !=null)
-                        entered = node.SelectSingleNode("code").InnerText;
+                        paymentCode = node.SelectSingleNode("code").InnerText;
                     // The rt-payment-type node is read only when the payment carries a non-empty
                     // code. Otherwise the type stays 0.
-                    if (!string.IsNullOrEmpty(entered))
+                    if (!string.IsNullOrEmpty(paymentCode))
                     {
                       
-                            XmlNode test=node.SelectSingleNode("rt-payment-type"); //[G7] Payment Type
-                            if (test != null)
+                            XmlNode paymentTypeNode=node.SelectSingleNode("rt-payment-type"); //[G7] Payment Type
+                            if (paymentTypeNode != null)
                             {
-                                _rt_payment_type = SafeConvert.ToInt32(test.InnerText);
+                                _rt_payment_type = SafeConvert.ToInt32(paymentTypeNode.InnerText);
                             }
                         
                     }

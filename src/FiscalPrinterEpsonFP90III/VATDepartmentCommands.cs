@@ -29,7 +29,7 @@ namespace FiscalPrinterEpsonFP90III
 		protected const string cmdGetDepartment = "4202";
 
 		private FiscalDevice myPrinter;
-		private int myTimeout = 5000;
+		private int myTimeout = FiscalDevice.MyTimeOut;
 
 		public VATDepartmentCommands(FiscalDevice myPrinter)
 		{
@@ -439,8 +439,8 @@ namespace FiscalPrinterEpsonFP90III
 				try
 				{
 					List<int> unusedIndexes = new List<int>();
-					int dummyVatGroupNum = Int32.MinValue;
-					string nr0Desc = GetDepartmentDescription(0);
+					int departmentVatGroupNum = Int32.MinValue;
+					string zeroVatDescription = GetDepartmentDescription(0);
 					string departmentDescription;
 					decimal departmentUnitPrice1;
 					decimal departmentUnitPrice2;
@@ -457,20 +457,20 @@ namespace FiscalPrinterEpsonFP90III
 					for (; result < NumDepartments; result++)
 					{
 						// get department info
-						MyDevice.GetDepartment(result, out departmentDescription, out departmentUnitPrice1, out departmentUnitPrice2, out departmentUnitPrice3, out departmentIsSingleItemReceipt, out dummyVatGroupNum, out departmentPriceLimit, out departmentPrintGroup, out departmentProductGroup, out departmentInvoiceUnitOfMeasure);
+						MyDevice.GetDepartment(result, out departmentDescription, out departmentUnitPrice1, out departmentUnitPrice2, out departmentUnitPrice3, out departmentIsSingleItemReceipt, out departmentVatGroupNum, out departmentPriceLimit, out departmentPrintGroup, out departmentProductGroup, out departmentInvoiceUnitOfMeasure);
 
 						// update cache
-						UpdateCachedVATDepartment(dummyVatGroupNum, result);
+						UpdateCachedVATDepartment(departmentVatGroupNum, result);
 
 						// found one associated with specified group
-						if (dummyVatGroupNum == vatGroupNum)
+						if (departmentVatGroupNum == vatGroupNum)
 						{
 							break;
 						}
 
 						// A department counts as free when its description starts with the 0%
 						// description written by ResetProgrammableDepartments.
-						if ((departmentDescription.IndexOf(nr0Desc) == 0) && (result > FirstProgrammableDepartment))
+						if ((departmentDescription.IndexOf(zeroVatDescription) == 0) && (result > FirstProgrammableDepartment))
 						{
 							unusedIndexes.Add(result);
 						}
@@ -478,7 +478,7 @@ namespace FiscalPrinterEpsonFP90III
 
 					// Reached when the loop ended without a match, including when it ran to
 					// NumDepartments.
-					if (dummyVatGroupNum != vatGroupNum)
+					if (departmentVatGroupNum != vatGroupNum)
 					{
 						result = GetProgrammableDepartmentIndex(unusedIndexes);
 						MyDevice.SetDepartment(result, GetDepartmentDescription(requestedVATPercent),

@@ -36,7 +36,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             // Slot 0 is never read, so key 0 of the table always holds 0.
             decimal[] rtvats = new decimal[10];
-            bool flag = false;
+            bool anyVatSet = false;
             for (int rtIndex = 1; rtIndex < 10; rtIndex++)
             {
                 decimal vatPercent = new decimal();
@@ -44,10 +44,10 @@ namespace FiscalPrinterEpsonFP90III
                 if (vatPercent != 0)
                 {
                     rtvats[rtIndex] = vatPercent;
-                    flag = true;
+                    anyVatSet = true;
                 }
             }
-            if (flag)
+            if (anyVatSet)
             {
                 if (vatsRTTable == null)
                 {
@@ -139,7 +139,7 @@ namespace FiscalPrinterEpsonFP90III
                             // slots whose date is null.
                             if (rtvat.RTDATE == DateTime.MinValue)
                             {
-                                if (rtvat.VatPercent == vats[j] && !vatsDate[j].HasValue && rtvat.RTSaleTypes == (decimal)saleTypes[j])
+                                if (rtvat.VatPercent == vats[j] && !vatsDate[j].HasValue && rtvat.RTSaleTypes == saleTypes[j])
                                 {
                                     present = true;
                                     break;
@@ -147,7 +147,7 @@ namespace FiscalPrinterEpsonFP90III
                             }
                             else
                             {
-                                if (rtvat.VatPercent == vats[j] && rtvat.RTDATE == vatsDate[j] && rtvat.RTSaleTypes == (decimal)saleTypes[j])
+                                if (rtvat.VatPercent == vats[j] && rtvat.RTDATE == vatsDate[j] && rtvat.RTSaleTypes == saleTypes[j])
                                 {
                                     present = true;
                                     break;
@@ -169,7 +169,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
                             if (rtvat.RTSaleTypes != 0)
                             {
-                                saleTypes[rtvat.DEP] = (int)rtvat.RTSaleTypes;
+                                saleTypes[rtvat.DEP] = rtvat.RTSaleTypes;
                             }
                             else
                             {
@@ -213,48 +213,45 @@ namespace FiscalPrinterEpsonFP90III
             for (int i = 0; i < vats.Length; i++)
             {
                 decimal vat = vats[i];
-                int flagRT = i;
-                if (vatsTable.ContainsKey(flagRT))
+                if (vatsTable.ContainsKey(i))
                 {
-                    vatsTable[flagRT] = vat;
+                    vatsTable[i] = vat;
                 }
                 else
                 {
-                    vatsTable.Add(flagRT, vat);
+                    vatsTable.Add(i, vat);
                 }
             }
         }
 
-        public static void AddSaleType(decimal[] vats, Dictionary<int, int> vatsSaleType)
+        public static void AddSaleType(decimal[] saleTypes, Dictionary<int, int> vatsSaleType)
         {
-            for (int i = 0; i < vats.Length; i++)
+            for (int i = 0; i < saleTypes.Length; i++)
             {
-                int vat = SafeConvert.ToInt32(vats[i]);
-                int flagRT = i;
-                if (vatsSaleType.ContainsKey(flagRT))
+                int saleType = SafeConvert.ToInt32(saleTypes[i]);
+                if (vatsSaleType.ContainsKey(i))
                 {
-                    vatsSaleType[flagRT] = vat;
+                    vatsSaleType[i] = saleType;
                 }
                 else
                 {
-                    vatsSaleType.Add(flagRT, vat);
+                    vatsSaleType.Add(i, saleType);
                 }
             }
         }
 
-        public static void AddVatDate(DateTime?[] vats, Dictionary<int, DateTime?> vatsTableDate)
+        public static void AddVatDate(DateTime?[] vatDates, Dictionary<int, DateTime?> vatsTableDate)
         {
-            for (int i = 0; i < vats.Length; i++)
+            for (int i = 0; i < vatDates.Length; i++)
             {
-                DateTime? vat = vats?[i];
-                int flagRT = i;
-                if (vatsTableDate.ContainsKey(flagRT))
+                DateTime? vatDate = vatDates?[i];
+                if (vatsTableDate.ContainsKey(i))
                 {
-                    vatsTableDate[flagRT] = vat;
+                    vatsTableDate[i] = vatDate;
                 }
                 else
                 {
-                    vatsTableDate.Add(flagRT, vat);
+                    vatsTableDate.Add(i, vatDate);
                 }
             }
         }
@@ -268,7 +265,7 @@ namespace FiscalPrinterEpsonFP90III
                 // Sends the parse command with the fixed argument "0101".
                 string strRTparse = cmdTRparse + "0101";
 
-                MyConnection.SendFrame(strRTparse, out rx, 5000, Trl.T("Setting parse command"));
+                MyConnection.SendFrame(strRTparse, out rx, FiscalDevice.MyTimeOut, Trl.T("Setting parse command"));
                 if (!rx.StartsWith("ERR") && !string.IsNullOrEmpty(rx))
                 {
                     Trace.Trc("OK set RT parse command");
@@ -297,7 +294,7 @@ namespace FiscalPrinterEpsonFP90III
                 tx += tecFiscalCode.PadRight(16, ' ') + vatLab.PadRight(30, ' ') + custVat.PadRight(30, ' ');
                 txRT = tx + rtservicedate;
 
-                MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Setting service date command"));
+                MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Setting service date command"));
                 if (!rx.StartsWith("ERR") && !string.IsNullOrEmpty(rx))
                 {
                     Trace.Trc("OK set RT service date command");
@@ -321,7 +318,7 @@ namespace FiscalPrinterEpsonFP90III
                 // Reads the service record with the fixed suffix "03000".
                 string txRT = cmdTRReadService + "03" + "000";
                 string rx = string.Empty;
-                MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Querying rt service reading"));
+                MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Querying rt service reading"));
                 if (!rx.StartsWith("ERR") && !string.IsNullOrEmpty(rx))
                 {
                     // In the reply, characters 10 to 21 hold the date as ddMMyyHHmmss and
@@ -344,7 +341,7 @@ namespace FiscalPrinterEpsonFP90III
             string cmdgetVats = "4205";
             string txRT = cmdgetVats + group.ToString("00");
             string rx;
-            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Reading VAT% currently assigned to VAT group ") + group.ToString());
+            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Reading VAT% currently assigned to VAT group ") + group.ToString());
 
             decimal vatPercent = new decimal();
 
@@ -360,12 +357,12 @@ namespace FiscalPrinterEpsonFP90III
             return vatPercent;
         }
 
-        public static void GetDepVatValues(int group, ref int VATGroup, ref int saleType)
+        public static void GetDepVatValues(int department, ref int VATGroup, ref int saleType)
         {
             string cmdgetVats = "4202";
-            string txRT = cmdgetVats + group.ToString("00");
+            string txRT = cmdgetVats + department.ToString("00");
             string rx = string.Empty;
-            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, 5000, Trl.T("Querying information for department ") + group.ToString());
+            FiscalDevice.MyInstance.MyConnection.SendFrame(txRT, out rx, FiscalDevice.MyTimeOut, Trl.T("Querying information for department ") + department.ToString());
             if (!string.IsNullOrEmpty(rx))
             {
                 // In the department reply, characters 54 and 55 hold the VAT group and character
@@ -375,7 +372,7 @@ namespace FiscalPrinterEpsonFP90III
                     saleType = int.Parse(rx.Substring(71, 1));
             }
 
-            Trace.Trc("IVA su RT Dep. {0} - {1} - {2}", group, VATGroup, saleType);
+            Trace.Trc("IVA su RT Dep. {0} - {1} - {2}", department, VATGroup, saleType);
         }
 
         public static void SetIVAs(int index, decimal vatPercent)
@@ -390,13 +387,13 @@ namespace FiscalPrinterEpsonFP90III
             tx = cmdSetIVA + index.ToString("00") +
                 Convert.ToInt32(Math.Round(vatPercent * 100, 0)).ToString("0000");
 
-            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
             // An ERR reply is retried once. A second ERR only shows a message; nothing is thrown
             // and the caller is not told.
             if (rx != null && rx.StartsWith("ERR"))
             {
                 rx = string.Empty;
-                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
                 if (rx != null && rx.StartsWith("ERR"))
                 {
                     FiscalDevice.MyInstance.InternalOwner.MsgInfo(Trl.T("Error on " + trace));
@@ -446,12 +443,12 @@ namespace FiscalPrinterEpsonFP90III
                 else
                     tx += "00000";
             }
-            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+            FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
             // An ERR reply is retried once, then a message is shown. No exception is thrown.
             if (rx != null && rx.StartsWith("ERR"))
             {
                 rx = string.Empty;
-                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, 5000, trace);
+                FiscalDevice.MyInstance.MyConnection.SendFrame(tx, out rx, FiscalDevice.MyTimeOut, trace);
                 if (rx != null && rx.StartsWith("ERR"))
                 {
                     FiscalDevice.MyInstance.InternalOwner.MsgInfo(Trl.T("Error on " + trace));
@@ -598,7 +595,7 @@ namespace FiscalPrinterEpsonFP90III
                 List<decimal> DepVats = vatsRTDepTable.Values.Distinct().ToList();
 
                 bool vatsEqual = false;
-                vatsEqual = AreDictionariesEqual(Rtvats, DepVats);
+                vatsEqual = AreListsEqual(Rtvats, DepVats);
                 if (!vatsEqual)
                 {
                     Trace.Trc("Check RT Table - RT Dep Table");
@@ -639,7 +636,7 @@ namespace FiscalPrinterEpsonFP90III
             }
         }
 
-        public static bool AreDictionariesEqual(List<decimal> listValue1, List<decimal> listValue2)
+        public static bool AreListsEqual(List<decimal> listValue1, List<decimal> listValue2)
         {
             return listValue1.SequenceEqual(listValue2);
         }
@@ -669,13 +666,13 @@ namespace FiscalPrinterEpsonFP90III
         }
 
         /// <summary>
-        /// The flag picks the comparison. With 1, any rate difference fails. With 0, a difference
+        /// strictMode picks the comparison. With 1, any rate difference fails. With 0, a difference
         /// fails only if dict1 holds that rate once, because a repeated rate can sit in another
         /// group. A key whose date in dict3 is set is skipped and sets rt_date_next instead. The
-        /// loop stops at the first undated difference, even a tolerated one, so later keys are not
+        /// loop stops at the first undated difference that is not tolerated, so later keys are not
         /// checked.
         /// </summary>
-        public static bool AreDictionariesEqual(Dictionary<int, decimal> dict1, Dictionary<int, decimal> dict2, Dictionary<int, DateTime?> dict3, int flag)
+        public static bool AreDictionariesEqual(Dictionary<int, decimal> dict1, Dictionary<int, decimal> dict2, Dictionary<int, DateTime?> dict3, int strictMode)
         {
             bool areEqual = true;
             foreach (var pair in dict1)
@@ -695,7 +692,7 @@ namespace FiscalPrinterEpsonFP90III
                                 rt_date_next = true;
                                 continue;
                             }
-                            if (flag == 1)
+                            if (strictMode == 1)
                             {
                                 areEqual = false;
                             }
