@@ -73,17 +73,17 @@ namespace FiscalPrinterEpsonFP90III
                         if (FiscalDevice.FlagRispostaNear == false)
                         {
                             QUAVORIX.Debug.Trace.Trc("NearEndReceipts {0} - MaxRetrycounter {1}", FiscalDevice.NearEndReceipts, FiscalDevice.MaxRetrycounter);
-                            string to = String.Format("Paper is going to finish. Please change paper as soon as possible ({0} docs)", FiscalDevice.NearEndReceipts - FiscalDevice.MaxRetrycounter);
-                            Translation.T(to);
+                            string msg = String.Format("Paper is going to finish. Please change paper as soon as possible ({0} docs)", FiscalDevice.NearEndReceipts - FiscalDevice.MaxRetrycounter);
+                            Translation.T(msg);
                             if (FiscalDevice.MaxRetrycounter >= FiscalDevice.NearEndReceipts)
                             {
-                                bool fNoPaper = false;
+                                bool paperChecked = false;
                                 FiscalDevice.MyInstance.BL.MsgInfo("Cambiare la carta!!", Int32.MaxValue);
                                 // Keeps querying status until an answer of the expected 1074 form
                                 // arrives. Malformed or null answers repeat the query, at most 3
                                 // times.
                                 int retryCounter = 0;
-                                while (!fNoPaper && retryCounter++ < 3)
+                                while (!paperChecked && retryCounter++ < 3)
                                 {
                                     string GetDayDataAnsw = string.Empty;
                                     FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out GetDayDataAnsw, 5000, string.Format(Translation.T("Printer operator") + " {0} " + Translation.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
@@ -96,7 +96,7 @@ namespace FiscalPrinterEpsonFP90III
                                         {
                                             FiscalDevice.MaxRetrycounter = 1;
                                             FiscalDevice.FlagRispostaNear = false;
-                                            fNoPaper = true;
+                                            paperChecked = true;
                                         }
                                         else
                                         {
@@ -106,7 +106,7 @@ namespace FiscalPrinterEpsonFP90III
                                             {
                                                 FiscalDevice.FlagRispostaNear = true;
                                             }
-                                            fNoPaper = true;
+                                            paperChecked = true;
                                         }
                                     }
                                 }

@@ -333,31 +333,31 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     else
                                     {
-                                        bool changedPaper = false;
+                                        bool paperChecked = false;
                                         FiscalDevice.MyInstance.BL.MsgInfo("Cambiare la carta!!", int.MaxValue);
 
                                         // The loop ends after a valid 1074 answer. It keeps
                                         // sending the status query until the printer gives one,
                                         // at most 3 times.
                                         int retryCounter = 0;
-                                        while (changedPaper == false && retryCounter++ < 3)
+                                        while (paperChecked == false && retryCounter++ < 3)
                                         {
-                                            string answer2;
-                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out answer2, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
-                                            if ((answer2 != null) && answer2.StartsWith("1074") && answer2.Length > 19)
+                                            string statusAnswer;
+                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out statusAnswer, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
+                                            if ((statusAnswer != null) && statusAnswer.StartsWith("1074") && statusAnswer.Length > 19)
                                             {
                                                 // In the status answer to command 1074, the
                                                 // character at index 16 is read as the
                                                 // paper-near-end flag: '0' means the paper is fine.
                                                 // The length check above makes sure index 16 exists.
-                                                if (answer2[16] == '0')//verifica stato stampante Bit 4: paper near end (0 ok / 1 near end)
+                                                if (statusAnswer[16] == '0')//verifica stato stampante Bit 4: paper near end (0 ok / 1 near end)
                                                 {
                                                     // When the paper has been changed, the counter and
                                                     // the flag are reset, so the countdown starts again
                                                     // from 1.
                                                     FiscalDevice.MaxRetrycounter = 1;
                                                     FiscalDevice.FlagRispostaNear = false;
-                                                    changedPaper = true;
+                                                    paperChecked = true;
                                                 }
                                                 else
                                                 {
@@ -369,7 +369,7 @@ namespace FiscalPrinterEpsonFP90III
                                                         // paper again.
                                                         FiscalDevice.FlagRispostaNear = true;
                                                     }
-                                                    changedPaper = true;
+                                                    paperChecked = true;
                                                 }
                                             }
                                         }
