@@ -206,12 +206,12 @@ namespace FiscalPrinterEpsonFP90III
 
                             if (Convert.ToBoolean(XML_Answer_ResponseNode.SelectSingleNode("@success").InnerText))
                             {
-                                XmlNode n = XML_Answer_ResponseNode.SelectSingleNode("addInfo/responseCommand");
-                                XmlNode d = XML_Answer_ResponseNode.SelectSingleNode("addInfo/responseData");
+                                XmlNode commandNode = XML_Answer_ResponseNode.SelectSingleNode("addInfo/responseCommand");
+                                XmlNode dataNode = XML_Answer_ResponseNode.SelectSingleNode("addInfo/responseData");
                                 // On success the answer becomes the response command followed by
                                 // its data. This is the same form as the frame that was sent,
                                 // which lets callers check the prefix, as with "1074" and "1070".
-                                answ = string.Format("{0}{1}", n != null ? n.InnerText : "", d != null ? d.InnerText : "");
+                                answ = string.Format("{0}{1}", commandNode != null ? commandNode.InnerText : "", dataNode != null ? dataNode.InnerText : "");
                             }
                             else
                             {
@@ -460,7 +460,7 @@ namespace FiscalPrinterEpsonFP90III
             // An empty command counts as success straight away, so nothing is sent and XMLAnswer
             // stays an empty document.
             bool ret = string.IsNullOrEmpty(ePOSPrintXMLCommand);
-            bool resetRetry = true;
+            bool mayRetryCommand = true;
             XMLAnswer = new XmlDocument();
 
             int numBill = 0;
@@ -486,14 +486,14 @@ namespace FiscalPrinterEpsonFP90III
             // allows another attempt. A non-receipt command that gets no answer is sent at most 3
             // times.
             int noAnswerCounter = 0;
-            while (!ret && resetRetry)
+            while (!ret && mayRetryCommand)
             {
                 string answ;
                 ret = SOAPSendCommandNoCheck(ePOSPrintXMLCommand, out answ, timeout);
                 if (ret && !string.IsNullOrEmpty(answ))
                 {
                     XMLAnswer.LoadXml(answ);
-                    ret = CheckErrorsInAnswer(XMLAnswer, out resetRetry);
+                    ret = CheckErrorsInAnswer(XMLAnswer, out mayRetryCommand);
                 } 
                 else 
                 {
@@ -503,10 +503,10 @@ namespace FiscalPrinterEpsonFP90III
                         // The bill counter is read again, and a number higher than the one read
                         // before sending means the receipt went through. Sending it again would
                         // then print it twice.
-                        int numBillAfter2 = GetLastFiscalBillNumber(timeout);
+                        int numBillAfter = GetLastFiscalBillNumber(timeout);
                         FiscalDevice.MyInstance.Utils.Trc("printing error, check if the receipt has been printed");
-                        FiscalDevice.MyInstance.Utils.Trc("LastFiscalBillNum = {0}", numBillAfter2);
-                        if (numBillAfter2 > numBill)
+                        FiscalDevice.MyInstance.Utils.Trc("LastFiscalBillNum = {0}", numBillAfter);
+                        if (numBillAfter > numBill)
                         {
                             FiscalDevice.MyInstance.Utils.Trc("the receipt has been printed");
                             return true;
@@ -521,24 +521,24 @@ namespace FiscalPrinterEpsonFP90III
                             if (ret && !string.IsNullOrEmpty(answ2))
                             {
                                 XMLAnswer.LoadXml(answ2);
-                                ret = CheckErrorsInAnswer(XMLAnswer, out resetRetry);
+                                ret = CheckErrorsInAnswer(XMLAnswer, out mayRetryCommand);
                             }
                             else
                             {
                                 FiscalDevice.MyInstance.Utils.Trc("printing error again");
-                                int num3 = GetLastFiscalBillNumber(timeout);
-                                FiscalDevice.MyInstance.Utils.Trc("LastFiscalBillNum = {0}", num3);
+                                int numBillAfterRetry = GetLastFiscalBillNumber(timeout);
+                                FiscalDevice.MyInstance.Utils.Trc("LastFiscalBillNum = {0}", numBillAfterRetry);
 
                                 // The method returns true only if the counter moved past the
                                 // number read before the first send.
-                                return (num3 > numBill);
+                                return (numBillAfterRetry > numBill);
                             }
 
                         }
                     }
                     else
                     {
-                        resetRetry = ++noAnswerCounter < 3;
+                        mayRetryCommand = ++noAnswerCounter < 3;
                     }
                 }
 
