@@ -86,7 +86,7 @@ namespace FiscalPrinterEpsonFP90III
                                 while (!paperChecked && retryCounter++ < 3)
                                 {
                                     string GetDayDataAnsw = string.Empty;
-                                    FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out GetDayDataAnsw, 5000, string.Format(Translation.T("Printer operator") + " {0} " + Translation.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
+                                    FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out GetDayDataAnsw, FiscalDevice.MyTimeOut, string.Format(Translation.T("Printer operator") + " {0} " + Translation.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
                                     if (GetDayDataAnsw != null && GetDayDataAnsw.StartsWith("1074") && GetDayDataAnsw.Length > 19)
                                     {
 
@@ -226,7 +226,7 @@ namespace FiscalPrinterEpsonFP90III
                                 string strAnswer = string.Empty;
                                 // The reset answer is not checked, and the close is reported as
                                 // successful whatever the printer replies.
-                                FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode, out strAnswer, 5000, string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
+                                FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode, out strAnswer, FiscalDevice.MyTimeOut, string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
                                 ok = true;
                             }
                         }

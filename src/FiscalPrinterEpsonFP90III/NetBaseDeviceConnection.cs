@@ -343,7 +343,7 @@ namespace FiscalPrinterEpsonFP90III
                                         while (paperChecked == false && retryCounter++ < 3)
                                         {
                                             string statusAnswer;
-                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out statusAnswer, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
+                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out statusAnswer, FiscalDevice.MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
                                             if ((statusAnswer != null) && statusAnswer.StartsWith("1074") && statusAnswer.Length > 19)
                                             {
                                                 // In the status answer to command 1074, the

@@ -134,16 +134,16 @@ namespace FiscalPrinterEpsonFP90III
             {
                 string szReply;
 
-                MyConnection.SendFrame("4014041", out szReply, 5000, Trl.T("Enables printer operators"));
-                MyConnection.SendFrame("4014050", out szReply, 5000, Trl.T("No operators password"));
+                MyConnection.SendFrame("4014041", out szReply, FiscalDevice.MyTimeOut, Trl.T("Enables printer operators"));
+                MyConnection.SendFrame("4014050", out szReply, FiscalDevice.MyTimeOut, Trl.T("No operators password"));
                 MyConnection.SendFrame("4014110",
-                    out szReply, 5000, Trl.T("Send low paper Error"));
+                    out szReply, FiscalDevice.MyTimeOut, Trl.T("Send low paper Error"));
 
                 for (int i = 1; i <= 12; i++)
                 {
                     MyConnection.SendFrame(string.Format("4013{0:d2}{1}00000000",
                         i, string.Format("Operator {0}", i).PadRight(20, ' ')),
-                        out szReply, 5000, string.Format(Trl.T("Configuring printer operator") + " {0}", i));
+                        out szReply, FiscalDevice.MyTimeOut, string.Format(Trl.T("Configuring printer operator") + " {0}", i));
                 }
 
                 // attenzione ai controlli della versione firmware
@@ -240,7 +240,7 @@ namespace FiscalPrinterEpsonFP90III
             // In tutti i casi, anche per SRC transazione
             EPOSPrintXMLHelper.CloseFiscalReceipt(EPOSPrintDocument, PrinterOperatorCode, commentClose);
 
-            int timeOut = 5000;
+            int timeOut = FiscalDevice.MyTimeOut;
 
             if (EPOSPrintDocument.InnerXml.Length > 8000)
             {
@@ -319,7 +319,7 @@ namespace FiscalPrinterEpsonFP90III
                 EPOSPrintXMLHelper.CloseFreeInvoiceFromTicket(EPOSPrintDocument, PrinterOperatorCode, commentClose);
             }
 
-            int timeOut = 5000;
+            int timeOut = FiscalDevice.MyTimeOut;
 
             if (pagesBuffer.Count > 0) timeOut *= pagesBuffer.Count;
 
@@ -414,7 +414,7 @@ namespace FiscalPrinterEpsonFP90III
 
                 //Questo perchè la stampante memorizza impostazione stampa centrato e non la ripristina all'accensione
                 string replyCentro;
-                MyConnection.SendFrame("401522" + string.Format("{0:000}",1), out replyCentro, 5000, Trl.T("Centred logo"));
+                MyConnection.SendFrame("401522" + string.Format("{0:000}",1), out replyCentro, FiscalDevice.MyTimeOut, Trl.T("Centred logo"));
 
             }
             catch (Exception exc)
@@ -481,7 +481,7 @@ namespace FiscalPrinterEpsonFP90III
                     {
                         string statusReply = string.Empty;
 
-                        MyNetBaseConnection.SendFrameNoCheck("1074" + PrinterOperatorCode, out statusReply, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), PrinterOperatorCode));
+                        MyNetBaseConnection.SendFrameNoCheck("1074" + PrinterOperatorCode, out statusReply, FiscalDevice.MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), PrinterOperatorCode));
                         if (statusReply != null && statusReply.StartsWith("1074") && statusReply.Length > 19)
                         {
                             if (statusReply[16] == '0')
@@ -509,7 +509,7 @@ namespace FiscalPrinterEpsonFP90III
                                 Trace.Trc("FiscalBill Closed, try reset printer and exit!!!");
 
                                 string msg;
-                                FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode, out msg, 5000, string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
+                                FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode, out msg, FiscalDevice.MyTimeOut, string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
                                 isOk = true;
                                 break;
                             }
