@@ -48,7 +48,7 @@ namespace FiscalPrinterEpsonFP90III
 		void SendPrintRecTotalCommand(FiscalDevice.TmpPayment pay, int paymentType, int index, int justification, string commentPay);
 		void SendPrintRecItemAdjustment(FiscalDevice.TmpPayment pay, int paymentType, int department, int justification, string commentPay);
 		void SendLotteryCodeCommand(string LotteryCode, string comment);
-		void SendDirectIOCommand(string cdm, string data, string comment);
+		void SendDirectIOCommand(string cmd, string data, string comment);
 
 		/// <summary>
 		/// Tells callers whether the fiscal reset step may be skipped for this connection.

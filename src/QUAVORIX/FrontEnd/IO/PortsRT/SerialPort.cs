@@ -497,19 +497,19 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		public bool Read(out string stringRead, Int32 timeout, params char[] terminators)
 		{
 			stringRead = "";
-			char readByte;
+			char charRead;
 			// The terminator is consumed and not added; a timeout before it discards everything
 			// read so far.
-			while (this.Read(out readByte, timeout))
+			while (this.Read(out charRead, timeout))
 			{
 				for (int i = 0; i < terminators.Length; i++)
 				{
-					if (readByte == terminators[i])
+					if (charRead == terminators[i])
 					{
 						return true;
 					}
 				}
-				stringRead += readByte.ToString();
+				stringRead += charRead.ToString();
 			}
 			stringRead = "";
 			return false;
