@@ -256,8 +256,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		{
 			// A char outside the encoder's code page is sent as whatever replacement the encoding
 			// produces.
-			string temp = data.ToString();
-			return Send(temp);
+			return Send(data.ToString());
 		}
 		/// <summary>
 		/// Send raw byte
