@@ -518,7 +518,7 @@ namespace FiscalPrinterEpsonFP90III
                     }
                 }
             }
-        } // SendCloseNonFiscalCommand
+        } // SendCloseNonFiscalBillCommand
 
         /// <summary>
         /// Sends the text command.

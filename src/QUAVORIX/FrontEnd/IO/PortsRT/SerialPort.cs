@@ -381,7 +381,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		}
 
 		/// <summary>
-		/// Number of bytes in output queue (that could be read)
+		/// Number of bytes in input queue (that could be read)
 		/// </summary>
 		/// <returns></returns>
 		public uint BytesInRxQueue()

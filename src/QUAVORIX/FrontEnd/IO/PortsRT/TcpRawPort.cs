@@ -191,7 +191,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 		}
 
 		/// <summary>
-		/// Read one byte from SerialPort
+		/// Read one byte from TcpRawPort
 		/// </summary>
 		/// <param name="byteRead"></param>
 		/// <returns></returns>
@@ -200,7 +200,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 			return Read(out byteRead, 0);
 		}
 		/// <summary>
-		/// Read one byte from SerialPort, with timeout in ms.
+		/// Read one byte from TcpRawPort, with timeout in ms.
 		/// </summary>
 		/// <param name="byteRead"></param>
 		/// <param name="msTimeout"></param>
@@ -237,7 +237,7 @@ namespace QUAVORIX.FrontEnd.IO.PortsRT
 			return false;
 		}
 		/// <summary>
-		/// Read all available bytes from SerialPort
+		/// Read all available bytes from TcpRawPort
 		/// </summary>
 		/// <returns></returns>
 		public bool ReadAll(out byte[] byteRead, Int32 msTimeout)
