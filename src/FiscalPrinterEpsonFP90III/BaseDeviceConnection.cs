@@ -73,20 +73,20 @@ namespace FiscalPrinterEpsonFP90III
                         if (FiscalDevice.FlagRispostaNear == false)
                         {
                             QUAVORIX.Debug.Trace.Trc("NearEndReceipts {0} - MaxRetrycounter {1}", FiscalDevice.NearEndReceipts, FiscalDevice.MaxRetrycounter);
-                            string to = String.Format("Paper is going to finish. Please change paper as soon as possible ({0} docs)", FiscalDevice.NearEndReceipts - FiscalDevice.MaxRetrycounter);
-                            Translation.T(to);
+                            string msg = String.Format("Paper is going to finish. Please change paper as soon as possible ({0} docs)", FiscalDevice.NearEndReceipts - FiscalDevice.MaxRetrycounter);
+                            Translation.T(msg);
                             if (FiscalDevice.MaxRetrycounter >= FiscalDevice.NearEndReceipts)
                             {
-                                bool fNoPaper = false;
+                                bool paperChecked = false;
                                 FiscalDevice.MyInstance.BL.MsgInfo("Cambiare la carta!!", Int32.MaxValue);
                                 // Keeps querying status until an answer of the expected 1074 form
                                 // arrives. Malformed or null answers repeat the query, at most 3
                                 // times.
                                 int retryCounter = 0;
-                                while (!fNoPaper && retryCounter++ < 3)
+                                while (!paperChecked && retryCounter++ < 3)
                                 {
                                     string GetDayDataAnsw = string.Empty;
-                                    FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out GetDayDataAnsw, 5000, string.Format(Translation.T("Printer operator") + " {0} " + Translation.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
+                                    FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out GetDayDataAnsw, FiscalDevice.MyTimeOut, string.Format(Translation.T("Printer operator") + " {0} " + Translation.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
                                     if (GetDayDataAnsw != null && GetDayDataAnsw.StartsWith("1074") && GetDayDataAnsw.Length > 19)
                                     {
 
@@ -96,7 +96,7 @@ namespace FiscalPrinterEpsonFP90III
                                         {
                                             FiscalDevice.MaxRetrycounter = 1;
                                             FiscalDevice.FlagRispostaNear = false;
-                                            fNoPaper = true;
+                                            paperChecked = true;
                                         }
                                         else
                                         {
@@ -106,7 +106,7 @@ namespace FiscalPrinterEpsonFP90III
                                             {
                                                 FiscalDevice.FlagRispostaNear = true;
                                             }
-                                            fNoPaper = true;
+                                            paperChecked = true;
                                         }
                                     }
                                 }
@@ -226,7 +226,7 @@ namespace FiscalPrinterEpsonFP90III
                                 string strAnswer = string.Empty;
                                 // The reset answer is not checked, and the close is reported as
                                 // successful whatever the printer replies.
-                                FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode, out strAnswer, 5000, string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
+                                FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode, out strAnswer, FiscalDevice.MyTimeOut, string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
                                 ok = true;
                             }
                         }
