@@ -141,10 +141,10 @@ namespace FiscalPrinterEpsonFP90III
 
                 int transNumber = SafeConvert.ToInt32(barcode.Substring(0, 5));
 
-                int tillCode = Convert.ToInt32(barcode.Substring(9, 4));
+                int dayOffset = Convert.ToInt32(barcode.Substring(9, 4));
                 // For example, "0004200170500" gives transaction 42, a till ID ending in 0017, and
                 // a book date of 2009-01-01 + 500 days = 2010-05-16.
-                DateTime bookDate = new DateTime(2009, 1, 1).AddDays(tillCode);
+                DateTime bookDate = new DateTime(2009, 1, 1).AddDays(dayOffset);
 
                 int tillID = 0;
 
