@@ -36,10 +36,10 @@ namespace FiscalPrinterEpsonFP90III
 
         /// <summary>
         /// Returns the DialogResult as an int: 1 (OK) for a confirmed code, 2 (Cancel) to remove
-        /// the existing code, 3 (Abort) to leave without change. LCode comes back empty unless a
+        /// the existing code, 3 (Abort) to leave without change. eReceiptCode comes back empty unless a
         /// code was confirmed.
         /// </summary>
-        public int OpenForm(BLogic BL, ref string LCode)
+        public int OpenForm(BLogic BL, ref string eReceiptCode)
         {
             this._bl = BL;
             // Falls back to the Italian keyboard layout when no system parameters are loaded.
@@ -50,9 +50,9 @@ namespace FiscalPrinterEpsonFP90III
             }
             posKeyboard1.SetCountry(ctryc);
             // Removal is offered only when a code is already present.
-            if (!string.IsNullOrEmpty(LCode))
+            if (!string.IsNullOrEmpty(eReceiptCode))
             {
-                tbEReceipt.Text = LCode;
+                tbEReceipt.Text = eReceiptCode;
                 btnCancCode.Enabled = true;
             }
             else
@@ -63,7 +63,7 @@ namespace FiscalPrinterEpsonFP90III
             DialogResult r = this.ShowDialog();
             // Cod is set only on a valid confirm, so Cancel and Abort both hand back an empty
             // string.
-            LCode = this.Cod;
+            eReceiptCode = this.Cod;
             return Convert.ToInt32(r);
         }
 
