@@ -129,15 +129,13 @@ namespace FiscalPrinterEpsonFP90III
                 // Positions count from 1. Even positions add the plain offset (letter minus 'A',
                 // digit minus '0'). Odd positions look that offset up in arrayDispari.
                 if ((i + 1) % 2 == 0)
-                    somma += char.IsLetter(CodLott, i) ? (int)(codLotEx[i] - 65) : (int)(codLotEx[i] - 48);
+                    somma += char.IsLetter(CodLott, i) ? codLotEx[i] - 65 : codLotEx[i] - 48;
                 else
                     somma += char.IsLetter(CodLott, i) ? arrayDispari[codLotEx[i] - 65] : arrayDispari[codLotEx[i] - 48];
             }
             // For example, a sum of 57 gives 57 % 26 = 5, so the letter is 'F'.
             somma %= 26;
-            char a = (char)((int)somma + (int)'A');
-
-            return a;
+            return (char)(somma + (int)'A');
         }
 
         public bool ProcessBarcode(BarcodeInfo barcodeInfo)
