@@ -31,7 +31,7 @@ namespace FiscalPrinterEpsonFP90III
             [System.ComponentModel.Description("To send")]
             ToSend = 1,
             /// <summary>
-            /// ArrayOf100 has the value 2, so its position in the list gives its wire value.
+            /// ArrayOf100 has the value 2, which is its wire value.
             /// Reordering members is safe only while the explicit numbers are kept.
             /// </summary>
             [System.ComponentModel.Description("Array of 100 receipt")]
